@@ -1,0 +1,8 @@
+/// <summary>
+/// Money is 0, which makes it the default of a Price.
+/// </summary>
+public enum IgCurrency
+{
+	Money	=	0,
+	Gems	=	1,
+}

@@ -1,0 +1,15 @@
+using UnityEngine;
+
+
+public class IgStoreKitManager : IgSingletonMonoBehaviour<IgStoreKitManager>
+{
+    public GameObject storeKit;
+
+    public override bool Awake()
+    {
+        if (!base.Awake())
+            return false;
+
+        return false;
+    }
+}
