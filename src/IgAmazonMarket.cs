@@ -15,7 +15,7 @@ public class IgAmazonMarket: IDisposable, IgIMarket
     
     public void Initialize(Action onFinish)
     {
-        SingletonMonoBehaviourAuto<AmazonIAPManager>.Instantiate();
+        IgSingletonMonoBehaviourAuto<AmazonIAPManager>.Instantiate();
         process.StartCoroutine(WaitInitialization(onFinish));
     }
     

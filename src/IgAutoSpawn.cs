@@ -141,7 +141,7 @@ public class IgAutoSpawn : MonoBehaviour {
             // Selection consumes limits, so a copy is passed and the game limits are left
             // unchanged.
             var enemyLimits = IgGame.instance.enemyLimits.Clone() as int[];
-            var ret = IgCombat.SelectSpawnEnemies( sparsl, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, enemyLimits, checkSpentLimit: false );
+            var ret = IgCombat.SelectSpawnEnemies( sparsl, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, enemyLimits, false );
             return ret.Count == 0;
         }
     }
@@ -164,7 +164,7 @@ public class IgAutoSpawn : MonoBehaviour {
                 }
 
                 var enemyLimits = IgGame.instance.enemyLimits.Clone() as int[];
-                var enemySel = IgCombat.SelectSpawnEnemies( sparsl, (IgMissionDifficultyIndex)IgMissionDifficulty.HARD, enemyLimits, checkSpentLimit: false );
+                var enemySel = IgCombat.SelectSpawnEnemies( sparsl, (IgMissionDifficultyIndex)IgMissionDifficulty.HARD, enemyLimits, false );
                 // No unit of this wave fits the current limits, so the wave is emptied and no
                 // longer delays other waves.
                 if( enemySel.Count == 0 ) {
@@ -334,7 +334,7 @@ public class IgAutoSpawn : MonoBehaviour {
 
         // выбираем кого можно спавнить
         var enemyLimits = IgGame.instance.enemyLimits.Clone() as int[];
-        var selectedSparsList = IgCombat.SelectSpawnEnemies( sparsl, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, enemyLimits, checkSpentLimit: false );
+        var selectedSparsList = IgCombat.SelectSpawnEnemies( sparsl, (IgMissionDifficultyIndex)IgMissionDifficultyLim.max, enemyLimits, false );
         // The check reads sparsl, which is known to be non-empty here, so an empty selection goes
         // on and yields an empty array.
         if( selectedSparsList == null || sparsl.Count == 0 ) { return null; }
@@ -638,7 +638,7 @@ public class IgAutoSpawn : MonoBehaviour {
 
     static public IEnumerator SpawnCoroutine(
             PreparedSpawn[] ps,
-            System.Func<IgAutoSpawn, IgUnit, IgCoord, IEnumerator> spawnerAnimation, bool setIndication,
+            System.Func<IgAutoSpawn, IgUnit, IgCoord, IEnumerator> spawnerAnimation, bool setIndication = false,
             int[] indexes = null
         ) {
         if( ps == null || ps.Length == 0 ) {
@@ -665,7 +665,7 @@ public class IgAutoSpawn : MonoBehaviour {
 
             // Limits are not checked here because selection already applied them; the spent count
             // is lowered right after.
-            var unit = IgCombat.instance.SpawnEnemy( ps[i].spars, checkSpentLimit: false );
+            var unit = IgCombat.instance.SpawnEnemy( ps[i].spars, false );
             if( unit == null ) {
                 continue;
             }

@@ -399,7 +399,7 @@ public class IgCameraUtils
   /// target, and waits at each one. A tap ends the tour, and the camera then returns to the state
   /// it had before the tour. Returns null for no points.
   /// </summary>
-  public static IgCameraThread ShowGroupPoints(Vector3[] points, float maxRadius, float waitTime, float zoom)
+  public static IgCameraThread ShowGroupPoints(Vector3[] points, float maxRadius, float waitTime, float zoom = 0f)
   {
     if (points.Length == 0)
       return null;
@@ -440,7 +440,7 @@ public class IgCameraUtils
     var thread = new IgCameraThread();
     foreach (var mid in mids)
     {                
-      thread.Add(new IgCameraLookAt(mid, maxSpeed: 2) & new IgCameraWait(waitTime));        
+      thread.Add(new IgCameraLookAt(mid, 2f) & new IgCameraWait(waitTime));        
     }
 
     var result = IgCamera.i.AddThread(

@@ -2428,7 +2428,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
     /// Does nothing if the details are invalid or were built for another unit. The path is cut to
     /// the affordable and safe steps.
     /// </summary>
-    public static void FollowPath(IgUnit unit, PathDetails pathDetails, bool dontSpendAP, bool dontInterrupt)
+    public static void FollowPath(IgUnit unit, PathDetails pathDetails, bool dontSpendAP = false, bool dontInterrupt = false)
     {
         if (!pathDetails.IsValid() || pathDetails.unit != unit)
             return;

@@ -32,7 +32,7 @@ public class IgCombatUIRedirector : MonoBehaviour
 			if(p.evt == POINTER_INFO.INPUT_EVENT.TAP ||
 				 p.evt == POINTER_INFO.INPUT_EVENT.RELEASE)
 			{
-				if(r.sound != RalreVoManager.CLICKS.IG_CLICK_NONE && RalreVoManager.isInstantiated)
+				if(r.sound != RalreVoManager.CLICKS.NONE && RalreVoManager.isInstantiated)
 					RalreVoManager.instance.PlaySoundClick(r.sound);
 				IgCombatUI.instance.SendMessage(r.method);
 			}

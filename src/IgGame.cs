@@ -1850,7 +1850,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
     {
         IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads()
             .AddThread(
-                new IgCameraFocusOnUnit(unit, focusOnlyFirstTime: true) |
+                new IgCameraFocusOnUnit(unit, true) |
                 new IgCameraWaitUserControl(IgCameraWaitUserControl.When.ON_PAN) |
                 new IgCameraWaitEvent(() => unit.taskQueue.FindByType<IgAiTaskFollowPath>() == null))
             .AddThread(new IgCameraUserControl());
@@ -1860,7 +1860,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
     {
         IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads()
             .AddThread(
-                new IgCameraLookAt(unit, focusOnlyFirstTime: true) |
+                new IgCameraLookAt(unit, true) |
                 new IgCameraWaitUserControl(IgCameraWaitUserControl.When.ON_PAN) |
                 new IgCameraWaitEvent(() => unit.taskQueue.FindByType<IgAiTaskSpecialMove>() == null))
             .AddThread(new IgCameraUserControl());
@@ -2426,7 +2426,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
         missionParams = p;
     }
 
-    public bool IsIdle(bool canSaveMission, bool ignoreCamera)
+    public bool IsIdle(bool canSaveMission = false, bool ignoreCamera = false)
     {
         bool b = _IsIdle(canSaveMission, ignoreCamera);
         traceIsIdle = false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Math = System.Math;
+using Side = IgUnit.Side;
 
 using UnityEngine;
 

@@ -15,6 +15,7 @@ using Serialization;
 public struct IgLocalizationTag
 {
     public static IgLocalizationTag space = new IgLocalizationTag(" ");
+    public static IgLocalizationTag empty = new IgLocalizationTag(null);
     public string tag;
 
     public override string ToString()
@@ -22,6 +23,16 @@ public struct IgLocalizationTag
         return tag;
     }
     
+    public bool IsEmpty()
+    {
+        return string.IsNullOrEmpty(tag);
+    }
+
+    public bool EmptyOrSpace()
+    {
+        return IsEmpty() || tag.Trim().Length == 0;
+    }
+
     public static implicit operator string(IgLocalizationTag tag)
     {
         return tag.tag;
@@ -281,7 +292,7 @@ public class IgLocalization : IgSingletonClassic<IgLocalization>
 			if (fromFile) {
                 data = File.ReadAllText(dataFile);
 			} else {
-				data = IgSingletonClassic<IgUpdater>.i.LoadTextResource (dataFile);
+				data = IgSingletonClassic<IgUpdater>.i.LoadTextResource (dataFile, null);
 			}
             if (data == null)
                 throw new Exception("can't load resource file");
@@ -340,7 +351,7 @@ public class IgLocalization : IgSingletonClassic<IgLocalization>
         if (string.IsNullOrEmpty(lang))
             return null;
         string localeFile = StringsFile(lang, false);
-		string json = IgSingletonClassic<IgUpdater>.i.LoadTextResource (localeFile);
+		string json = IgSingletonClassic<IgUpdater>.i.LoadTextResource (localeFile, null);
 		if (json == null)
             return null;
         return (Hashtable)MiniJSON.jsonDecode(json);

@@ -106,6 +106,11 @@ public class IgLocalized : MonoBehaviour, IgLocalize
 		}
     }
 
+	public void Localize (IgLocalizationTag _tag, params LocalizedCase[] cases)
+	{
+		Localize (_tag);
+	}
+
 	public void LocalizeSpace ()
 	{
 		Localize (IgLocalizationTag.space);

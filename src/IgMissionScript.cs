@@ -12,6 +12,11 @@ public abstract class IgMissionScript:MonoBehaviour
 {
 	[DoNotSerialize] 
 	protected bool skipAllDialogs;
+
+	protected static IgGrid grid { get { return IgSingletonMonoBehaviour<IgGrid>.i; } }
+	protected static IgGame ig { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
+	protected static IgCombatUI combatUI { get { return IgSingletonMonoBehaviour<IgCombatUI>.i; } }
+	protected static IgCombatUI combatUi { get { return IgSingletonMonoBehaviour<IgCombatUI>.i; } }
 	
 	[Serialize]
 	IgLocalizationTag currentTask = IgLocalizationTag.empty;
@@ -543,7 +548,7 @@ public abstract class IgMissionScript:MonoBehaviour
 	/// The whole victory sequence runs inside a Cutscene scope. StopMission is called only after
 	/// the scope is disposed, and is never called when StopCombat is refused.
 	/// </summary>
-	protected IEnumerator SimpleVictoryFinal(string dialog, string art)
+	protected IEnumerator SimpleVictoryFinal(string dialog, string art = null)
 	{
 		using (new Cutscene(true))
 		{
@@ -806,7 +811,7 @@ public abstract class IgMissionScript:MonoBehaviour
 		}
 
 		if (IgSingletonMonoBehaviour<IgGame>.i.gameState != IgGameState.COMBAT || IgSingletonMonoBehaviour<IgGame>.i.pauseByMission || !IgSingletonMonoBehaviour<IgCombat>.i.IsControledByPlayer(IgSingletonMonoBehaviour<IgCombat>.i.side) ||
-			!IgSingletonMonoBehaviour<IgGame>.i.IsIdle(skipInput: false, skipCutscene: true))
+			!IgSingletonMonoBehaviour<IgGame>.i.IsIdle(false, true))
 		{
 			return;
 		}
@@ -1114,7 +1119,7 @@ public abstract class IgMissionScript:MonoBehaviour
 	/// shorter. Example: with checkLen 9, an unlocked path of 4 steps and a locked one of 12 gives
 	/// 4 + 9 = 13 &gt; 12, so the locked path is kept.
 	/// </summary>
-	protected static bool UnitWalkSeriously(IgUnit unit, IgCoord dst, int checkLen)
+	protected static bool UnitWalkSeriously(IgUnit unit, IgCoord dst, int checkLen = 9)
 	{
 		int dest = IgSingletonMonoBehaviour<IgGrid>.i.FindCellIndexById(dst.id);
 
@@ -1941,7 +1946,7 @@ public abstract class IgMissionScript:MonoBehaviour
 	/// Places the spawn at its prepared end point and spawns from it. Returns null for null input,
 	/// an invalid end point or a failed spawn.
 	/// </summary>
-	protected static IgUnit SafePreparedSpawn(IgAutoSpawn.PreparedSpawn pars, bool clearAP)
+	protected static IgUnit SafePreparedSpawn(IgAutoSpawn.PreparedSpawn pars, bool clearAP = false)
 	{
 		if (pars == null)
 		{
@@ -2474,7 +2479,7 @@ public abstract class IgMissionScript:MonoBehaviour
 		}
 	}
 
-	protected IEnumerator ShowTargetUnits(IgUnit[] units, GameObject prefab, float maxRadius, float waitTime, float zoom)
+	protected IEnumerator ShowTargetUnits(IgUnit[] units, GameObject prefab, float maxRadius = 3f, float waitTime = 1f, float zoom = 0f)
 	{
 		List<Vector3> points = new List<Vector3>();
 
@@ -2489,7 +2494,7 @@ public abstract class IgMissionScript:MonoBehaviour
 		return ShowTargetPoints(points.ToArray(), prefab, maxRadius, waitTime, zoom);
 	}
 
-	protected IEnumerator ShowTargetTerminals(IgSwitch[] terminals, GameObject prefab, float maxRadius, float waitTime, float zoom)
+	protected IEnumerator ShowTargetTerminals(IgSwitch[] terminals, GameObject prefab, float maxRadius = 3f, float waitTime = 1f, float zoom = 0f)
 	{
 		List<Vector3> points = new List<Vector3>();
 

@@ -445,7 +445,7 @@ public class IgSkill {
     /// Child skills and drop on-enter skills share the owner. Drop on-enter skills take this skill,
     /// not the drop object, as their parent.
     /// </summary>
-    public static IgSkill CreateSkill(IgDatabase.Skill raw, Type type, IgSkill parent, IgUnit owner) {
+    public static IgSkill CreateSkill(IgDatabase.Skill raw, Type type, IgSkill parent = null, IgUnit owner = null) {
         if (raw == null) {
             return null;
         }

@@ -170,7 +170,7 @@ public static class IgSpecialReward
 
 			if(r.IsCurrency())
 			{
-				tex.Text = String.Format("You've Earned\n{0} {1}!",r.count,GetCurrencyTag(r.GetCurrencyPrice().currency).ToUpper());
+				tex.Text = String.Format("You've Earned\n{0} {1}!",r.count,GetCurrencyTag(r.GetCurrencyPrice().curr).ToUpper());
 			}
 			else
 			{
@@ -179,7 +179,7 @@ public static class IgSpecialReward
 
 			var spr_icon = summary.GetComponent<IgSpecialRewardSummary>().Find<IgAutoSetupIcon>("item_icon");
 
-			spr_icon.type = IgGameManager.ParseSpriteType(r.type);
+			spr_icon.SetupIcon(IgGameManager.ParseSpriteType(r.type));
 
 			UIPanel sum_p = summary.GetComponent<UIPanel> ();
 

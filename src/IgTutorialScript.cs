@@ -789,7 +789,7 @@ public abstract class IgTutorialScript : IgMissionScript
 		}
 	}
 
-	public static IEnumerator ShowSkillInfo (bool left, IgSkill.Type type, float delay)
+	public static IEnumerator ShowSkillInfo (bool left, IgSkill.Type type, float delay = 0f)
 	{
 		int id = FindSkillButton (left, type);
 		if (id < 0)
@@ -802,7 +802,7 @@ public abstract class IgTutorialScript : IgMissionScript
 	/// Waits one frame first so the action buttons are set up. Any press cancels the wait or the
 	/// four-second display, and the previous filter is restored.
 	/// </summary>
-	public static IEnumerator ShowSkillInfo (bool left, int id, float delay)
+	public static IEnumerator ShowSkillInfo (bool left, int id, float delay = 0f)
 	{
 		yield return null;
 
@@ -892,7 +892,7 @@ public abstract class IgTutorialScript : IgMissionScript
 		return -1;
 	}
 
-	protected Vector3 MakeSkillButtonPointerPosition (bool left, IgSkill.Type type, Vector3 offset)
+	protected Vector3 MakeSkillButtonPointerPosition (bool left, IgSkill.Type type, Vector3 offset = default(Vector3))
 	{
 		int id = FindSkillButton (left, type);
 		if (id < 0)
@@ -904,7 +904,7 @@ public abstract class IgTutorialScript : IgMissionScript
 	/// Indexes the button array without a range check. The z value is always set to
 	/// actionButtonPointerZOffset, whatever the offset's z.
 	/// </summary>
-	protected Vector3 MakeSkillButtonPointerPosition (bool left, int id, Vector3 offset)
+	protected Vector3 MakeSkillButtonPointerPosition (bool left, int id, Vector3 offset = default(Vector3))
 	{
 		IgUnitActionButton[] buttons = left ? IgCombatUI.i.UnitActions.leftSkillButtons : IgCombatUI.i.UnitActions.rightSkillButtons;
 		var pos = buttons [id].transform.position + offset;
@@ -974,7 +974,7 @@ public abstract class IgTutorialScript : IgMissionScript
 		yield return null;
 	}
 
-	protected IEnumerator MiniTutorialVictoryFinal (string dialog, Transform point)
+	protected IEnumerator MiniTutorialVictoryFinal (string dialog = null, Transform point = null)
 	{
 		yield return MiniTutorialVictoryFinal(dialog, point, true);
 	}

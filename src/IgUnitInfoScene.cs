@@ -258,7 +258,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 		// Stopping coroutines cancels any fly or light fade still running, so two transitions
 		// never drive the camera at once.
 		StopAllCoroutines();
-		StartExtendedCoroutine(ShowInfoImpl(menu));
+		this.StartExtendedCoroutine(ShowInfoImpl(menu));
 	}
 	
 	// request to show information about unit
@@ -540,7 +540,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 			return;
 		
 		StopAllCoroutines();
-		StartExtendedCoroutine(HideInfoImpl());
+		this.StartExtendedCoroutine(HideInfoImpl());
 	}
 	
 	// request to hide information about unit

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using com.ootii.Messages;
-using com.ig.util;
 
 /// <summary>
 /// Wraps one unit's saved upgrade state together with the database tables for its stat id, so

@@ -1762,6 +1762,11 @@ public static class IgUtils {
         }
     }
 
+    /// <summary>The id of the current language (see IgLanguages).</summary>
+    public static string GetCurLanguage() {
+        return IgSingletonClassic<IgLocalization>.i.currentLanguage;
+    }
+
     public static void WriteBytesToStream(byte[] data, MemoryStream stream) {
         stream.Write(data, 0, data.Length);
     }

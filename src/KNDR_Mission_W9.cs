@@ -78,7 +78,7 @@ public class KNDR_Mission_W9 : IgMissionScript
     public override IEnumerator OnMissionStart()
     {
         IgSingletonMonoBehaviour<IgCombatUI>.instance.HideCounterPanel(this);
-		using (new Cutscene(showUi: false))
+		using (new Cutscene(false))
 		{
 			if (!fastMode)
 				yield return RandomSkipableDialog("kndr_w9_dialog1");
@@ -99,12 +99,12 @@ public class KNDR_Mission_W9 : IgMissionScript
     {
         Floor floor = floors[currentFloor];
         foreach (GameObject o in floor.fadeObjects)
-            IgSingletonMonoBehaviour<IgCamera>.i.AddObjectToFade(o, immediately: true);
+            IgSingletonMonoBehaviour<IgCamera>.i.AddObjectToFade(o, true);
     }
 
     private IEnumerator Final()
     {
-		using (new Cutscene(showUi: true))
+		using (new Cutscene(true))
 		{
 			yield return StopCombat(IgGameState.VICTORY);
 			if (!successStopCombat)
@@ -124,7 +124,7 @@ public class KNDR_Mission_W9 : IgMissionScript
 	private IEnumerator NextFloor(bool autoSwitchTurn)
 	{
 		while (IgSingletonMonoBehaviour<IgCombat>.i.side != 0 && autoSwitchTurn) yield return null;
-		using (new Cutscene(showUi: true))
+		using (new Cutscene(true))
 		{
 			while (!IgSingletonMonoBehaviour<IgGame>.i.IsIdle()) yield return null;
 
@@ -161,7 +161,7 @@ public class KNDR_Mission_W9 : IgMissionScript
             foreach (AnimationState s in floor.liftArrive)
                 s.time = 0f;
             Exec(MoveUnits(normalPosition, floor.liftCabin, floor.liftArrive));
-            yield return Blackout(fadeIn: false);
+            yield return Blackout(false);
             while (floor.liftArrive.isPlaying)
                 yield return null;
 			yield return OpenLiftDoors();
@@ -244,7 +244,7 @@ public class KNDR_Mission_W9 : IgMissionScript
 
     private IEnumerator CreateFinalSquad()
 	{
-		using (new Cutscene(showUi: true))
+		using (new Cutscene(true))
 		{
 			IgUnit[] enemies = SpawnEnemiesGroup(enemySpawns3, false);
 			// Adding the squad to floorEnemies keeps AllFloorEnemiesIsDead false until these units
@@ -252,7 +252,7 @@ public class KNDR_Mission_W9 : IgMissionScript
 			IgUtils.ArrayAppend(ref floorEnemies, enemies);
 			foreach (IgUnit u in enemies)
 			{
-				yield return MoveUnitRoute(u, isOpen: false, overGates: true);
+				yield return MoveUnitRoute(u, false, true);
 				// The route is cleared after the entry walk so the units stop following it.
 				u.personalRoute = null;
 			}

@@ -54,7 +54,7 @@ public class KNDR_SkirMission_02_1 : IgMissionScript {
 		// them.
 		startEnemies = IgUnit.FindAliveUnits(IgUnit.Side.Team2);
 		// The start enemies are shown with the UI hidden before combat begins.
-		using (new Cutscene(showUi: false))
+		using (new Cutscene(false))
 			yield return ShowStartEnemies(enemiesPoint);
 		StartCombat();
 	}

@@ -72,7 +72,7 @@ public class KNDR_SkirMission_02_2 : IgMissionScript {
 		// measures progress against it.
 		startDestinationDistance = IgSpawnList.BreakThroughDistance(destinationWaypoint.zone, doors);
 		destinationWaypoint.Activate();
-		using (new Cutscene(showUi: false))
+		using (new Cutscene(false))
 		{
 			yield return Wait(0.5f);
 			yield return ShowDestination();

@@ -47,7 +47,7 @@ public class KNDR_SkirMission_02_3 : IgMissionScript {
 	{
 		SetChallengesPanelTask(IgLocTag.TASK_SkirMission_01_3, "ShowAliveTargets");
 		ShowChallengesPanel();
-		using (new Cutscene(showUi: false))
+		using (new Cutscene(false))
 		{
 			yield return Wait(0.5f);
 			yield return ShowAliveTargets();

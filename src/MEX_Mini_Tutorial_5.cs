@@ -87,7 +87,7 @@ public class MEX_Mini_Tutorial_5 : IgTutorialScript
         // Prepared spawns appear at the start of every Team2 turn while psps is set.
         if (psps != null && side == IgUnit.Side.Team2)
         {
-            SafePreparedSpawns(isLookAt: true);
+            SafePreparedSpawns(true);
         }
 
         StartTurn();

@@ -103,7 +103,7 @@ public class MEX_Mini_Tutorial_8 : IgTutorialScript
         if (!_skip)
         {
             ig.SelectAlly(rose, true);
-            ig.combatUI.SelectEnemy(enemy1, false);
+            ig.CombatUI.SelectEnemy(enemy1, false);
 
             yield return TutorialDialog(roseDlg, IgLocTag.DLG_TUTORIAL2_4);
 
@@ -119,7 +119,7 @@ public class MEX_Mini_Tutorial_8 : IgTutorialScript
             yield return Wait(1);
 
             ig.SelectAlly(teddy, true);
-            ig.combatUI.SelectEnemy(enemy1, false);
+            ig.CombatUI.SelectEnemy(enemy1, false);
 
             yield return FullAttack(teddy, enemy1);
             rose.SetupActionPoints(rose.maxAp);
@@ -192,7 +192,7 @@ public class MEX_Mini_Tutorial_8 : IgTutorialScript
 
     IEnumerator OpenDoor1()
     {
-        using (new Cutscene(isLookAt: true))
+        using (new Cutscene(true))
         {
             yield return OpenDoor(door1);
 
@@ -216,7 +216,7 @@ public class MEX_Mini_Tutorial_8 : IgTutorialScript
 
     IEnumerator OpenDoor2()
     {
-        using (new Cutscene(isLookAt: true))
+        using (new Cutscene(true))
         {
             yield return OpenDoor(door2);
 
@@ -236,7 +236,7 @@ public class MEX_Mini_Tutorial_8 : IgTutorialScript
 
     IEnumerator TriggerScene()
     {
-        using (new Cutscene(isLookAt: true))
+        using (new Cutscene(true))
         {
             foreach (var spawn in enemiesSpawn3)
             {

@@ -186,14 +186,14 @@ public class MEX_Mini_Tutorial_9 : IgTutorialScript
     {
         if (psps != null && side == IgUnit.Side.Team2)
         {
-            SafePreparedSpawns(isLookAt: true);
+            SafePreparedSpawns(true);
 
             // The alarm wave comes only while one of the first enemies is still alive.
             var aliveEnemy = enemies1.FirstOrDefault(u => u.alive);
 
             if (aliveEnemy != null)
             {
-                using (new Cutscene(isLookAt: true))
+                using (new Cutscene(true))
                 {
                     alarm.Play();
 
@@ -230,7 +230,7 @@ public class MEX_Mini_Tutorial_9 : IgTutorialScript
         }
         else if (turn == 1 && side == IgUnit.Side.Team1)
         {
-            using (new Cutscene(isLookAt: true))
+            using (new Cutscene(true))
             {
                 yield return TutorialDialog(cactusDlg, IgLocTag.GUI_TUTORIAL_TEXT_SPRINT);
             }

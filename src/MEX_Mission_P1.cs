@@ -51,7 +51,7 @@ public class MEX_Mission_P1 : IgTutorialScript
 		yield return null;
 
         yield return Wait(1f);
-        using (new Cutscene(Cutscene.CutsceneMode.WithHUD))
+        using (new Cutscene(CutsceneMode.WithHUD))
 		{
 			if (!fastMode)
 				yield return RandomSkipableDialog("mex_p1_dialog1");

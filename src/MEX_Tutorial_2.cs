@@ -1,7 +1,6 @@
 #define EXEC_WATCHER
 
 using UnityEngine;
-using Radical;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System.Linq;
-using Radical.Coroutine;
 
 [SaveGameCoroutineSerialize]
 public class SOMA_Mission_G8 : IgMissionScript

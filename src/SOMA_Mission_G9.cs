@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Linq;
-using Radical.Coroutine;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;
 
 /// <summary>

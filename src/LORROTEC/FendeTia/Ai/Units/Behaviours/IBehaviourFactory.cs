@@ -1,0 +1,7 @@
+namespace LORROTEC.FendeTia.Ai.Units.Behaviours
+{
+	public interface IBehaviourFactory
+	{
+		IBehaviour CreateBehaviourByType ( BehaviourType behaviourType );
+	}
+}
