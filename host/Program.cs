@@ -1,20 +1,24 @@
-// The start: it plays the engine's part only. It makes the first scene's object, a GameObject with
-// the game's start component IgStartGame, and runs the engine stand-in's frame loop until the game
-// quits or for the number of frames given on the command line.
+// The start: it plays the engine's part only. It makes the first scene's objects (GameScenes, in Scenes.cs:
+// the object with the game's start component IgStartGame and what its inspector holds), registers the main
+// menu scene that the game switches to, and runs the engine stand-in's frame loop until the main menu is shown
+// or for the number of frames given on the command line; then the application quits, as a player would.
 using System;
 using UnityEngine;
 
 internal static class Program {
 	private static int Main(string[] args) {
-		int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
-		Type start = Type.GetType("IgStartGame, Game");
-		if(start == null) {
-			Console.WriteLine("The start component IgStartGame is not built yet: running an empty scene.");
-		} else {
-			new GameObject("IgStartGame").AddComponent(start);
-		}
-		int ran = EngineLoop.Run(frames);
-		Console.WriteLine("Ended after " + ran + " frames.");
-		return 0;
+		int frames = args.Length > 0 ? int.Parse(args[0]) : 3000;
+		int exceptions = 0;
+		Application.logMessageReceived += (text, stack, type) => {
+			if(type == LogType.Exception)
+				exceptions++;
+		};
+		Console.WriteLine("Data folder: " + Application.persistentDataPath);
+		int ran = GameScenes.Run(frames);
+		Console.WriteLine("Ended after " + ran + " frames in scene '" + Application.loadedLevelName + "'" +
+			(GameScenes.MainMenuShown ? ", the main menu shown." : ", the main menu not shown.") +
+			(exceptions > 0 ? " Exceptions: " + exceptions + "." : ""));
+		Console.WriteLine("DBG res ready=" + IgSingletonClassic<IgResources>.i.isReady + " obbLoaded=" + IgSingletonClassic<IgResources>.i.isObbLoaded + " err=" + IgSingletonClassic<IgResources>.i.isError + " loadingUI=" + IgSingletonMonoBehaviour<IgLoadingUI>.isInstantiated + " objs=" + string.Join(",", System.Linq.Enumerable.Select(GameObject.FindObjectsOfType(typeof(GameObject)), o => o.name)));
+		return exceptions > 0 ? 1 : 0;
 	}
 }

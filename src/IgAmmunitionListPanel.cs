@@ -749,7 +749,7 @@ public class IgAmmunitionListPanel : MonoBehaviour
 		if (!IsShow) return;
 		IgGameEvent.ItemPurchase itp = evt as IgGameEvent.ItemPurchase;
 		if (itp != null) {
-			if (itp.from != IgPlayerProfile.PurchaseFrom.MARKET) return;
+			if (itp.from != IgGameEvent.ItemPurchase.From.Shop) return;
 			effects.Enqueue(new EffectParameters(itp.item));
 			return;
 		}

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using System.Xml.Serialization;
-using SavedStuff;
-using Ig;
 
 /// <summary>
 /// Параметры точки автоматического спавна, представляет собой объект игрового мира

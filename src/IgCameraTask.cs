@@ -11,7 +11,7 @@ public class IgCameraTask : CoroutineReturn
 	}
 
 
-	public enum State { Invalid, Executing, Finished }
+	public enum State { Invalid, New = Invalid, Executing, Finished }
 
 	public IgCameraTask() { _state = State.Invalid; }
 

@@ -302,6 +302,17 @@ public class IgCameraUtils
     return new IgLine(pt1, pt2);
   }
 
+  /// <summary>
+  /// The unit's screen rectangle (UnitScreenBounds) projected on the ground plane: lng is its
+  /// vertical centre line as RectProjectionLng gives it, lat its horizontal middle line.
+  /// </summary>
+  public static void UnitScreenBoundsProjection(Camera cam, IgUnit unit, out IgLine lng, out IgLine lat)
+  {
+    Rect r = UnitScreenBounds(cam, unit);
+    lng = RectProjectionLng(cam, r, 0);
+    lat = RectProjectionLat(cam, r, 0, 0.5f);
+  }
+
   public static Vector2 WorldToViewspacePoint(Camera cam, Vector3 _world_pt)
   {
     return ViewportToViewspacePoint(cam, cam.WorldToViewportPoint(_world_pt));

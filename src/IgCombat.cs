@@ -396,6 +396,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
     /// </summary>
     public enum CantUseSkill
     {
+        None = 0,
         WrongTarget = 1,
         NotEnoughAP = 2,
         Cooldown = 4,
@@ -930,7 +931,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
     {
         if (desc != null)
         {
-            GameObject unitContainer = IgUtils.InstantiatePrefab("Prefabs/CHA_Template");
+            GameObject unitContainer = IgUtils.InstantiatePrefab("Prefabs/CHA_Template", "CHA_Template");
             IgUnit unitInfo = unitContainer.GetComponent<IgUnit>();
             unitInfo.dropChest = spawn._dropChest;
             unitInfo.canIgnoreDropObjects = spawn._canIgnoreDropObjects;
@@ -1264,7 +1265,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
 
         // Custom zones and target-less on-attack skills skip all target, range and visibility
         // checks here.
-        if (_skill.zone == IgSkill.Zone.Custom || (_skill.raw.target == IgDatabase.Skill.Target.NULL && _skill.type == IgSkill.Type.OnAttack))
+        if (_skill.zone == IgSkill.Zone.Custom || (_skill.raw.target == IgDatabase.Skill.Target.NULL && _skill.type == IgSkill.Type.Other))
         {
             // no asserts
         }
@@ -1708,7 +1709,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
         return Mathf.Max(0, Mathf.Min(unit.ap / cost, max));
     }
 
-    public bool UseSkill(IgSkill skill, IgUnit targetUnit, bool thisIsReturnFire)
+    public bool UseSkill(IgSkill skill, IgUnit targetUnit, bool thisIsReturnFire = false)
     {
         return UseSkill(skill, targetUnit, targetUnit.coord, thisIsReturnFire);
     }
@@ -1790,7 +1791,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
                 if (!skill.owner.CheckAdditionalReturnFire(out major))
                     return false;
 
-                returnFireMode = major ? IgGameEvent.ReturnFire.Mode.ReturnFireFromMajor : IgGameEvent.ReturnFire.Mode.ReturnFireFromMinor;
+                returnFireMode = major ? IgGameEvent.ReturnFire.Mode.Additional : IgGameEvent.ReturnFire.Mode.AdditionalByItem;
                 skill.owner.SpendAdditionalReturnFire();
             }
             else

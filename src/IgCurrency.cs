@@ -3,6 +3,7 @@
 /// </summary>
 public enum IgCurrency
 {
+	None	=	-1,
 	Money	=	0,
 	Gems	=	1,
 }

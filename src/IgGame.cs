@@ -1310,7 +1310,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
     /// Disabled walkable nodes are always blocked; units and skill-blocked nodes are added only
     /// when asked.
     /// </summary>
-    public HashSet<int> MakeBlockedMovementNodes(bool units, bool skills)
+    public HashSet<int> MakeBlockedMovementNodes(bool units, bool skills = true)
     {
         HashSet<int> blockedNodes = new HashSet<int>();
 
@@ -1586,7 +1586,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
 
     public bool CanAttack(IgUnit attacker, IgUnit attackee)
     {
-        return combat.CanUseSkill(attacker.parms.primary, attackee, IgCoord.invalid) == IgCombat.CantUseSkill.Ok;
+        return combat.CanUseSkill(attacker.parms.primary, attackee, IgCoord.invalid) == IgCombat.CantUseSkill.None;
     }
 
     /// <summary>
@@ -2774,7 +2774,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
 
     #region fun
 
-    public void BuryAllDeadBodies(bool forceForResurrectable)
+    public void BuryAllDeadBodies(bool forceForResurrectable = false)
     {
         foreach (IgUnit u in IgUnit.units)
         {

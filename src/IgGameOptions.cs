@@ -169,10 +169,10 @@ public class IgGameOptions : IgSingletonClassic< IgGameOptions >
         }
 
         // Asks the Android vibrator service whether the device has a vibrator. If the service is
-        // missing, the default true is kept.
+        // missing, or there is no Android activity (not on Android), the default true is kept.
         using( AndroidJavaClass cls = new AndroidJavaClass( "com.unity3d.player.UnityPlayer" ) ) {
             using( AndroidJavaObject obj = cls.GetStatic< AndroidJavaObject >( "currentActivity" ) ) {
-                using( AndroidJavaObject jvibr = obj.Call< AndroidJavaObject >( "getSystemService", "vibrator" ) ) {
+                using( AndroidJavaObject jvibr = obj != null ? obj.Call< AndroidJavaObject >( "getSystemService", "vibrator" ) : null ) {
                     if( jvibr != null )
                         hasAndroidVibration = jvibr.Call< bool >( "hasVibrator" );
                 }

@@ -604,7 +604,7 @@ public class IgItemGamePlay : MonoBehaviour
 		AutoScroll();
 	}
 
-	public void StandartShowHide(PanelState setNewPanelState, bool immediate)
+	public void StandartShowHide(PanelState setNewPanelState, bool immediate = false)
 	{
 		if (setNewPanelState == newPanelState)
 			return;
@@ -1604,7 +1604,7 @@ public class IgItemGamePlay : MonoBehaviour
 
 			count_bg.PlayAnim(_count > 0 && ! gray ? "on" : "off");
 			// The badge is yellow only when the item is owned and usable; otherwise it is white.
-			count_bg.SetColor(_count == 0 || gray ? Color.white : new Color32(255, 255, 76, 255));
+			count_bg.SetColor(_count == 0 || gray ? Color.white : (Color)new Color32(255, 255, 76, 255));
 		}
 
 		public bool BlockForUnit(IgUnit unit)

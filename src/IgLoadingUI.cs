@@ -169,7 +169,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
     /// startValue..1. For example, with a start of 0.4 and the operation at half done, the bar
     /// shows 0.7.
     /// </summary>
-    public void Setup(IgProgress op, float startValue)
+    public void Setup(IgProgress op = null, float startValue = 0f)
     {
         progress.Value = startValue;
         opProgress     = startValue;
@@ -184,7 +184,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 	/// Does nothing while already active. Mutes sound effects until Dismiss restores the option
 	/// volume, and locks FPS control until the last panel is dismissed.
 	/// </summary>
-	public void BringIn(IgGameTips[] _tips)
+	public void BringIn(IgGameTips[] _tips = null)
 	{
 		if(isActive) return;
 
@@ -324,7 +324,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 	/// Ignored while inactive. A Skills tip in the first slot is always shown first; otherwise a
 	/// random tip is picked. A null or empty array hides the tips and sets the hint index to -1.
 	/// </summary>
-	public void SetTips(IgGameTips[] _tips)
+	public void SetTips(IgGameTips[] _tips = null)
 	{
 		if(!isActive) return;
 		currentTips   = _tips;
@@ -415,7 +415,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 		itemsTipsText.SetRenderableRecursively(type == IgGameTips.Type.Items);
 	}
 
-	public void SetProgressVisible(bool v, bool vlogo)
+	public void SetProgressVisible(bool v = true, bool vlogo = true)
 	{
 		isProgressVisible = v;
 		isLogoVisible     = vlogo;
@@ -601,7 +601,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 			mid = missionParams.mission.ident;
 			for(int i = 0; i < avlblDiffs.Length; i ++)
 			{
-				avlblDiffs[i] = IgSingletonClassic<IgPlayerProfile>.i.IsDifficultyAvailable(missionParams.mission, new IgMissionDifficultyIndex(i));
+				avlblDiffs[i] = IgSingletonClassic<IgPlayerProfile>.i.IsDifficultyAvailable(missionParams.mission, (IgMissionDifficulty)new IgMissionDifficultyIndex(i));
 			}
 		}
 		else
@@ -635,7 +635,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 
 			if(completeIcons[i] != null)
 			{
-				completeIcons[i].SetupIcon(IgSingletonClassic<IgPlayerProfile>.i.IsMissionDifficultyVictoried(mid, new IgMissionDifficultyIndex(i))?
+				completeIcons[i].SetupIcon(IgSingletonClassic<IgPlayerProfile>.i.IsMissionDifficultyVictoried(mid, (IgMissionDifficulty)new IgMissionDifficultyIndex(i))?
 					"CHALLENGE_COMPLETE": "CHALLENGE_UNCOMPLETE");
 			}
 		}
@@ -804,7 +804,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 	/// Changing mode while active dismisses the old backgrounds and brings in the new ones. Start
 	/// is called first so its DismissPanels cannot hide the panels afterwards.
 	/// </summary>
-	public void SwitchArtMode(bool mode, bool immediate)
+	public void SwitchArtMode(bool mode, bool immediate = false)
 	{
 		if(artMode == mode) return;
 		Start();

@@ -20,7 +20,7 @@ public class IgMainMenu_Logic_MoneyGemsPanel : IgSingletonMonoBehaviour<IgMainMe
 		if (!isShow) return;
 		if (curr == IgCurrency.Gems)
 			if (onGemsShopClick != null) onGemsShopClick();
-		if (curr == IgCurrency.Coins)
+		if (curr == IgCurrency.Money)
 			if (onCoinsShopClick != null) onCoinsShopClick();
 	}
 	
@@ -133,7 +133,7 @@ public class IgMainMenu_Logic_MoneyGemsPanel : IgSingletonMonoBehaviour<IgMainMe
 		if (!IgGuideDialog.IsMoneyShopOpen())
 			return;
 		
-		if (val == IgCurrency.Coins)
+		if (val == IgCurrency.Money)
 		{
 			if (IgPlayerProfile.instance.GetHint(IgPlayerProfile.TutorialHint.MONEY_LOWCOINS_SHOW))
 			{

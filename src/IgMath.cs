@@ -193,7 +193,7 @@ public static class IgMath {
 		return new Vector3(Mathf.Sin(rad), 0, Mathf.Cos(rad));
 	}
 
-	public static bool CompareFloats(float a, float b, float epsilon) {
+	public static bool CompareFloats(float a, float b, float epsilon = 0.001f) {
 		return Mathf.Abs(b - a) < epsilon;
 	}
 
@@ -208,7 +208,7 @@ public static class IgMath {
 		return Mathf.Abs(b.x - a.x) < epsilon && Mathf.Abs(b.y - a.y) < epsilon;
 	}
 
-	public static bool CompareVectors(Vector3 a, Vector3 b, float epsilon) {
+	public static bool CompareVectors(Vector3 a, Vector3 b, float epsilon = 0.01f) {
 		return Mathf.Abs(b.x - a.x) < epsilon && Mathf.Abs(b.y - a.y) < epsilon && Mathf.Abs(b.z - a.z) < epsilon;
 	}
 

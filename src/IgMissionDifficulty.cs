@@ -3,6 +3,7 @@
 /// </summary>
 public enum IgMissionDifficulty
 {
+	None	=	-2,
 	CASUAL	=	-1,
 	EASY	=	0,
 	NORMAL	=	1,

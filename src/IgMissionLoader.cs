@@ -70,7 +70,7 @@ public class IgMissionLoader
         IgSingletonMonoBehaviour<IgLoadingUI>.instance.BringIn(IgGameTips.GetTipsForMainMenu(prms, result));
     }
 
-    public static void LoadMainMenuImmediately(float initialLoadingProgress)
+    public static void LoadMainMenuImmediately(float initialLoadingProgress = 0f)
     {
         IgDebug.Timer("menu").Reset("LoadMainMenuImmediately");
         IgGame.SuccessTryContinueGame();

@@ -17,6 +17,9 @@ public abstract class IgMissionScript:MonoBehaviour
 	protected static IgGame ig { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
 	protected static IgCombatUI combatUI { get { return IgSingletonMonoBehaviour<IgCombatUI>.i; } }
 	protected static IgCombatUI combatUi { get { return IgSingletonMonoBehaviour<IgCombatUI>.i; } }
+	protected static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
+	protected static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
+	protected static new IgCamera camera { get { return IgSingletonMonoBehaviour<IgCamera>.i; } }
 	
 	[Serialize]
 	IgLocalizationTag currentTask = IgLocalizationTag.empty;

@@ -1255,9 +1255,9 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
                 indHigh = i;
             }
         }
-        // If every progressed mission was played at MEDIUM or higher, the last progressed mission
+        // If every progressed mission was played at NORMAL or higher, the last progressed mission
         // is shown; otherwise the one with the lowest difficulty is shown.
-        if (id >= IgMissionDifficulty.MEDIUM) {
+        if (id >= IgMissionDifficulty.NORMAL) {
             return mp.missions[indHigh].ident;
         }
         return mp.missions[indLow].ident;

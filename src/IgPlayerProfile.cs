@@ -379,14 +379,14 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged 
 		return sdata.GetListShopItems();
 	}
 
-	public bool IsViewShopItem(string id, bool ammo) {
+	public bool IsViewShopItem(string id, bool ammo = false) {
 		var tmp = Array.Find(ammo ? sdata.ammosStates : sdata.itemsStates, obj => obj.id == id);
 		if(tmp == null)
 			return false;
 		return tmp.view;
 	}
 
-	public bool IsNewViewShopItem(string id, bool ammo) {
+	public bool IsNewViewShopItem(string id, bool ammo = false) {
 		var tmp = Array.Find(ammo ? sdata.ammosStates : sdata.itemsStates, obj => obj.id == id);
 		if(tmp == null)
 			return false;
@@ -475,7 +475,7 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged 
 		Modified();
 	}
 
-	public void SeeViewShopItem(string id, bool ammo) {
+	public void SeeViewShopItem(string id, bool ammo = false) {
 		var tmp = Array.Find(ammo ? sdata.ammosStates : sdata.itemsStates, obj => obj.id == id);
 		if(tmp == null)
 			return;

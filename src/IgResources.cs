@@ -40,9 +40,10 @@ public class IgResources : IgSingletonClassic<IgResources>
 	public bool isError { get { return isObbError || dlcError;	} }
 
 	/// <summary>
-	/// Determines whether we are using bundles at all
+	/// Determines whether we are using bundles at all: on Android (the expansion file) and where
+	/// GetBundlePath has a bundle folder; other desktops run on the built-in resources alone.
 	/// </summary>
-	public bool useBundles { get { return true; } }
+	public bool useBundles { get { return Application.platform == RuntimePlatform.Android || GetBundlePath() != null; } }
 
 	/// <summary>
 	/// Determines whether we should load the DLC

@@ -27,7 +27,7 @@ public class IgSOMASkirMission01Base : IgMissionScript
 	[Serialize] private List<IgCombat.DropObject[]> mineFieldsObjects;
 	[Serialize] private IgFallingContainer[] containersData = new IgFallingContainer[0];
 
-	protected void Initialize(bool activateMines)
+	protected void Initialize(bool activateMines = true)
 	{
 		if (barrels != null)
 		{
@@ -83,7 +83,7 @@ public class IgSOMASkirMission01Base : IgMissionScript
 	/// <summary>
 	/// Assumes mineFieldsSwitches is no longer than mineFields, since index i is used in both.
 	/// </summary>
-	protected void CheckMineFieldSwitch(IgGameEvent.Switch e, bool activate)
+	protected void CheckMineFieldSwitch(IgGameEvent.Switch e, bool activate = false)
 	{
 		for (int i = 0 ; i < mineFieldsSwitches.Length ; i++)
 		{

@@ -69,7 +69,7 @@ public partial class IgShopInfo : MonoBehaviour {
             count.Text = "+" + pack.amount.ToString();
 
 			price.Text = pack.price.price.ToString();
-			promo.Text = pack.promo;
+			promo.Text = pack.promo.ToString();
 			
 			panel.BringIn();
 		}

@@ -353,7 +353,7 @@ public class IgShopListItem : IgDragableScrollList<IgShopListItem.ItemScroll>
 		backgroundPanel = null;
 	}
 
-	public void StandartShow (string idItem, bool autoClose, Action functionAfterClose, bool fromUnitInfo)
+	public void StandartShow (string idItem, bool autoClose, Action functionAfterClose, bool fromUnitInfo = false)
 	{
 		// A second show while open is ignored, which also keeps afterClose from being replaced.
 		if(isActive) {

@@ -59,8 +59,7 @@ public class IgSkirmishSpawn : MonoBehaviour {
         if (spawnMode == SpawnMode.ALL) {
             return true;
         }
-        // The ROUND spawn mode corresponds to the CLASSIC skirmish mode.
-        if (skirmishMode == IgSkirmishScript.SkirmishMode.CLASSIC && spawnMode == SpawnMode.ROUND) {
+        if (skirmishMode == IgSkirmishScript.SkirmishMode.ROUND && spawnMode == SpawnMode.ROUND) {
             return true;
         }
         if (skirmishMode == IgSkirmishScript.SkirmishMode.INFINITY && spawnMode == SpawnMode.INFINITY) {
@@ -99,7 +98,7 @@ public class IgSkirmishSpawn : MonoBehaviour {
         return false;
     }
     public static IEnumerator DoSpawn(IgSkirmishWave wave) {
-        if (wave.GetSide() == IgSkirmishWave.TeamSide.ENEMY) {
+        if (wave.GetSide() == IgUnit.Side.Team2) {
             yield return Spawn(wave);
         }
     }

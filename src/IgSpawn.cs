@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 
 using LORROTEC.FendeTia.Ai.Units;
+using Behaviours = LORROTEC.FendeTia.Ai.Units.Behaviours;
 
 [RequireComponent(typeof(StoreInformation))]
 [ExecuteInEditMode]

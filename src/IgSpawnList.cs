@@ -376,7 +376,7 @@ public class IgSpawnList {
         }
     }
 
-    public IEnumerator SpawnFromList(SpawnPlace[] spawnPlaces, object locker, Action<IgUnit> onSpawn) {
+    public IEnumerator SpawnFromList(SpawnPlace[] spawnPlaces, object locker, Action<IgUnit> onSpawn = null) {
         return SpawnFromList(spawnPlaces, turnSpawn, int.MaxValue, IsMissionFinished, locker, onSpawn);
     }
 
@@ -432,7 +432,7 @@ public class IgSpawnList {
     }
 
 
-    public IEnumerator ForceSpawnFromList(SpawnPlace[] spawnPlaces, object locker, Action<IgUnit> onSpawn) {
+    public IEnumerator ForceSpawnFromList(SpawnPlace[] spawnPlaces, object locker, Action<IgUnit> onSpawn = null) {
         if (IgMissionScript.AllEnemiesIsDead() && turnSpawn.Count > 0)
             yield return ForceSpawnFromList(spawnPlaces, disabledSpawns, turnSpawn, int.MaxValue, IsMissionFinished, locker, onSpawn);
         yield break;
@@ -585,7 +585,7 @@ public class IgSpawnList {
         return number;
     }
 
-    public static int BreakThroughRoundNumber(int distanceAtStart, IgZone destination, IgDoorControl[] doors) {
+    public static int BreakThroughRoundNumber(int distanceAtStart, IgZone destination, IgDoorControl[] doors = null) {
         var distance = BreakThroughDistance(destination, doors);
         // With a start distance of 20 and a current distance of 5: 4 - 20/20 = 3. A start distance
         // of zero divides by zero.
@@ -597,7 +597,7 @@ public class IgSpawnList {
     /// closed doors as fences. The door fences are restored afterwards. Returns int.MaxValue if no
     /// unit has a path.
     /// </summary>
-    public static int BreakThroughDistance(IgZone destination, IgDoorControl[] doors) {
+    public static int BreakThroughDistance(IgZone destination, IgDoorControl[] doors = null) {
         object fences = null;
         if (doors != null) {
             fences = IgSingletonMonoBehaviour<IgGrid>.i.BackupDoorFences();
@@ -719,7 +719,7 @@ public class IgSpawnList {
     /// of every turn's entries for the new wave, and at most the remaining free slots' worth of
     /// those entries are queued for later.
     /// </summary>
-    public IEnumerator SpawnFromListInfinity(SpawnPlace[] spawnPlaces, int maxEnemyUnits, object locker, System.Func<int> roundNumber, Action onChangeWave, Action<IgUnit> onSpawn) {
+    public IEnumerator SpawnFromListInfinity(SpawnPlace[] spawnPlaces, int maxEnemyUnits, object locker, System.Func<int> roundNumber, Action onChangeWave = null, Action<IgUnit> onSpawn = null) {
         yield return SpawnFromList(spawnPlaces, GetTurnSpawnList(), GetNumberUnitsToSpawnInfinity(maxEnemyUnits), IsMissionFinished, locker, onSpawn);
         var wave = roundNumber();
         if (wave != GetCurrentWave()) {

@@ -1,8 +1,4 @@
-using Ags;
-using AI;
-using Ag;
 using I2;
-using IG;
 using System.Collections;
 using System.Collections.Generic;
 using System;
@@ -20,6 +16,7 @@ using LORROTEC.FendeTia.Ai.Units.Controllers;
 [SaveGameCoroutineSerialize]
 public abstract class IgTutorialScript : IgMissionScript
 {
+	protected static IgAi ai { get { return IgSingletonMonoBehaviour<IgAi>.i; } }
 
 	/// <summary>
 	/// Saved description of a pointer or arrow shown on the interface. OnDeserialized uses it to
@@ -83,7 +80,7 @@ public abstract class IgTutorialScript : IgMissionScript
 	/// Loads "Prefabs/Tutorial/" + name and returns null if it is not found. An empty or null
 	/// animation name plays every clip in order, and "-" stops all animation.
 	/// </summary>
-	protected GameObject CreateTutorialPrefab (string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position, float? angle, Vector3? worldPosition, Vector3? moveFromPosition)
+	protected GameObject CreateTutorialPrefab (string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position, float? angle = null, Vector3? worldPosition = null, Vector3? moveFromPosition = null)
 	{
 		var go = IgUtils.InstantiatePrefab("Prefabs/Tutorial/" + name, name);
 		if (go == null)
@@ -252,7 +249,7 @@ public abstract class IgTutorialScript : IgMissionScript
 	/// Returns null and records nothing when the prefab cannot be loaded. Callers pass the result
 	/// straight to DestroyTutorialPrefab, which accepts null.
 	/// </summary>
-	protected IntantiatedPrefab TutorialPrefab (string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position, float? angle, Vector3? worldPosition, Vector3? moveFromPosition)
+	protected IntantiatedPrefab TutorialPrefab (string name, IntantiatedPrefab.Parent parent, string animationName, Vector3? position, float? angle = null, Vector3? worldPosition = null, Vector3? moveFromPosition = null)
 	{
 		var prefab = new IntantiatedPrefab ();
 
@@ -936,7 +933,7 @@ public abstract class IgTutorialScript : IgMissionScript
 	/// <summary>
 	/// With skip set, the unit is placed on the cell at once, with no path or waiting.
 	/// </summary>
-	protected IEnumerator MoveUnit (IgUnit unit, int cellId, bool skip)
+	protected IEnumerator MoveUnit (IgUnit unit, int cellId, bool skip = false)
 	{
 		if (!skip) {
 			IgCombat.PathDetails path = new IgCombat.PathDetails ();
@@ -1068,7 +1065,7 @@ public abstract class IgTutorialScript : IgMissionScript
 	/// Moves the spawn to a free cell near its own cell before spawning. With clearAP set, the unit
 	/// starts with 0 action points.
 	/// </summary>
-	protected static IgUnit SafePointSpawn (IgSpawn spawn, bool clearAP)
+	protected static IgUnit SafePointSpawn (IgSpawn spawn, bool clearAP = false)
 	{
 		if (spawn == null)
 			return null;

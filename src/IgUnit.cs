@@ -2023,9 +2023,9 @@ public partial class IgUnit : MonoBehaviour
 		resurrectByPhoenix = canResurrect;
 		Modified();
 
-		visualChanges.RemoveAll(x => x.health);
 		if (immediately || turboMode)
 		{
+			visualChanges.RemoveAll(x => x.health);
 			visualHealth = 0;
 			if (animator != null)
 				animator.ForceState(IgUnitAnimator.State.Dead, IgUnitAnimator.AimSide.None, true);
@@ -2034,6 +2034,9 @@ public partial class IgUnit : MonoBehaviour
 		}
 		else
 		{
+			// The health shown drops to 0 first, then the death is played.
+			if (!visualChanges.Exists(x => x.health) && visualHealth != 0)
+				AddVisualChange(true, visualHealth, 0, 0f, 0.5f, null);
 			deathVisualTime = now;
 		}
 
@@ -2043,7 +2046,8 @@ public partial class IgUnit : MonoBehaviour
 		if (IgSingletonMonoBehaviour<IgCombat>.isInstantiated)
 		{
 			IgCombat c = combat;
-			c.UpdateFading(new IgCoord[] { coord });
+			if (IgSingletonMonoBehaviour<IgGame>.isInstantiated)
+				c.UpdateFading(new IgCoord[] { coord });
 			if (parms != null && parms.mortal != null && reason != DieReason.Skip && reason != DieReason.Phoenix)
 				c.UseSkill(parms.mortal, this, false);
 		}
@@ -2087,10 +2091,11 @@ public partial class IgUnit : MonoBehaviour
 		resurrectPriority = 0;
 		Modified();
 
-		if (IgSingletonMonoBehaviour<IgCombat>.isInstantiated)
+		if (IgSingletonMonoBehaviour<IgCombat>.isInstantiated && IgSingletonMonoBehaviour<IgGame>.isInstantiated)
+		{
 			combat.UpdateFading(new IgCoord[] { coord });
-		if (IgSingletonMonoBehaviour<IgGame>.isInstantiated)
 			game.UpdateMovementGraph();
+		}
 	}
 
 	public void BuryDeadBody(IgUnit gravedigger)
@@ -2137,7 +2142,7 @@ public partial class IgUnit : MonoBehaviour
 			buryVisualTime = now + 1.0f;
 		}
 
-		if (IgSingletonMonoBehaviour<IgCombat>.isInstantiated)
+		if (IgSingletonMonoBehaviour<IgCombat>.isInstantiated && IgSingletonMonoBehaviour<IgGame>.isInstantiated)
 			combat.UpdateFading(new IgCoord[] { coord });
 	}
 

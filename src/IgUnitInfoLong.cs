@@ -34,7 +34,7 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
 		get { return isShow; }
 	}
 	
-	public void ShowBottomAnchored( Vector3 position, IgSkill sk, bool blocked )
+	public void ShowBottomAnchored( Vector3 position, IgSkill sk, bool blocked = false )
 	{
 		bottomAnchor = true;		
 		Show( position, sk, blocked, true);
@@ -196,7 +196,7 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
 	private static bool NeedSkillInfo( IgSkill sk )
 	{
 		return 
-			sk.type ==  IgSkill.Type.Active  ||
+			sk.type ==  IgSkill.Type.Primary  ||
 			sk.type ==  IgSkill.Type.SecondaryA ||
 			sk.type ==  IgSkill.Type.SecondaryB || 
 			sk.type ==  IgSkill.Type.Mortal || 
@@ -225,7 +225,7 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
 		{
 			IgUnitInfo.InfoSkillMirror.MirrorElement elem = explainers[i];
 			
-			if ( elem.type == IgUnitInfo.InfoSkillMirror.MirrorElement.Type.Skill )
+			if ( elem.type == IgUnitInfo.InfoButtonSkill.S_CHILDSKILL )
 			{
 				IgSkill childSkill = IgUnitInfo.FindChildSkillById( skill.owner, elem.id );
 				if ( childSkill != null )
@@ -235,7 +235,7 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
 			}
 			
 			// A button with no count gets a separate description row above its button row.
-			if ( elem.type != IgUnitInfo.InfoSkillMirror.MirrorElement.Type.Skill && elem.count == null )
+			if ( elem.type != IgUnitInfo.InfoButtonSkill.S_CHILDSKILL && elem.count == null )
 			{
 				AddElement( prDescSmall, IgSingletonClassic<IgLocalization>.i.GetString( IgUnitInfo.GetButtonDescTag( elem.id ) ), string.Empty );
 			}
@@ -348,13 +348,13 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
 				{
 					IgUnitInfo.InfoSkillMirror.MirrorElement elem = explainers[i];
 					
-					if ( elem.type == IgUnitInfo.InfoSkillMirror.MirrorElement.Type.Skill )
+					if ( elem.type == IgUnitInfo.InfoButtonSkill.S_CHILDSKILL )
 					{
 						IgSkill childSkill = IgUnitInfo.FindChildSkillById( skill.owner, elem.id );
 						yield return IgSkillDescription.GetSkillLocalizationTag( childSkill, fields.prDescSmall );
 					}
 					
-					if ( elem.type != IgUnitInfo.InfoSkillMirror.MirrorElement.Type.Skill && elem.count == null )
+					if ( elem.type != IgUnitInfo.InfoButtonSkill.S_CHILDSKILL && elem.count == null )
 					{
 						
 						yield return new IgLocalizationTagInfo( IgUnitInfo.GetButtonDescTag( elem.id ), fields.prDescSmall );

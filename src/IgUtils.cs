@@ -19,9 +19,14 @@ public static class IgUtils {
     private static extern IntPtr mono_gchandle_get_target(IntPtr handle);
 
     /// <summary>
+    /// The four sides along the grid axes, in IgSide order.
+    /// </summary>
+    public static readonly IgSide[] axisSides = { IgSide.North, IgSide.East, IgSide.South, IgSide.West };
+
+    /// <summary>
     /// Projects onto the ground plane: x stays, z becomes the 2D y, and height is dropped.
     /// </summary>
-    public static Vector2 To2D(Vector3 v) {
+    public static Vector2 To2D(this Vector3 v) {
         return new Vector2(v.x, v.z);
     }
 
@@ -62,7 +67,7 @@ public static class IgUtils {
 
     #region Collections helper
     
-    public static bool ArrayContains<T>(T[] array, T element) {
+    public static bool ArrayContains<T>(this T[] array, T element) {
         if(array == null) {
             return false;
         }
@@ -136,7 +141,7 @@ public static class IgUtils {
     /// A null array becomes a copy of elements, and stays null when elements is null. Returns the
     /// old length.
     /// </summary>
-    public static int ArrayAppend<T>(ref T[] array, T[] elements) {
+    public static int ArrayAppend<T>(ref T[] array, params T[] elements) {
         var n = 0;
         if(array == null) {
             array = ArrayClone(elements);
@@ -342,7 +347,7 @@ public static class IgUtils {
         return ret;
     }
 
-    public static bool ArrayCompare<T>(T[] ar1, T[] ar2) where T : IComparable {
+    public static bool ArrayCompare<T>(this T[] ar1, T[] ar2) where T : IComparable {
         // Reference equality covers two nulls and the same array. Elements compare with CompareTo,
         // and two null elements count as equal.
         if(ar1 == ar2) return true;
@@ -420,7 +425,7 @@ public static class IgUtils {
         return res;
     }
 
-    public static T[] ArrayClone<T>(T[] array) {
+    public static T[] ArrayClone<T>(this T[] array) {
         if(array == null) {
             return null;
         }
@@ -472,7 +477,7 @@ public static class IgUtils {
     /// The filter runs on source elements and act maps the ones that pass. The buffer is trimmed to
     /// the count kept.
     /// </summary>
-    public static T[] ArraySlice<T, S>(S[] array, Predicate<S> pred, ActionR<T, S> act) {
+    public static T[] ArraySlice<T, S>(this S[] array, Predicate<S> pred, ActionR<T, S> act) {
         if(array == null) {
             return null;
         }
@@ -487,7 +492,7 @@ public static class IgUtils {
         return buf;
     }
 
-    public static void ArrayShuffle<T>(T[] array) {
+    public static void ArrayShuffle<T>(this T[] array) {
         var n = array.Length;
         for(var i = n - 1; i > 1; i--) {
             var index = UnityEngine.Random.Range(0, i);
@@ -652,7 +657,7 @@ public static class IgUtils {
         return empty;
     }
 
-    public static int[] ArrayFindAllIndexes<T>(T[] array, Func<T, bool> comp) {
+    public static int[] ArrayFindAllIndexes<T>(this T[] array, Func<T, bool> comp) {
         int[] array2 = null;
         // Null or empty input returns null, not an empty array.
         if (array == null || array.Length == 0 || comp == null) {
@@ -907,7 +912,7 @@ public static class IgUtils {
         return instance;
     }
 
-    public static GameObject InstantiatePrefab(string prefab, string name, GameObject parent, bool resetLocal) {
+    public static GameObject InstantiatePrefab(string prefab, string name, GameObject parent, bool resetLocal = true) {
         var ret = InstantiatePrefab(prefab, name);
         if(parent && ret) {
             Radical.SetParent(ret, parent);

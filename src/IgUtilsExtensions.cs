@@ -108,4 +108,47 @@ public static class IgUtilsExtensions
 		if (c != null)
 			c.gameObject.ForeachRecursively(action);
 	}
+
+	/// <summary>
+	/// Keeps the first component of this type on the object; a later duplicate destroys itself.
+	/// </summary>
+	public static void SinglePerObject(this Component c)
+	{
+		Component[] all = c.GetComponents(c.GetType());
+		if (all.Length > 1 && all[0] != c)
+			Object.Destroy(c);
+	}
+
+	/// <summary>Null, empty or only white space.</summary>
+	public static bool IsBlank(this string s)
+	{
+		return s == null || s.Trim().Length == 0;
+	}
+
+	public static bool IsValuable(this string s)
+	{
+		return !s.IsBlank();
+	}
+
+	public static bool IsNullOrEmpty<T>(this T[] array)
+	{
+		return array == null || array.Length == 0;
+	}
+
+	/// <summary>The string's UTF-8 bytes; FromBytesArray reads them back.</summary>
+	public static byte[] ToBytesArray(this string s)
+	{
+		return System.Text.Encoding.UTF8.GetBytes(s);
+	}
+
+	public static string FromBytesArray(this byte[] bytes)
+	{
+		return System.Text.Encoding.UTF8.GetString(bytes);
+	}
+
+	/// <summary>The path or URL with one '/' at its end.</summary>
+	public static string AddSlashIfNeed(this string s)
+	{
+		return s.EndsWith("/") ? s : s + "/";
+	}
 }

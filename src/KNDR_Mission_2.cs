@@ -302,9 +302,9 @@ public class KNDR_Mission_2 : IgMissionScript
 				if (unitAi != null && unitAi.Perception != null)
 				{
 					unitAi.Perception.EscalateState(LORROTEC.FendeTia.Ai.Units.PerceptionState.ReadyToFight);
-					// From Veteran difficulty up, alerted units also get a suspicious point of
+					// From Hard difficulty up, alerted units also get a suspicious point of
 					// weight 10 at the centre of the switch cell.
-					if (IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty >= IgCombat.Difficulty.Veteran)
+					if (IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty >= IgMissionDifficulty.HARD)
 					{
 						unitAi.Perception.AddSuspiciousPoint(pos, 10);
 					}

@@ -4,12 +4,12 @@ using System.Collections;
 [SaveGameCoroutineSerialize]
 public class KNDR_Mission_W10 : KNDR_Mission_4 {
 	[Serialize]
-	public SpecialSpawn[] spawns;
+	public IgSpecialMissioncript.SpecialSpawn[] spawns;
 
 	public override IEnumerator OnMissionInit() {
 		yield return base.OnMissionInit();
 		// Runs after the base init, so the base setup is in place before these spawns are applied.
-		yield return OnMissionInitImpl(spawns);
+		yield return IgSpecialMissioncript.OnMissionInitImpl(spawns);
 	}
 
 	/// <summary>

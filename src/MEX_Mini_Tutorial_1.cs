@@ -221,7 +221,7 @@ public class MEX_Mini_Tutorial_1 : IgTutorialScript
 
                 IgSingletonMonoBehaviour<IgCombatUI>.i.ShowUnitActions(tutorialDisabler);  //show start buttons
 
-                var pref5 = TutorialPrefab("GuideFinger", IgTutorialScript.IntantiatedPrefab.Parent.LeftUI, "Tutorial_Finger_Tap_single_45", new Vector3(-388f, 305f, 11f), posChild: new Vector3(0f, 0f, 11f));
+                var pref5 = TutorialPrefab("GuideFinger", IgTutorialScript.IntantiatedPrefab.Parent.LeftUI, "Tutorial_Finger_Tap_single_45", new Vector3(-388f, 305f, 11f), moveFromPosition: new Vector3(0f, 0f, 11f));
 
                 ShowTask(IgLocTag.GUI_TUTORIAL_TASK_CHOOSE);
                 // The stage goes on only once the player has selected Kaktus, and selectableUnit

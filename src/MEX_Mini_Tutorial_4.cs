@@ -81,7 +81,7 @@ public class MEX_Mini_Tutorial_4 : IgTutorialScript
 
     IEnumerator Stage2(bool _skip)
     {
-        ig.enableAi = true;
+        ai.enableAi = true;
 
         ShowTask(IgLocTag.GUI_TUTORIAL_TASK_KILL_MIN);
 

@@ -49,7 +49,7 @@ public class MEX_Mini_Tutorial_5 : IgTutorialScript
 
         // Spawns are prepared only after the intro cutscene, so OnTurnStart sees null psps and
         // spawns nothing until then.
-        PrepareSpawns(spawnEnemy1);
+        PrepareSpawns(new[] { spawnEnemy1 });
     }
 
     IEnumerator Stage1(bool _skip)
@@ -72,7 +72,7 @@ public class MEX_Mini_Tutorial_5 : IgTutorialScript
 
     IEnumerator Stage2(bool _skip)
     {
-        ig.enableAi = true;
+        ai.enableAi = true;
 
         ShowTask(IgLocTag.TASK_TUTORIAL3_1);
 

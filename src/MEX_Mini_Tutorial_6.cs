@@ -62,7 +62,7 @@ public class MEX_Mini_Tutorial_6 : IgTutorialScript
 
     IEnumerator Stage2(bool _skip)
     {
-        ig.enableAi = true;
+        ai.enableAi = true;
 
         ShowTask(IgLocTag.TASK_TUTORIAL3_1);
 

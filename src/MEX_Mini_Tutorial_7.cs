@@ -73,7 +73,7 @@ public class MEX_Mini_Tutorial_7 : IgTutorialScript
 
     IEnumerator Stage2(bool _skip)
     {
-        ig.enableAi = true;
+        ai.enableAi = true;
 
         ShowTask(IgLocTag.TASK_TUTORIAL3_1);
 

@@ -151,7 +151,7 @@ public class MEX_Mini_Tutorial_8 : IgTutorialScript
 
     IEnumerator Stage2(bool _skip)
     {
-        ig.enableAi = true;
+        ai.enableAi = true;
 
         IgTutorialHacks.ResetAll();
         IgTutorialHacks.blockBonusLoot = true;

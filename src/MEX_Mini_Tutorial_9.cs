@@ -146,7 +146,7 @@ public class MEX_Mini_Tutorial_9 : IgTutorialScript
 
     IEnumerator Stage2(bool _skip)
     {
-        ig.enableAi = true;
+        ai.enableAi = true;
 
         waypoint.Activate();
 
@@ -159,9 +159,9 @@ public class MEX_Mini_Tutorial_9 : IgTutorialScript
 
         // The acid hint shows once, the first time Rose becomes the active ally during tick 0;
         // otherwise the loop ends when tick moves on.
-        while (_combat.tick == 0)
+        while (combat.tick == 0)
         {
-            if (_combat.activeAlly == rose)
+            if (combat.activeAlly == rose)
             {
                 using (new Cutscene(CutsceneMode.WithHUD))
                 {
@@ -199,7 +199,7 @@ public class MEX_Mini_Tutorial_9 : IgTutorialScript
 
                     // The camera looks at the first spawnEnemies2 entry, so that array needs at
                     // least one spawn.
-                    yield return camera_.StopThreads().AddThread(new IgCameraLookAt(spawnEnemies2[0].transform.position, 2f));
+                    yield return camera.StopThreads().AddThread(new IgCameraLookAt(spawnEnemies2[0].transform.position, 2f));
 
                     for(int i = 0; i < spawnEnemies2.Length; i++)
                     {
@@ -208,23 +208,23 @@ public class MEX_Mini_Tutorial_9 : IgTutorialScript
                         // Each reinforcement goes to the nearest free cell to its spawn; if none
                         // is valid it is skipped. spawnPoints2 must match spawnEnemies2 in length
                         // and order, because entry i walks to spawnPoints2[i].
-                        var spawnCoord = FindSpawnPoint(new IgCoord(ig.RemapToCellId(spawn.position)));
+                        var spawnCoord = FindSpawnPoint(new IgCoord(grid.RemapToCellId(spawn.position)));
 
                         if (!spawnCoord.isValid)
                             continue;
 
                         // The spawn marker is moved to the chosen cell before spawning, so the new
                         // unit appears there.
-                        spawn.transform.position = ig.CalcCellCenterWithHeight(spawnCoord);
+                        spawn.transform.position = grid.CalcCellCenterWithHeight(spawnCoord);
                         var enemy = combat.SpawnUnit(spawn);
 
-                        MoveUnitSmart(enemy, ig.FindCellIndexAt(spawnPoints2[i].transform.position), true);
+                        MoveUnitSmart(enemy, grid.FindCellIndexAt(spawnPoints2[i].transform.position), true);
 
                         yield return WaitUnitBusy(enemy);
                     }
 
                     // Stop camera pan
-                    camera_.StopThreads().AddThread(new IgCameraUserControl());
+                    camera.StopThreads().AddThread(new IgCameraUserControl());
                 }
             }
         }

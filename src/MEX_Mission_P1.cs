@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using IG;
 
 [SaveGameCoroutineSerialize]
 public class MEX_Mission_P1 : IgTutorialScript

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using IG;
 
 [SaveGameCoroutineSerialize]
 public class MEX_Mission_P11 : IgTutorialScript

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using IG;
 
 /// <summary>
 /// Reuses the mission 5 boss fight and spawn logic, only replacing every dialog with random-dialog

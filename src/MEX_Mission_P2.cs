@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using IG;
 
 [SaveGameCoroutineSerialize]
 public class MEX_Mission_P2 : IgTutorialScript

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using System.Linq;
-using IG;
 
 [SaveGameCoroutineSerialize]
 public class MEX_Mission_P3 : IgSpecialMissioncript

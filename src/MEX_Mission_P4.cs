@@ -1,5 +1,4 @@
 using System;
-using IG;
 using JetBrains.Annotations;
 using UnityEngine;
 

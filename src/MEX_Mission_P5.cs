@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using IG;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;
 using JetBrains.Annotations;
 using UnityEngine;

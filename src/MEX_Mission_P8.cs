@@ -67,15 +67,15 @@ public class MEX_Mission_P8 : IgSpecialMissioncript {
 	
 	public void OnGameEvent(IgGameEvent.Trigger e)
 	{
-		// The first allied Soldier to enter this trigger switches every Otello enemy that targets
-		// Soldiers over to Hunter. The trigger then deactivates, so this happens only once.
-		if (e.trigger == teddyTrigger && e.enter && IgDatabase.IsUnitAlly(e.unit.statId) && e.unit.parms.clas == IgCombat.Class.Soldier) {
+		// The first allied Assault to enter this trigger switches every Otello enemy that targets
+		// Assaults over to Hunter. The trigger then deactivates, so this happens only once.
+		if (e.trigger == teddyTrigger && e.enter && IgDatabase.IsUnitAlly(e.unit.statId) && e.unit.parms.clas == IgUnit.Class.Assault) {
 			teddyTrigger.Deactivate();
 			IgUnit[] units = IgUnit.FindAliveUnits(IgUnit.Side.Team2);
 			if (units == null || units.Length == 0) return;
 			for (int i = 0; i < units.Length; ++i) {
 				if (units[i].behaviourType != LORROTEC.FendeTia.Ai.Units.Behaviours.BehaviourType.Otello) continue;
-				if (units[i].PriorityAttackClass != IgCombat.Class.Soldier) continue;
+				if (units[i].PriorityAttackClass != IgUnit.Class.Assault) continue;
 				units[i].behaviourType = LORROTEC.FendeTia.Ai.Units.Behaviours.BehaviourType.Hunter;
 			}
 		}

@@ -328,7 +328,7 @@ public class RalreVoInputHelper : MonoBehaviour
 			RalreVoSelection.i.HideSelectionImpl(GetSelectionInfo());
 	}
 
-	public void SetBackButton(bool v)
+	public void SetBackButton(bool v = true)
 	{
 		// Setting the same value twice returns early, so the handler is never added or removed
 		// twice.

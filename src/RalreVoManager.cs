@@ -652,7 +652,7 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		}
 	}
 
-	public static void SetStatePanels(UIPanel[] panels, bool bringin, bool immediate)
+	public static void SetStatePanels(UIPanel[] panels, bool bringin, bool immediate = false)
 	{
 		if (panels != null && panels.Length != 0)
 		{
@@ -663,7 +663,7 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		}
 	}
 
-	public static void SetStatePanel(UIPanel panel, bool bringin, bool immediate)
+	public static void SetStatePanel(UIPanel panel, bool bringin, bool immediate = false)
 	{
 		if (!(panel == null))
 		{
@@ -931,7 +931,7 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		}
 	}
 
-	public bool IsButtonClick(POINTER_INFO.INPUT_EVENT[] invokes, ref POINTER_INFO ptr, IUIObject obj, bool notscroll)
+	public bool IsButtonClick(POINTER_INFO.INPUT_EVENT[] invokes, ref POINTER_INFO ptr, IUIObject obj, bool notscroll = true)
 	{
 		if (invokes != null && obj != null)
 		{
@@ -1244,7 +1244,7 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		return (T)null;
 	}
 
-	public static T[] GetComponent<T>(GameObject parent, string[] cnames) where T : Component
+	public static T[] GetComponent<T>(GameObject parent, params string[] cnames) where T : Component
 	{
 		if (cnames == null)
 		{

@@ -1,5 +1,4 @@
 using System.Collections;
-using IG;
 using LORROTEC.FendeTia.Ai.Units;
 using UnityEngine;
 

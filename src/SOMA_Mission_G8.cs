@@ -63,8 +63,8 @@ public class SOMA_Mission_G8 : IgMissionScript
 		get 
 		{
 			// Any difficulty other than Easy or Hard uses the Normal limit.
-			return IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty == IgGame.Difficulty.Easy ? consolesLimitEasy 
-																: IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty == IgGame.Difficulty.Hard ? consolesLimitHard 
+			return IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty == IgMissionDifficulty.EASY ? consolesLimitEasy 
+																: IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty == IgMissionDifficulty.HARD ? consolesLimitHard 
 																: consolesLimitNormal;
 		}
 	}

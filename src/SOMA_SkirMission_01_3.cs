@@ -1,15 +1,9 @@
 using System.Collections;
 using UnityEngine;
-using IG;
 using IG.Loc;
-using IG.Animations;
 using System.Collections.Generic;
 using LORROTEC.FendeTia.Ai.Units;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;
-using IG.Characters.Weapons;
-using IG.Characters.Weapons.Fov;
-using IG.Characters.Weapons.Shooting;
-using IG.Projectiles;
 
 
 /// <summary>

@@ -252,7 +252,7 @@ namespace RadicalUnityTools
 public static class Radical
 {
     /// <summary>A copy of prefab made a child of parent, keeping the prefab's local place.</summary>
-    public static GameObject AddChild(GameObject parent, Transform prefab)
+    public static GameObject AddChild(this GameObject parent, Transform prefab)
     {
         var go = (GameObject)UnityEngine.Object.Instantiate(prefab.gameObject);
         if (parent != null) go.transform.SetParent(parent.transform, false);
@@ -270,7 +270,7 @@ public static class Radical
         child.SetParent(parent, false);
     }
 
-    public static void SetParent(GameObject child, GameObject parent)
+    public static void SetParent(this GameObject child, GameObject parent)
     {
         SetParent(child.transform, parent != null ? parent.transform : null);
     }

@@ -22,13 +22,13 @@ namespace LORROTEC.FendeTia.Ai
             if (unit.ActionPriority >= 0)
                 return unit.ActionPriority;
             var difficulty = AiSettings.Instance.Difficulty;
-            if (difficulty >= IgMissionDifficulty.Hard)
+            if (difficulty >= IgMissionDifficulty.HARD)
             {
                 var priorityByClass = GetPriorityByClass(unit);
                 var priority = priorityByClass + unit.Hp;
                 return priority;
             }
-            if (difficulty >= IgMissionDifficulty.Normal)
+            if (difficulty >= IgMissionDifficulty.NORMAL)
             {
                 var priority = GetPriorityByClass(unit);
                 return priority;

@@ -29,7 +29,7 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
             _logger = locator.FindService<ILogger>();
         }
 
-        public override Actions.IAiAction SelectAction()
+        public override IAiAction SelectAction()
         {
             return null;
         }

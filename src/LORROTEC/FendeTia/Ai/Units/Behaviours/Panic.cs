@@ -17,8 +17,6 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 		[DoNotSerialize]
 		private ICoverFinder _coverFinder;
 		[DoNotSerialize]
-		private IPathBuilder _pathBuilder;
-		[DoNotSerialize]
 		private IAiApi _api;
 
 		public override BehaviourType BehaviourType
@@ -30,7 +28,6 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 		{
 			base.Init(locator);
 			_coverFinder = locator.FindService<ICoverFinder>();
-			_pathBuilder = locator.FindService<IPathBuilder>();
 			_api = locator.FindService<IAiApi>();
 		}
 

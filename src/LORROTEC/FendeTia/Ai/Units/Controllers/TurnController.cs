@@ -21,13 +21,13 @@ namespace LORROTEC.FendeTia.Ai.Units.Controllers
 		private const float actionTimeout = 60f;
 
 		private ISquadCollection squads;
-		private IAttackRegistry attacks;
 		private TurnPriorityCalculator priority;
 		private ILogger logger;
 
 		private readonly List<IUnitAi> order = new List<IUnitAi>();
 		private readonly HashSet<ISquad> squadsDone = new HashSet<ISquad>();
 		private IgUnit.Side side;
+		private bool withSquads;
 		private int index;
 		private IAiAction current;
 		private float actionStart;
@@ -35,7 +35,6 @@ namespace LORROTEC.FendeTia.Ai.Units.Controllers
 		public void Init ( IServiceLocator locator )
 		{
 			squads = locator.FindService<ISquadCollection>();
-			attacks = locator.FindService<IAttackRegistry>();
 			priority = locator.FindService<TurnPriorityCalculator>();
 			logger = locator.FindService<ILogger>();
 		}
@@ -43,12 +42,13 @@ namespace LORROTEC.FendeTia.Ai.Units.Controllers
 		public bool Running { get; private set; }
 
 		/// <summary>
-		/// The turn of the given units starts: each takes in its new turn, then the hits that
-		/// were kept for them are dropped.
+		/// The turn of the given units starts: each takes in its new turn. Without squads, each
+		/// unit acts for itself alone.
 		/// </summary>
-		public void BeginTurn ( IgUnit.Side side, IEnumerable<IUnitAi> units )
+		public void BeginTurn ( IgUnit.Side side, IEnumerable<IUnitAi> units, bool withSquads )
 		{
 			this.side = side;
+			this.withSquads = withSquads;
 			order.Clear();
 			squadsDone.Clear();
 			foreach (IUnitAi ai in units)
@@ -63,7 +63,6 @@ namespace LORROTEC.FendeTia.Ai.Units.Controllers
 			});
 			foreach (IUnitAi ai in order)
 				ai.OnNewTurn();
-			attacks.Clear();
 
 			index = 0;
 			current = null;
@@ -153,7 +152,7 @@ namespace LORROTEC.FendeTia.Ai.Units.Controllers
 				}
 
 				IAiAction action;
-				if (ai.Squad != null)
+				if (withSquads && ai.Squad != null)
 				{
 					if (squadsDone.Contains(ai.Squad))
 					{
