@@ -7,7 +7,7 @@ using UnityEngine;
 
 internal static class Program {
 	private static int Main(string[] args) {
-		int frames = args.Length > 0 ? int.Parse(args[0]) : 3000;
+		int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
 		int exceptions = 0;
 		Application.logMessageReceived += (text, stack, type) => {
 			if(type == LogType.Exception)
@@ -18,7 +18,6 @@ internal static class Program {
 		Console.WriteLine("Ended after " + ran + " frames in scene '" + Application.loadedLevelName + "'" +
 			(GameScenes.MainMenuShown ? ", the main menu shown." : ", the main menu not shown.") +
 			(exceptions > 0 ? " Exceptions: " + exceptions + "." : ""));
-		Console.WriteLine("DBG res ready=" + IgSingletonClassic<IgResources>.i.isReady + " obbLoaded=" + IgSingletonClassic<IgResources>.i.isObbLoaded + " err=" + IgSingletonClassic<IgResources>.i.isError + " loadingUI=" + IgSingletonMonoBehaviour<IgLoadingUI>.isInstantiated + " objs=" + string.Join(",", System.Linq.Enumerable.Select(GameObject.FindObjectsOfType(typeof(GameObject)), o => o.name)));
 		return exceptions > 0 ? 1 : 0;
 	}
 }

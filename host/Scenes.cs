@@ -21,26 +21,21 @@ public static class GameScenes
 	static GameObject prefabs;
 
 	/// <summary>The run of host/: the first scene, the main menu's builder, and frames until the main menu is shown
-	/// (its logic has started and dismissed the loading screen) or maxFrames; then the application quits.
-	/// Returns the number of frames run.</summary>
+	/// (its logic has started and dismissed the loading screen); a few frames later, or in the last of maxFrames,
+	/// the application quits (the game saves on quit). Returns the number of frames run.</summary>
 	public static int Run(int maxFrames)
 	{
 		EngineLoop.Scenes[MainMenuScene] = BuildMainMenu;
 		BuildStart();
 		int frames = 0;
 		int shownAt = -1;
-		while (frames < maxFrames && !EngineLoop.QuitRequested)
+		while (!EngineLoop.QuitRequested)
 		{
+			if (frames >= maxFrames - 1 || (shownAt >= 0 && frames >= shownAt + 5))
+				Application.Quit();
 			frames += EngineLoop.Run(1);
 			if (shownAt < 0 && MainMenuShown)
 				shownAt = frames;
-			if (shownAt >= 0 && frames >= shownAt + 5)
-				break;
-		}
-		if (!EngineLoop.QuitRequested)
-		{
-			Application.Quit();
-			frames += EngineLoop.Run(1);
 		}
 		return frames;
 	}
@@ -63,9 +58,6 @@ public static class GameScenes
 	/// loading screen and the message box.</summary>
 	public static IgStartGame BuildStart()
 	{
-		prefabs = new GameObject("Prefabs");
-		prefabs.SetActive(false);
-
 		GameObject root = Root("StartGame");
 		IgStartGame start = root.AddComponent<IgStartGame>();
 		start.sound = root.AddComponent<AudioSource>();
@@ -132,7 +124,8 @@ public static class GameScenes
 		main.linksPlacements = new IgPlacement[0];
 		main.exitButton.gameObject.AddComponent<UIButton>();
 		main.exitButton.gameObject.AddComponent<IgPlacement>();
-		main.unitPlaces = new[] { new IgDemoMainMenu_Logic.UnitsPlace { units = new IgUnit[0] } };
+		// The stand of characters: two units that the idle animations pick from in turn (blank: no character set).
+		main.unitPlaces = new[] { new IgDemoMainMenu_Logic.UnitsPlace { units = new[] { Part<IgUnit>(main.gameObject, "unit1"), Part<IgUnit>(main.gameObject, "unit2") } } };
 		main.placePanels = new[] { new IgDemoMainMenu_Logic.PlacePanels { panels = new UIPanel[0], animations = new Animation[0], backgroundTexture = "Blank" } };
 		GameObject advice = Prefab("AdviceMoney");
 		advice.AddComponent<IgMainMenuAdvice>();
@@ -148,6 +141,7 @@ public static class GameScenes
 			"skirmishElement", "idesc", "ititle", "updateBigPackPanel", "downFull", "downCompact", "buyPanel", "buyButton",
 			"buyLocalize", "packs_arrowplace", "missionlist_arrowplace", "misdesc_arrowplace", "go_arrowplace",
 			"diff_arrowplace", "noMoneyMessage");
+		Parts(missions.noMoneyMessage, "parentPanel", "yesBtn", "noBtn", "blockPanel", "message");
 		missions.packButtons = new IgMissions_Logic.PackButton[0];
 		missions.variantButtons = new IgMissions_Logic.VariantButton[0];
 		missions.characters = new IgAutoSetupIcon[0];
@@ -191,6 +185,12 @@ public static class GameScenes
 
 	static GameObject Prefab(string name)
 	{
+		// One holder per scene: a scene switch destroys it with the scene (a destroyed object compares equal to null).
+		if (prefabs == null)
+		{
+			prefabs = new GameObject("Prefabs");
+			prefabs.SetActive(false);
+		}
 		return Child(prefabs, name);
 	}
 

@@ -68,7 +68,7 @@ public class IgEncrypt {
 				using (MemoryStream ms = new MemoryStream(data)) {
 					using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read)) {
 						clearBytes = new byte[data.Length];
-						int bytesRead = cs.Read(clearBytes, 0, data.Length);
+						int bytesRead = cs.ReadAtLeast(clearBytes, data.Length, false);
 						Array.Resize(ref clearBytes, bytesRead);
 					}
 				}
@@ -302,7 +302,7 @@ public class IgEncrypt {
 		BinaryReader br = new BinaryReader(ms);
 		int length = br.ReadInt32();
 		rawData = new byte[length];
-		zin.Read(rawData, 0, length);
+		zin.ReadAtLeast(rawData, length, false);
 
 		zin.Close();
 		ms.Close();

@@ -29,6 +29,7 @@ namespace LORROTEC.FendeTia.Ai.Units
 		private ILogger logger;
 
 		private IBehaviour acting;
+		private BehaviourType? unsupported;
 		private int actions;
 		private int apBefore;
 		private IgCoord coordBefore;
@@ -77,7 +78,11 @@ namespace LORROTEC.FendeTia.Ai.Units
 		{
 			if (Behaviour != null && Behaviour.BehaviourType == unit.BehaviourType)
 				return;
+			// A type that has no behaviour is not asked for again until the type changes.
+			if (Behaviour == null && unsupported.HasValue && unsupported.Value == unit.BehaviourType)
+				return;
 			IBehaviour behaviour = Create(unit.BehaviourType);
+			unsupported = behaviour == null ? unit.BehaviourType : (BehaviourType?)null;
 			if (Behaviour != null)
 				Behaviour.ClearUnitAi();
 			Behaviour = null;
@@ -204,7 +209,7 @@ namespace LORROTEC.FendeTia.Ai.Units
 				yield break;
 			if (IsCalm(Behaviour.BehaviourType))
 			{
-				if (Perception.State >= PerceptionState.ReadyToFight && Perception.HasAnyTarget())
+				if (Perception.State >= PerceptionState.ReadyToFight && (Perception.HasAnyTarget() || SquadHasTargets()))
 					yield return Reaction(BehaviourType.StraightforwardAttack);
 				if (Perception.HasSuspiciousPoint)
 					yield return Reaction(BehaviourType.InvestigateSuspiciousPoint);
@@ -214,6 +219,15 @@ namespace LORROTEC.FendeTia.Ai.Units
 			if (Behaviour.BehaviourType == BehaviourType.FollowLeader && !EnsureLeader())
 				yield break;
 			yield return Behaviour;
+		}
+
+		private bool SquadHasTargets ()
+		{
+			if (Squad == null)
+				return false;
+			foreach (IUnit t in Squad.GatherTargets())
+				return true;
+			return false;
 		}
 
 		/// <summary>

@@ -5,8 +5,8 @@ using UnityEngine;
 namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 {
 	/// <summary>
-	/// A behaviour that takes the unit somewhere and is done once it is there; then it tells the
-	/// mission (the FinishBehavior game event).
+	/// A behaviour that takes the unit somewhere and is done once it is there; then, when it is
+	/// the unit's own behaviour, it tells the mission (the FinishBehavior game event).
 	/// </summary>
 	[SaveGameSerialize]
 	public abstract class MovingBehaviour : AbstractBehaviour
@@ -43,9 +43,13 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 			return u.Coord.ManhattanDistance(IgSingletonMonoBehaviour<IgGrid>.i.RemapToCoord(point)) <= 1;
 		}
 
+		/// <summary>
+		/// Tells the mission, when this is the unit's own behaviour (not one it reacts with).
+		/// </summary>
 		protected void FireFinished()
 		{
-			IgGameEvent.Fire(new IgGameEvent.FinishBehavior { unit = UnitAi });
+			if (UnitAi.Behaviour == this)
+				IgGameEvent.Fire(new IgGameEvent.FinishBehavior { unit = UnitAi });
 		}
 	}
 }

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+
+/// <summary>
+/// A fresh game world for the data tests: the engine loop reset, an empty data folder (new prefs),
+/// and the game's singletons forgotten, so each test starts as a first run of the game.
+/// </summary>
+static class DataWorld
+{
+    public static string Fresh()
+    {
+        EngineLoop.Reset();
+        string dir = Path.Combine(Path.GetTempPath(), "datatest-" + Guid.NewGuid().ToString("N"));
+        EngineLoop.PersistentDataPath = dir;
+        ForgetSingletons();
+        return dir;
+    }
+
+    /// <summary>Starts the game again on the same data folder (what was saved stays).</summary>
+    public static void Restart()
+    {
+        EngineLoop.Reset();
+        ForgetSingletons();
+    }
+
+    static void ForgetSingletons()
+    {
+        const BindingFlags statics = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        foreach (Type type in typeof(IgDatabase).Assembly.GetTypes())
+        {
+            if (type.IsGenericTypeDefinition || type.BaseType == null || !type.BaseType.IsGenericType)
+                continue;
+            Type def = type.BaseType.GetGenericTypeDefinition();
+            if (def != typeof(IgSingletonClassic<>) && def != typeof(IgSingletonMonoBehaviourAuto<>) && def != typeof(IgSingletonMonoBehaviour<>))
+                continue;
+            FieldInfo instance = type.BaseType.GetField("_instance", statics);
+            if (instance != null) instance.SetValue(null, null);
+            FieldInfo destroyed = type.BaseType.GetField("_destroyed", statics);
+            if (destroyed != null) destroyed.SetValue(null, false);
+        }
+        var instances = (System.Collections.IDictionary)typeof(IgSingletonBase).GetField("instances", statics).GetValue(null);
+        instances.Clear();
+        IgAppSettings.ReloadSettings();
+        typeof(IgPrefs).GetField("blockedSave", statics).SetValue(null, false);
+    }
+}
