@@ -1,6 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using IG.Loc;
 using System.Collections.Generic;
 using LORROTEC.FendeTia.Ai.Units;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;

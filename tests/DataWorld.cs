@@ -9,11 +9,16 @@ using UnityEngine;
 /// </summary>
 static class DataWorld
 {
+    static string lastDir;
+
     public static string Fresh()
     {
         EngineLoop.Reset();
+        // The folder of the test before is no longer needed.
+        if (lastDir != null && Directory.Exists(lastDir)) Directory.Delete(lastDir, true);
         string dir = Path.Combine(Path.GetTempPath(), "datatest-" + Guid.NewGuid().ToString("N"));
         EngineLoop.PersistentDataPath = dir;
+        lastDir = dir;
         ForgetSingletons();
         return dir;
     }
