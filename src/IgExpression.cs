@@ -14,6 +14,7 @@ public class IgExpression
 
 	public static readonly IgExpression zero = new IgExpression("0");
 
+	[Serialize]
 	readonly string text;
 	Node root;
 

@@ -476,17 +476,29 @@ public partial class IgUnit : MonoBehaviour
 
 	void Awake()
 	{
-		if (unitInGame)
-			IgUtils.ArrayAppendUnique(ref sUnits, this);
-		else
-			IgUtils.ArrayAppendUnique(ref sNongameUnits, this);
-
 		visualAlive = !mDead;
 		UpdateAnticheatHash();
 		// A unit always has a model, resources and an animator; OnStart and the menus rebuild them
 		// for the unit's stat.
 		InitComponents(false);
 		Modified();
+	}
+
+	/// <summary>
+	/// Only active units are counted: an inactive copy (the preloaded template) is not in the game.
+	/// </summary>
+	void OnEnable()
+	{
+		if (unitInGame)
+			IgUtils.ArrayAppendUnique(ref sUnits, this);
+		else
+			IgUtils.ArrayAppendUnique(ref sNongameUnits, this);
+	}
+
+	void OnDisable()
+	{
+		IgUtils.ArrayRemove(ref sUnits, this);
+		IgUtils.ArrayRemove(ref sNongameUnits, this);
 	}
 
 	void OnDestroy()

@@ -49,5 +49,7 @@ static class DataWorld
         instances.Clear();
         IgAppSettings.ReloadSettings();
         typeof(IgPrefs).GetField("blockedSave", statics).SetValue(null, false);
+        // The mission chosen in the menus is kept in a static of the game's, gone with the process.
+        IgMissionLoader.Parameters = null;
     }
 }

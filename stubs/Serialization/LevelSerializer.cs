@@ -67,7 +67,8 @@ public static class LevelSerializer
             var o = new JsonObject();
             o["id"] = saved[go];
             o["name"] = go.name;
-            o["prefab"] = PrefabName(go.name);
+            UniqueIdentifier u = go.GetComponent<UniqueIdentifier>();
+            o["prefab"] = u != null && u.prefabName != null ? u.prefabName : PrefabName(go.name);
             o["active"] = go.activeSelf;
             Transform parent = go.transform.parent;
             if (parent != null && saved.ContainsKey(parent.gameObject)) o["parent"] = saved[parent.gameObject];

@@ -1,6 +1,7 @@
 // Replaces the save-game serializer's UniqueIdentifier, StoreInformation and SaveGameManager
 // components. An object that carries a UniqueIdentifier (StoreInformation is one) is saved by
-// LevelSerializer with its scripts' marked members, and found again by its Id when a save is loaded.
+// LevelSerializer with its scripts' marked members, and found again by its Id when a save is loaded
+// (or made again from the prefab that it is a copy of).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -13,6 +14,20 @@ public class UniqueIdentifier : MonoBehaviour
 
     // Every identifier made, in the order they were made; destroyed ones are dropped when read.
     static readonly List<UniqueIdentifier> all = new List<UniqueIdentifier>();
+
+    /// <summary>The prefab that the object is a copy of (null for an object of the scene).</summary>
+    [NonSerialized]
+    internal string prefabName;
+
+    // A copy of a prefab wakes under the prefab's name with "(Clone)", before the game renames it: it
+    // keeps that prefab, and gets an Id of its own rather than its place in the scene (which an object
+    // of the scene that is built again may have).
+    void Awake()
+    {
+        if (prefabName != null || !gameObject.name.EndsWith("(Clone)")) return;
+        prefabName = LevelSerializer.PrefabName(gameObject.name);
+        if (string.IsNullOrEmpty(id)) id = Guid.NewGuid().ToString();
+    }
 
     public UniqueIdentifier()
     {

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: Resources loads text assets from the folder `Resources` beside the running
-// assembly (src/Resources/ is copied there). A path names a file without its extension; a missing asset is null.
+// assembly (src/Resources/ is copied there), and the prefabs that EngineLoop.Prefabs builds. A path names a file
+// without its extension; a missing asset is null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,10 +55,24 @@ namespace UnityEngine
 
         public static Object Load(string path) { return Load(path, typeof(Object)); }
 
+        static readonly Dictionary<string, Object> prefabs = new Dictionary<string, Object>();
+
+        /// <summary>The prefab that EngineLoop.Prefabs builds for the path, or null.</summary>
+        static Object Prefab(string rel, Type type)
+        {
+            Func<Object> build;
+            if (!EngineLoop.Prefabs.TryGetValue(rel, out build)) return null;
+            Object made;
+            if (!prefabs.TryGetValue(rel, out made) || made == null) prefabs[rel] = made = build();
+            return type == null || type.IsInstanceOfType(made) ? made : null;
+        }
+
         public static Object Load(string path, Type systemTypeInstance)
         {
-            if (path == null || !Wanted(systemTypeInstance)) return null;
+            if (path == null) return null;
             string rel = Normalize(path);
+            Object prefab = Prefab(rel, systemTypeInstance);
+            if (prefab != null || !Wanted(systemTypeInstance)) return prefab;
             string dir = Path.Combine(Folder, Path.GetDirectoryName(rel) ?? "");
             string name = Path.GetFileName(rel);
             if (name.Length == 0 || !Directory.Exists(dir)) return null;

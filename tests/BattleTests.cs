@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The battle as the game joins it: the game starts (host/Scenes.cs), the team screen starts the mission mex_mini_4
+/// (IgMissionLoader, as IgTeam_Logic's GO button does), the battle scene (GameScenes.BuildBattle) loads, the player
+/// picks a difficulty on the loading screen, and the player's turn begins. The values come from
+/// Resources/Data/Database.json: CHA_Assault_1 / CHA_Sniper_1 / CHA_Grenade_1 100 health, 2 armor, 10 AP, move cost 1;
+/// ENM_BanditFat 60 health, 0 armor, 8 AP; w_assault 30 damage, 3 AP, range 5; w_sniper 5 AP, range 8;
+/// w_bandit 20 damage, no pierce, 3 AP, range 4.
+/// </summary>
+public class BattleTests : IDisposable
+{
+    readonly string dir;
+    readonly List<string> exceptions = new List<string>();
+
+    public BattleTests()
+    {
+        dir = DataWorld.Fresh();
+        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+    }
+
+    public void Dispose()
+    {
+        DataWorld.Restart();
+        try { Directory.Delete(dir, true); } catch (IOException) { }
+    }
+
+    static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
+    static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
+
+    static void RunUntil(Func<bool> done, int maxFrames = 1000)
+    {
+        for (int i = 0; i < maxFrames && !done(); i++)
+            EngineLoop.Frame();
+        Assert.True(done(), "not reached within " + maxFrames + " frames");
+    }
+
+    /// <summary>A tap on a control, as the GUI library delivers it.</summary>
+    static void Tap(IUIObject control)
+    {
+        control.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP, pressObject = control, targetObj = control });
+    }
+
+    static IgUnit Unit(string spawn)
+    {
+        return Array.Find(IgUnit.units, u => u.name == spawn);
+    }
+
+    /// <summary>From the start to the main menu, then GO on the team screen with the team saved there; the scene
+    /// loads, EASY is tapped on the loading screen, and the battle runs until the player's turn has begun.
+    /// turnStarts gets the sides whose turns start from then on.</summary>
+    static void StartBattle(List<IgUnit.Side> turnStarts = null)
+    {
+        GameScenes.Register();
+        GameScenes.BuildStart();
+        RunUntil(() => GameScenes.MainMenuShown);
+
+        IgSingletonClassic<IgPlayerProfile>.i.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
+        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator("mex_mini_4") };
+        IgMissionLoader.Parameters.SetupTeam();
+        IgMissionLoader.LoadMissionWithDefaultParameters();
+
+        IgLoadingUI loading = IgSingletonMonoBehaviour<IgLoadingUI>.i;
+        RunUntil(() => Application.loadedLevelName == GameScenes.BattleScene && loading.difficulty.gameObject.activeSelf);
+        Assert.Equal(IgGameState.AWAKE, game.gameState);
+        if (turnStarts != null)
+            game.TurnStartEvent += turnStarts.Add;
+        Tap(loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY]);
+        RunUntil(() => game.gameState == IgGameState.COMBAT && !loading.isActive && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
+    }
+
+    [Fact]
+    public void TheTeamScreensStartLoadsTheBattleScenePlacesTheUnitsOnTheGridAndBeginsThePlayersTurn()
+    {
+        var turnStarts = new List<IgUnit.Side>();
+        StartBattle(turnStarts);
+
+        Assert.Empty(exceptions);
+        Assert.Equal(IgMissionDifficulty.EASY, game.missionParams.difficulty);
+        // The team stands on the team's spawns in the order of the team, the enemies on theirs, each on its cell's
+        // centre, with the health, AP and armor of its record; their cells are closed to movement.
+        string[] team = { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
+        Assert.Equal(team.Length + GameScenes.EnemyCells.Length, IgUnit.units.Length);
+        for (int i = 0; i < team.Length; i++)
+        {
+            IgUnit u = Unit("team" + i);
+            Assert.Equal(team[i], u.statId);
+            Assert.Equal(IgUnit.Side.Team1, u.side);
+            Assert.Equal(GameScenes.TeamCells[i], u.coord);
+            Assert.Equal(new[] { 100, 10, 2 }, new[] { u.health, u.ap, u.stateArmor });
+        }
+        Assert.Equal(team, Array.ConvertAll(combat.playerTeam, u => u.statId));
+        for (int i = 0; i < GameScenes.EnemyCells.Length; i++)
+        {
+            IgUnit u = Unit("enemy" + i);
+            Assert.Equal(GameScenes.EnemyStats[i], u.statId);
+            Assert.Equal(IgUnit.Side.Team2, u.side);
+            Assert.Equal(GameScenes.EnemyCells[i], u.coord);
+            Assert.Equal(new[] { 60, 8, 0 }, new[] { u.health, u.ap, u.stateArmor });
+        }
+        foreach (IgUnit u in IgUnit.units)
+        {
+            Assert.Equal(IgGrid.i.CalcCellCenterWithHeight(u.coord), u.position);
+            Assert.True(game.graph.IsNodeLocked(game.graph.FindNodeIndexAt(u.coord)));
+        }
+
+        // The player's turn 0 has begun: the first of the team is active, the screen and the input are the player's.
+        Assert.Equal(new[] { IgUnit.Side.Team1 }, turnStarts.ToArray());
+        Assert.Equal(IgUnit.Side.Team1, combat.side);
+        Assert.Equal(0, combat.turn);
+        Assert.True(combat.IsControledByPlayer(combat.side));
+        Assert.Same(Unit("team0"), combat.activeAlly);
+        Assert.True(IgCombatUI.i.mainPanel.gameObject.activeSelf);
+        Assert.True(IgCombatUI.i.UnitActions.panel.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void AnAttackSpendsAPHurtsByTheWeaponsDamageDrawsReturnFireThatWearsArmorAndKillsWhenHealthRunsOut()
+    {
+        StartBattle();
+        IgUnit assault = Unit("team0");
+        IgUnit bandit = Unit("enemy0");   // 4 cells north: in w_assault's range 5, and the assault in w_bandit's range 4
+
+        // The player selects the assault and the bandit, and fires the primary weapon at the target.
+        IgCombatUI.i.SelectUnit(assault);
+        IgCombatUI.i.SelectEnemy(bandit);
+        Assert.Same(bandit, combat.targetEnemy);
+        Assert.True(combat.TryUseSkill(assault.parms.primary, combat.targetEnemy));
+        RunUntil(() => game.IsIdle());
+
+        Assert.Equal(10 - 3, assault.ap);
+        Assert.Equal(60 - 30, bandit.health);
+        // The bandit fired back (3 AP): its shot pierces one point of armor, and health is hurt only once armor is gone.
+        Assert.Equal(8 - 3, bandit.ap);
+        Assert.Equal(100, assault.health);
+        Assert.Equal(2 - 1, assault.stateArmor);
+
+        // The second shot kills: a dead unit fires nothing back, and its cell opens to movement.
+        Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
+        RunUntil(() => game.IsIdle());
+        Assert.Equal(10 - 6, assault.ap);
+        Assert.True(bandit.dead);
+        Assert.Equal(0, bandit.health);
+        Assert.Equal(8 - 3, bandit.ap);
+        Assert.Equal(new[] { Unit("enemy1") }, IgUnit.FindAliveUnits(IgUnit.Side.Team2));
+        Assert.False(game.graph.IsNodeLocked(game.graph.FindNodeIndexAt(bandit.coord)));
+
+        // A dead target and one out of range can't be shot, and a refused shot costs nothing.
+        Assert.True((combat.CanUseSkill(assault.parms.primary, bandit, IgCoord.invalid) & IgCombat.CantUseSkill.TargetIsDead) != 0);
+        Assert.True((combat.CanUseSkill(assault.parms.primary, Unit("enemy1"), IgCoord.invalid) & IgCombat.CantUseSkill.OutOfRange) != 0);
+        Assert.False(combat.TryUseSkill(assault.parms.primary, Unit("enemy1")));
+        Assert.Equal(10 - 6, assault.ap);
+        Assert.Empty(exceptions);
+    }
+
+    static IgCombat.PathDetails Path(IgUnit unit, IgCoord goal)
+    {
+        var details = new IgCombat.PathDetails();
+        Assert.True(combat.BuildPath(unit, IgGrid.i.FindCellIndexById(goal.id), details));
+        return details;
+    }
+
+    static IgCoord[] Cells(IgCombat.PathDetails details)
+    {
+        return Array.ConvertAll(details.path, n => game.graph[n].coord);
+    }
+
+    [Fact]
+    public void AUnitWalksThePathTheGraphFindsAroundFencesAndUnitsAsFarAsItsAPPays()
+    {
+        StartBattle();
+        IgUnit grenade = Unit("team2");   // (0,6), south of the wall between rows 2 and 3 from column 4 east
+
+        // Straight north is fenced off: the path goes west round the wall's end, one side step at a time.
+        IgCoord goal = new IgCoord(4, 6);
+        IgCombat.PathDetails details = Path(grenade, goal);
+        IgCoord[] cells = Cells(details);
+        Assert.Equal(grenade.coord, cells[0]);
+        Assert.Equal(goal, cells[cells.Length - 1]);
+        Assert.Equal(10 + 1, cells.Length);
+        for (int i = 1; i < cells.Length; i++)
+        {
+            Assert.Equal(1, cells[i - 1].ManhattanDistance(cells[i]));
+            Assert.False(IgGrid.i.IsStepFenced(cells[i - 1], cells[i], true));
+        }
+        Assert.Equal(10, details.stepsAvailable);
+
+        Assert.True(combat.TryFollowPath(grenade, details));
+        RunUntil(() => game.IsIdle());
+        Assert.Equal(goal, grenade.coord);
+        Assert.Equal(IgGrid.i.CalcCellCenterWithHeight(goal), grenade.position);
+        Assert.Equal(0, grenade.ap);
+
+        // A living unit's cell is walked round, and can't be the goal (the path stays on the unit's own cell).
+        IgUnit assault = Unit("team0");
+        IgCoord bandit = Unit("enemy0").coord;
+        cells = Cells(Path(assault, new IgCoord(5, 1)));
+        Assert.DoesNotContain(bandit, cells);
+        Assert.Equal(7 + 1, cells.Length);
+        Assert.Equal(new[] { assault.coord }, Cells(Path(assault, bandit)));
+
+        // The sniper shoots first (5 of its 10 AP), then walks as far as the rest pays: 5 of 7 cells.
+        IgUnit sniper = Unit("team1");
+        Assert.True(combat.TryUseSkill(sniper.parms.primary, Unit("enemy0")));
+        RunUntil(() => game.IsIdle());
+        Assert.Equal(5, sniper.ap);
+        details = Path(sniper, new IgCoord(7, 2));
+        Assert.Equal(5, details.stepsAvailable);
+        Assert.True(combat.TryFollowPath(sniper, details));
+        RunUntil(() => game.IsIdle());
+        Assert.Equal(new IgCoord(5, 2), sniper.coord);
+        Assert.Equal(0, sniper.ap);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void EndingTheTurnOnTheButtonHandsTheTurnToTheEnemyAndItsEndBackToThePlayerWithAPRefilled()
+    {
+        var turnStarts = new List<IgUnit.Side>();
+        var turnEnds = new List<IgUnit.Side>();
+        StartBattle(turnStarts);
+        game.TurnEndEvent += turnEnds.Add;
+        IgUnit assault = Unit("team0");
+        Assert.True(combat.TryFollowPath(assault, Path(assault, new IgCoord(1, 1))));
+        RunUntil(() => game.IsIdle());
+        Assert.Equal(9, assault.ap);
+
+        // The end-turn button asks for a confirmation; confirming ends the player's turn.
+        IgNextTurnButton button = IgCombatUI.i.NextTurnButton;
+        Tap(button.button.Control);
+        Assert.True(button.confirmationPanel.gameObject.activeSelf);
+        Tap(button.confirmationButton.Control);
+        Assert.Equal(new[] { IgUnit.Side.Team1 }, turnEnds.ToArray());
+
+        // The enemy's turn: the AI plays it and ends it, and the player's turn 1 begins.
+        RunUntil(() => turnStarts.Count == 3, 3000);
+        Assert.Equal(new[] { IgUnit.Side.Team1, IgUnit.Side.Team2, IgUnit.Side.Team1 }, turnStarts.ToArray());
+        Assert.Equal(new[] { IgUnit.Side.Team1, IgUnit.Side.Team2 }, turnEnds.ToArray());
+        Assert.Equal(IgUnit.Side.Team1, combat.side);
+        Assert.Equal(1, combat.turn);
+        Assert.Equal(10, assault.ap);
+        RunUntil(() => IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle());
+        Assert.True(combat.IsControledByPlayer(combat.side));
+        Assert.Empty(exceptions);
+    }
+}
