@@ -24,7 +24,7 @@ public class MainMenuTests
         Profile.SkipTutorial(null);
         Profile.Save();
         DataWorld.Restart();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); System.IO.File.AppendAllText("/tmp/menutest-log.txt", type + ": " + text + "\n"); };
+        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
         GameScenes.Register();
         GameScenes.BuildStart();
         RunUntil(() => GameScenes.MainMenuShown && Menu.demoLogic.isIdle, 600);
@@ -90,6 +90,11 @@ public class MainMenuTests
         return items;
     }
 
+    static UIPanel Title()
+    {
+        return (UIPanel)typeof(IgDemoMainMenu_Logic).GetField("title", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Menu.demoLogic);
+    }
+
     static IgMissions_Logic.PackButton PackTab(IgMissions_Logic screen, IgDatabase.MissionPack.Ident id)
     {
         return screen.packButtons.Single(b => b.id == id);
@@ -143,6 +148,14 @@ public class MainMenuTests
             Assert.Equal(Text(new IgLocalizationTag("GUI_MISSION_EXC_PREV_NO_COMPLITE")), screen.idesc.Text);
             Assert.Equal(UIButton.CONTROL_STATE.DISABLED, screen.goButton.BState);
             Assert.True(MissionItems(screen)[1].tapped);
+
+            // Back: the main screen again.
+            Tap(screen.backButton);
+            RunSeconds(1f);
+            NoExceptions();
+            Assert.Equal(IgMainMenu_Logic.SCREEN.MAIN, Menu.state);
+            Assert.Equal(UIPanelManager.SHOW_MODE.DismissForward, screen.listpanel.prevMode);
+            Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Title().prevMode);
         }
         finally
         {
@@ -203,6 +216,16 @@ public class MainMenuTests
             Assert.Equal(1, Profile.GetUnitInfo(front.statId).upgrades.level);
             Assert.False(UIManager.instance.blockInput);
 
+            // Back out of the info, then back from the team to the missions.
+            Tap(team.infoArc.backButton);
+            RunSeconds(1f);
+            Assert.Equal(IgInfoArc.GUImenu.NONE, team.infoArc.CurrentState);
+            Tap(team.infoArc.backButton);
+            RunSeconds(1f);
+            NoExceptions();
+            Assert.Equal(IgMainMenu_Logic.SCREEN.MISSIONS, Menu.state);
+            Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Menu.missionsLogic.listpanel.prevMode);
+
             DataWorld.Restart();
             Assert.Equal(money - price.price, Profile.money);
             Assert.Equal(1, Profile.GetUnitInfo("CHA_Grenade_1").upgrades.level);
@@ -243,8 +266,7 @@ public class MainMenuTests
             NoExceptions();
             Assert.False(options.IsShow);
             Assert.Equal(UIPanelManager.SHOW_MODE.DismissForward, options.parentPanels[0].prevMode);
-            var title = (UIPanel)typeof(IgDemoMainMenu_Logic).GetField("title", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Menu.demoLogic);
-            Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, title.prevMode);
+            Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Title().prevMode);
 
             // The next start comes up in that language.
             DataWorld.Restart();
