@@ -1,25 +1,32 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using LORROTEC.FendeTia.Ai.Units;
 using LORROTEC.FendeTia.Ai.Units.Behaviours;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
+/// <summary>
+/// The AI side's turn as the game plays it: the battle of host/Scenes.cs (GameScenes.BuildBattle: 8 x 8 cells, a wall
+/// of fences between rows 2 and 3 from column 4 east; the team at (0,1) (0,2) (0,6), the bandits enemy0 at (4,1) and
+/// enemy1 at (7,6)), started from the menus as tests/BattleTests.cs does. The player ends the turn (IgGame.OnNextTurn,
+/// what the end-turn button does); IgAi plays Team2's turn and ends it, and the player's next turn begins. The AI sees
+/// 10 cells (AiSettings) and hears 5; w_bandit reaches 4 cells and costs 3 of the bandit's 8 AP, a step costs 1.
+/// A test may change the scene as its inspector would (spawns' cells, behaviours, squads, routes) before it starts.
+/// </summary>
 public class AiTests : IDisposable
 {
     readonly string dir;
     readonly List<string> exceptions = new List<string>();
-    readonly ITestOutputHelper output;
-    readonly List<IgGameEvent> events = new List<IgGameEvent>();
+    /// <summary>The game events of the last AI turn, with the cell of the unit that fired (a shot) or spotted.</summary>
+    readonly List<KeyValuePair<IgGameEvent, IgCoord>> events = new List<KeyValuePair<IgGameEvent, IgCoord>>();
 
-    public AiTests(ITestOutputHelper output)
+    public AiTests()
     {
-        this.output = output;
         dir = DataWorld.Fresh();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception || type == LogType.Error) exceptions.Add(type + " " + text + "\n" + stack); };
+        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text); };
     }
 
     public void Dispose()
@@ -30,18 +37,20 @@ public class AiTests : IDisposable
 
     static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
     static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
-    static IgAi ai { get { return IgSingletonMonoBehaviour<IgAi>.i; } }
 
     static void RunUntil(Func<bool> done, int maxFrames = 1000, Action eachFrame = null)
     {
         for (int i = 0; i < maxFrames && !done(); i++)
         {
             EngineLoop.Frame();
-            if (eachFrame != null) eachFrame();
+            if (eachFrame != null)
+                eachFrame();
         }
         Assert.True(done(), "not reached within " + maxFrames + " frames");
     }
 
+    /// <summary>From the start through the menus into the battle at EASY, until the player's first turn has begun;
+    /// setUpScene changes the battle scene once it is built, before the battle starts.</summary>
     void StartBattle(Action setUpScene = null)
     {
         GameScenes.Register();
@@ -57,98 +66,183 @@ public class AiTests : IDisposable
         RunUntil(() => Application.loadedLevelName == GameScenes.BattleScene && loading.difficulty.gameObject.activeSelf);
         loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY].OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP });
         RunUntil(() => game.gameState == IgGameState.COMBAT && !loading.isActive && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
-        IgGameEvent.AddHandler(events.Add);
+        Assert.Equal(IgUnit.Side.Team1, combat.side);
+        IgGameEvent.AddHandler(e =>
+        {
+            IgGameEvent.SkillUse use = e as IgGameEvent.SkillUse;
+            IgGameEvent.Spotted spotted = e as IgGameEvent.Spotted;
+            IgCoord at = use != null ? use.owner.coord : spotted != null ? Array.Find(IgUnit.units, u => Id(u) == spotted.spotterId).coord : IgCoord.invalid;
+            events.Add(new KeyValuePair<IgGameEvent, IgCoord>(e, at));
+        });
     }
 
-    static IgUnit Unit(string name) { return Array.Find(IgUnit.units, u => u.name == name); }
-    static IgSpawn Spawn(string name) { return GameObject.Find(name).GetComponent<IgSpawn>(); }
-
-    /// <summary>The player ends the turn (as the end-turn button does); the AI plays its side's turn, and the
-    /// frames run until the player's next turn has begun. track is called every frame meanwhile.</summary>
-    void PlayAiTurn(Action track = null)
+    /// <summary>The player ends the turn; frames run until the player's next turn has begun and the battle is at
+    /// rest. eachFrame runs after every frame meanwhile.</summary>
+    void PlayAiTurn(Action eachFrame = null)
     {
         int turn = combat.turn;
         events.Clear();
         game.OnNextTurn();
-        RunUntil(() => combat.side == IgUnit.Side.Team1 && combat.turn == turn + 1 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(), 3000, track);
+        RunUntil(() => combat.side == IgUnit.Side.Team1 && combat.turn == turn + 1 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(), 3000, eachFrame);
+        Assert.Equal(new[] { IgUnit.Side.Team2, IgUnit.Side.Team1 }, Events<IgGameEvent.StartTurn>().Select(e => e.Key.side));
+        Assert.Empty(exceptions);
     }
 
-    void Dump(string what)
+    IEnumerable<KeyValuePair<T, IgCoord>> Events<T>() where T : IgGameEvent
     {
-        output.WriteLine("== " + what + " side " + combat.side + " turn " + combat.turn);
-        foreach (var u in IgUnit.units) output.WriteLine(u.name + " " + u.statId + " " + u.side + " (" + u.coord.row + "," + u.coord.col + ") hp " + u.health + " ap " + u.ap + " arm " + u.stateArmor + " beh " + u.behaviourType + " perc " + u.perceptionState);
-        foreach (var e in events)
-        {
-            if (e is IgGameEvent.SkillUse su) output.WriteLine("use " + su.owner.name + " " + su.skill.id + " -> " + string.Join(",", Array.ConvertAll(su.targets ?? new IgUnit[0], t => t.name)) + (su.returnFire ? " rf" : "") + " at (" + su.owner.coord.row + "," + su.owner.coord.col + ")");
-            else if (e is IgGameEvent.Spotted s) output.WriteLine("spot " + s.spotterId + "->" + s.spottedId);
-            else if (e is IgGameEvent.StartTurn st) output.WriteLine("start " + st.side);
-            else if (e is IgGameEvent.FinishBehavior fb) output.WriteLine("finish " + fb.unit.Unit.IgUnit.name);
-        }
-        foreach (var l in exceptions) output.WriteLine(l);
+        return events.Where(e => e.Key is T).Select(e => new KeyValuePair<T, IgCoord>((T)e.Key, e.Value));
     }
 
-    static void Walk(IgUnit unit, IgCoord goal)
+    /// <summary>The shots a unit fired of its own (return fire left out), with the cell it fired from.</summary>
+    IEnumerable<KeyValuePair<IgGameEvent.SkillUse, IgCoord>> Shots(IgUnit unit)
     {
-        var details = new IgCombat.PathDetails();
-        Assert.True(combat.BuildPath(unit, IgGrid.i.FindCellIndexById(goal.id), details));
-        Assert.True(combat.TryFollowPath(unit, details));
-        RunUntil(() => game.IsIdle());
-        Assert.Equal(goal, unit.coord);
+        return Events<IgGameEvent.SkillUse>().Where(e => e.Key.owner == unit && !e.Key.returnFire);
+    }
+
+    IEnumerable<KeyValuePair<IgGameEvent.Spotted, IgCoord>> Spotted(IgUnit spotter)
+    {
+        return Events<IgGameEvent.Spotted>().Where(e => e.Key.spotterId == Id(spotter));
+    }
+
+    /// <summary>The unit's id with the AI (what the Spotted event names), -1 for a unit that the AI doesn't know.</summary>
+    static int Id(IgUnit unit)
+    {
+        var known = IgSingletonMonoBehaviour<IgAi>.i.GetUnitByIgUnit(unit);
+        return known != null ? known.Id : -1;
+    }
+    static IgUnit Unit(string name) { return Array.Find(IgUnit.units, u => u.name == name); }
+    static IgUnit[] Team { get { return IgUnit.FindAliveUnits(IgUnit.Side.Team1); } }
+    static int DistanceToTeam(IgUnit unit) { return Team.Min(t => t.coord.ManhattanDistance(unit.coord)); }
+    static Vector3 Center(int row, int col) { return IgGrid.i.CalcCellCenter(new IgCoord(row, col)); }
+    static IgSpawn Spawn(string name) { return GameObject.Find(name).GetComponent<IgSpawn>(); }
+
+    /// <summary>The weapon reaches the target from where the unit stands, whatever points it has left.</summary>
+    static bool InReach(IgUnit unit, IgUnit target)
+    {
+        return (combat.CanUseSkill(unit.parms.primary, target, IgCoord.invalid) & ~IgCombat.CantUseSkill.NotEnoughAP) == IgCombat.CantUseSkill.None;
+    }
+
+    /// <summary>The layout of the patrol tests: the team stands south of the wall, east of its end, at (0,5) (0,7)
+    /// (0,6); enemy1 north of it at (7,6) patrols (7,4) then (6,7), a route from which none of the team is seen
+    /// (the wall is between) or heard (6 cells and more).</summary>
+    static readonly IgCoord[] route = { new IgCoord(7, 4), new IgCoord(6, 7) };
+
+    static void PatrolBehindTheWall()
+    {
+        Spawn("team0").transform.position = Center(0, 5);
+        Spawn("team1").transform.position = Center(0, 7);
+        IgSpawn patrol = Spawn("enemy1");
+        patrol.behaviourType = BehaviourType.Patrol;
+        patrol.personalRoute = new GameObject("route").AddComponent<IgPatrolRoute>();
+        typeof(IgPatrolRoute).GetField("points", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(patrol.personalRoute, route.Select(c => IgGrid.i.CalcCellCenter(c)).ToArray());
     }
 
     [Fact]
-    public void Probe2()
+    public void OnTheAiTurnAnEnemyThatSeesTheTeamFiresFromWhereItReachesAnotherWalksToWhereItWillAndThePlayersTurnFollows()
     {
-        var route = new[] { new IgCoord(7, 4), new IgCoord(6, 7) };
-        StartBattle(() =>
-        {
-            Spawn("enemy0").transform.position = IgGrid.i.CalcCellCenter(new IgCoord(7, 0));
-            Spawn("enemy0").squad = "S";
-            IgSpawn patrol = Spawn("enemy1");
-            patrol.squad = "S";
-            patrol.behaviourType = BehaviourType.Patrol;
-            GameObject go = new GameObject("route");
-            patrol.personalRoute = go.AddComponent<IgPatrolRoute>();
-            typeof(IgPatrolRoute).GetField("points", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(patrol.personalRoute, Array.ConvertAll(route, c => IgGrid.i.CalcCellCenter(c)));
-            Spawn("team0").transform.position = IgGrid.i.CalcCellCenter(new IgCoord(0, 5));
-            Spawn("team1").transform.position = IgGrid.i.CalcCellCenter(new IgCoord(0, 7));
-        });
-        Dump("start");
-        IgUnit e1 = Unit("enemy1");
-        var cells = new List<string>();
-        PlayAiTurn(() => { string c = e1.coord.row + "," + e1.coord.col + ":" + e1.perceptionState; if (cells.Count == 0 || cells[cells.Count - 1] != c) cells.Add(c); });
-        Dump("after1");
-        output.WriteLine(string.Join(" ", cells));
-        cells.Clear();
-        PlayAiTurn(() => { string c = e1.coord.row + "," + e1.coord.col + ":" + e1.perceptionState; if (cells.Count == 0 || cells[cells.Count - 1] != c) cells.Add(c); });
-        Dump("after2");
-        output.WriteLine(string.Join(" ", cells));
-    }
+        StartBattle();
+        IgUnit enemy0 = Unit("enemy0"), enemy1 = Unit("enemy1");
+        int enemy1Distance = DistanceToTeam(enemy1);
 
-    [Fact]
-    public void Probe()
-    {
-        var route = new[] { new IgCoord(7, 4), new IgCoord(6, 7) };
-        StartBattle(() =>
-        {
-            Spawn("enemy0").dummyMode = true;
-            IgSpawn patrol = Spawn("enemy1");
-            patrol.behaviourType = BehaviourType.Patrol;
-            GameObject go = new GameObject("route");
-            patrol.personalRoute = go.AddComponent<IgPatrolRoute>();
-            typeof(IgPatrolRoute).GetField("points", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(patrol.personalRoute, Array.ConvertAll(route, c => IgGrid.i.CalcCellCenter(c)));
-            Spawn("team0").transform.position = IgGrid.i.CalcCellCenter(new IgCoord(0, 5));
-            Spawn("team1").transform.position = IgGrid.i.CalcCellCenter(new IgCoord(0, 7));
-        });
-        Dump("start");
-        IgUnit e1 = Unit("enemy1");
-        var cells = new List<string>();
-        PlayAiTurn(() => { string c = e1.coord.row + "," + e1.coord.col; if (cells.Count == 0 || cells[cells.Count - 1] != c) cells.Add(c); });
-        Dump("after1");
-        output.WriteLine(string.Join(" ", cells));
-        Walk(Unit("team0"), new IgCoord(2, 2));
         PlayAiTurn();
-        Dump("after2");
-        output.WriteLine("ids " + ai.GetUnitByIgUnit(e1).Id + " team0 " + ai.GetUnitByIgUnit(Unit("team0")).Id);
+
+        // Both saw the team and are ready to fight; from its cell enemy1 saw all but the grenadier at (0,6), whom the
+        // wall hides.
+        Assert.Equal(new[] { Id(Unit("team0")), Id(Unit("team1")) }, Spotted(enemy1).Where(e => e.Value == new IgCoord(7, 6)).Select(e => e.Key.spottedId).OrderBy(i => i));
+        Assert.All(new[] { enemy0, enemy1 }, u => Assert.Equal(PerceptionState.ReadyToFight, u.perceptionState));
+        // enemy0, 4 cells from the assault, fired at it from its own cell (the return fire killed it on its second shot).
+        var shots = Shots(enemy0).ToArray();
+        Assert.NotEmpty(shots);
+        Assert.All(shots, s => Assert.Equal(new IgCoord(4, 1), s.Value));
+        Assert.All(shots, s => Assert.Contains(Unit("team0"), s.Key.targets));
+        // enemy1, out of reach, walked toward the team, to a cell from which its weapon reaches one of them.
+        Assert.True(DistanceToTeam(enemy1) < enemy1Distance);
+        Assert.Contains(Team, t => InReach(enemy1, t));
+
+        // The player's turn 1: the team's points are refilled and the input is the player's.
+        Assert.Equal(1, combat.turn);
+        Assert.True(combat.IsControledByPlayer(combat.side));
+        Assert.All(Team, t => Assert.Equal(t.fullAp, t.ap));
+    }
+
+    [Fact]
+    public void APatrolThatSeesNoOneBehindTheWallWalksItsRouteToTheEndThenTurnsOnAUnitThatStepsIntoSight()
+    {
+        StartBattle(() =>
+        {
+            PatrolBehindTheWall();
+            // enemy0 sees the team from the west; in dummy mode it does nothing.
+            Spawn("enemy0").dummyMode = true;
+        });
+        IgUnit patrol = Unit("enemy1");
+        var walked = new List<IgCoord> { patrol.coord };
+
+        PlayAiTurn(() => { if (walked.Last() != patrol.coord) walked.Add(patrol.coord); });
+
+        // It went to the route's first point and on to its last, one step at a time, and told the mission that its
+        // patrol is over; it saw no one and fired at no one.
+        Assert.Contains(route[0], walked);
+        Assert.Equal(route[1], walked.Last());
+        Assert.True(walked.Zip(walked.Skip(1), (a, b) => a.ManhattanDistance(b)).All(d => d == 1));
+        Assert.Equal(8 - (walked.Count - 1), patrol.ap);
+        Assert.Equal(new[] { patrol }, Events<IgGameEvent.FinishBehavior>().Select(e => e.Key.unit.Unit.IgUnit));
+        Assert.Empty(Spotted(patrol));
+        Assert.Empty(Shots(patrol));
+        Assert.Equal(PerceptionState.Calm, patrol.perceptionState);
+
+        // The player walks the assault out west of the wall's end, into the patrol's sight.
+        IgUnit assault = Unit("team0");
+        var path = new IgCombat.PathDetails();
+        Assert.True(combat.BuildPath(assault, IgGrid.i.FindCellIndexById(new IgCoord(2, 2).id), path));
+        Assert.True(combat.TryFollowPath(assault, path));
+        RunUntil(() => game.IsIdle());
+        int distance = patrol.coord.ManhattanDistance(assault.coord);
+
+        PlayAiTurn();
+
+        // The patrol spotted it, got ready to fight, came closer and fired at it.
+        Assert.Equal(new[] { Id(assault) }, Spotted(patrol).Select(e => e.Key.spottedId));
+        Assert.Equal(PerceptionState.ReadyToFight, patrol.perceptionState);
+        Assert.True(patrol.coord.ManhattanDistance(assault.coord) < distance);
+        Assert.Contains(Shots(patrol), s => s.Key.targets.Contains(assault));
+    }
+
+    [Fact]
+    public void APatrolAlarmedByItsSquadLeavesItsRouteForTheTargetsThatTheSquadKnows()
+    {
+        StartBattle(() =>
+        {
+            PatrolBehindTheWall();
+            // enemy0, in the patrol's squad, stands at the west end of the north row: it sees the team, too far for a
+            // shot this turn.
+            IgSpawn scout = Spawn("enemy0");
+            scout.transform.position = Center(7, 0);
+            scout.squad = "bandits";
+            Spawn("enemy1").squad = "bandits";
+        });
+        IgUnit enemy0 = Unit("enemy0"), patrol = Unit("enemy1");
+        int distance = DistanceToTeam(patrol);
+        IgCoord alarmedAt = IgCoord.invalid;
+        bool enemy0HadMoved = false;
+
+        PlayAiTurn(() =>
+        {
+            if (!alarmedAt.isValid && patrol.perceptionState == PerceptionState.ReadyToFight)
+            {
+                alarmedAt = patrol.coord;
+                enemy0HadMoved = enemy0.coord != new IgCoord(7, 0);
+            }
+        });
+
+        // enemy0 acted first (it joined the squad first) and walked toward the team; then the patrol was alarmed where
+        // it stood, seeing no one, and went for the squad's targets instead of its route's first point.
+        Assert.Equal(new IgCoord(7, 6), alarmedAt);
+        Assert.NotEmpty(Spotted(enemy0));
+        Assert.True(enemy0HadMoved);
+        Assert.All(Spotted(patrol), s => Assert.NotEqual(new IgCoord(7, 6), s.Value));
+        Assert.True(DistanceToTeam(patrol) < distance);
+        Assert.NotEqual(route[0], patrol.coord);
+        Assert.Empty(Events<IgGameEvent.FinishBehavior>());
     }
 }

@@ -90,9 +90,15 @@ public class MainMenuTests
         return items;
     }
 
+    /// <summary>A field that the scene sets (in the inspector) and the screen keeps to itself.</summary>
+    static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(owner);
+    }
+
     static UIPanel Title()
     {
-        return (UIPanel)typeof(IgDemoMainMenu_Logic).GetField("title", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Menu.demoLogic);
+        return Field<UIPanel>(Menu.demoLogic, "title");
     }
 
     static IgMissions_Logic.PackButton PackTab(IgMissions_Logic screen, IgDatabase.MissionPack.Ident id)
@@ -194,7 +200,7 @@ public class MainMenuTests
             Assert.Equal(new[] { front.statId }, team.iconList.teamIconButtons.Where(b => b.button.Tap).Select(b => b.stringId));
 
             // The arc's upgrade button opens the unit's info, which offers the next level at its price.
-            Tap((RalreVoInputHelper)typeof(IgInfoArc).GetField("upgradeButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(team.infoArc));
+            Tap(Field<RalreVoInputHelper>(team.infoArc, "upgradeButton"));
             RunSeconds(1f);
             NoExceptions();
             IgUnitInfo info = team.infoArc.unitInfo;
@@ -203,8 +209,7 @@ public class MainMenuTests
             Assert.False(info.button_upgrade.block);
             IgCurrencyConverter.Price price = new IgUnitUpgradeHelper(front.parms.raw, front.GetUpgrades()).GetParamUpgradePrice(IgUnitUpgrades.ParamType.Level, 0);
             Assert.Equal(IgCurrency.Money, price.curr);
-            var priceCount = (SpriteText)typeof(IgUnitInfo).GetField("priceCount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(info);
-            Assert.Equal(price.price.ToString(), priceCount.Text);
+            Assert.Equal(price.price.ToString(), Field<SpriteText>(info, "priceCount").Text);
 
             // Upgrade: the coins are paid, the unit and the profile go up a level, and it is saved.
             int money = Profile.money;

@@ -53,7 +53,6 @@ public class SaveGameTests
         Frames(() => game.gameState == IgGameState.COMBAT && IgGame.CheckCanContinueGame(), 300);
     }
 
-
     [Fact]
     public void ABattleSavedIsContinuedAtTheNextStartAsItWasSaved()
     {
@@ -94,6 +93,7 @@ public class SaveGameTests
             StartGame();
             Frames(() => Application.loadedLevelName == GameScenes.BattleScene && loading.tapToContinue.gameObject.activeSelf, 600);
             Assert.False(LevelSerializer.IsDeserializing);
+            // The player taps to continue (the loading screen's tap calls its OnContinue).
             loading.SendMessage("OnContinue");
             Frames(() => !loading.isActive, 100);
 
@@ -150,7 +150,7 @@ public class SaveGameTests
                 prefix + Convert.ToBase64String(payload),
                 // saved on another device (another key)
                 IgEncrypt.ReEncryptLevel(save, IgEncrypt.encryptionKey, "another device"),
-                // not encrypted
+                // in the store's unencrypted format, which is not taken
                 "ZipStream:" + save.Substring(prefix.Length),
                 "not a save",
             };
