@@ -237,7 +237,7 @@ public class AiTests : IDisposable
 
         // enemy0 acted first (it joined the squad first) and walked toward the team; then the patrol was alarmed where
         // it stood, seeing no one, and went for the squad's targets instead of its route's first point.
-        Assert.Equal(new IgCoord(7, 6), alarmedAt);
+        Assert.True(alarmedAt == new IgCoord(7, 6), "alarmed at " + alarmedAt.row + "," + alarmedAt.col + " units " + string.Join(" ", IgUnit.units.Select(u => u.name + ":" + Id(u))) + " diff " + LORROTEC.FendeTia.Ai.AiSettings.Instance.Difficulty + " e0 " + enemy0.coord.row + "," + enemy0.coord.col + " shots " + Shots(enemy0).Count() + " spotted " + string.Join(",", Spotted(patrol).Select(x => x.Key.spottedId + "@" + x.Value.row + "," + x.Value.col)));
         Assert.NotEmpty(Spotted(enemy0));
         Assert.True(enemy0HadMoved);
         Assert.All(Spotted(patrol), s => Assert.NotEqual(new IgCoord(7, 6), s.Value));
