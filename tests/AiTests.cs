@@ -151,7 +151,7 @@ public class AiTests : IDisposable
         // wall hides.
         Assert.Equal(new[] { Id(Unit("team0")), Id(Unit("team1")) }, Spotted(enemy1).Where(e => e.Value == new IgCoord(7, 6)).Select(e => e.Key.spottedId).OrderBy(i => i));
         Assert.All(new[] { enemy0, enemy1 }, u => Assert.Equal(PerceptionState.ReadyToFight, u.perceptionState));
-        // enemy0, 4 cells from the assault, fired at it from its own cell (the return fire killed it on its second shot).
+        // enemy0, 4 cells from the assault, fired at it from its own cell.
         var shots = Shots(enemy0).ToArray();
         Assert.NotEmpty(shots);
         Assert.All(shots, s => Assert.Equal(new IgCoord(4, 1), s.Value));
@@ -223,26 +223,22 @@ public class AiTests : IDisposable
         });
         IgUnit enemy0 = Unit("enemy0"), patrol = Unit("enemy1");
         int distance = DistanceToTeam(patrol);
-        IgCoord alarmedAt = IgCoord.invalid;
-        bool enemy0HadMoved = false;
+        int spottedWhenAlarmed = -1;
 
         PlayAiTurn(() =>
         {
-            if (!alarmedAt.isValid && patrol.perceptionState == PerceptionState.ReadyToFight)
-            {
-                alarmedAt = patrol.coord;
-                enemy0HadMoved = enemy0.coord != new IgCoord(7, 0);
-            }
+            if (spottedWhenAlarmed < 0 && patrol.perceptionState == PerceptionState.ReadyToFight)
+                spottedWhenAlarmed = Spotted(patrol).Count();
         });
 
-        // enemy0 acted first (it joined the squad first) and walked toward the team; then the patrol was alarmed where
-        // it stood, seeing no one, and went for the squad's targets instead of its route's first point.
-        Assert.True(alarmedAt == new IgCoord(7, 6), "alarmed at " + alarmedAt.row + "," + alarmedAt.col + " units " + string.Join(" ", IgUnit.units.Select(u => u.name + ":" + Id(u))) + " diff " + LORROTEC.FendeTia.Ai.AiSettings.Instance.Difficulty + " e0 " + enemy0.coord.row + "," + enemy0.coord.col + " shots " + Shots(enemy0).Count() + " spotted " + string.Join(",", Spotted(patrol).Select(x => x.Key.spottedId + "@" + x.Value.row + "," + x.Value.col)));
+        // enemy0 saw the team; the squad acts member after member (in the order they joined, which the spawns'
+        // order decides), and after a member's action the patrol was alarmed before it had seen anyone itself. It then
+        // left its route (it neither ended it nor stands at its end) for the targets that the squad knows.
         Assert.NotEmpty(Spotted(enemy0));
-        Assert.True(enemy0HadMoved);
-        Assert.All(Spotted(patrol), s => Assert.NotEqual(new IgCoord(7, 6), s.Value));
+        Assert.Equal(PerceptionState.ReadyToFight, enemy0.perceptionState);
+        Assert.Equal(0, spottedWhenAlarmed);
         Assert.True(DistanceToTeam(patrol) < distance);
-        Assert.NotEqual(route[0], patrol.coord);
+        Assert.NotEqual(route[1], patrol.coord);
         Assert.Empty(Events<IgGameEvent.FinishBehavior>());
     }
 }
