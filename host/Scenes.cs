@@ -47,7 +47,9 @@ public static class GameScenes
 	public static void Register()
 	{
 		EngineLoop.Scenes[MainMenuScene] = BuildMainMenu;
+		EngineLoop.Scenes[SkirmishScene] = BuildSkirmish;
 		EngineLoop.Scenes[BattleScene] = BuildBattle;
+		EngineLoop.Scenes[TutorialScene] = BuildTutorial;
 		EngineLoop.Prefabs[IgUnit.templatePrefab] = UnitPrefab;
 	}
 
@@ -117,7 +119,7 @@ public static class GameScenes
 	// ---- the main menu scene ----
 
 	/// <summary>The main menu scene: the GUI manager, IgMainMenu_Logic with its main screen, mission and team screens
-	/// and the notification of achievements.</summary>
+	/// and the notification of achievements, the options, and the shops, chests and comics (MenuJobScreens).</summary>
 	public static void BuildMainMenu()
 	{
 		Root("RalreVoManager").AddComponent<RalreVoManager>();
@@ -137,6 +139,8 @@ public static class GameScenes
 		logic.missionsLogic = MissionsScreen(root);
 		logic.teamLogic = TeamScreen(root);
 		OptionsMenu();
+		EnergyPanel();
+		MenuJobScreens();
 		Activate();
 	}
 
@@ -320,6 +324,290 @@ public static class GameScenes
 		options.tabs = new[] { general };
 	}
 
+	// ---- the main menu's shops, chests and comics ----
+
+	/// <summary>The main menu's screens that it opens when they are in the scene: the money panel (coins and gems,
+	/// each a button to its shop), the currency exchange (the coins shop), the gems shop, the item shop with its
+	/// button, the chest storage with its button, and the comics.</summary>
+	static void MenuJobScreens()
+	{
+		MoneyGemsPanel();
+		ExchangeScreen();
+		GemsShop();
+		ItemShop();
+		ChestStorage();
+		Comics();
+	}
+
+	/// <summary>A button that a tap reaches: its input helper on its control.</summary>
+	static RalreVoInputHelper Button(GameObject parent, string name)
+	{
+		RalreVoInputHelper button = Part<RalreVoInputHelper>(parent, name);
+		button.gameObject.AddComponent<UIButton>();
+		return button;
+	}
+
+	/// <summary>A text that localizes itself: IgLocalized on its SpriteText.</summary>
+	static IgLocalized Localized(GameObject parent, string name)
+	{
+		IgLocalized text = Part<IgLocalized>(parent, name);
+		text.gameObject.AddComponent<SpriteText>();
+		return text;
+	}
+
+	static void MoneyGemsPanel()
+	{
+		IgMainMenu_Logic_MoneyGemsPanel money = Root("MoneyGemsPanel").AddComponent<IgMainMenu_Logic_MoneyGemsPanel>();
+		money.parentPanel = Part<UIPanel>(money.gameObject, "parentPanel");
+		GameObject panel = money.parentPanel.gameObject;
+		money.coins_count = Part<SpriteText>(panel, "coins_count");
+		money.gems_count = Part<SpriteText>(panel, "gems_count");
+		money.btn_coins = Button(panel, "btn_coins");
+		money.btn_gems = Button(panel, "btn_gems");
+	}
+
+	/// <summary>The arrows that tell a list can be scrolled (an animation).</summary>
+	static GameObject ScrollArrowsPrefab()
+	{
+		GameObject go = Prefab("ScrollArrows");
+		go.AddComponent<Animation>();
+		return go;
+	}
+
+	/// <summary>The currency exchange: a list of offers (gems for coins), the exchange and back buttons.</summary>
+	static void ExchangeScreen()
+	{
+		IgExchangeUI exchange = Root("ExchangeUI").AddComponent<IgExchangeUI>();
+		exchange.parentPanel = Part<UIPanel>(exchange.gameObject, "parentPanel");
+		GameObject panel = exchange.parentPanel.gameObject;
+		exchange.otherElements = new[] { Part<UIPanel>(exchange.gameObject, "otherElements") };
+		exchange.scroll = Part<UIScrollList>(panel, "scroll");
+		exchange.scroll.slider = Part<UISlider>(panel, "slider");
+		exchange.backButton = Button(panel, "backButton");
+		exchange.exchangeButton = Button(panel, "exchangeButton");
+		exchange.scrollArrowsParent_1 = Child(panel, "scrollArrows");
+		exchange.tSAPrefab = ScrollArrowsPrefab();
+
+		GameObject row = Prefab("ExchangeRow");
+		row.AddComponent<UIListItemContainer>();
+		Button(row, "button");
+		foreach (string text in new[] { "_count", "_price", "_priceFormat" })
+			Part<SpriteText>(row, text);
+		foreach (string icon in new[] { "_cg_icon", "_icon", "_price_icon" })
+			Part<IgAutoSetupIcon>(row, icon);
+		Localized(row, "_name");
+		exchange.buttonPrefab = row;
+	}
+
+	/// <summary>The gems shop (bought with real money): its list of packs, the loading and blocking panels, back.</summary>
+	static void GemsShop()
+	{
+		IgMoneyShop shop = Root("MoneyShop").AddComponent<IgMoneyShop>();
+		shop.parentPanel = Part<UIPanel>(shop.gameObject, "parentPanel");
+		GameObject panel = shop.parentPanel.gameObject;
+		shop.otherElements = new[] { Part<UIPanel>(shop.gameObject, "otherElements") };
+		shop.scroll = Part<UIScrollList>(panel, "scroll");
+		shop.scroll.slider = Part<UISlider>(panel, "slider");
+		shop.backButton = Button(panel, "backButton");
+		shop.LoadingPanel = Part<UIPanel>(shop.gameObject, "LoadingPanel");
+		shop.notClickPanel = Part<IgFullscreenPanel>(shop.gameObject, "notClickPanel");
+
+		GameObject row = Prefab("MoneyShopRow");
+		row.AddComponent<UIListItemContainer>();
+		Button(row, "button");
+		foreach (string text in new[] { "_count", "_price", "_priceFormat" })
+			Part<SpriteText>(row, text);
+		foreach (string icon in new[] { "_cg_icon", "_icon" })
+			Part<IgAutoSetupIcon>(row, icon);
+		Localized(row, "_name");
+		Child(row, "green");
+		shop.buttonPrefab = row;
+	}
+
+	/// <summary>The item shop's button (on the missions and team screens) and the shop it makes from its prefab.</summary>
+	static void ItemShop()
+	{
+		IgShopItemButton button = Root("ShopItemButton").AddComponent<IgShopItemButton>();
+		button.panel = Part<UIPanel>(button.gameObject, "panel");
+		button.button = Button(button.panel.gameObject, "button");
+		button.parentShop = Child(button.gameObject, "parentShop");
+		button.prefabShop = ItemShopPrefab();
+	}
+
+	/// <summary>The item shop: the list of items on the left, the chosen item on the right (name, icon, description),
+	/// its packs (three, or a single one) or its recipe, the notes, back, and the no-money message's prefab.</summary>
+	static GameObject ItemShopPrefab()
+	{
+		GameObject go = Prefab("ItemShop");
+		IgShopListItem shop = go.AddComponent<IgShopListItem>();
+		Parts(shop, "panelLeft", "panelBack", "panelRigth", "panelLabel", "panelDesc", "panelIconItem", "panelBuy3Bg",
+			"panelBuy3Info", "panelBuy1Bg", "panelBuy1Info", "panelRecipeBg", "panelRecipeInfo", "panelCentrePlashka",
+			"panelNoRecipe", "panelBlackBg", "parentNoMoney", "centrePlashkaPosNoRecipe", "centrePlashkaPosYesRecipe",
+			"convertAnimation");
+		shop.panelAlpha = new UIPanel[0];
+		shop.centrePlashka = shop.panelCentrePlashka.gameObject;
+		shop.scrollList = Part<UIScrollList>(shop.panelLeft.gameObject, "scrollList");
+		shop.buttonBack = Button(shop.panelBack.gameObject, "buttonBack");
+		shop.label = Part<SpriteText>(shop.panelLabel.gameObject, "label");
+		shop.desc = Part<SpriteText>(shop.panelDesc.gameObject, "desc");
+		shop.iconItem = Part<IgAutoSetupIcon>(shop.panelIconItem.gameObject, "iconItem");
+		shop.buttonThree = new IgShopListItem.ButtonThree[3];
+		for (int i = 0; i < 3; i++)
+			shop.buttonThree[i] = PackButton(shop.panelBuy3Info.gameObject, "pack" + i);
+		shop.buttonSingle = PackButton(shop.panelBuy1Info.gameObject, "pack");
+		GameObject recipe = shop.panelRecipeInfo.gameObject;
+		shop.buttonOne = Button(recipe, "buttonOne");
+		shop.priceRecipeText = Part<SpriteText>(recipe, "priceRecipeText");
+		shop.priceRecipeIcon = Part<IgAutoSetupIcon>(recipe, "priceRecipeIcon");
+		shop.kolvoItemRecipeFrom = Part<SpriteText>(recipe, "kolvoItemRecipeFrom");
+		shop.moneyRecipeTo = Part<SpriteText>(recipe, "moneyRecipeTo");
+		shop.moneyRecipeToIcon = Part<IgAutoSetupIcon>(recipe, "moneyRecipeToIcon");
+		shop.itemRecipeTo = Part<IgAutoSetupIcon>(recipe, "itemRecipeTo");
+		shop.unknowItemRecipeTo = Part<SpriteText>(recipe, "unknowItemRecipeTo");
+		shop.iconsMoneyNoRecipe = new[] { Part<IgAutoSetupIcon>(shop.panelNoRecipe.gameObject, "iconMoney") };
+		shop.blackText = Part<SpriteText>(shop.panelBlackBg.gameObject, "blackText");
+
+		// A row of the list holds three items, each on its place.
+		GameObject row = Prefab("ItemShopRow");
+		row.AddComponent<UIListItemContainer>();
+		shop.buttonPrefabs = new GameObject[3];
+		for (int i = 0; i < 3; i++)
+		{
+			Child(row, "place_" + i);
+			GameObject item = Prefab("ItemShopItem" + i);
+			Button(item, "button");
+			Button(item, "buttonDrag");
+			Part<IgAutoSetupIcon>(item, "icon");
+			Part<SpriteText>(item, "count");
+			Part<IgAutoSetupIcon>(item, "modificator");
+			Part<IgAutoSetupIcon>(item, "green");
+			shop.buttonPrefabs[i] = item;
+		}
+		shop.containerPrefab = row;
+		shop.prefabNoMoney = NoMoneyMessagePrefab();
+		// The shop changes a panel's content when its dismissal ends, also for a panel that is out already (the
+		// first show): its panels finish a dismissal when inactive too.
+		foreach (UIPanel panel in go.GetComponentsInChildren<UIPanel>(true))
+			panel.CheckActive = false;
+		return go;
+	}
+
+	/// <summary>A pack's button with its price, promo and count.</summary>
+	static IgShopListItem.ButtonThree PackButton(GameObject parent, string name)
+	{
+		RalreVoInputHelper button = Button(parent, name);
+		return new IgShopListItem.ButtonThree
+		{
+			button = button,
+			price = Part<SpriteText>(button.gameObject, "price"),
+			promo = Part<SpriteText>(button.gameObject, "promo"),
+			count = Part<SpriteText>(button.gameObject, "count"),
+		};
+	}
+
+	/// <summary>The message that the money is short (or that asks to pay gems): its text, yes and no, and the panel that
+	/// blocks what is behind it.</summary>
+	static GameObject NoMoneyMessagePrefab()
+	{
+		GameObject go = Prefab("NoMoneyMessage");
+		IgNoMoneyMessage message = go.AddComponent<IgNoMoneyMessage>();
+		message.parentPanel = Part<UIPanel>(go, "parentPanel");
+		message.blockPanel = Part<IgFullscreenPanel>(go, "blockPanel");
+		message.yesBtn = Part<UIButton>(message.parentPanel.gameObject, "yesBtn");
+		message.noBtn = Part<UIButton>(message.parentPanel.gameObject, "noBtn");
+		message.message = Localized(message.parentPanel.gameObject, "message");
+		message.COINS_tag = "MESS_NO_COINS";
+		message.GEMS_tag = "MESS_NO_GEMS";
+		message.COINS_BANK_tag = "MESS_NO_COINS_BANK";
+		message.GEMS_BANK_tag = "MESS_NO_GEMS_BANK";
+		return go;
+	}
+
+	/// <summary>The chest button (on the missions and team screens, with the count of chests) and the chest storage: a
+	/// slot button per chest the profile keeps, open and discard (each with its confirmation), the roll, the result,
+	/// the no-money panel with the way to the shop, close and stop.</summary>
+	static void ChestStorage()
+	{
+		IgChestStorageButton button = Root("ChestStorageButton").AddComponent<IgChestStorageButton>();
+		button.panel = Part<UIPanel>(button.gameObject, "panel");
+		button.button = Button(button.panel.gameObject, "button");
+		button.countText = Part<SpriteText>(button.panel.gameObject, "countText");
+
+		IgChestStorage storage = Part<IgChestStorage>(button.gameObject, "storage");
+		button.storage = storage;
+		GameObject root = storage.gameObject;
+		UIPanel basePanel = Part<UIPanel>(root, "base");
+		storage.basePanels = new[] { basePanel };
+		storage.chestStoragePanels = new[] { Part<UIPanel>(root, "storagePanel") };
+		storage.chestOpenResultPanels = new[] { Part<UIPanel>(root, "openResult") };
+		storage.chestOpenConfirmPanels = new[] { Part<UIPanel>(root, "openConfirm") };
+		storage.chestRemoveResultPanels = new[] { Part<UIPanel>(root, "removeResult") };
+		storage.chestRemoveConfirmPanels = new[] { Part<UIPanel>(root, "removeConfirm") };
+		storage.chestRandomPanels = new[] { Part<UIPanel>(root, "random") };
+		storage.noMoneyPanels = new[] { Part<UIPanel>(root, "noMoney") };
+
+		storage.chestButtonsContainer = Part<UIPanel>(basePanel.gameObject, "chestButtons");
+		storage.chestButtons = new IgChestStorage.ChestButton[IgPlayerProfile.LOOT_CAP];
+		for (int i = 0; i < storage.chestButtons.Length; i++)
+			storage.chestButtons[i] = new IgChestStorage.ChestButton { placement = Child(storage.chestButtonsContainer.gameObject, "slot" + i) };
+		GameObject chest = Prefab("ChestButton");
+		Button(chest, "button");
+		Localized(chest, "chestName");
+		Part<IgAutoSetupIcon>(chest, "chestIcon");
+		Part<IgAutoSetupIcon>(chest, "currIcon");
+		Part<SpriteText>(chest, "priseText");
+		Child(chest, "noChestObject");
+		storage.chestButtonPrefab = chest;
+
+		storage.openChestButton = Button(storage.chestStoragePanels[0].gameObject, "openChestButton");
+		storage.removeChestButton = Button(storage.chestStoragePanels[0].gameObject, "removeChestButton");
+		storage.openChestConfirmButton = Button(storage.chestOpenConfirmPanels[0].gameObject, "openChestConfirmButton");
+		storage.removeChestButtonConfirm = Button(storage.chestRemoveConfirmPanels[0].gameObject, "removeChestButtonConfirm");
+		storage.stopButton = Button(storage.chestRandomPanels[0].gameObject, "stopButton");
+		storage.toshopButton = Button(storage.noMoneyPanels[0].gameObject, "toshopButton");
+		storage.closeButton = Button(basePanel.gameObject, "closeButton");
+
+		storage.slots = Part<IgChestSlotsDialog>(storage.chestRandomPanels[0].gameObject, "slots");
+		storage.slots.icon = Part<IgAutoSetupIcon>(storage.slots.gameObject, "icon");
+		storage.soundOpenChest = root.AddComponent<AudioSource>();
+		storage.soundLoseChest = root.AddComponent<AudioSource>();
+
+		GameObject info = basePanel.gameObject;
+		storage.title = Localized(info, "title");
+		storage.description = Localized(info, "description");
+		storage.iconCenter = Part<IgAutoSetupIcon>(info, "iconCenter");
+		storage.iconCenterSmall = Part<IgAutoSetupIcon>(info, "iconCenterSmall");
+		storage.iconLeft = Part<IgAutoSetupIcon>(info, "iconLeft");
+		storage.iconRight = Part<IgAutoSetupIcon>(info, "iconRight");
+		storage.coinsTextCenter = Part<SpriteText>(info, "coinsTextCenter");
+		storage.coinsTextLeft = Part<SpriteText>(info, "coinsTextLeft");
+		storage.coinsTextRight = Part<SpriteText>(info, "coinsTextRight");
+		storage.COINS_tag = "MESS_NO_COINS";
+		storage.GEMS_tag = "MESS_NO_GEMS";
+		storage.COINS_BANK_tag = "MESS_NO_COINS_BANK";
+		storage.GEMS_BANK_tag = "MESS_NO_GEMS_BANK";
+	}
+
+	/// <summary>The comics: the panel with the caption, the prev, pause and next buttons, the area a tap or a swipe on
+	/// skips with, and the prefab of a picture (a sprite under an animation).</summary>
+	static void Comics()
+	{
+		IgComics comics = Root("Comics").AddComponent<IgComics>();
+		UIPanel panel = Part<UIPanel>(comics.gameObject, "panel");
+		Set(comics, "panel", panel);
+		Set(comics, "text", Part<SpriteText>(panel.gameObject, "text"));
+		Set(comics, "skipControl", Part<ControlBase>(panel.gameObject, "skipControl"));
+		Set(comics, "prevButton", Button(panel.gameObject, "prevButton"));
+		Set(comics, "nextButton", Button(panel.gameObject, "nextButton"));
+		RalreVoInputHelper pause = Button(panel.gameObject, "pauseButton");
+		Set(comics, "pauseButton", pause);
+		Set(comics, "pauseButtonIcon", Part<PackedSprite>(pause.gameObject, "icon"));
+		GameObject picture = Prefab("ComicsPicture");
+		picture.AddComponent<Animation>();
+		Part<SimpleSprite>(picture, "sprite");
+		Set(comics, "picturePrefab", picture);
+	}
+
 	// ---- the battle scene ----
 
 	/// <summary>The scene of the mission mex_mini_4 (MEX_Mission_mini_4), the battle scene that host/ supports.</summary>
@@ -336,6 +624,12 @@ public static class GameScenes
 	/// <summary>The battle scene: a field of BattleRows x BattleCols cells with a wall, the battle's singletons, the
 	/// game with its battle screen, the team's and the enemies' spawns and the mission's script.</summary>
 	public static void BuildBattle()
+	{
+		BuildBattle(typeof(MEX_Mission_mini_4), EnemyCells);
+	}
+
+	/// <summary>The battle scene of another mission on the same field: its script, and its enemies on these cells.</summary>
+	public static void BuildBattle(Type missionScript, IgCoord[] enemyCells)
 	{
 		Root("RalreVoManager").AddComponent<RalreVoManager>();
 
@@ -358,10 +652,10 @@ public static class GameScenes
 
 		for (int i = 0; i < TeamCells.Length; i++)
 			Spawn("team" + i, true, null, TeamCells[i], grid);
-		for (int i = 0; i < EnemyCells.Length; i++)
-			Spawn("enemy" + i, false, EnemyStats[i], EnemyCells[i], grid);
+		for (int i = 0; i < enemyCells.Length; i++)
+			Spawn("enemy" + i, false, EnemyStats[i], enemyCells[i], grid);
 
-		Root("_mission_").AddComponent<MEX_Mission_mini_4>().gameObject.AddComponent<StoreInformation>();
+		Root("_mission_").AddComponent(missionScript).gameObject.AddComponent<StoreInformation>();
 
 		// The game's object holds the input and the camera, which go with it (the camera binds to the input).
 		GameObject root = Root("Game");
@@ -387,6 +681,7 @@ public static class GameScenes
 		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
 		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
 		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
+		MissionEndParts(ui);
 		Activate();
 	}
 
@@ -408,6 +703,412 @@ public static class GameScenes
 		go.AddComponent<IgUnit>();
 		go.AddComponent<StoreInformation>();
 		return go;
+	}
+
+	// ---- the end of a mission ----
+
+	/// <summary>The scene of the mission kndr1 (KNDR_Mission_1), whose script wins the mission when the last enemy
+	/// dies: the battle field with the enemies where the team's first shots reach them.</summary>
+	public const string VictoryScene = "KNDR_Mission_1";
+	public static readonly IgCoord[] VictoryEnemyCells = { new IgCoord(4, 1), new IgCoord(4, 2) };
+
+	/// <summary>The scenes of Register and the scene of the mission that is won.</summary>
+	public static void RegisterMissionEnd()
+	{
+		Register();
+		EngineLoop.Scenes[VictoryScene] = () => BuildBattle(typeof(KNDR_Mission_1), VictoryEnemyCells);
+	}
+
+	/// <summary>What the battle screen holds for the end of a mission: the atlas of the icons, the dialog window (a
+	/// mission's script speaks at its start and end), the mission end screen (out of sight until the battle ends) and
+	/// the defeat box.</summary>
+	static void MissionEndParts(IgCombatUI ui)
+	{
+		Root("IconsManager").AddComponent<IgIconsManager>();
+
+		ui.Dialog = Part<IgDialogUI>(ui.gameObject, "Dialog");
+		Parts(ui.Dialog, "panel", "nameText", "phraseText", "portrait", "back", "skipAllPanel", "skipAllButton");
+		ui.Dialog.back.AddComponent<ControlBase>();
+		ui.Dialog.skipAllButton.gameObject.AddComponent<UIButton>();
+
+		UIPanel panel = Part<UIPanel>(ui.gameObject, "MissionEnd");
+		IgMissionEndMenu end = panel.gameObject.AddComponent<IgMissionEndMenu>();
+		ui.missionEndPanel = panel;
+		ui.missionEndMenu = end;
+		Parts(end, "backsprite", "backButtonPanel", "backButton", "packIconLeft", "packIconRight", "chestPanel", "chest0", "chest1",
+			"chest2", "newChest", "reward_place", "reward_icon", "reward_animation", "moveChestAnimation", "loseChestAnimation",
+			"victory_elements", "defeat_elements", "winshot_elements", "allLoot", "bonus", "total", "modif", "modNotDead",
+			"modNotBlood", "title", "mission_name", "loot_type_title", "shareButtonPanel", "shareButton", "slider_new", "slider_old",
+			"chalRewardIcon", "chalRewardText", "sliderPanel", "gems_count", "pointsCount", "desc");
+		end.backButton.gameObject.AddComponent<UIButton>();
+		((Component)Get(end, "shareButton")).gameObject.AddComponent<UIButton>();
+		end.parentPanels = new[] { Part<UIPanel>(end.gameObject, "frame") };
+		end.smallSizePanels = new UIPanel[0];
+		end.missionEndPanels = new[] { Part<UIPanel>(end.gameObject, "money") };
+		end.progressPanels = new[] { end.sliderPanel };
+		// A challenge's button: its button, name, points and icons, found by their names.
+		GameObject challenge = Child(end.gameObject, "challenge0");
+		Part<RalreVoInputHelper>(challenge, "button").gameObject.AddComponent<UIButton>();
+		Part<IgLocalized>(challenge, "name").gameObject.AddComponent<SpriteText>();
+		Part<SpriteText>(challenge, "_points");
+		Part<SimpleSprite>(challenge, "_progress_icon");
+		Part<SimpleSprite>(challenge, "_diff_icon");
+		end.challBtns = new[] { new IgMissionEndMenu.ChallengeBtn { obj = challenge } };
+		panel.gameObject.SetActive(false);
+
+		// The defeat box: its panel with the button that gives the battle up.
+		IgDefeatBox defeat = Part<IgDefeatBox>(ui.gameObject, "DefeatBox");
+		Parts(defeat, "panel");
+		Set(defeat, "button", Part<RalreVoInputHelper>(((Component)Get(defeat, "panel")).gameObject, "button"));
+		((Component)Get(defeat, "button")).gameObject.AddComponent<UIButton>();
+		ui.DefeatBox = defeat;
+	}
+
+	// ---- the tutorial's scene ----
+
+	/// <summary>The scene of the first tutorial mission tutor_2 (MEX_Tutorial_2), which Play starts for a new player.</summary>
+	public const string TutorialScene = "MEX_Tutorial_2";
+	public const int TutorialRows = 12;
+	public const int TutorialCols = 10;
+	/// <summary>Where Rose and Sunny stand, and the script's marks of its first steps: the cells they are sent to
+	/// (waypoint_1_a, waypoint_1_c) and the cell whose enemies they fire at (waypoint_1_b).</summary>
+	public static readonly IgCoord TutorialRoseCell = new IgCoord(1, 4);
+	public static readonly IgCoord TutorialSunnyCell = new IgCoord(1, 6);
+	public static readonly IgCoord TutorialWaypoint1A = new IgCoord(3, 4);
+	public static readonly IgCoord TutorialWaypoint1B = new IgCoord(5, 4);
+	public static readonly IgCoord TutorialWaypoint1C = new IgCoord(3, 6);
+	/// <summary>The four enemies of the first fight come through the door (row 8) to these cells, the first
+	/// shotgun onto waypoint_1_b.</summary>
+	public static readonly IgCoord[] TutorialFirstEnemyCells = { new IgCoord(6, 2), new IgCoord(6, 6), new IgCoord(5, 4), new IgCoord(5, 6) };
+
+	/// <summary>The tutorial's scene: a field of TutorialRows x TutorialCols cells, the battle's singletons, the game
+	/// with a battle screen that has the dialog window and the action bar, and MEX_Tutorial_2 with the spawns, marks,
+	/// door and zone its inspector names. Rose and Sunny and the enemies are the script's to spawn (no spawn is auto).</summary>
+	public static void BuildTutorial()
+	{
+		Root("RalreVoManager").AddComponent<RalreVoManager>();
+		IgGrid grid = Root("Grid").AddComponent<IgGrid>();
+		grid.gameObject.AddComponent<StoreInformation>();
+		var cells = new List<IgGrid.Cell>();
+		for (int row = 0; row < TutorialRows; row++)
+			for (int col = 0; col < TutorialCols; col++)
+				cells.Add(new IgGrid.Cell { coord = new IgCoord(row, col) });
+		grid.cells = cells.ToArray();
+		grid.fences = new IgGrid.Fence[0];
+		Root("Combat").AddComponent<IgCombat>().gameObject.AddComponent<StoreInformation>();
+		Root("Ai").AddComponent<IgAi>();
+		Root("SceneUI").AddComponent<IgSceneUI>();
+
+		MEX_Tutorial_2 script = Root("_mission_").AddComponent<MEX_Tutorial_2>();
+		script.gameObject.AddComponent<StoreInformation>();
+		Set(script, "spawn_rose", TutorialSpawn("spawn_rose", true, "CHA_Scout_1", TutorialRoseCell, grid));
+		Set(script, "spawn_sunny", TutorialSpawn("spawn_sunny", true, "CHA_Machinegun_1", TutorialSunnyCell, grid));
+		Set(script, "waypoint_1_a", TutorialWaypoint("waypoint_1_a", TutorialWaypoint1A, grid));
+		Set(script, "waypoint_1_b", Mark("waypoint_1_b", TutorialWaypoint1B, grid));
+		Set(script, "waypoint_1_c", TutorialWaypoint("waypoint_1_c", TutorialWaypoint1C, grid));
+		Set(script, "campoint_1", Mark("campoint_1", new IgCoord(7, 4), grid));
+		Set(script, "campoint_2", Mark("campoint_2", new IgCoord(5, 5), grid));
+		// The first fight: two assaults and two shotguns spawn behind the door and walk to their cells.
+		string[] first = { "a_assault_1", "a_assault_2", "a_shotgun_1", "a_shotgun_2" };
+		string[] firstStats = { "ENM_Desperado", "ENM_Desperado", "ENM_BanditFat", "ENM_BanditFat" };
+		for (int i = 0; i < first.Length; i++)
+		{
+			Set(script, "spawn_" + first[i], TutorialSpawn("spawn_" + first[i], false, firstStats[i], new IgCoord(10, 3 + i), grid));
+			Set(script, "waypoint_" + first[i], Mark("waypoint_" + first[i], TutorialFirstEnemyCells[i], grid));
+		}
+		GameObject door = Root("stage2Door");
+		door.transform.position = grid.CalcCellCenter(new IgCoord(8, 4));
+		Set(script, "stage2Door", door.AddComponent<IgDoor>());
+		// The second fight (four more through the door) and the third (three from the far side).
+		var spawnsB = new List<IgSpawn>();
+		var waypointsB = new List<Transform>();
+		var movepointsB = new List<Transform>();
+		for (int i = 0; i < 4; i++)
+		{
+			spawnsB.Add(TutorialSpawn("spawnB" + i, false, "ENM_BanditHood", new IgCoord(10, 3 + i), grid));
+			waypointsB.Add(Mark("waypointB" + i, new IgCoord(7, 3 + i), grid));
+			movepointsB.Add(Mark("movepointB" + i, new IgCoord(6, 3 + i), grid));
+		}
+		Set(script, "spawnsB", spawnsB.ToArray());
+		Set(script, "waypointsB", waypointsB.ToArray());
+		Set(script, "movepointsB", movepointsB.ToArray());
+		var spawnsC = new List<IgSpawn>();
+		var waypointsC = new List<Transform>();
+		for (int i = 0; i < 3; i++)
+		{
+			spawnsC.Add(TutorialSpawn("spawnC" + i, false, "ENM_BanditFat", new IgCoord(11, 3 + i), grid));
+			waypointsC.Add(Mark("waypointC" + i, new IgCoord(9, 3 + i), grid));
+		}
+		Set(script, "spawnsC", spawnsC.ToArray());
+		Set(script, "waypointsC", waypointsC.ToArray());
+		Set(script, "waypoint3a", Mark("waypoint3a", new IgCoord(4, 3), grid));
+		Set(script, "waypoint3b", Mark("waypoint3b", new IgCoord(4, 5), grid));
+		Set(script, "waypoint3c", Mark("waypoint3c", new IgCoord(9, 4), grid));
+		Set(script, "waypoint3f", TutorialWaypoint("waypoint3f", new IgCoord(6, 3), grid));
+		Set(script, "waypoint3g", TutorialWaypoint("waypoint3g", new IgCoord(6, 5), grid));
+		// The zone the squad reaches at the end: the row of 3f and 3g.
+		GameObject zone = Root("zone2");
+		zone.transform.position = grid.CalcCellCenter(new IgCoord(6, 0));
+		IgZone zone2 = zone.AddComponent<IgZone>();
+		Set(zone2, "cellsOffset", Enumerable.Range(0, TutorialCols).Select(col => new IgCoord(0, col).id).ToArray());
+		Set(script, "zone2", zone2);
+		Set(script, "alarm", script.gameObject.AddComponent<AudioSource>());
+
+		GameObject root = Root("Game");
+		root.AddComponent<IgInput>();
+		root.AddComponent<IgGame>();
+		root.AddComponent<StoreInformation>();
+		GameObject cam = Child(root, "Camera");
+		cam.AddComponent<Camera>();
+		IgCamera camera = cam.AddComponent<IgCamera>();
+		camera.common = new IgCamera.CommonParams();
+		camera.motion = new IgCamera.MotionParams();
+		camera.focus = new IgCamera.FocusParams();
+		camera.userControl = new IgCamera.UserControlParams();
+		camera.SetBounds(new IgConvexPolygon { points = new[] { Vector2.zero, new Vector2(TutorialCols, 0), new Vector2(TutorialCols, TutorialRows), new Vector2(0, TutorialRows) } });
+		camera.SetHeightMap(new IgHeightMap());
+		cam.AddComponent<IgCameraOutline>();
+		TutorialCombatUI(root);
+		Activate();
+	}
+
+	/// <summary>The battle screen of the tutorial: the parts of the battle scene's screen, the places of the tutorial's
+	/// pointers, the dialog window (a tap on its panel takes the phrase away) and the action bar with its unit and
+	/// skill buttons (the script points at them).</summary>
+	static void TutorialCombatUI(GameObject root)
+	{
+		IgCombatUI ui = Part<IgCombatUI>(root, "CombatUI");
+		Parts(ui, "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel",
+			"Dialog", "TutorialLeft", "TutorialRight");
+		Parts(ui.Notification, "panel", "title", "description", "icon");
+		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
+		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
+		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
+		Parts(ui.Dialog, "panel", "nameText", "phraseText", "portrait", "back", "skipAllPanel", "skipAllButton");
+		ui.Dialog.back.AddComponent<ControlBase>();
+		ui.Dialog.skipAllButton.gameObject.AddComponent<UIButton>();
+		IgUnitActionsUI actions = ui.UnitActions;
+		Parts(actions, "panel", "allyButton", "enemyButton");
+		actions.leftSkillButtons = new IgUnitActionButton[2];
+		actions.rightSkillButtons = new IgUnitActionButton[4];
+		foreach (IgUnitActionButton b in new[] { actions.allyButton, actions.enemyButton })
+			ActionButton(b);
+		for (int i = 0; i < actions.leftSkillButtons.Length; i++)
+			actions.leftSkillButtons[i] = ActionButton(Part<IgUnitActionButton>(actions.gameObject, "left" + i));
+		for (int i = 0; i < actions.rightSkillButtons.Length; i++)
+			actions.rightSkillButtons[i] = ActionButton(Part<IgUnitActionButton>(actions.gameObject, "right" + i));
+	}
+
+	/// <summary>A button of the action bar: the button control, its icon and the count of action points on it.</summary>
+	static IgUnitActionButton ActionButton(IgUnitActionButton button)
+	{
+		button.gameObject.AddComponent<UIButton>();
+		Parts(button, "icon", "ap", "apBack");
+		return button;
+	}
+
+	/// <summary>A spawn that the script spawns from (not spawned by the combat on its own).</summary>
+	static IgSpawn TutorialSpawn(string name, bool player, string statId, IgCoord cell, IgGrid grid)
+	{
+		IgSpawn spawn = Root(name).AddComponent<IgSpawn>();
+		spawn.player = player;
+		spawn.auto = false;
+		spawn.statId = statId;
+		spawn.transform.position = grid.CalcCellCenter(cell);
+		spawn.transform.eulerAngles = new Vector3(0f, player ? 0f : 180f, 0f);
+		return spawn;
+	}
+
+	/// <summary>A point of the scene on a cell's centre.</summary>
+	static Transform Mark(string name, IgCoord cell, IgGrid grid)
+	{
+		GameObject go = Root(name);
+		go.transform.position = grid.CalcCellCenter(cell);
+		return go.transform;
+	}
+
+	/// <summary>A waypoint on a cell, inactive until the script activates it.</summary>
+	static IgWaypoint TutorialWaypoint(string name, IgCoord cell, IgGrid grid)
+	{
+		IgWaypoint waypoint = Mark(name, cell, grid).gameObject.AddComponent<IgWaypoint>();
+		Set(waypoint, "_active", false);
+		Set(waypoint, "marker", Child(waypoint.gameObject, "marker"));
+		return waypoint;
+	}
+
+	// ---- the main menu's energy panel ----
+
+	/// <summary>The energy panel of the main menu (shown with the missions and team screens): its cars, the countdown,
+	/// the button that opens the energy list, and the list (refill for gems or a gasoline can) made from its prefab.</summary>
+	static void EnergyPanel()
+	{
+		IgEnergyPanel panel = Root("EnergyPanel").AddComponent<IgEnergyPanel>();
+		Parts(panel, "panel", "car_placement_start", "car_placement_end", "timer", "button", "list_placement");
+		((Component)Get(panel, "button")).gameObject.AddComponent<UIButton>();
+		Set(panel, "car_prefab", EnergyCarPrefab());
+
+		GameObject list = Prefab("EnergyList");
+		IgEnergyList energyList = list.AddComponent<IgEnergyList>();
+		Parts(energyList, "backButton", "money_panel", "money_off_panel", "coins_panel", "coins_button", "gems_button", "coins_count",
+			"gems_count", "coins_only_count", "updatePanel", "desc", "price_icon", "price_count", "energy_buy_button",
+			"energy_buy_button_text", "timer", "cars_panel", "car_placement_start", "car_placement_end", "sound_car",
+			"sound_gasoline", "gasoline_count", "gasoline_button", "gasoline_sprite", "gasoline_empty_sprite");
+		foreach (string button in new[] { "backButton", "coins_button", "gems_button", "energy_buy_button", "gasoline_button" })
+			((Component)Get(energyList, button)).gameObject.AddComponent<UIButton>();
+		Set(energyList, "general_panels", new[] { Part<UIPanel>(list, "frame") });
+		Set(energyList, "back_panels", new UIPanel[0]);
+		Set(energyList, "car_prefab", EnergyCarPrefab());
+		Set(panel, "list_prefab", list);
+	}
+
+	/// <summary>A car of the energy row: the icon one level below the root, which the row places.</summary>
+	static GameObject EnergyCarPrefab()
+	{
+		GameObject go = Prefab("EnergyCar");
+		Part<IgAutoSetupIcon>(go, "icon");
+		return go;
+	}
+
+	// ---- the skirmish scene ----
+
+	/// <summary>The scene of the skirmish mex_skirmish_1 (MEX_Skirmish_1), whose MEX_Skirmish_1 runs IgSkirmishScript.</summary>
+	public const string SkirmishScene = "MEX_Skirmish_1";
+	/// <summary>The waves of the skirmish (the script's wave count).</summary>
+	public const int SkirmishWaves = 2;
+	/// <summary>Wave 1's spawn: one ENM_BanditFat on the enemies' first turn of the wave and one on their second.</summary>
+	public static readonly IgCoord SkirmishWave1Cell = new IgCoord(5, 2);
+	public static readonly IgCoord[] SkirmishWave1Points = { new IgCoord(4, 1), new IgCoord(4, 3) };
+	/// <summary>Wave 2's spawn: two ENM_BanditHood on the enemies' first turn of the wave.</summary>
+	public static readonly IgCoord SkirmishWave2Cell = new IgCoord(5, 5);
+	public static readonly IgCoord[] SkirmishWave2Points = { new IgCoord(4, 4), new IgCoord(4, 6) };
+
+	/// <summary>The skirmish's scene: an open field of BattleRows x BattleCols cells, the battle's singletons, the team's
+	/// spawns, the mission's object (MEX_Skirmish_1 with IgSkirmishScript in ROUND mode) and a skirmish spawn for each
+	/// wave (IgSkirmishSpawn with its IgAutoSpawn), and the game with its battle screen and the wave counter.</summary>
+	public static void BuildSkirmish()
+	{
+		Root("RalreVoManager").AddComponent<RalreVoManager>();
+		IgGrid grid = Root("Grid").AddComponent<IgGrid>();
+		grid.gameObject.AddComponent<StoreInformation>();
+		var cells = new List<IgGrid.Cell>();
+		for (int row = 0; row < BattleRows; row++)
+			for (int col = 0; col < BattleCols; col++)
+				cells.Add(new IgGrid.Cell { coord = new IgCoord(row, col) });
+		grid.cells = cells.ToArray();
+		grid.fences = new IgGrid.Fence[0];
+		Root("Combat").AddComponent<IgCombat>().gameObject.AddComponent<StoreInformation>();
+		Root("Ai").AddComponent<IgAi>();
+		Root("SceneUI").AddComponent<IgSceneUI>();
+		for (int i = 0; i < TeamCells.Length; i++)
+			Spawn("team" + i, true, null, TeamCells[i], grid);
+
+		GameObject mission = Root("_mission_");
+		mission.AddComponent<MEX_Skirmish_1>();
+		Set(mission.GetComponent<IgSkirmishScript>(), "waveCount", SkirmishWaves);
+		SkirmishSpawn("wave1", "1", SkirmishWave1Cell, SkirmishWave1Points, grid,
+			new[] { SkirmishUnits("ENM_BanditFat", 1, 1), SkirmishUnits("ENM_BanditFat", 2, 1) });
+		SkirmishSpawn("wave2", "2", SkirmishWave2Cell, SkirmishWave2Points, grid,
+			new[] { SkirmishUnits("ENM_BanditHood", 1, 2) });
+
+		GameObject root = Root("Game");
+		root.AddComponent<IgInput>();
+		root.AddComponent<IgGame>();
+		root.AddComponent<StoreInformation>();
+		GameObject cam = Child(root, "Camera");
+		cam.AddComponent<Camera>();
+		IgCamera camera = cam.AddComponent<IgCamera>();
+		camera.common = new IgCamera.CommonParams();
+		camera.motion = new IgCamera.MotionParams();
+		camera.focus = new IgCamera.FocusParams();
+		camera.userControl = new IgCamera.UserControlParams();
+		camera.SetBounds(new IgConvexPolygon { points = new[] { Vector2.zero, new Vector2(BattleCols, 0), new Vector2(BattleCols, BattleRows), new Vector2(0, BattleRows) } });
+		camera.SetHeightMap(new IgHeightMap());
+		cam.AddComponent<IgCameraOutline>();
+		IgCombatUI ui = Part<IgCombatUI>(root, "CombatUI");
+		Parts(ui, "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel");
+		Parts(ui.Notification, "panel", "title", "description", "icon");
+		Parts(ui.UnitActions, "panel");
+		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
+		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
+		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
+		// The counter that shows the wave.
+		Parts(ui.CounterPanel, "panel", "text");
+		Activate();
+	}
+
+	/// <summary>A skirmish spawn of the waves given ("1", "2-4"): the enemies come out on its cell and walk to its points.</summary>
+	static void SkirmishSpawn(string name, string waves, IgCoord cell, IgCoord[] points, IgGrid grid, IgAutoSpawn.AutoSpawnParameters[] units)
+	{
+		GameObject go = Root(name);
+		go.transform.position = grid.CalcCellCenter(cell);
+		go.transform.eulerAngles = new Vector3(0f, 180f, 0f);
+		IgSkirmishSpawn spawn = go.AddComponent<IgSkirmishSpawn>();
+		Set(spawn, "waves", waves);
+		IgAutoSpawn auto = go.GetComponent<IgAutoSpawn>();
+		auto.spawns = units;
+		Set(auto, "_points", points.Select(c => grid.CalcCellCenter(c)).ToArray());
+	}
+
+	/// <summary>count units of statId, due on the wave's turn delay.</summary>
+	static IgAutoSpawn.AutoSpawnParameters SkirmishUnits(string statId, int delay, int count)
+	{
+		var units = new IgAutoSpawn.AutoSpawnParameters { spawnDelay = delay, spawnCount = count };
+		units.spawnParameters._statId = statId;
+		return units;
+	}
+
+	// ---- the items panel of the battle screen ----
+
+	/// <summary>The items panel of a battle screen (IgItemGamePlay, the bar of the profile's items at the bottom): the
+	/// panels that slide, the scroll list with an item button per item of the profile (the item's prefab: its button,
+	/// icon, green back, count and its back, the effect panel and the place of its rank badge), the arrows and the ears
+	/// that open it, and the item shop it opens for an item the profile has none of (the shop of the main menu's
+	/// ItemShopPrefab, a copy under parentShop). Builds under the battle screen whether it is active or not.</summary>
+	public static IgItemGamePlay ItemsPanel(IgCombatUI ui)
+	{
+		IgItemGamePlay items = Part<IgItemGamePlay>(ui.gameObject, "ItemsPanel");
+		Parts(items, "panelElements", "arrowsPanel", "panelScroll", "parentShop");
+		items.scroll = Part<UIScrollList>(items.panelScroll.gameObject, "scroll");
+		items.buttonLeft = Button(items.arrowsPanel.gameObject, "buttonLeft");
+		items.buttonRigth = Button(items.arrowsPanel.gameObject, "buttonRigth");
+		items.leftOpenBigButton = Button(items.panelElements.gameObject, "leftOpenBigButton");
+		items.leftOpenSmallButton = Button(items.panelElements.gameObject, "leftOpenSmallButton");
+		items.rightOpenBigButton = Button(items.panelElements.gameObject, "rightOpenBigButton");
+		items.rightOpenSmallButton = Button(items.panelElements.gameObject, "rightOpenSmallButton");
+		GameObject shop = (GameObject)UnityEngine.Object.Instantiate(ItemShopPrefab());
+		shop.transform.parent = items.parentShop.transform;
+
+		GameObject item = Prefab("ItemsPanelItem");
+		item.AddComponent<UIListItemContainer>();
+		Button(item, "button");
+		Part<UIPanel>(item, "effect");
+		Part<IgAutoSetupIcon>(item, "icon");
+		Part<IgAutoSetupIcon>(item, "green");
+		Part<PackedSprite>(item, "count_bg");
+		Part<SpriteText>(item, "count");
+		Child(item, "rank_placement");
+		items.prefabItem = item;
+		GameObject rank = Prefab("ItemsPanelRank");
+		rank.AddComponent<IgUnitRankPrefab>().rankText = Part<SpriteText>(rank, "rankText");
+		items.prefabRank = rank;
+
+		ui.ItemsPanel = items;
+		return items;
+	}
+
+	// ---- thrown weapons ----
+
+	/// <summary>The prefab of a skill's grenade, which the damage task throws ("Prefabs/Weapons/" and the skill's id): a
+	/// blank object with the game's IgGrenade, without explosion art. Without it the hit lands at once.</summary>
+	public static void RegisterGrenade(string skillId)
+	{
+		EngineLoop.Prefabs["Prefabs/Weapons/" + skillId] = () =>
+		{
+			GameObject go = Prefab("Grenade_" + skillId);
+			go.AddComponent<MeshRenderer>();
+			go.AddComponent<IgGrenade>();
+			return go;
+		};
 	}
 
 	// ---- making objects ----

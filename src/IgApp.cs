@@ -317,15 +317,13 @@ public partial class IgApp
 				// null Target, so they are dropped too.
 				if (entry.action != null && entry.action.Target != null) {
 					if (gameTime >= entry.nextTime) {
-						// The argument is the time since the previous scheduled run: with period 2
-						// and a run due at 10 but made at 10.5, it receives 2.5.
+						// The argument is the time since the previous run: with period 2 and a run
+						// due at 10 but made at 10.5, it receives 2.5, and the next is due at 12.5.
 						Action(entry.action, entry.period + (gameTime - entry.nextTime));
 
-						// Skips every run that was missed, so a long frame gives one call, not
-						// several catch-up calls.
-						while (gameTime >= entry.nextTime) {
-							entry.nextTime += entry.period;
-						}
+						// The next run is due a period after this one, so a long frame gives one
+						// call, not several catch-up calls, and no lateness is handed on twice.
+						entry.nextTime = gameTime + entry.period;
 					}
 
 					IgMath.UpdateMin(ref updateTime, entry.nextTime);

@@ -61,7 +61,8 @@ public class IgNextTurnButton : MonoBehaviour
 
 	void ShowConfirmation()
 	{
-		if (disabled || confirmationShown)
+		// While a tutorial holds the turn, a press that would end it opens nothing (a script's own action still does).
+		if (disabled || confirmationShown || (balloonAction == null && IgTutorialHacks.blockNextTurn))
 			return;
 
 		confirmationShown = true;

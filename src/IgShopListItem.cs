@@ -1046,6 +1046,7 @@ public class IgShopListItem : IgDragableScrollList<IgShopListItem.ItemScroll>
 		// dismissed, and returns to this screen afterward.
 		if (IgMainMenu_Logic.isInstantiated) {
 			IgMoneyShop.i.onClose = IgMainMenu_Logic.i.BackFromMoneyShop;
+			IgExchangeUI.i.onClose = IgMainMenu_Logic.i.BackFromMoneyShop;
 			IgMainMenu_Logic.i.backToState = IgMainMenu_Logic.SCREEN.ITEMS_SHOP;
 			if (IgChestStorageButton.isInstantiated) {
 				IgChestStorageButton.i.Hide();

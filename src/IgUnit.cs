@@ -1868,7 +1868,9 @@ public partial class IgUnit : MonoBehaviour
 		IgCoord[] cells = targetCells != null ? Array.FindAll(targetCells, x => x.isValid) : new IgCoord[0];
 		if (cells.Length == 0 && targetUnit != null)
 			cells = new IgCoord[] { targetUnit.coord };
-		IgCoord ownerPos = owner != null ? owner.coord : IgCoord.invalid;
+		// A drop object's trigger hits on the object's cell wherever its owner stands: no range from the owner.
+		bool dropTrigger = skill.parent != null && skill.parent.dropObject != null && skill.parent.dropObject.onEnter == skill;
+		IgCoord ownerPos = owner != null && !dropTrigger ? owner.coord : IgCoord.invalid;
 
 		IgUnit[] killed = new IgUnit[0];
 
@@ -2052,8 +2054,15 @@ public partial class IgUnit : MonoBehaviour
 			deathVisualTime = now;
 		}
 
+		// A death that is played is told to the game once played: the mission scripts see their victim no longer
+		// visually alive (IgMissionScript.IsLastEnemyDied).
 		if (IgSingletonMonoBehaviour<IgGame>.isInstantiated && UnitInGame)
-			game.OnUnitDie(this, skill, reason);
+		{
+			if (visualAlive)
+				onDeathShown = () => game.OnUnitDie(this, skill, reason);
+			else
+				game.OnUnitDie(this, skill, reason);
+		}
 
 		if (IgSingletonMonoBehaviour<IgCombat>.isInstantiated)
 		{
@@ -2311,6 +2320,8 @@ public partial class IgUnit : MonoBehaviour
 
 	[DoNotSerialize]
 	private bool dieStarted;
+	[DoNotSerialize]
+	private Action onDeathShown;
 
 	private void FinishDeathVisual()
 	{
@@ -2318,6 +2329,10 @@ public partial class IgUnit : MonoBehaviour
 		deathVisualTime = -1f;
 		dieStarted = false;
 		Modified();
+		Action told = onDeathShown;
+		onDeathShown = null;
+		if (told != null)
+			told();
 	}
 
 	/// <summary>
