@@ -677,7 +677,7 @@ public static class GameScenes
 		IgCombatUI ui = Part<IgCombatUI>(root, "CombatUI");
 		Parts(ui, "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel");
 		Parts(ui.Notification, "panel", "title", "description", "icon");
-		Parts(ui.UnitActions, "panel");
+		ActionBar(ui.UnitActions);
 		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
 		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
 		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
@@ -887,7 +887,12 @@ public static class GameScenes
 		Parts(ui.Dialog, "panel", "nameText", "phraseText", "portrait", "back", "skipAllPanel", "skipAllButton");
 		ui.Dialog.back.AddComponent<ControlBase>();
 		ui.Dialog.skipAllButton.gameObject.AddComponent<UIButton>();
-		IgUnitActionsUI actions = ui.UnitActions;
+		ActionBar(ui.UnitActions);
+	}
+
+	/// <summary>The action bar: its panel, the unit buttons and the skill buttons.</summary>
+	static void ActionBar(IgUnitActionsUI actions)
+	{
 		Parts(actions, "panel", "allyButton", "enemyButton");
 		actions.leftSkillButtons = new IgUnitActionButton[2];
 		actions.rightSkillButtons = new IgUnitActionButton[4];

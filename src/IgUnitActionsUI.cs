@@ -22,6 +22,99 @@ public class IgUnitActionsUI : MonoBehaviour
 	bool panelIn = true;
 
 	/// <summary>
+	/// The buttons' gestures (IgUnitActionButton.SetupActions): a skill button uses its skill with a
+	/// tap and shows the skill's info while held; a unit button brings its unit into view with a tap
+	/// and opens the unit's info screen with a double tap.
+	/// </summary>
+	void Start()
+	{
+		for (int i = 0; i < leftSkillButtons.Length; ++i)
+			SetupSkillButton(leftSkillButtons[i], true, i);
+		for (int i = 0; i < rightSkillButtons.Length; ++i)
+			SetupSkillButton(rightSkillButtons[i], false, i);
+
+		if (allyButton != null)
+			allyButton.SetupActions(() => OnUnitTap(true), () => OnUnitDoubleTap(true));
+		if (enemyButton != null)
+			enemyButton.SetupActions(() => OnUnitTap(false), () => OnUnitDoubleTap(false));
+	}
+
+	void SetupSkillButton(IgUnitActionButton button, bool left, int index)
+	{
+		if (button != null)
+			button.SetupActions(() => UseSkill(left ? GetLeftButtonSkill(index) : GetRightButtonSkill(index)),
+				show => ShowSkillInfo(button, left ? GetLeftButtonSkill(index) : GetRightButtonSkill(index), show));
+	}
+
+	/// <summary>
+	/// Uses the skill on the current target (the targeted enemy, else the selected cell). A skill
+	/// that can't be used says why over its owner; one that the tutorial blocks tells the tutorial.
+	/// </summary>
+	static void UseSkill(IgSkill skill)
+	{
+		if (skill == null || IsActionsBlocked())
+			return;
+
+		IgCombat combat = IgSingletonMonoBehaviour<IgCombat>.i;
+		if (combat.TryUseSkill(skill, combat.targetEnemy, combat.targetCell))
+			return;
+
+		IgCombat.CantUseSkill reason = combat.CanUseSkill(skill, combat.targetEnemy, combat.targetCell);
+		if ((reason & IgCombat.CantUseSkill.Blocked) != 0)
+			TryBlocked();
+		else
+			IgSingletonMonoBehaviour<IgCombatUI>.i.ShowUnitBalloon(skill.owner, IgCombatUI.CantUseSkillTooltip(reason, skill));
+	}
+
+	static void ShowSkillInfo(IgUnitActionButton button, IgSkill skill, bool show)
+	{
+		if (!IgSingletonMonoBehaviour<IgUnitInfoLong>.isInstantiated || !IgGuideDialog.IsSkillInfoAvailable())
+			return;
+
+		if (!show)
+			IgSingletonMonoBehaviour<IgUnitInfoLong>.i.StandartHide();
+		else if (skill != null)
+			IgSingletonMonoBehaviour<IgUnitInfoLong>.i.StandartShow(button.transform.position, skill, true);
+	}
+
+	static IgUnit ButtonUnit(bool ally)
+	{
+		if (!IgSingletonMonoBehaviour<IgCombat>.isInstantiated)
+			return null;
+		return ally ? IgSingletonMonoBehaviour<IgCombat>.i.activeAlly : IgSingletonMonoBehaviour<IgCombat>.i.targetEnemy;
+	}
+
+	static void OnUnitTap(bool ally)
+	{
+		IgUnit unit = ButtonUnit(ally);
+		if (unit == null || IsActionsBlocked())
+			return;
+
+		if (ally ? IgTutorialHacks.blockAllyUnitTapButton : IgTutorialHacks.blockEnemyUnitTapButton)
+			TryBlocked();
+		else
+			IgSingletonMonoBehaviour<IgCombatUI>.i.FocusOnUnit(unit, true);
+	}
+
+	static void OnUnitDoubleTap(bool ally)
+	{
+		IgUnit unit = ButtonUnit(ally);
+		if (unit == null || !IgSingletonMonoBehaviour<IgUnitInfoScene>.isInstantiated || !IgSingletonMonoBehaviour<IgGame>.i.CanShowUnitInfo())
+			return;
+
+		if (ally ? IgTutorialHacks.blockAllyUnitDoubleTapButton : IgTutorialHacks.blockEnemyUnitDoubleTapButton)
+			TryBlocked();
+		else
+			IgSingletonMonoBehaviour<IgUnitInfoScene>.i.ShowInfo(unit);
+	}
+
+	static void TryBlocked()
+	{
+		if (IgTutorialHacks.OnTryBlocked != null)
+			IgTutorialHacks.OnTryBlocked();
+	}
+
+	/// <summary>
 	/// Actions wait while the battle is busy: out of combat, paused, on the side of the AI, or while
 	/// units, the camera or the combat still work.
 	/// </summary>
