@@ -125,11 +125,15 @@ public class BattleTests : IDisposable
         IgUnit assault = Unit("team0");
         IgUnit bandit = Unit("enemy0");   // 4 cells north: in w_assault's range 5, and the assault in w_bandit's range 4
 
-        // The player selects the assault and the bandit, and fires the primary weapon at the target.
+        // The player selects the assault and the bandit, and taps the primary weapon's button on the action bar
+        // (pressed and let go on it): the weapon fires at the target.
         IgCombatUI.i.SelectUnit(assault);
         IgCombatUI.i.SelectEnemy(bandit);
         Assert.Same(bandit, combat.targetEnemy);
-        Assert.True(combat.TryUseSkill(assault.parms.primary, combat.targetEnemy));
+        Assert.Same(assault.parms.primary, IgCombatUI.i.UnitActions.GetRightButtonSkill(0));
+        UIButton fire = IgCombatUI.i.UnitActions.rightSkillButtons[0].GetComponent<UIButton>();
+        fire.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, pressObject = fire, targetObj = fire });
+        Tap(fire);
         RunUntil(() => game.IsIdle());
 
         Assert.Equal(10 - 3, assault.ap);
