@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using LORROTEC.FendeTia.Ai.Units;
@@ -16,56 +15,16 @@ using Xunit;
 /// 10 cells (AiSettings) and hears 5; w_bandit reaches 4 cells and costs 3 of the bandit's 8 AP, a step costs 1.
 /// A test may change the scene as its inspector would (spawns' cells, behaviours, squads, routes) before it starts.
 /// </summary>
-public class AiTests : IDisposable
+public class AiTests : GameDriver
 {
-    readonly string dir;
-    readonly List<string> exceptions = new List<string>();
     /// <summary>The game events of the last AI turn, with the cell of the unit that fired (a shot) or spotted.</summary>
     readonly List<KeyValuePair<IgGameEvent, IgCoord>> events = new List<KeyValuePair<IgGameEvent, IgCoord>>();
-
-    public AiTests()
-    {
-        dir = DataWorld.Fresh();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text); };
-    }
-
-    public void Dispose()
-    {
-        DataWorld.Restart();
-        try { Directory.Delete(dir, true); } catch (IOException) { }
-    }
-
-    static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
-    static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
-
-    static void RunUntil(Func<bool> done, int maxFrames = 1000, Action eachFrame = null)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-        {
-            EngineLoop.Frame();
-            if (eachFrame != null)
-                eachFrame();
-        }
-        Assert.True(done(), "not reached within " + maxFrames + " frames");
-    }
 
     /// <summary>From the start through the menus into the battle at EASY, until the player's first turn has begun;
     /// setUpScene changes the battle scene once it is built, before the battle starts.</summary>
     void StartBattle(Action setUpScene = null)
     {
-        GameScenes.Register();
-        if (setUpScene != null)
-            EngineLoop.Scenes[GameScenes.BattleScene] = () => { GameScenes.BuildBattle(); setUpScene(); };
-        GameScenes.BuildStart();
-        RunUntil(() => GameScenes.MainMenuShown);
-        IgSingletonClassic<IgPlayerProfile>.i.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator("mex_mini_4") };
-        IgMissionLoader.Parameters.SetupTeam();
-        IgMissionLoader.LoadMissionWithDefaultParameters();
-        IgLoadingUI loading = IgSingletonMonoBehaviour<IgLoadingUI>.i;
-        RunUntil(() => Application.loadedLevelName == GameScenes.BattleScene && loading.difficulty.gameObject.activeSelf);
-        loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY].OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP });
-        RunUntil(() => game.gameState == IgGameState.COMBAT && !loading.isActive && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
+        GameDriver.StartBattle(setUpScene);
         Assert.Equal(IgUnit.Side.Team1, combat.side);
         IgGameEvent.AddHandler(e =>
         {
@@ -80,10 +39,8 @@ public class AiTests : IDisposable
     /// rest. eachFrame runs after every frame meanwhile.</summary>
     void PlayAiTurn(Action eachFrame = null)
     {
-        int turn = combat.turn;
         events.Clear();
-        game.OnNextTurn();
-        RunUntil(() => combat.side == IgUnit.Side.Team1 && combat.turn == turn + 1 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(), 3000, eachFrame);
+        PlayEnemyTurn(eachFrame);
         Assert.Equal(new[] { IgUnit.Side.Team2, IgUnit.Side.Team1 }, Events<IgGameEvent.StartTurn>().Select(e => e.Key.side));
         Assert.Empty(exceptions);
     }
@@ -110,11 +67,8 @@ public class AiTests : IDisposable
         var known = IgSingletonMonoBehaviour<IgAi>.i.GetUnitByIgUnit(unit);
         return known != null ? known.Id : -1;
     }
-    static IgUnit Unit(string name) { return Array.Find(IgUnit.units, u => u.name == name); }
     static IgUnit[] Team { get { return IgUnit.FindAliveUnits(IgUnit.Side.Team1); } }
     static int DistanceToTeam(IgUnit unit) { return Team.Min(t => t.coord.ManhattanDistance(unit.coord)); }
-    static Vector3 Center(int row, int col) { return IgGrid.i.CalcCellCenter(new IgCoord(row, col)); }
-    static IgSpawn Spawn(string name) { return GameObject.Find(name).GetComponent<IgSpawn>(); }
 
     /// <summary>The weapon reaches the target from where the unit stands, whatever points it has left.</summary>
     static bool InReach(IgUnit unit, IgUnit target)
@@ -193,10 +147,7 @@ public class AiTests : IDisposable
 
         // The player walks the assault out west of the wall's end, into the patrol's sight.
         IgUnit assault = Unit("team0");
-        var path = new IgCombat.PathDetails();
-        Assert.True(combat.BuildPath(assault, IgGrid.i.FindCellIndexById(new IgCoord(2, 2).id), path));
-        Assert.True(combat.TryFollowPath(assault, path));
-        RunUntil(() => game.IsIdle());
+        Walk(assault, new IgCoord(2, 2));
         int distance = patrol.coord.ManhattanDistance(assault.coord);
 
         PlayAiTurn();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -12,65 +11,18 @@ using Xunit;
 /// ENM_BanditFat 60 health, 0 armor, 8 AP; w_assault 30 damage, 3 AP, range 5; w_sniper 5 AP, range 8;
 /// w_bandit 20 damage, no pierce, 3 AP, range 4.
 /// </summary>
-public class BattleTests : IDisposable
+public class BattleTests : GameDriver
 {
-    readonly string dir;
-    readonly List<string> exceptions = new List<string>();
-
-    public BattleTests()
-    {
-        dir = DataWorld.Fresh();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text); };
-    }
-
-    public void Dispose()
-    {
-        DataWorld.Restart();
-        try { Directory.Delete(dir, true); } catch (IOException) { }
-    }
-
-    static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
-    static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
-
-    static void RunUntil(Func<bool> done, int maxFrames = 1000)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-            EngineLoop.Frame();
-        Assert.True(done(), "not reached within " + maxFrames + " frames");
-    }
-
-    /// <summary>A tap on a control, as the GUI library delivers it.</summary>
-    static void Tap(IUIObject control)
-    {
-        control.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP, pressObject = control, targetObj = control });
-    }
-
-    static IgUnit Unit(string spawn)
-    {
-        return Array.Find(IgUnit.units, u => u.name == spawn);
-    }
-
-    /// <summary>From the start to the main menu, then GO on the team screen with the team saved there; the scene
-    /// loads, EASY is tapped on the loading screen, and the battle runs until the player's turn has begun.
-    /// turnStarts gets the sides whose turns start from then on.</summary>
+    /// <summary>The battle started (GameDriver.StartBattle), the game still AWAKE on the loading screen; turnStarts
+    /// gets the sides whose turns start from then on.</summary>
     static void StartBattle(List<IgUnit.Side> turnStarts = null)
     {
-        GameScenes.Register();
-        GameScenes.BuildStart();
-        RunUntil(() => GameScenes.MainMenuShown);
-
-        IgSingletonClassic<IgPlayerProfile>.i.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator("mex_mini_4") };
-        IgMissionLoader.Parameters.SetupTeam();
-        IgMissionLoader.LoadMissionWithDefaultParameters();
-
-        IgLoadingUI loading = IgSingletonMonoBehaviour<IgLoadingUI>.i;
-        RunUntil(() => Application.loadedLevelName == GameScenes.BattleScene && loading.difficulty.gameObject.activeSelf);
-        Assert.Equal(IgGameState.AWAKE, game.gameState);
-        if (turnStarts != null)
-            game.TurnStartEvent += turnStarts.Add;
-        Tap(loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY]);
-        RunUntil(() => game.gameState == IgGameState.COMBAT && !loading.isActive && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
+        GameDriver.StartBattle(onLoadingScreen: () =>
+        {
+            Assert.Equal(IgGameState.AWAKE, game.gameState);
+            if (turnStarts != null)
+                game.TurnStartEvent += turnStarts.Add;
+        });
     }
 
     [Fact]
@@ -132,8 +84,7 @@ public class BattleTests : IDisposable
         Assert.Same(bandit, combat.targetEnemy);
         Assert.Same(assault.parms.primary, IgCombatUI.i.UnitActions.GetRightButtonSkill(0));
         UIButton fire = IgCombatUI.i.UnitActions.rightSkillButtons[0].GetComponent<UIButton>();
-        fire.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, pressObject = fire, targetObj = fire });
-        Tap(fire);
+        Tap((IUIObject)fire);
         RunUntil(() => game.IsIdle());
 
         Assert.Equal(10 - 3, assault.ap);
@@ -159,13 +110,6 @@ public class BattleTests : IDisposable
         Assert.False(combat.TryUseSkill(assault.parms.primary, Unit("enemy1")));
         Assert.Equal(10 - 6, assault.ap);
         Assert.Empty(exceptions);
-    }
-
-    static IgCombat.PathDetails Path(IgUnit unit, IgCoord goal)
-    {
-        var details = new IgCombat.PathDetails();
-        Assert.True(combat.BuildPath(unit, IgGrid.i.FindCellIndexById(goal.id), details));
-        return details;
     }
 
     static IgCoord[] Cells(IgCombat.PathDetails details)
@@ -229,8 +173,7 @@ public class BattleTests : IDisposable
         StartBattle(turnStarts);
         game.TurnEndEvent += turnEnds.Add;
         IgUnit assault = Unit("team0");
-        Assert.True(combat.TryFollowPath(assault, Path(assault, new IgCoord(1, 1))));
-        RunUntil(() => game.IsIdle());
+        Walk(assault, new IgCoord(1, 1));
         Assert.Equal(9, assault.ap);
 
         // The end-turn button asks for a confirmation; confirming ends the player's turn.

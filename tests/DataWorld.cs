@@ -1,15 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
 
 /// <summary>
 /// A fresh game world for the data tests: the engine loop reset, an empty data folder (new prefs),
-/// and the game's singletons forgotten, so each test starts as a first run of the game.
+/// and the game's singletons forgotten, so each test starts as a first run of the game. The exceptions that the
+/// game logs from then on are kept in Exceptions.
 /// </summary>
 static class DataWorld
 {
     static string lastDir;
+
+    /// <summary>The exceptions (text and stack) that the game logged since the world was made fresh.</summary>
+    public static readonly List<string> Exceptions = new List<string>();
 
     public static string Fresh()
     {
@@ -20,6 +25,8 @@ static class DataWorld
         EngineLoop.PersistentDataPath = dir;
         lastDir = dir;
         ForgetSingletons();
+        Exceptions.Clear();
+        CatchExceptions();
         return dir;
     }
 
@@ -28,6 +35,12 @@ static class DataWorld
     {
         EngineLoop.Reset();
         ForgetSingletons();
+        CatchExceptions();
+    }
+
+    static void CatchExceptions()
+    {
+        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) Exceptions.Add(text + "\n" + stack); };
     }
 
     static void ForgetSingletons()

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -9,71 +8,11 @@ using Xunit;
 /// up to the main menu, and the player's taps reach the controls through their OnInput, as the GUI library's
 /// pointer polling would deliver them.
 /// </summary>
-public class MainMenuTests
+public class MainMenuTests : GameDriver
 {
-    static IgPlayerProfile Profile { get { return IgSingletonClassic<IgPlayerProfile>.i; } }
-    static IgMainMenu_Logic Menu { get { return IgSingletonMonoBehaviour<IgMainMenu_Logic>.i; } }
-
-    readonly List<string> exceptions = new List<string>();
-
-    /// <summary>A player who has done the tutorial (skipped, as the tutorial's battle offers) starts the game;
-    /// frames run until the main screen's buttons have come in.</summary>
-    void StartToMainScreen()
-    {
-        DataWorld.Fresh();
-        Profile.SkipTutorial(null);
-        Profile.Save();
-        DataWorld.Restart();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
-        GameScenes.Register();
-        GameScenes.BuildStart();
-        RunUntil(() => GameScenes.MainMenuShown && Menu.demoLogic.isIdle, 600);
-        NoExceptions();
-    }
-
-    void NoExceptions()
-    {
-        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
-    }
-
-    static void RunUntil(Func<bool> done, int maxFrames)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-            EngineLoop.Frame();
-        Assert.True(done(), "not reached in " + maxFrames + " frames");
-    }
-
-    static void RunSeconds(float seconds)
-    {
-        for (int i = 0; i < seconds * 30; i++)
-            EngineLoop.Frame();
-    }
-
-    /// <summary>A tap on the control of the button: the pointer goes down and comes up on it. The GUI library
-    /// delivers no input while the UI manager has it locked.</summary>
-    static void Tap(RalreVoInputHelper button)
-    {
-        Tap(button.Control);
-    }
-
-    static void Tap(IUIObject control)
-    {
-        Assert.NotNull(control);
-        Assert.False(UIManager.instance.blockInput, "input is locked");
-        var ptr = new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, pressObject = control, targetObj = control };
-        control.OnInput(ptr);
-        ptr.evt = POINTER_INFO.INPUT_EVENT.TAP;
-        control.OnInput(ptr);
-    }
-
     static IgDatabase.MissionPack Pack(IgDatabase.MissionPack.Ident id)
     {
         return IgSingletonClassic<IgDatabase>.i.GetMissionPackByIdentificator(id);
-    }
-
-    static string Text(IgLocalizationTag tag)
-    {
-        return IgSingletonClassic<IgLocalization>.i.GetString(tag);
     }
 
     /// <summary>The items of the mission list: the name shown, the mark and whether the button is locked.</summary>
@@ -90,12 +29,6 @@ public class MainMenuTests
         return items;
     }
 
-    /// <summary>A field that the scene sets (in the inspector) and the screen keeps to itself.</summary>
-    static T Field<T>(object owner, string name)
-    {
-        return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(owner);
-    }
-
     static UIPanel Title()
     {
         return Field<UIPanel>(Menu.demoLogic, "title");
@@ -109,178 +42,152 @@ public class MainMenuTests
     [Fact]
     public void PlayOpensTheMissionsScreenWhichListsThePacksAndTheMissionsOpenToTheProfile()
     {
-        try
-        {
-            StartToMainScreen();
-            Assert.Equal(IgMainMenu_Logic.SCREEN.MAIN, Menu.state);
+        SkipTutorial();
+        StartGame();
+        Assert.Equal(IgMainMenu_Logic.SCREEN.MAIN, Menu.state);
 
-            Tap(Menu.demoLogic.playbtn);
-            RunSeconds(1f);
-            NoExceptions();
-            Assert.Equal(IgMainMenu_Logic.SCREEN.MISSIONS, Menu.state);
-            IgMissions_Logic screen = Menu.missionsLogic;
+        Tap(Menu.demoLogic.playbtn);
+        RunSeconds(1f);
+        NoExceptions();
+        Assert.Equal(IgMainMenu_Logic.SCREEN.MISSIONS, Menu.state);
+        IgMissions_Logic screen = Menu.missionsLogic;
 
-            // With no mission played yet the tutorial pack comes up, every mission of it done.
-            IgDatabase.MissionPack tutor = Pack(IgDatabase.MissionPack.Ident.TUTOR);
-            var items = MissionItems(screen);
-            Assert.Equal(tutor.missions.Select(m => Text(m.GetNameTag())), items.Select(i => i.name));
-            Assert.DoesNotContain(items, i => i.locked || i.mark == "NEW_RED" || i.mark == "CAP");
-            Assert.Equal(Text(tutor.GetNameTag()), screen.bigpackname.Text);
-            // The tabs: the tutorial and the first country (whose condition, the tutorial, is done) are open;
-            // the others wait for the first country and carry the lock mark.
-            foreach (IgDatabase.MissionPack.Ident id in new[] { IgDatabase.MissionPack.Ident.TUTOR, IgDatabase.MissionPack.Ident.MEX })
-                Assert.False(PackTab(screen, id).mod_d.renderer.enabled);
-            foreach (IgDatabase.MissionPack.Ident id in new[] { IgDatabase.MissionPack.Ident.SOMA, IgDatabase.MissionPack.Ident.KNDR })
-                Assert.Equal("CAP", PackTab(screen, id).mod_d.icontag);
+        // With no mission played yet the tutorial pack comes up, every mission of it done.
+        IgDatabase.MissionPack tutor = Pack(IgDatabase.MissionPack.Ident.TUTOR);
+        var items = MissionItems(screen);
+        Assert.Equal(tutor.missions.Select(m => Text(m.GetNameTag())), items.Select(i => i.name));
+        Assert.DoesNotContain(items, i => i.locked || i.mark == "NEW_RED" || i.mark == "CAP");
+        Assert.Equal(Text(tutor.GetNameTag()), screen.bigpackname.Text);
+        // The tabs: the tutorial and the first country (whose condition, the tutorial, is done) are open;
+        // the others wait for the first country and carry the lock mark.
+        foreach (IgDatabase.MissionPack.Ident id in new[] { IgDatabase.MissionPack.Ident.TUTOR, IgDatabase.MissionPack.Ident.MEX })
+            Assert.False(PackTab(screen, id).mod_d.renderer.enabled);
+        foreach (IgDatabase.MissionPack.Ident id in new[] { IgDatabase.MissionPack.Ident.SOMA, IgDatabase.MissionPack.Ident.KNDR })
+            Assert.Equal("CAP", PackTab(screen, id).mod_d.icontag);
 
-            // The first country's tab: its missions, the first one new and chosen, the rest locked until the one
-            // before is won.
-            Tap(RalreVoManager.GetComponent<RalreVoInputHelper>(PackTab(screen, IgDatabase.MissionPack.Ident.MEX).obj));
-            RunSeconds(1f);
-            NoExceptions();
-            IgDatabase.MissionPack mex = Pack(IgDatabase.MissionPack.Ident.MEX);
-            items = MissionItems(screen);
-            Assert.Equal(mex.missions.Select(m => Text(m.GetNameTag())), items.Select(i => i.name));
-            Assert.Equal(("NEW_RED", false, true), (items[0].mark, items[0].locked, items[0].tapped));
-            Assert.Equal(("CAP", true), (items[1].mark, items[1].locked));
-            Assert.Equal(mex.missions[0].ident, screen.imaps.StateName);
-            Assert.Equal(UIButton.CONTROL_STATE.NORMAL, screen.goButton.BState);
+        // The first country's tab: its missions, the first one new and chosen, the rest locked until the one
+        // before is won.
+        Tap(RalreVoManager.GetComponent<RalreVoInputHelper>(PackTab(screen, IgDatabase.MissionPack.Ident.MEX).obj));
+        RunSeconds(1f);
+        NoExceptions();
+        IgDatabase.MissionPack mex = Pack(IgDatabase.MissionPack.Ident.MEX);
+        items = MissionItems(screen);
+        Assert.Equal(mex.missions.Select(m => Text(m.GetNameTag())), items.Select(i => i.name));
+        Assert.Equal(("NEW_RED", false, true), (items[0].mark, items[0].locked, items[0].tapped));
+        Assert.Equal(("CAP", true), (items[1].mark, items[1].locked));
+        Assert.Equal(mex.missions[0].ident, screen.imaps.StateName);
+        Assert.Equal(UIButton.CONTROL_STATE.NORMAL, screen.goButton.BState);
 
-            // The second mission: shown with the reason it can't be played, and GO is off.
-            Tap(items[1].button);
-            RunSeconds(1f);
-            NoExceptions();
-            Assert.Equal(mex.missions[1].ident, screen.imaps.StateName);
-            Assert.Equal(Text(new IgLocalizationTag("GUI_MISSION_EXC_PREV_NO_COMPLITE")), screen.idesc.Text);
-            Assert.Equal(UIButton.CONTROL_STATE.DISABLED, screen.goButton.BState);
-            Assert.True(MissionItems(screen)[1].tapped);
+        // The second mission: shown with the reason it can't be played, and GO is off.
+        Tap(items[1].button);
+        RunSeconds(1f);
+        NoExceptions();
+        Assert.Equal(mex.missions[1].ident, screen.imaps.StateName);
+        Assert.Equal(Text(new IgLocalizationTag("GUI_MISSION_EXC_PREV_NO_COMPLITE")), screen.idesc.Text);
+        Assert.Equal(UIButton.CONTROL_STATE.DISABLED, screen.goButton.BState);
+        Assert.True(MissionItems(screen)[1].tapped);
 
-            // Back: the main screen again.
-            Tap(screen.backButton);
-            RunSeconds(1f);
-            NoExceptions();
-            Assert.Equal(IgMainMenu_Logic.SCREEN.MAIN, Menu.state);
-            Assert.Equal(UIPanelManager.SHOW_MODE.DismissForward, screen.listpanel.prevMode);
-            Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Title().prevMode);
-        }
-        finally
-        {
-            DataWorld.Restart();
-        }
+        // Back: the main screen again.
+        Tap(screen.backButton);
+        RunSeconds(1f);
+        NoExceptions();
+        Assert.Equal(IgMainMenu_Logic.SCREEN.MAIN, Menu.state);
+        Assert.Equal(UIPanelManager.SHOW_MODE.DismissForward, screen.listpanel.prevMode);
+        Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Title().prevMode);
     }
 
     [Fact]
     public void GoOpensTheTeamScreenWithThePlayersUnitsWhereAnUpgradeIsBoughtForCoins()
     {
-        try
-        {
-            StartToMainScreen();
-            Tap(Menu.demoLogic.playbtn);
-            RunSeconds(1f);
-            Tap(RalreVoManager.GetComponent<RalreVoInputHelper>(PackTab(Menu.missionsLogic, IgDatabase.MissionPack.Ident.MEX).obj));
-            RunSeconds(1f);
-            // GO on the first mission of the country: the team screen, for that mission.
-            Tap(Menu.missionsLogic.goButton);
-            RunSeconds(3f);
-            NoExceptions();
-            Assert.Equal(IgMainMenu_Logic.SCREEN.TEAM, Menu.state);
-            Assert.Equal("mex_p1", IgMissionLoader.Parameters.mission.ident);
-            IgTeam_Logic team = Menu.teamLogic;
+        SkipTutorial();
+        StartGame();
+        // GO on the first mission of the country: the team screen, for that mission.
+        GoToTeamScreen();
+        IgTeam_Logic team = Menu.teamLogic;
 
-            // The list shows the player's characters, those that missions still hold back marked with the lock;
-            // the stand holds the team (the first three, given by GO to an empty team), the one in front tapped.
-            Assert.Equal(Profile.units.Where(u => IgDatabase.IsUnitAlly(u.id)).Select(u => u.id), team.iconList.teamIconButtons.Select(b => b.stringId));
-            foreach (var icon in team.iconList.teamIconButtons)
-                Assert.Equal(Profile.IsUnitBlockedByMissions(icon.stringId) ? "LOCK" : "EMPTY", icon.modificator.icontag);
-            Assert.Contains(team.iconList.teamIconButtons, b => b.modificator.icontag == "LOCK");
-            Assert.Equal(new[] { "CHA_Grenade_1", "CHA_Assault_1", "CHA_Sniper_1" }, Profile.team);
-            Assert.Equal(Profile.team, team.unitModels.Select(m => m.unit.statId));
-            Assert.All(team.unitModels, m => Assert.True(m.isActive && !m.hidden));
-            IgUnit front = team.unitModels[0].unit;
-            Assert.Equal(new[] { front.statId }, team.iconList.teamIconButtons.Where(b => b.button.Tap).Select(b => b.stringId));
+        // The list shows the player's characters, those that missions still hold back marked with the lock;
+        // the stand holds the team (the first three, given by GO to an empty team), the one in front tapped.
+        Assert.Equal(Profile.units.Where(u => IgDatabase.IsUnitAlly(u.id)).Select(u => u.id), team.iconList.teamIconButtons.Select(b => b.stringId));
+        foreach (var icon in team.iconList.teamIconButtons)
+            Assert.Equal(Profile.IsUnitBlockedByMissions(icon.stringId) ? "LOCK" : "EMPTY", icon.modificator.icontag);
+        Assert.Contains(team.iconList.teamIconButtons, b => b.modificator.icontag == "LOCK");
+        Assert.Equal(new[] { "CHA_Grenade_1", "CHA_Assault_1", "CHA_Sniper_1" }, Profile.team);
+        Assert.Equal(Profile.team, team.unitModels.Select(m => m.unit.statId));
+        Assert.All(team.unitModels, m => Assert.True(m.isActive && !m.hidden));
+        IgUnit front = team.unitModels[0].unit;
+        Assert.Equal(new[] { front.statId }, team.iconList.teamIconButtons.Where(b => b.button.Tap).Select(b => b.stringId));
 
-            // The arc's upgrade button opens the unit's info, which offers the next level at its price.
-            Tap(Field<RalreVoInputHelper>(team.infoArc, "upgradeButton"));
-            RunSeconds(1f);
-            NoExceptions();
-            IgUnitInfo info = team.infoArc.unitInfo;
-            Assert.Equal(IgInfoArc.GUImenu.INFO, team.infoArc.CurrentState);
-            Assert.True(info.IsShow);
-            Assert.False(info.button_upgrade.block);
-            IgCurrencyConverter.Price price = new IgUnitUpgradeHelper(front.parms.raw, front.GetUpgrades()).GetParamUpgradePrice(IgUnitUpgrades.ParamType.Level, 0);
-            Assert.Equal(IgCurrency.Money, price.curr);
-            Assert.Equal(price.price.ToString(), Field<SpriteText>(info, "priceCount").Text);
+        // The arc's upgrade button opens the unit's info, which offers the next level at its price.
+        Tap(Field<RalreVoInputHelper>(team.infoArc, "upgradeButton"));
+        RunSeconds(1f);
+        NoExceptions();
+        IgUnitInfo info = team.infoArc.unitInfo;
+        Assert.Equal(IgInfoArc.GUImenu.INFO, team.infoArc.CurrentState);
+        Assert.True(info.IsShow);
+        Assert.False(info.button_upgrade.block);
+        IgCurrencyConverter.Price price = new IgUnitUpgradeHelper(front.parms.raw, front.GetUpgrades()).GetParamUpgradePrice(IgUnitUpgrades.ParamType.Level, 0);
+        Assert.Equal(IgCurrency.Money, price.curr);
+        Assert.Equal(price.price.ToString(), Field<SpriteText>(info, "priceCount").Text);
 
-            // Upgrade: the coins are paid, the unit and the profile go up a level, and it is saved.
-            int money = Profile.money;
-            Tap(info.button_upgrade);
-            RunSeconds(2f);
-            NoExceptions();
-            Assert.Equal(money - price.price, Profile.money);
-            Assert.Equal(1, front.parms.level);
-            Assert.Equal(1, Profile.GetUnitInfo(front.statId).upgrades.level);
-            Assert.False(UIManager.instance.blockInput);
+        // Upgrade: the coins are paid, the unit and the profile go up a level, and it is saved.
+        int money = Profile.money;
+        Tap(info.button_upgrade);
+        RunSeconds(2f);
+        NoExceptions();
+        Assert.Equal(money - price.price, Profile.money);
+        Assert.Equal(1, front.parms.level);
+        Assert.Equal(1, Profile.GetUnitInfo(front.statId).upgrades.level);
+        Assert.False(UIManager.instance.blockInput);
 
-            // Back out of the info, then back from the team to the missions.
-            Tap(team.infoArc.backButton);
-            RunSeconds(1f);
-            Assert.Equal(IgInfoArc.GUImenu.NONE, team.infoArc.CurrentState);
-            Tap(team.infoArc.backButton);
-            RunSeconds(1f);
-            NoExceptions();
-            Assert.Equal(IgMainMenu_Logic.SCREEN.MISSIONS, Menu.state);
-            Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Menu.missionsLogic.listpanel.prevMode);
+        // Back out of the info, then back from the team to the missions.
+        Tap(team.infoArc.backButton);
+        RunSeconds(1f);
+        Assert.Equal(IgInfoArc.GUImenu.NONE, team.infoArc.CurrentState);
+        Tap(team.infoArc.backButton);
+        RunSeconds(1f);
+        NoExceptions();
+        Assert.Equal(IgMainMenu_Logic.SCREEN.MISSIONS, Menu.state);
+        Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Menu.missionsLogic.listpanel.prevMode);
 
-            DataWorld.Restart();
-            Assert.Equal(money - price.price, Profile.money);
-            Assert.Equal(1, Profile.GetUnitInfo("CHA_Grenade_1").upgrades.level);
-        }
-        finally
-        {
-            DataWorld.Restart();
-        }
+        DataWorld.Restart();
+        Assert.Equal(money - price.price, Profile.money);
+        Assert.Equal(1, Profile.GetUnitInfo("CHA_Grenade_1").upgrades.level);
     }
 
     [Fact]
     public void TheOptionsMenuSwitchesTheLanguageAndSavesItWhenClosed()
     {
-        try
-        {
-            StartToMainScreen();
-            Tap(Menu.demoLogic.options);
-            RunSeconds(1f);
-            NoExceptions();
-            IgOptionsMenu options = IgSingletonMonoBehaviour<IgOptionsMenu>.i;
-            Assert.True(options.IsShow);
-            Assert.Equal(IgOptionsMenu.OptionState.GENERAL, options.currentState);
+        SkipTutorial();
+        StartGame();
+        Tap(Menu.demoLogic.options);
+        RunSeconds(1f);
+        NoExceptions();
+        IgOptionsMenu options = IgSingletonMonoBehaviour<IgOptionsMenu>.i;
+        Assert.True(options.IsShow);
+        Assert.Equal(IgOptionsMenu.OptionState.GENERAL, options.currentState);
 
-            // The language button in the general list shows the language of the game and steps to the next one.
-            IgOptionsMenu.OptionTab general = options.tabs[0];
-            RalreVoInputHelper language = general.stateList.GetItem(0).gameObject.GetComponentInChildren<RalreVoInputHelper>();
-            Assert.Equal("english", language.State);
-            Tap(language);
-            NoExceptions();
-            Assert.Equal("RUSSIAN", IgSingletonClassic<IgLocalization>.i.currentLanguage);
-            Assert.Equal("russian", language.State);
-            Assert.Equal("russian", ((UIStateToggleBtn)language.Control).StateName);
-            Assert.Equal("Не хватает монет.", Text(IgLocTag.MESS_NO_COINS));
+        // The language button in the general list shows the language of the game and steps to the next one.
+        IgOptionsMenu.OptionTab general = options.tabs[0];
+        RalreVoInputHelper language = general.stateList.GetItem(0).gameObject.GetComponentInChildren<RalreVoInputHelper>();
+        Assert.Equal("english", language.State);
+        Tap(language);
+        NoExceptions();
+        Assert.Equal("RUSSIAN", IgSingletonClassic<IgLocalization>.i.currentLanguage);
+        Assert.Equal("russian", language.State);
+        Assert.Equal("russian", ((UIStateToggleBtn)language.Control).StateName);
+        Assert.Equal("Не хватает монет.", Text(IgLocTag.MESS_NO_COINS));
 
-            // Back: the options are saved, the menu goes out and the main screen comes back.
-            Tap(options.backBtn);
-            RunSeconds(1f);
-            NoExceptions();
-            Assert.False(options.IsShow);
-            Assert.Equal(UIPanelManager.SHOW_MODE.DismissForward, options.parentPanels[0].prevMode);
-            Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Title().prevMode);
+        // Back: the options are saved, the menu goes out and the main screen comes back.
+        Tap(options.backBtn);
+        RunSeconds(1f);
+        NoExceptions();
+        Assert.False(options.IsShow);
+        Assert.Equal(UIPanelManager.SHOW_MODE.DismissForward, options.parentPanels[0].prevMode);
+        Assert.Equal(UIPanelManager.SHOW_MODE.BringInForward, Title().prevMode);
 
-            // The next start comes up in that language.
-            DataWorld.Restart();
-            Assert.Equal("RUSSIAN", IgSingletonClassic<IgGameOptions>.i.language);
-            Assert.Equal("RUSSIAN", IgSingletonClassic<IgLocalization>.i.currentLanguage);
-        }
-        finally
-        {
-            DataWorld.Restart();
-        }
+        // The next start comes up in that language.
+        DataWorld.Restart();
+        Assert.Equal("RUSSIAN", IgSingletonClassic<IgGameOptions>.i.language);
+        Assert.Equal("RUSSIAN", IgSingletonClassic<IgLocalization>.i.currentLanguage);
     }
 }

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -10,64 +8,29 @@ using Xunit;
 /// enemy dies) or in defeat (the last ally dies), the end screen tallies the reward, the profile keeps the result,
 /// and the end screen's back button returns to the main menu.
 /// </summary>
-public class MissionEndTests : IDisposable
+public class MissionEndTests : GameDriver
 {
-    readonly string dir;
-    readonly List<string> exceptions = new List<string>();
-
-    static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
-    static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
-    static IgPlayerProfile profile { get { return IgSingletonClassic<IgPlayerProfile>.i; } }
-
     public MissionEndTests()
     {
-        dir = DataWorld.Fresh();
         // The tutorial is done and the MEX pack's story missions are won: the KNDR pack is open.
-        profile.SkipTutorial(null);
-        foreach (IgDatabase.Mission m in IgSingletonClassic<IgDatabase>.i.GetMissionPackByIdentificator(IgDatabase.MissionPack.Ident.MEX).missions)
-            if (m.pack_progress > 0)
-                profile.SetMissionCompleted(m.ident, IgMissionDifficulty.EASY);
-        profile.UpdatePackProgress();
-        profile.Save();
-        DataWorld.Restart();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
-    }
-
-    public void Dispose()
-    {
-        DataWorld.Restart();
-        try { Directory.Delete(dir, true); } catch (IOException) { }
+        SkipTutorial(() =>
+        {
+            foreach (IgDatabase.Mission m in IgSingletonClassic<IgDatabase>.i.GetMissionPackByIdentificator(IgDatabase.MissionPack.Ident.MEX).missions)
+                if (m.pack_progress > 0)
+                    Profile.SetMissionCompleted(m.ident, IgMissionDifficulty.EASY);
+            Profile.UpdatePackProgress();
+        });
     }
 
     /// <summary>Frames until done; the player skips the mission's dialogs with the dialog window's skip-all button.</summary>
-    void RunUntil(Func<bool> done, int maxFrames = 1000)
+    static void RunUntil(Func<bool> done, int maxFrames = 1000)
     {
-        for (int i = 0; i < maxFrames && !done(); i++)
+        GameDriver.RunUntil(done, maxFrames, () =>
         {
-            EngineLoop.Frame();
             IgDialogUI dialog = IgCombatUI.isInstantiated ? IgCombatUI.i.Dialog : null;
             if (dialog != null && dialog.skipAllPanel.gameObject.activeSelf)
                 Tap(dialog.skipAllButton.Control);
-        }
-        Assert.True(done(), "not reached within " + maxFrames + " frames\n" + string.Join("\n", exceptions));
-    }
-
-    static void Tap(IUIObject control)
-    {
-        var ptr = new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, pressObject = control, targetObj = control };
-        control.OnInput(ptr);
-        ptr.evt = POINTER_INFO.INPUT_EVENT.TAP;
-        control.OnInput(ptr);
-    }
-
-    static string Text(IgLocalizationTag tag)
-    {
-        return IgSingletonClassic<IgLocalization>.i.GetString(tag);
-    }
-
-    static IgUnit Unit(string spawn)
-    {
-        return Array.Find(IgUnit.units, u => u.name == spawn);
+        });
     }
 
     /// <summary>From the start to the main menu, then the mission started with the team as the team screen's GO
@@ -75,19 +38,11 @@ public class MissionEndTests : IDisposable
     void StartMission(string mission, Action setUpBattleScene = null)
     {
         GameScenes.RegisterMissionEnd();
-        if (setUpBattleScene != null)
-            EngineLoop.Scenes[GameScenes.BattleScene] = () => { GameScenes.BuildBattle(); setUpBattleScene(); };
-        GameScenes.BuildStart();
-        RunUntil(() => GameScenes.MainMenuShown);
-
-        profile.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator(mission) };
-        IgMissionLoader.Parameters.SetupTeam();
-        IgMissionLoader.LoadMissionWithDefaultParameters();
-
+        StartGame(setUpBattleScene);
+        LoadMission(mission);
         IgLoadingUI loading = IgSingletonMonoBehaviour<IgLoadingUI>.i;
         RunUntil(() => IgSingletonMonoBehaviour<IgGame>.isInstantiated && loading.difficulty.gameObject.activeSelf);
-        Tap(loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY]);
+        Tap((IUIObject)loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY]);
         RunUntil(() => game.gameState == IgGameState.COMBAT && !loading.isActive && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled
             && combat.IsControledByPlayer(combat.side));
     }
@@ -115,10 +70,10 @@ public class MissionEndTests : IDisposable
     [Fact]
     public void WinningTheMissionShowsTheTallyPaysTheRewardAndTheChestCompletesTheMissionAndBackOpensTheNextInTheMenu()
     {
-        int moneyBefore = profile.money;
+        int moneyBefore = Profile.money;
         StartMission("kndr1");
-        Assert.False(profile.IsMissionComplete("kndr1"));
-        Assert.False(profile.IsMissionAvailable("kndr2"));
+        Assert.False(Profile.IsMissionComplete("kndr1"));
+        Assert.False(Profile.IsMissionAvailable("kndr2"));
 
         // The assault and the sniper each kill a bandit with two shots; the last death wins the mission.
         Shoot(Unit("team0"), Unit("enemy0"));
@@ -140,17 +95,17 @@ public class MissionEndTests : IDisposable
         // The result is in the profile: the mission won, the next of the pack open, the reward paid and the chest,
         // which the first kill dropped (a new player's chest is the free one), in the first loot slot.
         IgGame.Reward reward = game.reward;
-        Assert.True(profile.IsMissionComplete("kndr1"));
-        Assert.True(profile.IsMissionDifficultyVictoried("kndr1", IgMissionDifficulty.EASY));
-        Assert.True(profile.IsMissionAvailable("kndr2"));
+        Assert.True(Profile.IsMissionComplete("kndr1"));
+        Assert.True(Profile.IsMissionDifficultyVictoried("kndr1", IgMissionDifficulty.EASY));
+        Assert.True(Profile.IsMissionAvailable("kndr2"));
         Assert.Equal(3, reward.rating);            // all alive at full health (return fire wore armor only)
         Assert.Equal(50, reward.bonusMoney);        // the EASY bonus of the mission variables
         Assert.Equal(0.25f, reward.modFactor);      // the three stars' 25%
         Assert.Equal("chest_brown", reward.lootChest);
         Assert.Equal(0, reward.place);
-        Assert.Equal("chest_brown", profile.loot(0));
+        Assert.Equal("chest_brown", Profile.loot(0));
         Assert.True(reward.totalMoney > 0);
-        Assert.Equal(moneyBefore + reward.totalMoney, profile.money);
+        Assert.Equal(moneyBefore + reward.totalMoney, Profile.money);
         IgStats stats = IgSingletonClassic<IgStats>.i;
         Assert.Contains(stats.common.missions, m => m.mission == stats.GetId("kndr1") && m.victory);
 
@@ -166,15 +121,15 @@ public class MissionEndTests : IDisposable
 
         // What was saved stays at the next start.
         DataWorld.Restart();
-        Assert.True(profile.IsMissionComplete("kndr1"));
-        Assert.Equal(moneyBefore + reward.totalMoney, profile.money);
-        Assert.Equal("chest_brown", profile.loot(0));
+        Assert.True(Profile.IsMissionComplete("kndr1"));
+        Assert.Equal(moneyBefore + reward.totalMoney, Profile.money);
+        Assert.Equal("chest_brown", Profile.loot(0));
     }
 
     [Fact]
     public void WhenTheLastAllyDiesTheDefeatBoxOffersThePhoenixAndGivingUpEndsTheMissionLostAndUncompleted()
     {
-        int moneyBefore = profile.money;
+        int moneyBefore = Profile.money;
         // mex_mini_4's battle, with the items panel on the battle screen (where the phoenix is offered).
         StartMission("mex_mini_4", () => GameScenes.ItemsPanel(IgCombatUI.i));
         IgDefeatBox box = IgCombatUI.i.DefeatBox;
@@ -204,14 +159,14 @@ public class MissionEndTests : IDisposable
 
         // The mission is played but not completed, no chest is won, and the fixed reward is cut by the defeat's 90%.
         IgGame.Reward reward = game.reward;
-        Assert.True(profile.IsMissionPlayed("mex_mini_4"));
-        Assert.False(profile.IsMissionComplete("mex_mini_4"));
+        Assert.True(Profile.IsMissionPlayed("mex_mini_4"));
+        Assert.False(Profile.IsMissionComplete("mex_mini_4"));
         Assert.Equal(0, reward.rating);
         Assert.Equal(300, reward.lootMoney);
         Assert.Equal(-0.9f, reward.modFactor);
         Assert.Null(reward.lootChest);
-        Assert.Equal(string.Empty, profile.loot(0) ?? string.Empty);
-        Assert.Equal(moneyBefore + reward.totalMoney, profile.money);
+        Assert.Equal(string.Empty, Profile.loot(0) ?? string.Empty);
+        Assert.Equal(moneyBefore + reward.totalMoney, Profile.money);
 
         // Back returns to the menu's missions, on the mission lost.
         RunUntil(() => end.total.Text == reward.totalMoney.ToString(), 900);

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -13,67 +11,8 @@ using Xunit;
 /// Resources/Data/Database.json: the team 100 health, 2 armor, 10 AP, level 0 until levelled up; the bandits 60 health,
 /// 0 armor, 8 AP; w_assault 30 damage, 3 AP; a step costs 1 AP.
 /// </summary>
-public class SkillTests : IDisposable
+public class SkillTests : GameDriver
 {
-    readonly string dir;
-    readonly List<string> exceptions = new List<string>();
-
-    public SkillTests()
-    {
-        dir = DataWorld.Fresh();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
-    }
-
-    public void Dispose()
-    {
-        DataWorld.Restart();
-        try { Directory.Delete(dir, true); } catch (IOException) { }
-    }
-
-    static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
-    static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
-
-    static void RunUntil(Func<bool> done, int maxFrames = 1000)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-            EngineLoop.Frame();
-        Assert.True(done(), "not reached within " + maxFrames + " frames");
-    }
-
-    static IgUnit Unit(string name) { return Array.Find(IgUnit.units, u => u.name == name); }
-    static Vector3 Center(int row, int col) { return IgGrid.i.CalcCellCenter(new IgCoord(row, col)); }
-    static IgSpawn Spawn(string name) { return GameObject.Find(name).GetComponent<IgSpawn>(); }
-
-    /// <summary>From the start through the menus into the battle at EASY, until the player's first turn has begun;
-    /// setUpScene changes the battle scene once it is built (as its inspector would), before the battle starts.</summary>
-    static void StartBattle(Action setUpScene = null, Action inMenu = null)
-    {
-        GameScenes.Register();
-        if (setUpScene != null)
-            EngineLoop.Scenes[GameScenes.BattleScene] = () => { GameScenes.BuildBattle(); setUpScene(); };
-        GameScenes.BuildStart();
-        RunUntil(() => GameScenes.MainMenuShown);
-        if (inMenu != null)
-            inMenu();
-        IgSingletonClassic<IgPlayerProfile>.i.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator("mex_mini_4") };
-        IgMissionLoader.Parameters.SetupTeam();
-        IgMissionLoader.LoadMissionWithDefaultParameters();
-        IgLoadingUI loading = IgSingletonMonoBehaviour<IgLoadingUI>.i;
-        RunUntil(() => Application.loadedLevelName == GameScenes.BattleScene && loading.difficulty.gameObject.activeSelf);
-        loading.diffBtns[(int)(IgMissionDifficultyIndex)IgMissionDifficulty.EASY].OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP });
-        RunUntil(() => game.gameState == IgGameState.COMBAT && !loading.isActive && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
-    }
-
-    /// <summary>The player ends the turn (what the end-turn button does); the AI plays its turn and the player's next
-    /// turn begins.</summary>
-    static void PlayEnemyTurn()
-    {
-        int turn = combat.turn;
-        game.OnNextTurn();
-        RunUntil(() => combat.side == IgUnit.Side.Team1 && combat.turn == turn + 1 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(), 3000);
-    }
-
     /// <summary>The battle with the items panel on its screen (GameScenes.ItemsPanel); in the menus the profile got
     /// the items given (as the shop sells them) and the units named were levelled up.</summary>
     static IgItemGamePlay StartBattleWithItems(string[] levelUps, params KeyValuePair<string, int>[] items)
@@ -111,19 +50,6 @@ public class SkillTests : IDisposable
     static string ShownCount(IgItemGamePlay.Element item)
     {
         return IgUtils.FindTransform("count", item.container.transform).GetComponent<SpriteText>().Text;
-    }
-
-    static IgCombat.PathDetails Path(IgUnit unit, IgCoord goal)
-    {
-        var details = new IgCombat.PathDetails();
-        Assert.True(combat.BuildPath(unit, IgGrid.i.FindCellIndexById(goal.id), details));
-        return details;
-    }
-
-    static void Walk(IgUnit unit, IgCoord goal)
-    {
-        Assert.True(combat.TryFollowPath(unit, Path(unit, goal)));
-        RunUntil(() => game.IsIdle());
     }
 
     /// <summary>The unit's level-up in the menus, as the unit info screen buys it (IgUnitInfo.UpgradeUnitLevelAction):

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -12,43 +10,8 @@ using Xunit;
 /// and dead; the next begins at the next turn's start, and the end of the last one wins the skirmish.
 /// ENM_BanditFat 60 health, ENM_BanditHood 60 health, no armor; w_assault 30 damage, 3 AP.
 /// </summary>
-public class SkirmishTests : IDisposable
+public class SkirmishTests : GameDriver
 {
-    readonly string dir;
-    readonly List<string> exceptions = new List<string>();
-
-    public SkirmishTests()
-    {
-        dir = DataWorld.Fresh();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
-    }
-
-    public void Dispose()
-    {
-        DataWorld.Restart();
-        try { Directory.Delete(dir, true); } catch (IOException) { }
-    }
-
-    static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
-    static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
-
-    static void RunUntil(Func<bool> done, int maxFrames = 1000)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-            EngineLoop.Frame();
-        Assert.True(done(), "not reached within " + maxFrames + " frames");
-    }
-
-    static void Tap(IUIObject control)
-    {
-        control.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.TAP, pressObject = control, targetObj = control });
-    }
-
-    void NoExceptions()
-    {
-        Assert.True(exceptions.Count == 0, string.Join("\n", exceptions));
-    }
-
     static IgUnit[] Enemies { get { return IgUnit.units.Where(u => u.originalSide == IgUnit.Side.Team2).ToArray(); } }
 
     /// <summary>The player ends the turn on the button; the enemies' turn runs until the player's next has begun (or
@@ -90,13 +53,8 @@ public class SkirmishTests : IDisposable
     [Fact]
     public void EachWavesUnitsComeOutTurnByTurnKillingAWaveBringsTheNextAndTheLastWinsTheSkirmish()
     {
-        GameScenes.Register();
-        GameScenes.BuildStart();
-        RunUntil(() => GameScenes.MainMenuShown);
-        IgSingletonClassic<IgPlayerProfile>.i.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator("mex_skirmish_1") };
-        IgMissionLoader.Parameters.SetupTeam();
-        IgMissionLoader.LoadMissionWithDefaultParameters();
+        StartGame();
+        LoadMission("mex_skirmish_1");
         RunUntil(() => Application.loadedLevelName == GameScenes.SkirmishScene && IgSingletonMonoBehaviour<IgGame>.isInstantiated);
         var turnStarts = new List<IgUnit.Side>();
         game.TurnStartEvent += turnStarts.Add;

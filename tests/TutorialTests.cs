@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -13,43 +11,9 @@ using Xunit;
 /// IgCombat.BuildPath/TryFollowPath/TryUseSkill); the comic, the loading screen, the dialog and the end-turn button
 /// are tapped.
 /// </summary>
-public class TutorialTests : IDisposable
+public class TutorialTests : GameDriver
 {
-    readonly string dir;
-    readonly List<string> exceptions = new List<string>();
-
-    public TutorialTests()
-    {
-        dir = DataWorld.Fresh();
-        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
-    }
-
-    public void Dispose()
-    {
-        DataWorld.Restart();
-        try { Directory.Delete(dir, true); } catch (IOException) { }
-    }
-
-    static IgGame game { get { return IgSingletonMonoBehaviour<IgGame>.i; } }
-    static IgCombat combat { get { return IgSingletonMonoBehaviour<IgCombat>.i; } }
     static IgDialogUI dialog { get { return IgCombatUI.i.Dialog; } }
-
-    static void RunUntil(Func<bool> done, int maxFrames = 1000)
-    {
-        for (int i = 0; i < maxFrames && !done(); i++)
-            EngineLoop.Frame();
-        Assert.True(done(), "not reached within " + maxFrames + " frames");
-    }
-
-    /// <summary>A tap on a control (pressed and let go on it), as the GUI library delivers it.</summary>
-    static void Tap(IUIObject control)
-    {
-        Assert.False(UIManager.instance.blockInput, "input is locked");
-        var ptr = new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, pressObject = control, targetObj = control };
-        control.OnInput(ptr);
-        ptr.evt = POINTER_INFO.INPUT_EVENT.TAP;
-        control.OnInput(ptr);
-    }
 
     /// <summary>Frames run and the player taps each phrase of the dialog window away as it comes (on the window's
     /// screen-wide control), until done.</summary>
@@ -64,7 +28,7 @@ public class TutorialTests : IDisposable
         Assert.True(done(), "not reached within " + maxFrames + " frames");
     }
 
-    static IgUnit Unit(string statId)
+    new static IgUnit Unit(string statId)
     {
         return Array.Find(IgUnit.units, u => u.statId == statId);
     }
@@ -78,21 +42,13 @@ public class TutorialTests : IDisposable
         return Array.Find(IgUnit.units, u => u.side == IgUnit.Side.Team2 && u.coord == cell);
     }
 
-    static string Text(IgLocalizationTag tag)
-    {
-        return IgSingletonClassic<IgLocalization>.i.GetString(tag);
-    }
-
     /// <summary>The game starts for a new player (a fresh profile), who taps Play on the main screen, taps through
     /// the intro comic that Play opens, then taps to continue on the loading screen of the mission it loads.
     /// Returns whether the comic was shown.</summary>
     bool PressPlayAsNewPlayer()
     {
-        GameScenes.Register();
-        GameScenes.BuildStart();
-        IgMainMenu_Logic menu = null;
-        RunUntil(() => GameScenes.MainMenuShown && (menu = IgSingletonMonoBehaviour<IgMainMenu_Logic>.i).demoLogic.isIdle, 600);
-        Tap(menu.demoLogic.playbtn.Control);
+        StartGame();
+        Tap(Menu.demoLogic.playbtn);
         IgLoadingUI loading = IgSingletonMonoBehaviour<IgLoadingUI>.i;
         bool comics = false;
         // The comic times its pictures by the real clock (unscaled), so its wait is bounded in seconds, not frames.
@@ -115,11 +71,9 @@ public class TutorialTests : IDisposable
     }
 
     /// <summary>The player walks the unit to the cell, as the field's taps on the cell would order it.</summary>
-    static void Walk(IgUnit unit, IgCoord cell)
+    new static void Walk(IgUnit unit, IgCoord cell)
     {
-        var path = new IgCombat.PathDetails();
-        Assert.True(combat.BuildPath(unit, IgGrid.i.FindCellIndexById(cell.id), path));
-        Assert.True(combat.TryFollowPath(unit, path));
+        Assert.True(combat.TryFollowPath(unit, Path(unit, cell)));
     }
 
     /// <summary>The player picks the cell as the target, as a tap on it would.</summary>
