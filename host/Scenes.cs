@@ -1,7 +1,7 @@
 // The scenes' stand-in: the objects that the game's scenes would hold, made from the game's own classes with
 // blank placeholders for art (a part is an empty object with its component and a renderer that draws nothing).
 // The first scene holds IgStartGame with its inspector fields; the main menu scene ("MainMenu_end_version",
-// which Application.LoadLevel switches to) holds IgMainMenu_Logic and the screens that it opens; the battle
+// which Application.LoadLevelAsync switches to) holds IgMainMenu_Logic and the screens that it opens; the battle
 // scene of a mission (BattleScene) holds the battle's objects (IgGame with its battle screen, IgCombat, IgGrid,
 // IgAi, the camera, spawns and the mission's script), and the unit prefab that IgCombat spawns from.
 // host/Program.cs and the tests (tests/StartTests.cs, tests/BattleTests.cs) share it.

@@ -108,16 +108,6 @@ public class IgAiTaskFollowPath : IgAiTask
 			unit.animator.SwitchToIdle();
 	}
 
-	public override void OnDrawGizmos()
-	{
-		if (path.Length < 2)
-			return;
-		Vector3[] points = new Vector3[path.Length - reached];
-		for (int i = reached; i < path.Length; ++i)
-			points[i - reached] = graph.GetNodePosition(path[i]);
-		IgDebugDraw.PolyLine(points, Color.green);
-	}
-
 	private void Face(Vector3 direction)
 	{
 		if (direction.x == 0f && direction.z == 0f)

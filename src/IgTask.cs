@@ -24,15 +24,6 @@ public class IgTask
 	}
 
 	/// <summary>
-	/// A task that never started can be finished too; OnFinish runs then without OnStart.
-	/// </summary>
-	public void Finish()
-	{
-		if (_state != State.Finished)
-			ChangeState(State.Finished);
-	}
-
-	/// <summary>
 	/// Drops the task without finishing it: OnCancel runs in place of OnFinish.
 	/// </summary>
 	public void Cancel()

@@ -16,7 +16,6 @@ public class IgUnitAnimator
 	public const string a_use = "use";
 	public const string a_aim = "aim";
 	public const string a_hit = "hit";
-	public const string a_resurrect = "resurrect";
 	public const string a_attack_primary = "attack_primary";
 	public const string a_attack_secondary_a = "attack_secondary_a";
 	public const string a_attack_secondary_b = "attack_secondary_b";

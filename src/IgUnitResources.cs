@@ -146,11 +146,6 @@ public class IgUnitResources
 		return t != null ? t : bodyResources.transform;
 	}
 
-	public Vector3 GetAnchorPosition(Anchor anchor)
-	{
-		return GetAnchorTransform(anchor).position;
-	}
-
 	#endregion
 
 	#region Weapons

@@ -63,8 +63,6 @@ public abstract class EZAnimation
 	bool started;
 	bool running;
 
-	public GameObject GetSubject() { return subject; }
-
 	public bool Running { get { return running; } }
 
 	/// <summary>Starts running in the animator.</summary>

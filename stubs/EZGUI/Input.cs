@@ -70,7 +70,6 @@ public delegate void EZValueChangedDelegate(IUIObject obj);
 /// <summary>What a drag-and-drop delegate is told.</summary>
 public struct EZDragDropParams
 {
-	public IUIObject dragObj;
 	public POINTER_INFO ptr;
 }
 

@@ -17,7 +17,6 @@ public class UVAnimation
 	public string name = "";
 	/// <summary>The position of this animation in its sprite's list.</summary>
 	public int index;
-	public float framerate = 15f;
 	public SPRITE_FRAME[] spriteFrames = new SPRITE_FRAME[] { new SPRITE_FRAME() };
 
 	public UVAnimation Clone()

@@ -37,7 +37,6 @@ namespace UnityEngine
         public FieldType Get<FieldType>(string fieldName) { return default(FieldType); }
         public void Set<FieldType>(string fieldName, FieldType val) { }
         public FieldType GetStatic<FieldType>(string fieldName) { return default(FieldType); }
-        public void SetStatic<FieldType>(string fieldName, FieldType val) { }
 
         public IntPtr GetRawObject() { return IntPtr.Zero; }
         public IntPtr GetRawClass() { return IntPtr.Zero; }
@@ -51,32 +50,16 @@ namespace UnityEngine
     public static class AndroidJNI
     {
         public static int AttachCurrentThread() { return -1; }
-        public static int DetachCurrentThread() { return 0; }
         public static IntPtr FindClass(string name) { return IntPtr.Zero; }
         public static IntPtr ExceptionOccurred() { return IntPtr.Zero; }
         public static void ExceptionDescribe() { }
         public static void ExceptionClear() { }
         public static int PushLocalFrame(int capacity) { return 0; }
         public static IntPtr PopLocalFrame(IntPtr result) { return IntPtr.Zero; }
-        public static IntPtr NewStringUTF(string bytes) { return IntPtr.Zero; }
-        public static string GetStringUTFChars(IntPtr str) { return null; }
-        public static void DeleteLocalRef(IntPtr obj) { }
-        public static void DeleteGlobalRef(IntPtr obj) { }
-        public static IntPtr NewGlobalRef(IntPtr obj) { return IntPtr.Zero; }
         public static IntPtr GetMethodID(IntPtr clazz, string name, string sig) { return IntPtr.Zero; }
-        public static IntPtr GetStaticMethodID(IntPtr clazz, string name, string sig) { return IntPtr.Zero; }
-        public static IntPtr GetFieldID(IntPtr clazz, string name, string sig) { return IntPtr.Zero; }
         public static IntPtr GetStaticFieldID(IntPtr clazz, string name, string sig) { return IntPtr.Zero; }
         public static string GetStaticStringField(IntPtr clazz, IntPtr fieldID) { return null; }
-        public static string GetStringField(IntPtr obj, IntPtr fieldID) { return null; }
         public static IntPtr CallObjectMethod(IntPtr obj, IntPtr methodID, jvalue[] args) { return IntPtr.Zero; }
-        public static IntPtr CallStaticObjectMethod(IntPtr clazz, IntPtr methodID, jvalue[] args) { return IntPtr.Zero; }
-        public static string CallStringMethod(IntPtr obj, IntPtr methodID, jvalue[] args) { return null; }
-        public static string CallStaticStringMethod(IntPtr clazz, IntPtr methodID, jvalue[] args) { return null; }
-        public static int CallIntMethod(IntPtr obj, IntPtr methodID, jvalue[] args) { return 0; }
-        public static bool CallBooleanMethod(IntPtr obj, IntPtr methodID, jvalue[] args) { return false; }
-        public static void CallVoidMethod(IntPtr obj, IntPtr methodID, jvalue[] args) { }
-        public static void CallStaticVoidMethod(IntPtr clazz, IntPtr methodID, jvalue[] args) { }
     }
 
     public static class AndroidJNIHelper
@@ -86,11 +69,6 @@ namespace UnityEngine
         public static IntPtr GetMethodID(IntPtr javaClass, string methodName) { return IntPtr.Zero; }
         public static IntPtr GetMethodID(IntPtr javaClass, string methodName, string signature) { return IntPtr.Zero; }
         public static IntPtr GetMethodID(IntPtr javaClass, string methodName, string signature, bool isStatic) { return IntPtr.Zero; }
-        public static IntPtr GetFieldID(IntPtr javaClass, string fieldName) { return IntPtr.Zero; }
-        public static IntPtr GetFieldID(IntPtr javaClass, string fieldName, string signature, bool isStatic) { return IntPtr.Zero; }
         public static jvalue[] CreateJNIArgArray(object[] args) { return new jvalue[args != null ? args.Length : 0]; }
-        public static void DeleteJNIArgArray(object[] args, jvalue[] jniArgs) { }
-        public static string GetSignature(object obj) { return ""; }
-        public static string GetSignature(object[] args) { return ""; }
     }
 }

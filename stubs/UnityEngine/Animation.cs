@@ -19,9 +19,7 @@ namespace UnityEngine
 
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
     public enum QueueMode { CompleteOthers = 0, PlayNow = 2 }
-    public enum AnimationBlendMode { Blend = 0, Additive = 1 }
     public enum AnimationPlayMode { Stop = 0, Queue = 1, Mix = 2 }
-    public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1, BasedOnClipBounds = 2, BasedOnUserBounds = 3 }
 
     // A reference to engine-held data: true while it exists, as the scripts test it with if (state).
     public class TrackedReference
@@ -34,10 +32,7 @@ namespace UnityEngine
         public string stringParameter = "";
         public float floatParameter;
         public int intParameter;
-        public Object objectReferenceParameter;
-        public string functionName = "";
         public float time;
-        public SendMessageOptions messageOptions = SendMessageOptions.RequireReceiver;
         public AnimationState animationState { get; internal set; }
     }
 
@@ -46,10 +41,8 @@ namespace UnityEngine
         readonly List<AnimationEvent> m_Events = new List<AnimationEvent>();
 
         public float length;
-        public float frameRate = 60f;
         public WrapMode wrapMode = WrapMode.Default;
         public bool legacy = true;
-        public Bounds localBounds;
 
         public AnimationClip() { name = ""; }
 
@@ -58,10 +51,6 @@ namespace UnityEngine
             get { return m_Events.ToArray(); }
             set { m_Events.Clear(); if (value != null) m_Events.AddRange(value); }
         }
-
-        public void AddEvent(AnimationEvent evt) { if (evt != null) m_Events.Add(evt); }
-        public void ClearCurves() { }
-        public void EnsureQuaternionContinuity() { }
     }
 
     public sealed class AnimationState : TrackedReference
@@ -77,7 +66,6 @@ namespace UnityEngine
         public float weight;
         public int layer;
         public WrapMode wrapMode = WrapMode.Default;
-        public AnimationBlendMode blendMode = AnimationBlendMode.Blend;
 
         internal AnimationState(Animation owner, AnimationClip clip, string name)
         {
@@ -172,15 +160,8 @@ namespace UnityEngine
             }
         }
 
-        public float normalizedSpeed
-        {
-            get { float l = length; return l > 0f ? m_Speed / l : 0f; }
-            set { speed = value * length; }
-        }
-
         public void AddMixingTransform(Transform mix) { }
         public void AddMixingTransform(Transform mix, bool recursive) { }
-        public void RemoveMixingTransform(Transform mix) { }
     }
 
     public sealed class Animation : Behaviour, IEnumerable
@@ -216,11 +197,7 @@ namespace UnityEngine
         }
 
         public AnimationClip clip;
-        public bool playAutomatically = true;
         public WrapMode wrapMode = WrapMode.Default;
-        public bool animatePhysics;
-        public AnimationCullingType cullingType = AnimationCullingType.AlwaysAnimate;
-        public Bounds localBounds;
 
         AnimationState Find(string name)
         {
@@ -408,11 +385,6 @@ namespace UnityEngine
             return s;
         }
 
-        public AnimationState CrossFadeQueued(string animation) { return PlayQueued(animation); }
-        public AnimationState CrossFadeQueued(string animation, float fadeLength) { return PlayQueued(animation); }
-        public AnimationState CrossFadeQueued(string animation, float fadeLength, QueueMode queue) { return PlayQueued(animation, queue); }
-        public AnimationState CrossFadeQueued(string animation, float fadeLength, QueueMode queue, PlayMode mode) { return PlayQueued(animation, queue, mode); }
-
         public void Stop()
         {
             m_Queue.Clear();
@@ -438,7 +410,5 @@ namespace UnityEngine
 
         // Nothing is posed by the stand-in.
         public void Sample() { Advance(); }
-
-        public void SyncLayer(int layer) { }
     }
 }

@@ -107,12 +107,6 @@ namespace UnityEngine
             return i;
         }
 
-        public void RemoveKey(int index)
-        {
-            if (index < 0 || index >= m_Keys.Count) throw new ArgumentOutOfRangeException("index");
-            m_Keys.RemoveAt(index);
-        }
-
         // Sets both tangents of the key to one slope: a blend of the slopes to its neighbours
         // (weight 0 takes the incoming slope only, 1 the outgoing, 0.5 their mean).
         public void SmoothTangents(int index, float weight)

@@ -27,7 +27,6 @@ namespace UnityEngine
         }
 
         public static void RegisterLogCallback(LogCallback handler) { registeredCallback = handler; }
-        public static void RegisterLogCallbackThreaded(LogCallback handler) { registeredCallback = handler; }
 
         internal static void ResetCallbacks() { registeredCallback = null; logMessageReceived = null; }
 
@@ -36,40 +35,23 @@ namespace UnityEngine
         public static string dataPath { get { return AppContext.BaseDirectory.TrimEnd('/', '\\'); } }
         public static string streamingAssetsPath { get { return Path.Combine(dataPath, "StreamingAssets"); } }
         public static string persistentDataPath { get { return EngineLoop.PersistentDataPath; } }
-        public static string temporaryCachePath { get { return Path.Combine(Path.GetTempPath(), "game-cache"); } }
 
         // ---- platform ----
 
         public static RuntimePlatform platform { get { return EngineLoop.Platform; } }
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
-        public static bool isMobilePlatform
-        {
-            get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; }
-        }
-        public static bool isWebPlayer { get { return false; } }
         public static NetworkReachability internetReachability { get { return NetworkReachability.NotReachable; } }
         public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
         public static string version { get { return "1.0"; } }
-        public static string unityVersion { get { return "4.6.0"; } }
-        public static string bundleIdentifier { get { return "com.game"; } }
-        public static string productName { get { return "Game"; } }
-        public static string companyName { get { return ""; } }
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
-        public static bool isLoadingLevel { get { return EngineLoop.pendingLoad != null; } }
 
         // ---- scenes ----
 
         public static string loadedLevelName { get; internal set; } = "";
         public static int loadedLevel { get; internal set; }
-        public static int levelCount { get { return EngineLoop.Scenes.Count; } }
 
-        public static void LoadLevel(string name) { EngineLoop.RequestLoad(name, false); }
-        public static void LoadLevel(int index) { EngineLoop.RequestLoad(EngineLoop.SceneName(index), false); }
-        public static void LoadLevelAdditive(string name) { EngineLoop.RequestLoad(name, true); }
-        public static void LoadLevelAdditive(int index) { EngineLoop.RequestLoad(EngineLoop.SceneName(index), true); }
         public static AsyncOperation LoadLevelAsync(string name) { return EngineLoop.RequestLoad(name, false); }
         public static AsyncOperation LoadLevelAsync(int index) { return EngineLoop.RequestLoad(EngineLoop.SceneName(index), false); }
         public static AsyncOperation LoadLevelAdditiveAsync(string name) { return EngineLoop.RequestLoad(name, true); }
@@ -80,8 +62,5 @@ namespace UnityEngine
         public static void Quit() { EngineLoop.quitRequested = true; }
         public static void CancelQuit() { EngineLoop.quitCancelled = true; }
         public static void OpenURL(string url) { }
-        public static void ExternalCall(string functionName, params object[] args) { }
-        public static void CaptureScreenshot(string filename) { }
-        public static void CaptureScreenshot(string filename, int superSize) { }
     }
 }

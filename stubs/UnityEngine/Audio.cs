@@ -5,16 +5,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioVelocityUpdateMode { Auto = 0, Fixed = 1, Dynamic = 2 }
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21 }
-
     public sealed class AudioClip : Object
     {
         public int samples;
         public int channels = 1;
         public int frequency = 44100;
-        public bool isReadyToPlay = true;
 
         public AudioClip() { name = ""; }
 
@@ -34,27 +29,13 @@ namespace UnityEngine
         {
             return Create(name, lengthSamples, channels, frequency, false, stream);
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data != null) Array.Clear(data, 0, data.Length);
-            return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples) { return true; }
     }
 
     public sealed class AudioListener : Behaviour
     {
         public static float volume = 1f;
         public static bool pause;
-        public AudioVelocityUpdateMode velocityUpdateMode = AudioVelocityUpdateMode.Auto;
-
-        public static void GetOutputData(float[] samples, int channel) { if (samples != null) Array.Clear(samples, 0, samples.Length); }
-        public static void GetSpectrumData(float[] samples, int channel, FFTWindow window) { if (samples != null) Array.Clear(samples, 0, samples.Length); }
     }
-
-    public enum FFTWindow { Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5 }
 
     public sealed class AudioSource : Behaviour
     {
@@ -62,23 +43,11 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
         public bool ignoreListenerVolume;
-        public bool ignoreListenerPause;
-        public bool bypassEffects;
-        public bool bypassListenerEffects;
-        public bool bypassReverbZones;
         public int priority = 128;
-        public float minDistance = 1f;
         public float maxDistance = 500f;
-        public float panLevel = 1f;
         public float pan;
-        public float spread;
-        public float dopplerLevel = 1f;
-        public float spatialBlend;
-        public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
-        public AudioVelocityUpdateMode velocityUpdateMode = AudioVelocityUpdateMode.Auto;
 
         [NonSerialized] bool m_Playing;
         [NonSerialized] bool m_Paused;
@@ -128,12 +97,6 @@ namespace UnityEngine
             }
         }
 
-        public int timeSamples
-        {
-            get { return clip != null ? (int)(time * clip.frequency) : 0; }
-            set { if (clip != null && clip.frequency > 0) time = (float)value / clip.frequency; }
-        }
-
         public void Play()
         {
             if (clip == null) return;
@@ -143,8 +106,6 @@ namespace UnityEngine
         }
 
         public void Play(ulong delay) { Play(); }
-        public void PlayDelayed(float delay) { Play(); }
-        public void PlayScheduled(double time) { Play(); }
 
         public void Stop()
         {
@@ -162,13 +123,6 @@ namespace UnityEngine
             m_Paused = true;
         }
 
-        public void UnPause()
-        {
-            if (!m_Paused) return;
-            m_Paused = false;
-            m_StartedAt = Now - (Rate > 0f ? m_PausedTime / Rate : 0f);
-        }
-
         public void PlayOneShot(AudioClip clip) { PlayOneShot(clip, 1f); }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
@@ -177,14 +131,5 @@ namespace UnityEngine
             double until = Now + (Rate > 0f ? clip.length / Rate : 0f);
             if (until > m_OneShotUntil) m_OneShotUntil = until;
         }
-
-        public void SetScheduledStartTime(double time) { }
-        public void SetScheduledEndTime(double time) { }
-
-        public void GetOutputData(float[] samples, int channel) { if (samples != null) Array.Clear(samples, 0, samples.Length); }
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { if (samples != null) Array.Clear(samples, 0, samples.Length); }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 }

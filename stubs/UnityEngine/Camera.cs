@@ -41,8 +41,6 @@ namespace UnityEngine
         public bool layerCullSpherical;
 
         float m_Aspect = -1f;
-        Shader m_ReplacementShader;
-        string m_ReplacementTag;
 
         // Old name of orthographic.
         public bool isOrthoGraphic { get { return orthographic; } set { orthographic = value; } }
@@ -76,7 +74,6 @@ namespace UnityEngine
         public static Camera mainCamera { get { return main; } }
 
         public static Camera[] allCameras { get { return ActiveCameras().ToArray(); } }
-        public static int allCamerasCount { get { return ActiveCameras().Count; } }
 
         float TargetWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         float TargetHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
@@ -107,32 +104,6 @@ namespace UnityEngine
                 return h > 0f ? pixelWidth / h : 1f;
             }
             set { m_Aspect = value; }
-        }
-
-        public void ResetAspect() { m_Aspect = -1f; }
-
-        public Matrix4x4 cameraToWorldMatrix
-        {
-            get
-            {
-                // camera space looks down -z, as in the engine
-                return Matrix4x4.TRS(transform.position, transform.rotation, new Vector3(1f, 1f, -1f));
-            }
-        }
-
-        public Matrix4x4 worldToCameraMatrix { get { return cameraToWorldMatrix.inverse; } }
-
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                if (orthographic)
-                {
-                    float hh = orthographicSize, hw = orthographicSize * aspect;
-                    return Matrix4x4.Ortho(-hw, hw, -hh, hh, nearClipPlane, farClipPlane);
-                }
-                return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-            }
         }
 
         // Half the view's height at distance z in front of the camera.
@@ -216,16 +187,5 @@ namespace UnityEngine
         // Nothing is drawn by the stand-in.
         public void Render() { }
         public void RenderWithShader(Shader shader, string replacementTag) { }
-        public void SetReplacementShader(Shader shader, string replacementTag)
-        {
-            m_ReplacementShader = shader;
-            m_ReplacementTag = replacementTag;
-        }
-        public void ResetReplacementShader()
-        {
-            m_ReplacementShader = null;
-            m_ReplacementTag = null;
-        }
-        public bool RenderToCubemap(Cubemap cubemap) { return false; }
     }
 }

@@ -8,12 +8,9 @@ namespace UnityEngine
         public Animation animation { get { return owner != null ? owner.animation : null; } }
         public Collider collider { get { return owner != null ? owner.collider : null; } }
         public Camera camera { get { return owner != null ? owner.camera : null; } }
-        public Light light { get { return owner != null ? owner.light : null; } }
-        public AudioSource audio { get { return owner != null ? owner.audio : null; } }
         public Rigidbody rigidbody { get { return owner != null ? owner.rigidbody : null; } }
         public ParticleSystem particleSystem { get { return owner != null ? owner.particleSystem : null; } }
         public GUIText guiText { get { return owner != null ? owner.guiText : null; } }
-        public GUITexture guiTexture { get { return owner != null ? owner.guiTexture : null; } }
     }
 
     public sealed partial class GameObject
@@ -22,11 +19,8 @@ namespace UnityEngine
         public Animation animation { get { return GetComponent<Animation>(); } }
         public Collider collider { get { return GetComponent<Collider>(); } }
         public Camera camera { get { return GetComponent<Camera>(); } }
-        public Light light { get { return GetComponent<Light>(); } }
-        public AudioSource audio { get { return GetComponent<AudioSource>(); } }
         public Rigidbody rigidbody { get { return GetComponent<Rigidbody>(); } }
         public ParticleSystem particleSystem { get { return GetComponent<ParticleSystem>(); } }
         public GUIText guiText { get { return GetComponent<GUIText>(); } }
-        public GUITexture guiTexture { get { return GetComponent<GUITexture>(); } }
     }
 }

@@ -6,8 +6,6 @@ namespace UnityEngine
 {
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
 
-    public enum DeviceOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, FaceUp = 5, FaceDown = 6 }
-
     public enum ScreenOrientation
     {
         Unknown = 0,
@@ -19,24 +17,11 @@ namespace UnityEngine
         Landscape = 3
     }
 
-    public enum IMECompositionMode { Auto = 0, On = 1, Off = 2 }
-
     public struct Touch
     {
-        public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 rawPosition { get; set; }
-        public Vector2 deltaPosition { get; set; }
         public float deltaTime { get; set; }
-        public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
-    }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
     }
 
     public enum KeyCode
@@ -65,45 +50,16 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly Touch[] NoTouches = new Touch[0];
-
-        public static bool multiTouchEnabled = true;
-        public static bool simulateMouseWithTouches = true;
-        public static IMECompositionMode imeCompositionMode = IMECompositionMode.Auto;
-        public static Vector2 compositionCursorPos;
-
         public static Vector3 mousePosition { get { return Vector3.zero; } }
-        public static Vector2 mouseScrollDelta { get { return Vector2.zero; } }
         public static int touchCount { get { return 0; } }
-        public static Touch[] touches { get { return NoTouches; } }
-        public static Vector3 acceleration { get { return Vector3.zero; } }
-        public static int accelerationEventCount { get { return 0; } }
-        public static DeviceOrientation deviceOrientation { get { return DeviceOrientation.Unknown; } }
-        public static bool anyKey { get { return false; } }
-        public static bool anyKeyDown { get { return false; } }
-        public static string inputString { get { return ""; } }
-        public static string compositionString { get { return ""; } }
-        public static bool imeIsSelected { get { return false; } }
-        public static bool mousePresent { get { return false; } }
-        public static bool touchSupported { get { return false; } }
 
         public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
 
-        public static bool GetKey(KeyCode key) { return false; }
-        public static bool GetKey(string name) { return false; }
         public static bool GetKeyDown(KeyCode key) { return false; }
         public static bool GetKeyDown(string name) { return false; }
-        public static bool GetKeyUp(KeyCode key) { return false; }
-        public static bool GetKeyUp(string name) { return false; }
         public static bool GetMouseButton(int button) { return false; }
         public static bool GetMouseButtonDown(int button) { return false; }
-        public static bool GetMouseButtonUp(int button) { return false; }
-        public static bool GetButton(string buttonName) { return false; }
-        public static bool GetButtonDown(string buttonName) { return false; }
-        public static bool GetButtonUp(string buttonName) { return false; }
         public static float GetAxis(string axisName) { return 0f; }
-        public static float GetAxisRaw(string axisName) { return 0f; }
-        public static void ResetInputAxes() { }
     }
 
     public static class Screen
@@ -115,30 +71,6 @@ namespace UnityEngine
         public static ScreenOrientation orientation = ScreenOrientation.LandscapeLeft;
         public static int sleepTimeout = SleepTimeout.SystemSetting;
         public static bool fullScreen = true;
-        public static bool showCursor = true;
-        public static bool lockCursor;
-        public static bool autorotateToPortrait = true;
-        public static bool autorotateToPortraitUpsideDown = true;
-        public static bool autorotateToLandscapeLeft = true;
-        public static bool autorotateToLandscapeRight = true;
-
-        public static Resolution currentResolution
-        {
-            get
-            {
-                Resolution r = new Resolution();
-                r.width = width;
-                r.height = height;
-                r.refreshRate = 60;
-                return r;
-            }
-        }
-
-        public static Resolution[] resolutions { get { return new[] { currentResolution }; } }
-
-        // The stand-in's screen keeps its size.
-        public static void SetResolution(int width, int height, bool fullscreen) { fullScreen = fullscreen; }
-        public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate) { fullScreen = fullscreen; }
     }
 
     public enum FullScreenMovieControlMode { Full = 0, Minimal = 1, CancelOnInput = 2, Hidden = 3 }
@@ -146,8 +78,6 @@ namespace UnityEngine
 
     public static class Handheld
     {
-        public static bool use32BitDisplayBuffer = true;
-
         public static void Vibrate() { }
 
         // No movie is shown; the call returns at once as if the movie had ended.
@@ -155,15 +85,7 @@ namespace UnityEngine
         public static bool PlayFullScreenMovie(string path, Color bgColor) { return true; }
         public static bool PlayFullScreenMovie(string path, Color bgColor, FullScreenMovieControlMode controlMode) { return true; }
         public static bool PlayFullScreenMovie(string path, Color bgColor, FullScreenMovieControlMode controlMode, FullScreenMovieScalingMode scalingMode) { return true; }
-
-        public static void StartActivityIndicator() { }
-        public static void StopActivityIndicator() { }
-        public static int GetActivityIndicatorStyle() { return -1; }
-        public static void ClearShaderCache() { }
     }
-
-    public enum ShadowProjection { CloseFit = 0, StableFit = 1 }
-    public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
 
     public static class QualitySettings
     {
@@ -172,18 +94,6 @@ namespace UnityEngine
         static int s_Level = 3;
 
         public static int antiAliasing;
-        public static int pixelLightCount = 2;
-        public static int masterTextureLimit;
-        public static int vSyncCount = 1;
-        public static int maxQueuedFrames = -1;
-        public static float shadowDistance = 40f;
-        public static int shadowCascades = 1;
-        public static ShadowProjection shadowProjection = ShadowProjection.StableFit;
-        public static AnisotropicFiltering anisotropicFiltering = AnisotropicFiltering.Enable;
-        public static float lodBias = 1f;
-        public static int maximumLODLevel;
-        public static bool softVegetation = true;
-        public static int particleRaycastBudget = 256;
 
         public static string[] names { get { return (string[])s_Names.Clone(); } }
 
@@ -193,10 +103,5 @@ namespace UnityEngine
         {
             s_Level = Mathf.Clamp(index, 0, s_Names.Length - 1);
         }
-
-        public static void IncreaseLevel() { SetQualityLevel(s_Level + 1); }
-        public static void IncreaseLevel(bool applyExpensiveChanges) { SetQualityLevel(s_Level + 1); }
-        public static void DecreaseLevel() { SetQualityLevel(s_Level - 1); }
-        public static void DecreaseLevel(bool applyExpensiveChanges) { SetQualityLevel(s_Level - 1); }
     }
 }

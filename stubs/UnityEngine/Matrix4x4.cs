@@ -62,12 +62,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isIdentity { get { return this == identity; } }
-
         public Vector4 GetColumn(int i) { return new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]); }
-        public Vector4 GetRow(int i) { return new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]); }
-        public void SetColumn(int i, Vector4 v) { this[0, i] = v.x; this[1, i] = v.y; this[2, i] = v.z; this[3, i] = v.w; }
-        public void SetRow(int i, Vector4 v) { this[i, 0] = v.x; this[i, 1] = v.y; this[i, 2] = v.z; this[i, 3] = v.w; }
 
         public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
         {
@@ -98,17 +93,6 @@ namespace UnityEngine
         }
         public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) { return !(lhs == rhs); }
 
-        public Vector3 MultiplyPoint(Vector3 v)
-        {
-            Vector3 r;
-            r.x = m00 * v.x + m01 * v.y + m02 * v.z + m03;
-            r.y = m10 * v.x + m11 * v.y + m12 * v.z + m13;
-            r.z = m20 * v.x + m21 * v.y + m22 * v.z + m23;
-            float w = m30 * v.x + m31 * v.y + m32 * v.z + m33;
-            if (w != 0f && w != 1f) r = r / w;
-            return r;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 v)
         {
             Vector3 r;
@@ -125,17 +109,6 @@ namespace UnityEngine
             r.y = m10 * v.x + m11 * v.y + m12 * v.z;
             r.z = m20 * v.x + m21 * v.y + m22 * v.z;
             return r;
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r = new Matrix4x4();
-                for (int row = 0; row < 4; row++)
-                    for (int col = 0; col < 4; col++) r[row, col] = this[col, row];
-                return r;
-            }
         }
 
         public float determinant { get { return Determinant(this); } }
@@ -182,8 +155,6 @@ namespace UnityEngine
 
         public Matrix4x4 inverse { get { return Inverse(this); } }
 
-        public static Matrix4x4 Transpose(Matrix4x4 m) { return m.transpose; }
-
         public static Matrix4x4 Translate(Vector3 v)
         {
             Matrix4x4 m = identity;
@@ -208,32 +179,6 @@ namespace UnityEngine
             m.m01 = up.x * s.y; m.m11 = up.y * s.y; m.m21 = up.z * s.y;
             m.m02 = forward.x * s.z; m.m12 = forward.y * s.z; m.m22 = forward.z * s.z;
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z; m.m33 = 1f;
-            return m;
-        }
-
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = 2f / (right - left);
-            m.m11 = 2f / (top - bottom);
-            m.m22 = -2f / (zFar - zNear);
-            m.m03 = -(right + left) / (right - left);
-            m.m13 = -(top + bottom) / (top - bottom);
-            m.m23 = -(zFar + zNear) / (zFar - zNear);
-            return m;
-        }
-
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = f / aspect;
-            m.m11 = f;
-            m.m22 = -(zFar + zNear) / (zFar - zNear);
-            m.m23 = -2f * zFar * zNear / (zFar - zNear);
-            m.m32 = -1f;
             return m;
         }
 

@@ -15,7 +15,6 @@ namespace UnityEngine
 
         internal static int NewInstanceId() { return ++nextInstanceId; }
         [NonSerialized] internal bool destroyed;
-        [NonSerialized] internal bool destroyPending;
         [NonSerialized] string objectName = "";
 
         public virtual string name
@@ -25,8 +24,6 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() { return instanceId; }
 
         public override int GetHashCode() { return instanceId; }
 
@@ -143,11 +140,6 @@ namespace UnityEngine
         public static Object[] FindSceneObjectsOfType(Type type)
         {
             return FindObjectsOfType(type);
-        }
-
-        public static Object[] FindObjectsOfTypeIncludingAssets(Type type)
-        {
-            return EngineLoop.FindObjects(type, true).ToArray();
         }
     }
 }

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
-
     public sealed class ParticleSystem : Component
     {
         public float duration = 5f;
@@ -16,17 +14,7 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public float startDelay;
         public float startLifetime = 5f;
-        public float startSpeed = 5f;
-        public float startSize = 1f;
-        public float startRotation;
-        public Color startColor = Color.white;
-        public float gravityModifier;
         public float playbackSpeed = 1f;
-        public float emissionRate = 10f;
-        public bool enableEmission = true;
-        public int maxParticles = 1000;
-        public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-        public uint randomSeed;
 
         [NonSerialized] bool m_Emitting;
         [NonSerialized] bool m_Paused;
@@ -70,8 +58,6 @@ namespace UnityEngine
 
         public bool isPlaying { get { Settle(); return m_Emitting && !m_Paused; } }
         public bool isPaused { get { return m_Paused; } }
-        public bool isStopped { get { return !AliveSelf && !m_Paused; } }
-        public int particleCount { get { return 0; } }
 
         public float time
         {
@@ -155,10 +141,5 @@ namespace UnityEngine
                 if (p.AliveSelf) return true;
             return false;
         }
-
-        public void Emit(int count) { }
-        public void Simulate(float t) { }
-        public void Simulate(float t, bool withChildren) { }
-        public void Simulate(float t, bool withChildren, bool restart) { }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: colliders, rigidbodies and Physics. There is no physics world:
-// Physics queries hit nothing. A collider's own Raycast tests the ray against its box, sphere or
+// Physics queries hit nothing. A collider's own Raycast tests the ray against its box or
 // capsule in the collider's transform.
 using System;
 
@@ -7,32 +7,12 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2 }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
-    }
 
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex { get; internal set; }
-        public Vector2 textureCoord { get; internal set; }
-        public Vector2 textureCoord2 { get; internal set; }
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
         public Transform transform { get { return collider != null ? collider.transform : null; } }
@@ -69,8 +49,6 @@ namespace UnityEngine
                 return b;
             }
         }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) { return bounds.ClosestPoint(position); }
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float distance)
         {
@@ -142,22 +120,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-
-        internal override Bounds LocalBounds { get { return new Bounds(center, Vector3.one * (radius * 2f)); } }
-
-        internal override bool LocalRaycast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
-        {
-            normal = Vector3.zero;
-            if (!RaySphere(o, d, center, radius, out t)) return false;
-            normal = (o + d * t - center).normalized;
-            return true;
-        }
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center;
@@ -224,80 +186,21 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        public bool convex;
-        public bool smoothSphereCollisions;
-
-        internal override Bounds LocalBounds { get { return sharedMesh != null ? sharedMesh.bounds : new Bounds(); } }
-
-        // Ray against the mesh's triangles.
-        internal override bool LocalRaycast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
-        {
-            t = float.PositiveInfinity;
-            normal = Vector3.zero;
-            if (sharedMesh == null) return false;
-            Vector3[] v = sharedMesh.vertices;
-            int[] tri = sharedMesh.triangles;
-            for (int i = 0; i + 2 < tri.Length; i += 3)
-            {
-                if (tri[i] >= v.Length || tri[i + 1] >= v.Length || tri[i + 2] >= v.Length) continue;
-                Vector3 a = v[tri[i]], e1 = v[tri[i + 1]] - a, e2 = v[tri[i + 2]] - a;
-                Vector3 p = Vector3.Cross(d, e2);
-                float det = Vector3.Dot(e1, p);
-                if (Math.Abs(det) < 1E-12f) continue;
-                float inv = 1f / det;
-                Vector3 s = o - a;
-                float u = Vector3.Dot(s, p) * inv;
-                if (u < 0f || u > 1f) continue;
-                Vector3 q = Vector3.Cross(s, e1);
-                float w = Vector3.Dot(d, q) * inv;
-                if (w < 0f || u + w > 1f) continue;
-                float tt = Vector3.Dot(e2, q) * inv;
-                if (tt >= 0f && tt < t)
-                {
-                    t = tt;
-                    normal = Vector3.Cross(e1, e2).normalized;
-                }
-            }
-            return !float.IsPositiveInfinity(t);
-        }
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public Vector3 angularVelocity;
         public float mass = 1f;
-        public float drag;
-        public float angularDrag = 0.05f;
-        public bool useGravity = true;
         public bool isKinematic;
-        public bool freezeRotation;
-        public bool detectCollisions = true;
-        public RigidbodyConstraints constraints;
         public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
-        public Vector3 centerOfMass;
-        public float maxAngularVelocity = 7f;
-        public float sleepVelocity = 0.14f;
-
-        [NonSerialized] bool m_Sleeping;
 
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
-        public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
-
-        public void MovePosition(Vector3 position) { transform.position = position; }
-        public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
 
         public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
         public void AddForce(float x, float y, float z) { AddForce(new Vector3(x, y, z), ForceMode.Force); }
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;
-            m_Sleeping = false;
             switch (mode)
             {
                 case ForceMode.Impulse: velocity += force / mass; break;
@@ -306,35 +209,14 @@ namespace UnityEngine
                 default: velocity += force / mass * Time.fixedDeltaTime; break;
             }
         }
-        public void AddRelativeForce(Vector3 force) { AddForce(transform.TransformDirection(force), ForceMode.Force); }
-        public void AddRelativeForce(Vector3 force, ForceMode mode) { AddForce(transform.TransformDirection(force), mode); }
         public void AddTorque(Vector3 torque) { AddTorque(torque, ForceMode.Force); }
         public void AddTorque(Vector3 torque, ForceMode mode) { }
-        public void AddRelativeTorque(Vector3 torque) { }
-        public void AddForceAtPosition(Vector3 force, Vector3 position) { AddForce(force, ForceMode.Force); }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) { AddForce(force, mode); }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius) { }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier) { }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier, ForceMode mode) { }
-
-        public void Sleep() { m_Sleeping = true; }
-        public void WakeUp() { m_Sleeping = false; }
-        public bool IsSleeping() { return m_Sleeping; }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static float bounceThreshold = 2f;
-        public static float sleepVelocity = 0.15f;
-        public static float sleepAngularVelocity = 0.14f;
-        public static int solverIterationCount = 6;
 
-        static readonly RaycastHit[] NoHits = new RaycastHit[0];
         static readonly Collider[] NoColliders = new Collider[0];
 
         public static bool Raycast(Vector3 origin, Vector3 direction) { return false; }
@@ -350,18 +232,6 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
 
-        public static RaycastHit[] RaycastAll(Ray ray) { return NoHits; }
-        public static RaycastHit[] RaycastAll(Ray ray, float distance) { return NoHits; }
-        public static RaycastHit[] RaycastAll(Ray ray, float distance, int layerMask) { return NoHits; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) { return NoHits; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance) { return NoHits; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance, int layerMask) { return NoHits; }
-
-        public static bool Linecast(Vector3 start, Vector3 end) { return false; }
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) { return false; }
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) { hitInfo = new RaycastHit(); return false; }
-
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
@@ -371,26 +241,8 @@ namespace UnityEngine
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius) { return NoHits; }
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float distance) { return NoHits; }
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float distance, int layerMask) { return NoHits; }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction) { return NoHits; }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float distance) { return NoHits; }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float distance, int layerMask) { return NoHits; }
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction) { return false; }
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius) { return NoColliders; }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) { return NoColliders; }
-        public static bool CheckSphere(Vector3 position, float radius) { return false; }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask) { return false; }
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius) { return false; }
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layermask) { return false; }
-
-        public static void IgnoreCollision(Collider collider1, Collider collider2) { }
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
-        public static void IgnoreLayerCollision(int layer1, int layer2) { }
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore) { }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return false; }
     }
 }

@@ -7,11 +7,6 @@ using System.Text.Json;
 
 namespace UnityEngine
 {
-    public sealed class PlayerPrefsException : Exception
-    {
-        public PlayerPrefsException(string error) : base(error) { }
-    }
-
     public sealed class PlayerPrefs
     {
         // Each value is kept as its type ("i", "f" or "s") and its text.
@@ -83,12 +78,6 @@ namespace UnityEngine
         public static void DeleteKey(string key)
         {
             if (key != null && Values.Remove(key)) Save();
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
-            Save();
         }
 
         public static void Save()

@@ -18,8 +18,6 @@ namespace UnityEngine
             }
         }
 
-        public static void InitState(int seed) { Random.seed = seed; }
-
         // 0 to 1, both included.
         public static float value { get { return (float)(s_Rng.Next(0, 16777217) / 16777216.0); } }
 
@@ -31,29 +29,6 @@ namespace UnityEngine
             if (max <= min) return min;
             return s_Rng.Next(min, max);
         }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float angle = Range(0f, 2f * Mathf.PI);
-                float r = Mathf.Sqrt(value);
-                return new Vector2(r * Mathf.Cos(angle), r * Mathf.Sin(angle));
-            }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f);
-                float angle = Range(0f, 2f * Mathf.PI);
-                float r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(r * Mathf.Cos(angle), r * Mathf.Sin(angle), z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere { get { return onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0); } }
 
         public static Quaternion rotation
         {

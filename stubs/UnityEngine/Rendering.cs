@@ -44,21 +44,16 @@ namespace UnityEngine
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> s_Found = new Dictionary<string, Shader>();
         static readonly HashSet<string> s_Keywords = new HashSet<string>();
-        static readonly Dictionary<string, int> s_PropertyIds = new Dictionary<string, int>();
 
         public static int globalMaximumLOD = int.MaxValue;
 
         public int maximumLOD = int.MaxValue;
         public int renderQueue = 2000;
-        public bool isSupported { get { return true; } }
 
         // The stand-in has no shader files: Find gives a shader object carrying the name.
         public static Shader Find(string name)
@@ -76,31 +71,13 @@ namespace UnityEngine
 
         public static void EnableKeyword(string keyword) { s_Keywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { s_Keywords.Remove(keyword); }
-        public static bool IsKeywordEnabled(string keyword) { return s_Keywords.Contains(keyword); }
         public static void WarmupAllShaders() { }
-
-        public static int PropertyToID(string name)
-        {
-            int id;
-            if (!s_PropertyIds.TryGetValue(name, out id))
-            {
-                id = s_PropertyIds.Count + 1;
-                s_PropertyIds[name] = id;
-            }
-            return id;
-        }
-
-        public static void SetGlobalColor(string propertyName, Color color) { }
-        public static void SetGlobalFloat(string propertyName, float value) { }
-        public static void SetGlobalVector(string propertyName, Vector4 vec) { }
-        public static void SetGlobalTexture(string propertyName, Texture tex) { }
     }
 
     public class Material : Object
     {
         readonly Dictionary<string, Color> m_Colors = new Dictionary<string, Color>();
         readonly Dictionary<string, float> m_Floats = new Dictionary<string, float>();
-        readonly Dictionary<string, Vector4> m_Vectors = new Dictionary<string, Vector4>();
         readonly Dictionary<string, Texture> m_Textures = new Dictionary<string, Texture>();
         readonly Dictionary<string, Vector2> m_Offsets = new Dictionary<string, Vector2>();
         readonly Dictionary<string, Vector2> m_Scales = new Dictionary<string, Vector2>();
@@ -135,17 +112,6 @@ namespace UnityEngine
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
         public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(m_Keywords).ToArray(); }
-            set { m_Keywords.Clear(); if (value != null) foreach (string k in value) m_Keywords.Add(k); }
-        }
-
-        public bool HasProperty(string propertyName)
-        {
-            return m_Colors.ContainsKey(propertyName) || m_Floats.ContainsKey(propertyName) || m_Vectors.ContainsKey(propertyName)
-                || m_Textures.ContainsKey(propertyName);
-        }
 
         public void SetColor(string propertyName, Color color) { m_Colors[propertyName] = color; }
         public Color GetColor(string propertyName)
@@ -161,12 +127,6 @@ namespace UnityEngine
         }
         public void SetInt(string propertyName, int value) { SetFloat(propertyName, value); }
         public int GetInt(string propertyName) { return (int)GetFloat(propertyName); }
-        public void SetVector(string propertyName, Vector4 vector) { m_Vectors[propertyName] = vector; }
-        public Vector4 GetVector(string propertyName)
-        {
-            Vector4 v;
-            return m_Vectors.TryGetValue(propertyName, out v) ? v : Vector4.zero;
-        }
         public void SetTexture(string propertyName, Texture texture) { m_Textures[propertyName] = texture; }
         public Texture GetTexture(string propertyName)
         {
@@ -187,14 +147,12 @@ namespace UnityEngine
         }
         public void EnableKeyword(string keyword) { m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
             if (mat == null) return;
             foreach (var kv in mat.m_Colors) m_Colors[kv.Key] = kv.Value;
             foreach (var kv in mat.m_Floats) m_Floats[kv.Key] = kv.Value;
-            foreach (var kv in mat.m_Vectors) m_Vectors[kv.Key] = kv.Value;
             foreach (var kv in mat.m_Textures) m_Textures[kv.Key] = kv.Value;
             foreach (var kv in mat.m_Offsets) m_Offsets[kv.Key] = kv.Value;
             foreach (var kv in mat.m_Scales) m_Scales[kv.Key] = kv.Value;
@@ -212,9 +170,6 @@ namespace UnityEngine
         public virtual int height { get { return m_Height; } set { m_Height = value; } }
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-        public int anisoLevel = 1;
-        public float mipMapBias;
-        public Vector2 texelSize { get { return new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f); } }
     }
 
     public class Texture2D : Texture
@@ -244,53 +199,10 @@ namespace UnityEngine
         public TextureFormat format { get { return m_Format; } }
         public int mipmapCount { get { return m_MipmapCount; } }
 
-        public bool Resize(int width, int height)
-        {
-            m_Width = width;
-            m_Height = height;
-            m_Pixels = new Color32[Math.Max(0, width * height)];
-            if (m_MipmapCount > 1) m_MipmapCount = MipCount(width, height);
-            return true;
-        }
-
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            m_Format = format;
-            m_MipmapCount = hasMipMap ? MipCount(width, height) : 1;
-            return Resize(width, height);
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
             m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Width == 0 || m_Height == 0) return Color.clear;
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return m_Pixels[y * m_Width + x];
-        }
-
-        public Color[] GetPixels()
-        {
-            Color[] r = new Color[m_Pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i];
-            return r;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            for (int i = 0; i < colors.Length && i < m_Pixels.Length; i++) m_Pixels[i] = colors[i];
-        }
-
-        public Color32[] GetPixels32() { return (Color32[])m_Pixels.Clone(); }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            for (int i = 0; i < colors.Length && i < m_Pixels.Length; i++) m_Pixels[i] = colors[i];
         }
 
         public void Apply() { }
@@ -430,8 +342,6 @@ namespace UnityEngine
     {
         public int depth;
         public RenderTextureFormat format;
-        public bool useMipMap;
-        public bool isPowerOfTwo;
 
         public static RenderTexture active { get; set; }
 
@@ -446,17 +356,6 @@ namespace UnityEngine
         }
 
         public bool Create() { return true; }
-        public void Release() { }
-        public bool IsCreated() { return true; }
-        public void DiscardContents() { }
-
-        public static RenderTexture GetTemporary(int width, int height) { return new RenderTexture(width, height, 0); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) { return new RenderTexture(width, height, depthBuffer); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
-        {
-            return new RenderTexture(width, height, depthBuffer, format);
-        }
-        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public class Cubemap : Texture
@@ -495,26 +394,8 @@ namespace UnityEngine
         public Vector3[] normals { get { return (Vector3[])m_Normals.Clone(); } set { m_Normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; } }
         public Vector4[] tangents { get { return (Vector4[])m_Tangents.Clone(); } set { m_Tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0]; } }
         public Color[] colors { get { return (Color[])m_Colors.Clone(); } set { m_Colors = value != null ? (Color[])value.Clone() : new Color[0]; } }
-        public Color32[] colors32
-        {
-            get
-            {
-                Color32[] r = new Color32[m_Colors.Length];
-                for (int i = 0; i < r.Length; i++) r[i] = m_Colors[i];
-                return r;
-            }
-            set
-            {
-                m_Colors = new Color[value != null ? value.Length : 0];
-                for (int i = 0; i < m_Colors.Length; i++) m_Colors[i] = value[i];
-            }
-        }
-        public int vertexCount { get { return m_Vertices.Length; } }
-        public int subMeshCount { get { return 1; } set { } }
 
-        public int[] GetTriangles(int submesh) { return triangles; }
         public void SetTriangles(int[] triangles, int submesh) { this.triangles = triangles; }
-        public int[] GetIndices(int submesh) { return triangles; }
 
         public void Clear() { Clear(true); }
         public void Clear(bool keepVertexLayout)
@@ -540,25 +421,6 @@ namespace UnityEngine
             for (int i = 1; i < m_Vertices.Length; i++) b.Encapsulate(m_Vertices[i]);
             bounds = b;
         }
-
-        public void RecalculateNormals()
-        {
-            Vector3[] n = new Vector3[m_Vertices.Length];
-            for (int i = 0; i + 2 < m_Triangles.Length; i += 3)
-            {
-                int a = m_Triangles[i], b = m_Triangles[i + 1], c = m_Triangles[i + 2];
-                if (a >= n.Length || b >= n.Length || c >= n.Length) continue;
-                Vector3 face = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                n[a] += face;
-                n[b] += face;
-                n[c] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
-        }
-
-        public void Optimize() { }
-        public void MarkDynamic() { }
     }
 
     public class MeshFilter : Component
@@ -600,14 +462,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled = true;
-        public bool castShadows = true;
-        public bool receiveShadows = true;
-        public int lightmapIndex = -1;
-        public Vector4 lightmapScaleOffset;
-        public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
-        public bool useLightProbes;
 
         Material[] m_SharedMaterials = new Material[0];
         [NonSerialized] bool[] m_InstancedFlags;
@@ -621,8 +475,6 @@ namespace UnityEngine
                 return m_InstancedFlags;
             }
         }
-
-        public bool isVisible { get { return false; } }
 
         public Material sharedMaterial
         {
@@ -723,40 +575,11 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh;
-        public Transform[] bones = new Transform[0];
-        public Transform rootBone;
-        public SkinQuality quality;
-        public bool updateWhenOffscreen;
-        public Bounds localBounds;
-
-        protected override Mesh BoundsMesh { get { return sharedMesh; } }
-
-        public void BakeMesh(Mesh mesh)
-        {
-            if (mesh == null || sharedMesh == null) return;
-            mesh.vertices = sharedMesh.vertices;
-            mesh.triangles = sharedMesh.triangles;
-            mesh.uv = sharedMesh.uv;
-            mesh.normals = sharedMesh.normals;
-            mesh.colors = sharedMesh.colors;
-            mesh.bounds = sharedMesh.bounds;
-        }
-    }
-
     public class Light : Behaviour
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
         public int cullingMask = -1;
-        public LightShadows shadows = LightShadows.None;
-        public float shadowStrength = 1f;
-        public LightRenderMode renderMode = LightRenderMode.Auto;
-        public Texture cookie;
     }
 }

@@ -116,8 +116,6 @@ namespace UnityEngine
             return result;
         }
 
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.FindObjectsOfTypeIncludingAssets(type); }
-
         public static void UnloadAsset(Object assetToUnload) { }
 
         public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation { done = true }; }

@@ -37,21 +37,5 @@ namespace UnityEngine
         public static string deviceName { get { return Environment.MachineName; } }
         public static DeviceType deviceType { get { return DeviceType.Desktop; } }
         public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
-        public static int processorCount { get { return Environment.ProcessorCount; } }
-        public static string processorType { get { return "CPU"; } }
-        public static int systemMemorySize { get { return 4096; } }
-        public static int graphicsMemorySize { get { return 512; } }
-        public static string graphicsDeviceName { get { return "None"; } }
-        public static string graphicsDeviceVendor { get { return "None"; } }
-        public static string graphicsDeviceVersion { get { return "None"; } }
-        public static int graphicsShaderLevel { get { return 30; } }
-        public static bool supportsImageEffects { get { return false; } }
-        public static bool supportsRenderTextures { get { return false; } }
-        public static bool supportsShadows { get { return false; } }
-        public static bool supportsVibration { get { return false; } }
-        public static bool supportsAccelerometer { get { return false; } }
-        public static bool supportsGyroscope { get { return false; } }
-        public static bool supportsLocationService { get { return false; } }
-        public static int maxTextureSize { get { return 4096; } }
     }
 }

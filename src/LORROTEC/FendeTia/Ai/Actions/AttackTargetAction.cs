@@ -18,11 +18,6 @@ namespace LORROTEC.FendeTia.Ai.Actions
 			this.skillType = skillType;
 		}
 
-		public IUnit Target
-		{
-			get { return target; }
-		}
-
 		private IgSkill Skill
 		{
 			get

@@ -1,5 +1,3 @@
-using LORROTEC.FendeTia.Ai.Services;
-
 namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 {
 	/// <summary>
@@ -11,7 +9,6 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
 		BehaviourType BehaviourType { get; }
 		UnitAi UnitAi { set; }
 
-		void Init ( IServiceLocator locator );
 		IAiAction SelectAction ();
 		void ClearUnitAi ();
 		void OnNewTurn ();

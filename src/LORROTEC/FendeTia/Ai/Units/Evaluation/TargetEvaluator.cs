@@ -45,11 +45,5 @@ namespace LORROTEC.FendeTia.Ai.Units.Evaluation
 			list.Sort((a, b) => scores[b].CompareTo(scores[a]));
 			return list;
 		}
-
-		public IUnit SelectTarget ( IUnit unit, IEnumerable<IUnit> targets )
-		{
-			List<IUnit> ranked = Rank(unit, targets);
-			return ranked.Count > 0 ? ranked[0] : null;
-		}
 	}
 }
