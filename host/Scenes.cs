@@ -657,7 +657,15 @@ public static class GameScenes
 
 		Root("_mission_").AddComponent(missionScript).gameObject.AddComponent<StoreInformation>();
 
-		// The game's object holds the input and the camera, which go with it (the camera binds to the input).
+		IgCombatUI ui = BattleScreen(BattleGame(BattleCols, BattleRows));
+		MissionEndParts(ui);
+		Activate();
+	}
+
+	/// <summary>The game's object of a battle scene: the input, the game and its camera, which go with it (the camera
+	/// binds to the input); the scene's camera bounds hand it the field's outline and a flat ground.</summary>
+	static GameObject BattleGame(int cols, int rows)
+	{
 		GameObject root = Root("Game");
 		root.AddComponent<IgInput>();
 		root.AddComponent<IgGame>();
@@ -669,20 +677,24 @@ public static class GameScenes
 		camera.motion = new IgCamera.MotionParams();
 		camera.focus = new IgCamera.FocusParams();
 		camera.userControl = new IgCamera.UserControlParams();
-		// What the scene's camera bounds hand to the camera: the field's outline, a flat ground.
-		camera.SetBounds(new IgConvexPolygon { points = new[] { Vector2.zero, new Vector2(BattleCols, 0), new Vector2(BattleCols, BattleRows), new Vector2(0, BattleRows) } });
+		camera.SetBounds(new IgConvexPolygon { points = new[] { Vector2.zero, new Vector2(cols, 0), new Vector2(cols, rows), new Vector2(0, rows) } });
 		camera.SetHeightMap(new IgHeightMap());
 		cam.AddComponent<IgCameraOutline>();
+		return root;
+	}
 
+	/// <summary>The battle screen on the game's object: its notification, HUD panels, end-turn button and action bar,
+	/// with the further parts named.</summary>
+	static IgCombatUI BattleScreen(GameObject root, params string[] parts)
+	{
 		IgCombatUI ui = Part<IgCombatUI>(root, "CombatUI");
-		Parts(ui, "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel");
+		Parts(ui, new[] { "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel" }.Concat(parts).ToArray());
 		Parts(ui.Notification, "panel", "title", "description", "icon");
-		ActionBar(ui.UnitActions);
 		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
 		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
 		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
-		MissionEndParts(ui);
-		Activate();
+		ActionBar(ui.UnitActions);
+		return ui;
 	}
 
 	static void Spawn(string name, bool player, string statId, IgCoord cell, IgGrid grid)
@@ -854,21 +866,7 @@ public static class GameScenes
 		Set(script, "zone2", zone2);
 		Set(script, "alarm", script.gameObject.AddComponent<AudioSource>());
 
-		GameObject root = Root("Game");
-		root.AddComponent<IgInput>();
-		root.AddComponent<IgGame>();
-		root.AddComponent<StoreInformation>();
-		GameObject cam = Child(root, "Camera");
-		cam.AddComponent<Camera>();
-		IgCamera camera = cam.AddComponent<IgCamera>();
-		camera.common = new IgCamera.CommonParams();
-		camera.motion = new IgCamera.MotionParams();
-		camera.focus = new IgCamera.FocusParams();
-		camera.userControl = new IgCamera.UserControlParams();
-		camera.SetBounds(new IgConvexPolygon { points = new[] { Vector2.zero, new Vector2(TutorialCols, 0), new Vector2(TutorialCols, TutorialRows), new Vector2(0, TutorialRows) } });
-		camera.SetHeightMap(new IgHeightMap());
-		cam.AddComponent<IgCameraOutline>();
-		TutorialCombatUI(root);
+		TutorialCombatUI(BattleGame(TutorialCols, TutorialRows));
 		Activate();
 	}
 
@@ -877,17 +875,10 @@ public static class GameScenes
 	/// skill buttons (the script points at them).</summary>
 	static void TutorialCombatUI(GameObject root)
 	{
-		IgCombatUI ui = Part<IgCombatUI>(root, "CombatUI");
-		Parts(ui, "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel",
-			"Dialog", "TutorialLeft", "TutorialRight");
-		Parts(ui.Notification, "panel", "title", "description", "icon");
-		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
-		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
-		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
+		IgCombatUI ui = BattleScreen(root, "Dialog", "TutorialLeft", "TutorialRight");
 		Parts(ui.Dialog, "panel", "nameText", "phraseText", "portrait", "back", "skipAllPanel", "skipAllButton");
 		ui.Dialog.back.AddComponent<ControlBase>();
 		ui.Dialog.skipAllButton.gameObject.AddComponent<UIButton>();
-		ActionBar(ui.UnitActions);
 	}
 
 	/// <summary>The action bar: its panel, the unit buttons and the skill buttons.</summary>
@@ -1015,27 +1006,7 @@ public static class GameScenes
 		SkirmishSpawn("wave2", "2", SkirmishWave2Cell, SkirmishWave2Points, grid,
 			new[] { SkirmishUnits("ENM_BanditHood", 1, 2) });
 
-		GameObject root = Root("Game");
-		root.AddComponent<IgInput>();
-		root.AddComponent<IgGame>();
-		root.AddComponent<StoreInformation>();
-		GameObject cam = Child(root, "Camera");
-		cam.AddComponent<Camera>();
-		IgCamera camera = cam.AddComponent<IgCamera>();
-		camera.common = new IgCamera.CommonParams();
-		camera.motion = new IgCamera.MotionParams();
-		camera.focus = new IgCamera.FocusParams();
-		camera.userControl = new IgCamera.UserControlParams();
-		camera.SetBounds(new IgConvexPolygon { points = new[] { Vector2.zero, new Vector2(BattleCols, 0), new Vector2(BattleCols, BattleRows), new Vector2(0, BattleRows) } });
-		camera.SetHeightMap(new IgHeightMap());
-		cam.AddComponent<IgCameraOutline>();
-		IgCombatUI ui = Part<IgCombatUI>(root, "CombatUI");
-		Parts(ui, "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel");
-		Parts(ui.Notification, "panel", "title", "description", "icon");
-		Parts(ui.UnitActions, "panel");
-		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
-		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
-		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
+		IgCombatUI ui = BattleScreen(BattleGame(BattleCols, BattleRows));
 		// The counter that shows the wave.
 		Parts(ui.CounterPanel, "panel", "text");
 		Activate();
