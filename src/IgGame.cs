@@ -284,6 +284,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
 
         pause.onChange += OnPause;
         IgGameEvent.AddHandler(OnDispatchGameEvent);
+        IgSingletonMonoBehaviour<IgInput>.instance.onTap += OnFieldTap;
 
         grid = IgSingletonMonoBehaviour<IgGrid>.instance;
         graph = new IgGraph();
@@ -522,6 +523,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
         UpdateVisibilityGraph();
 
         ShowUserPanels();
+        CombatUI.OnChangeActiveTargets();
 
         if (missionParams.mission != null)
             IgSingletonClassic<IgPlayerProfile>.i.SetMissionPlayed(missionParams.mission.ident);
@@ -1677,6 +1679,44 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
     {
         if (SelectAllyImpl(_unit))
             SelectAllyCameraImpl(_unit,  _cameraCenter);
+    }
+
+    /// <summary>
+    /// A tap on the field, on the cell where the camera's ray meets the grid: a bonus object there
+    /// answers it; the unit there is selected (an ally made active, an enemy targeted), else the
+    /// cell; a double tap on the selected cell walks the active ally there if it can reach and pay
+    /// for the whole path. What the tutorial blocks is refused; where it names the cell or the unit
+    /// to pick (selectableCell, selectableUnit), only that one is taken, the named unit even while
+    /// the select blocks hold (the script lifts only blockInput for it).
+    /// </summary>
+    void OnFieldTap(Vector2 point, bool doubleTap)
+    {
+        Ray ray = IgCamera.getCamera.ScreenPointToRay(point);
+        int index = grid.FindCellIndexAt(IgCameraUtils.ProjectScreenPointOnPlane(IgCamera.getCamera, point));
+        if (gameState != IgGameState.COMBAT || index == -1)
+            return;
+
+        IgCoord cell = grid[index].coord;
+        IgCombat.DropObject drop = combat.TraceDropObject(ray) ?? combat.GetDropObjectAtCell(index);
+        IgBonusObject bonus = drop != null && drop.model != null ? drop.model.GetComponentInChildren<IgBonusObject>() : null;
+        if (bonus != null)
+            bonus.OnTap();
+
+        IgUnit unit = TraceUnit(ray) ?? FindUnitInCell(cell);
+        bool cellAllowed = IgTutorialHacks.selectableCell == null || IgTutorialHacks.selectableCell == cell;
+        var path = new IgCombat.PathDetails();
+        if (unit != null && (IgTutorialHacks.selectableUnit != null ? unit == IgTutorialHacks.selectableUnit :
+            !IgTutorialHacks.blockUnitSelect && !(combat.IsAlly(unit) ? IgTutorialHacks.blockAllySelect : IgTutorialHacks.blockEnemySelect)))
+            CombatUI.SelectUnit(unit);
+        else if (doubleTap && index == combat.activeCell)
+        {
+            if (!IgTutorialHacks.blockUnitMove && cellAllowed && combat.BuildPath(combat.activeAlly, index, path) &&
+                path.goalNode == graph.FindNodeIndexAt(cell) && path.path.Length > 1 && path.stepsAvailable >= path.path.Length - 1 &&
+                combat.TryFollowPath(combat.activeAlly, path))
+                TrackUnitWhileFollowPath(combat.activeAlly);
+        }
+        else if (!IgTutorialHacks.blockCellSelect && cellAllowed)
+            CombatUI.SelectCell(index);
     }
 
     public void OnNextTurn()

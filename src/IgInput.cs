@@ -3,9 +3,10 @@ using UnityEngine;
 
 /// <summary>
 /// Pointer input over the battle scene: one finger (or the left mouse button) pans, the mouse
-/// wheel zooms. The camera listens to the events. Input is off while any disabler holds it
-/// (cutscenes, the unit info screen, the end of a turn ...); a pan running when it is switched off
-/// is ended at once.
+/// wheel zooms, and a press let go without a pan is a tap. The camera listens to the pan and zoom,
+/// the game to the taps. Input is off while any disabler holds it (cutscenes, the unit info
+/// screen, the end of a turn ...); a pan running when it is switched off is ended at once. The
+/// tutorial's blockInput holds back the taps.
 /// </summary>
 public class IgInput : IgSingletonMonoBehaviour<IgInput>
 {
@@ -23,11 +24,17 @@ public class IgInput : IgSingletonMonoBehaviour<IgInput>
 	public event Action<Vector2> onTouchMove;
 	public event Action<Vector2> onTouchEnd;
 	public event Action<float> onScroll;
+	/// <summary>
+	/// A tap: the point, and whether it came within doubleTapPeriod of the tap before (a double tap).
+	/// </summary>
+	public event Action<Vector2, bool> onTap;
 
 	readonly IgLocker disabled = new IgLocker();
 
 	bool touching = false;
+	bool panned;
 	Vector2 lastPoint;
+	float lastTapTime = float.NegativeInfinity;
 
 	public bool IsEnabled
 	{
@@ -81,6 +88,7 @@ public class IgInput : IgSingletonMonoBehaviour<IgInput>
 		if (down || (held && !touching))
 		{
 			touching = true;
+			panned = false;
 			lastPoint = point;
 			if (onTouchStart != null)
 				onTouchStart(point);
@@ -89,6 +97,7 @@ public class IgInput : IgSingletonMonoBehaviour<IgInput>
 		{
 			if (point != lastPoint)
 			{
+				panned = true;
 				lastPoint = point;
 				if (onTouchMove != null)
 					onTouchMove(point);
@@ -96,9 +105,20 @@ public class IgInput : IgSingletonMonoBehaviour<IgInput>
 		}
 		else if (touching)
 		{
+			panned |= point != lastPoint;
 			lastPoint = point;
 			EndTouch();
+			if (!panned)
+				Tap(point);
 		}
+	}
+
+	void Tap(Vector2 point)
+	{
+		bool doubleTap = Time.unscaledTime - lastTapTime < doubleTapPeriod;
+		lastTapTime = Time.unscaledTime;
+		if (onTap != null && !IgTutorialHacks.blockInput)
+			onTap(point, doubleTap);
 	}
 
 	void EndTouch()

@@ -112,6 +112,45 @@ public class BattleTests : GameDriver
         Assert.Empty(exceptions);
     }
 
+    [Fact]
+    public void ThePlayersTapsOnTheFieldSelectAnAllyWalkItWhereItsAPPaysAndTargetAnEnemy()
+    {
+        StartBattle();
+        IgUnit assault = Unit("team0");
+        IgUnit sniper = Unit("team1");
+        IgUnit bandit = Unit("enemy0");
+        // The first turn has begun with the first ally's weapon on the action bar.
+        Assert.Same(assault, combat.activeAlly);
+        Assert.Same(assault.parms.primary, IgCombatUI.i.UnitActions.GetRightButtonSkill(0));
+
+        // A tap on the sniper makes it the active ally, with its weapon on the bar.
+        TapCell(sniper.coord);
+        Assert.Same(sniper, combat.activeAlly);
+        Assert.Same(sniper.parms.primary, IgCombatUI.i.UnitActions.GetRightButtonSkill(0));
+
+        // A double tap on a free cell three steps north walks it there for 3 AP.
+        IgCoord goal = new IgCoord(3, 2);
+        TapCell(goal, 2);
+        Assert.False(sniper.isIdle);
+        RunUntil(() => game.IsIdle());
+        Assert.Equal(goal, sniper.coord);
+        Assert.Equal(10 - 3, sniper.ap);
+
+        // A cell 9 steps away is more than its 7 AP pay for: it is selected, and the walk refused, nothing spent.
+        IgCoord far = new IgCoord(7, 7);
+        TapCell(far, 2);
+        RunSeconds(1f);
+        Assert.Equal(far, combat.targetCell);
+        Assert.Equal(goal, sniper.coord);
+        Assert.Equal(7, sniper.ap);
+
+        // A tap on the bandit targets it.
+        TapCell(bandit.coord);
+        Assert.Same(bandit, combat.targetEnemy);
+        Assert.Same(sniper, combat.activeAlly);
+        Assert.Empty(exceptions);
+    }
+
     static IgCoord[] Cells(IgCombat.PathDetails details)
     {
         return Array.ConvertAll(details.path, n => game.graph[n].coord);

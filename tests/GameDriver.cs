@@ -68,6 +68,21 @@ public abstract class GameDriver : IDisposable
         control.OnInput(ptr);
     }
 
+    /// <summary>The player taps the field (taps times in a row) on the cell's centre as the camera shows it, once the
+    /// camera is at rest: the pointer (the engine's Input) goes down there for a frame and comes up for a frame.</summary>
+    protected static void TapCell(IgCoord cell, int taps = 1)
+    {
+        RunUntil(() => IgSingletonMonoBehaviour<IgCamera>.i.IsIdle());
+        Input.mousePosition = IgCamera.getCamera.WorldToScreenPoint(IgGrid.i.CalcCellCenterWithHeight(cell));
+        for (int i = 0; i < taps; i++)
+        {
+            Input.SetMouseButton(true);
+            EngineLoop.Frame();
+            Input.SetMouseButton(false);
+            EngineLoop.Frame();
+        }
+    }
+
     protected static string Text(IgLocalizationTag tag)
     {
         return IgSingletonClassic<IgLocalization>.i.GetString(tag);

@@ -6,10 +6,10 @@ using Xunit;
 /// The tutorial as the running game joins it: a new player presses Play on the main menu (host/Scenes.cs up to the
 /// main menu), the first mission of the tutorial pack, tutor_2, loads its scene (GameScenes.BuildTutorial) and its
 /// script MEX_Tutorial_2 runs its steps: dialog phrases that wait for a tap, and the asked actions, for which the
-/// script lifts IgTutorialHacks' blocks one at a time. The field has no tap input of its own here, so the player's
-/// walk, cell and skill go through the game's calls that the field's taps would make (IgCombatUI.SelectCell,
-/// IgCombat.BuildPath/TryFollowPath/TryUseSkill); the comic, the loading screen, the dialog and the end-turn button
-/// are tapped.
+/// script lifts IgTutorialHacks' blocks one at a time. The walks that a test tries against the blocks are tapped on
+/// the field (the pointer); elsewhere the player's walk, cell and skill go through the game's calls that the field's
+/// taps make (IgCombatUI.SelectCell, IgCombat.BuildPath/TryFollowPath/TryUseSkill); the comic, the loading screen,
+/// the dialog and the end-turn button are tapped.
 /// </summary>
 public class TutorialTests : GameDriver
 {
@@ -170,9 +170,17 @@ public class TutorialTests : GameDriver
         Assert.Equal(IgUnit.Side.Team1, combat.side);
         Assert.True(IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
 
+        // Nor is a walk that the player taps (a double tap on the field) anywhere but the marked cell; to the
+        // marked cell Rose walks.
+        TapCell(new IgCoord(1, 3), 2);
+        RunSeconds(1f);
+        Assert.Equal(GameScenes.TutorialRoseCell, rose.coord);
+        Assert.Equal(ap, rose.ap);
+        TapCell(GameScenes.TutorialWaypoint1A, 2);
+        Assert.False(rose.isIdle);
+
         // The steps done, Sunny is asked to fire her skill at the cell: skill A is lifted and goes through, while
         // her primary weapon stays refused.
-        Walk(rose, GameScenes.TutorialWaypoint1A);
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1B);
         Target(GameScenes.TutorialWaypoint1B);
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1C);

@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine: Input, Screen, Handheld and QualitySettings. There is no device:
-// no touch, no key or button is down, the mouse stays at zero; the screen is a fixed 1280x720.
+// Stand-in for the Unity engine: Input, Screen, Handheld and QualitySettings. There is no device: no touch,
+// no key is down; the mouse is where the host or a test puts it (Input.mousePosition, Input.SetMouseButton for
+// the left button); the screen is a fixed 1280x720.
 using System;
 
 namespace UnityEngine
@@ -50,15 +51,34 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static Vector3 mousePosition { get { return Vector3.zero; } }
+        static bool leftButton;
+        static int leftButtonDownFrame = -1;
+
+        public static Vector3 mousePosition { get; set; }
         public static int touchCount { get { return 0; } }
 
         public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
 
         public static bool GetKeyDown(KeyCode key) { return false; }
         public static bool GetKeyDown(string name) { return false; }
-        public static bool GetMouseButton(int button) { return false; }
-        public static bool GetMouseButtonDown(int button) { return false; }
+        public static bool GetMouseButton(int button) { return button == 0 && leftButton; }
+        public static bool GetMouseButtonDown(int button) { return button == 0 && leftButtonDownFrame == Time.frameCount; }
+
+        /// <summary>Presses (true) or lets go of the left mouse button, as the device would between frames: a press
+        /// reads as down during the next frame only.</summary>
+        public static void SetMouseButton(bool pressed)
+        {
+            if (pressed && !leftButton)
+                leftButtonDownFrame = Time.frameCount + 1;
+            leftButton = pressed;
+        }
+
+        internal static void Reset()
+        {
+            mousePosition = Vector3.zero;
+            leftButton = false;
+            leftButtonDownFrame = -1;
+        }
         public static float GetAxis(string axisName) { return 0f; }
     }
 
