@@ -75,6 +75,13 @@ public static class GameScenes
 		IgStartGame start = root.AddComponent<IgStartGame>();
 		start.sound = root.AddComponent<AudioSource>();
 		start.dialog = Part<UIPanel>(root, "dialog");
+		// The resume dialog's buttons: back to the main menu (the saved battle is dropped), or continue it.
+		foreach (string handler in new[] { "OnMainMenu", "OnContinue" })
+		{
+			UIButton button = Part<UIButton>(start.dialog.gameObject, handler);
+			button.scriptWithMethodToInvoke = start;
+			button.methodToInvoke = handler;
+		}
 		start.loadingUIPrefab = LoadingUIPrefab();
 		start.messageBoxPrefab = MessageBoxPrefab();
 		Activate();
@@ -98,6 +105,10 @@ public static class GameScenes
 			ui.diffBtns[i].scriptWithMethodToInvoke = ui;
 			ui.diffBtns[i].methodToInvoke = onDifficulty[i];
 		}
+		// The tap to continue: a button over the screen that calls the screen's handler.
+		UIButton tap = Part<UIButton>(ui.tapToContinue.gameObject, "button");
+		tap.scriptWithMethodToInvoke = ui;
+		tap.methodToInvoke = "OnContinue";
 		ui.sound = go.AddComponent<AudioSource>();
 		// The button's label sits under the button, as the loading screen hides the label's parent.
 		Set(ui, "bundleLoadingButtonLabel", Part<SpriteText>(((Component)Get(ui, "bundleLoadingButton")).gameObject, "label"));
@@ -123,12 +134,20 @@ public static class GameScenes
 	public static void BuildMainMenu()
 	{
 		Root("RalreVoManager").AddComponent<RalreVoManager>();
+		// The camera that draws the menus (the main camera, which the sprites draw through when they name none).
+		GameObject gui = Root("GUICamera");
+		gui.tag = "MainCamera";
+		gui.AddComponent<Camera>().orthographic = true;
 		// The atlas of the interface's icons (blank: no icons).
 		Root("IconsManager").AddComponent<IgIconsManager>();
 		// The challenges' button and panel, which the team screen asks for.
 		IgChallengePanel challenges = Root("ChallengePanel").AddComponent<IgChallengePanel>();
 		Parts(challenges, "buttonPanel", "button", "challengePanel");
 		challenges.button.gameObject.AddComponent<UIButton>();
+		// A row per current challenge of the profile (its name).
+		challenges.rows = new IgLocalized[IgPlayerProfile.CURRENT_CHALLENGES_NUM];
+		for (int i = 0; i < challenges.rows.Length; i++)
+			challenges.rows[i] = Localized(challenges.challengePanel.gameObject, "row" + i);
 
 		GameObject root = Root("MainMenu");
 		IgMainMenu_Logic logic = root.AddComponent<IgMainMenu_Logic>();
@@ -139,6 +158,9 @@ public static class GameScenes
 		logic.missionsLogic = MissionsScreen(root);
 		logic.teamLogic = TeamScreen(root);
 		OptionsMenu();
+		Background();
+		AchievementCenter();
+		Guide();
 		EnergyPanel();
 		MenuJobScreens();
 		Activate();
@@ -160,10 +182,70 @@ public static class GameScenes
 		// The stand of characters: two units that the idle animations pick from in turn (blank: no character set).
 		main.unitPlaces = new[] { new IgDemoMainMenu_Logic.UnitsPlace { units = new[] { Part<IgUnit>(main.gameObject, "unit1"), Part<IgUnit>(main.gameObject, "unit2") } } };
 		main.placePanels = new[] { new IgDemoMainMenu_Logic.PlacePanels { panels = new UIPanel[0], animations = new Animation[0], backgroundTexture = "Blank" } };
+		// The advice line: its panel, text and the advice it tells.
 		GameObject advice = Prefab("AdviceMoney");
-		advice.AddComponent<IgMainMenuAdvice>();
+		IgMainMenuAdvice adviceMoney = advice.AddComponent<IgMainMenuAdvice>();
+		adviceMoney.panel = Part<UIPanel>(advice, "panel");
+		adviceMoney.text = Part<SpriteText>(adviceMoney.panel.gameObject, "text");
+		adviceMoney.adviceTags = new[] { "ADVICE_MONEY_1" };
 		main.prefabAdviceMoney = advice;
+		main.prefabSpecialReward = SpecialRewardPrefab();
 		return main;
+	}
+
+	/// <summary>The pop-up of a special reward (IgSpecialReward): its panel and sound, the title, the reward's icon and
+	/// the button that takes it away (the panel's Dismiss).</summary>
+	static GameObject SpecialRewardPrefab()
+	{
+		GameObject go = Prefab("SpecialReward");
+		go.AddComponent<IgSpecialRewardSummary>();
+		UIPanel panel = go.AddComponent<UIPanel>();
+		go.AddComponent<AudioSource>();
+		Part<SpriteText>(go, "title1");
+		Part<IgAutoSetupIcon>(go, "item_icon");
+		UIButton close = Part<UIButton>(go, "closeButton");
+		close.scriptWithMethodToInvoke = panel;
+		close.methodToInvoke = "Dismiss";
+		return go;
+	}
+
+	/// <summary>The achievements screen that the main screen's button opens: its panel, back button and list.</summary>
+	static void AchievementCenter()
+	{
+		IgAchievementCenter center = Root("AchievementCenter").AddComponent<IgAchievementCenter>();
+		center.panels = new[] { Part<UIPanel>(center.gameObject, "panel") };
+		center.backButton = Button(center.panels[0].gameObject, "backButton");
+		center.list = Part<UIScrollList>(center.panels[0].gameObject, "list");
+	}
+
+	/// <summary>The help that the guide button opens: its title screen (a page button, back), the page of the battle
+	/// screen's parts (IgGuideHud: a part of the HUD, the description's "bg" button that tells about it, and back,
+	/// which calls the page's StandartHide), and the guides' dialog (IgGuideDialog, no guides).</summary>
+	static void Guide()
+	{
+		IgGuideTitle title = Root("GuideTitle").AddComponent<IgGuideTitle>();
+		title.panels = new[] { Part<UIPanel>(title.gameObject, "panel") };
+		GameObject titlePanel = title.panels[0].gameObject;
+		title.backButton = Button(titlePanel, "backButton");
+		IgGuideHud hud = Part<IgGuideHud>(title.gameObject, "hud");
+		Parts(hud, "panel", "panelLeft", "panelRigth", "textInfo", "textInfoPanel", "desc", "descPlace");
+		hud.parent = title;
+		hud.somalyObjects = new GameObject[0];
+		UIButton back = Part<UIButton>(hud.panel.gameObject, "backButton");
+		back.scriptWithMethodToInvoke = hud;
+		back.methodToInvoke = "StandartHide";
+		title.pages = new[] { new IgGuideTitle.Page { button = Button(titlePanel, "pageHud"), hud = hud } };
+
+		IgGuideDescription desc = hud.desc;
+		Parts(desc, "panelText", "panelPlashka", "label", "descriptionListText");
+		desc.descriptionListText.textField = Part<SpriteText>(desc.panelText.gameObject, "text");
+		GameObject part = Child(hud.panelLeft.gameObject, "endTurn");
+		desc.buttons = new[] { part };
+		RalreVoInputHelper help = Button(part, "bg");
+		Localized(help.gameObject, "name").tag = "HELP_HUD_END_TURN";
+		hud.helpClick = new[] { new IgGuideHud.IgGuideHelpDescription { buttonHelp = help, buttonHud = Button(hud.panelRigth.gameObject, "endTurn") } };
+
+		Root("GuideDialog").AddComponent<IgGuideDialog>();
 	}
 
 	static IgMissions_Logic MissionsScreen(GameObject root)
@@ -174,7 +256,8 @@ public static class GameScenes
 			"skirmishElement", "idesc", "ititle", "updateBigPackPanel", "downFull", "downCompact", "buyPanel", "buyButton",
 			"buyLocalize", "packs_arrowplace", "missionlist_arrowplace", "misdesc_arrowplace", "go_arrowplace",
 			"diff_arrowplace", "noMoneyMessage");
-		Parts(missions.noMoneyMessage, "parentPanel", "yesBtn", "noBtn", "blockPanel", "message");
+		NoMoneyMessage(missions.noMoneyMessage);
+		missions.buyLocalize.gameObject.AddComponent<SpriteText>();
 		foreach (RalreVoInputHelper b in new[] { missions.goButton, missions.backButton, missions.buyButton })
 			b.gameObject.AddComponent<UIButton>();
 		// A tab for each pack of missions, with its marks (left, right, down) and its tapped back.
@@ -200,10 +283,25 @@ public static class GameScenes
 		missions.variantButtons = new IgMissions_Logic.VariantButton[0];
 		missions.characters = new IgAutoSetupIcon[0];
 		missions.labelPanels = new UIPanel[0];
-		missions.priceBuy = new IgMissions_Logic.PackPriceInfo { obj = Child(missions.gameObject, "priceBuy") };
-		missions.priceUnlock = new IgMissions_Logic.PackPriceInfo { obj = Child(missions.gameObject, "priceUnlock") };
-		missions.priceUnlockSmall = new IgMissions_Logic.PackPriceInfo { obj = Child(missions.gameObject, "priceUnlockSmall") };
+		missions.priceBuy = PackPrice(missions.gameObject, "priceBuy");
+		missions.priceUnlock = PackPrice(missions.gameObject, "priceUnlock");
+		missions.priceUnlockSmall = PackPrice(missions.gameObject, "priceUnlockSmall");
 		return missions;
+	}
+
+	/// <summary>A pack's price (to buy or unlock it): the count, the currency's icon and the label.</summary>
+	static IgMissions_Logic.PackPriceInfo PackPrice(GameObject parent, string name)
+	{
+		GameObject obj = Child(parent, name);
+		return new IgMissions_Logic.PackPriceInfo { obj = obj, count = Part<SpriteText>(obj, "count"), icon = Part<IgAutoSetupIcon>(obj, "icon"), label = Localized(obj, "label") };
+	}
+
+	/// <summary>The dark screen behind dialogs (IgBackground), with the area that a tap on it reaches.</summary>
+	static void Background()
+	{
+		IgBackground background = Root("Background").AddComponent<IgBackground>();
+		background.panel = Part<UIPanel>(background.gameObject, "panel");
+		background.tapArea = Part<IgInvisibleControl>(background.gameObject, "tapArea");
 	}
 
 	/// <summary>An item of the mission list: its button, name, mark and the panel of its hide effect.</summary>
@@ -260,16 +358,21 @@ public static class GameScenes
 	{
 		Parts(arc, "generalIconsPanel", "buttonDAMAGE", "buttonARMOR", "buttonHEALTH", "countDAMAGE", "countARMOR", "countHEALTH",
 			"iconDAMAGE", "secondaryIconsPanel", "buttonSA", "buttonSB", "iconSA", "iconSB", "iconBackSA", "iconBackSB",
-			"charNamePanel", "rankPlacement", "unitButton", "unitName", "buttonsPanel", "upgradeButton", "unitInfo",
-			"backButton", "NoMoneyMessage");
-		foreach (string b in new[] { "buttonDAMAGE", "buttonARMOR", "buttonHEALTH", "buttonSA", "buttonSB", "unitButton", "upgradeButton", "backButton" })
+			"charNamePanel", "rankPlacement", "unitButton", "unitName", "buttonsPanel", "upgradeButton", "weaponButton", "bodyButton",
+			"unitInfo", "backButton", "NoMoneyMessage", "ammunitionWeaponList", "ammunitionBodyList", "shopInfo");
+		foreach (string b in new[] { "buttonDAMAGE", "buttonARMOR", "buttonHEALTH", "buttonSA", "buttonSB", "unitButton", "upgradeButton",
+			"weaponButton", "bodyButton", "backButton" })
 			((Component)Get(arc, b)).gameObject.AddComponent<UIButton>();
+		GameObject item = AmmunitionItemPrefab();
+		AmmunitionList(arc.ammunitionWeaponList, IgAmmunitionListPanel.ShopListState.WEAPONS_ALL, item);
+		AmmunitionList(arc.ammunitionBodyList, IgAmmunitionListPanel.ShopListState.BODIES_ALL, item);
+		ShopInfo(arc.shopInfo);
 		((Component)Get(arc, "unitName")).gameObject.AddComponent<SpriteText>();
 		GameObject rank = Prefab("Rank");
 		Part<SpriteText>(rank, "rankText");
 		rank.AddComponent<IgUnitRankPrefab>().rankText = rank.GetComponentInChildren<SpriteText>();
 		Set(arc, "rankPrefab", rank);
-		Parts(arc.NoMoneyMessage, "parentPanel", "yesBtn", "noBtn", "blockPanel", "message");
+		NoMoneyMessage(arc.NoMoneyMessage);
 
 		IgUnitInfo info = arc.unitInfo;
 		Parts(info, "scrollList", "desc_title", "desc_text", "updateInfoPanel", "updateButtonsPanel", "backCenterSprite",
@@ -279,6 +382,49 @@ public static class GameScenes
 		Set(info, "generalPanels", new[] { Part<UIPanel>(info.gameObject, "panel") });
 		Set(info, "prefabButtonBig", InfoButtonPrefab("InfoButtonBig"));
 		Set(info, "prefabButtonSmall", InfoButtonPrefab("InfoButtonSmall"));
+	}
+
+	/// <summary>A list of the unit's weapons or bodies (the arc's weapon and body buttons open them): its panel and
+	/// scroll list, and the prefab of an item.</summary>
+	static void AmmunitionList(IgAmmunitionListPanel list, IgAmmunitionListPanel.ShopListState state, GameObject item)
+	{
+		list.currentState = state;
+		list.prefabWeaponItem = item;
+		list.prefabBodyItem = item;
+		list.panels = new UIPanel[0];
+		list.listState.panel = Part<UIPanel>(list.gameObject, "panel");
+		list.listState.slist = Part<UIScrollList>(list.listState.panel.gameObject, "slist");
+	}
+
+	/// <summary>An item of an ammunition list: its button and drag button, icon, mark, name and one bonus (icon, text).</summary>
+	static GameObject AmmunitionItemPrefab()
+	{
+		GameObject go = Prefab("AmmunitionItem");
+		go.AddComponent<UIListItemContainer>();
+		Button(go, "btn");
+		Part<RalreVoInputHelper>(go, "drag_btn").gameObject.AddComponent<UIStateToggleBtn>();
+		Part<SimpleSprite>(go, "icon");
+		Part<IgAutoSetupIcon>(go, "modificator");
+		Localized(go, "_name");
+		Part<IgAutoSetupIcon>(go, "bonus_icon_0");
+		Part<SpriteText>(go, "bonus_text_0");
+		return go;
+	}
+
+	/// <summary>The shop beside the ammunition lists: the chosen item's name, description, icon and bonus, its price
+	/// and buy button, and the panels that it brings in (no packs: the team screen sells ammunition).</summary>
+	static void ShopInfo(IgShopInfo shop)
+	{
+		Parts(shop, "moneyIconDown", "bigPrice", "hideElementsPanel", "downSprite", "downPanel", "downNonePanel",
+			"hidePackButtonsPanel", "shopItemName", "shopItemDesc", "icon", "bigButtonPanel", "ammoButton", "convertCount",
+			"convertIcon", "convertIconText", "convertButton", "convertButtonPanel");
+		shop.ammoButton.gameObject.AddComponent<UIButton>();
+		shop.ammoText = Localized(shop.ammoButton.gameObject, "ammoText");
+		shop.packs = new IgShopInfo.ShopPackButton[0];
+		shop.panels = new[] { Part<UIPanel>(shop.gameObject, "panel") };
+		shop.currPanels = new[] { Part<UIPanel>(shop.gameObject, "currPanel") };
+		shop.bonusIcon = new[] { Part<IgAutoSetupIcon>(shop.gameObject, "bonusIcon") };
+		shop.bonusText = new[] { Part<SpriteText>(shop.gameObject, "bonusText") };
 	}
 
 	/// <summary>A row of the unit's info: its button, icon, text, corner, green bar, arrow and counts.</summary>
@@ -321,7 +467,19 @@ public static class GameScenes
 		};
 		general.tabButton.gameObject.AddComponent<UIButton>();
 		general.stateList = Part<UIScrollList>(general.statePanels[0].gameObject, "list");
-		options.tabs = new[] { general };
+
+		// The sign-in tab: IgOptionsFacebook with the user's name, the message, log in (its text), the wait sign and the PIN's parts.
+		var facebook = new IgOptionsMenu.OptionTab
+		{
+			state = IgOptionsMenu.OptionState.FACEBOOK,
+			tabButton = Button(options.gameObject, "tabFacebook"),
+			statePanels = new[] { Part<UIPanel>(options.gameObject, "facebook") },
+		};
+		IgOptionsFacebook signIn = Part<IgOptionsFacebook>(facebook.statePanels[0].gameObject, "signIn");
+		Parts(signIn, "userName", "loginButton", "wait", "urlButton", "pinText", "pinElements");
+		signIn.message = Localized(signIn.gameObject, "message");
+		signIn.loginText = Localized(signIn.loginButton.gameObject, "loginText");
+		options.tabs = new[] { general, facebook };
 	}
 
 	// ---- the main menu's shops, chests and comics ----
@@ -510,7 +668,14 @@ public static class GameScenes
 	static GameObject NoMoneyMessagePrefab()
 	{
 		GameObject go = Prefab("NoMoneyMessage");
-		IgNoMoneyMessage message = go.AddComponent<IgNoMoneyMessage>();
+		NoMoneyMessage(go.AddComponent<IgNoMoneyMessage>());
+		return go;
+	}
+
+	/// <summary>The parts and texts of a no-money message (a prefab's, or one that a screen holds).</summary>
+	static void NoMoneyMessage(IgNoMoneyMessage message)
+	{
+		GameObject go = message.gameObject;
 		message.parentPanel = Part<UIPanel>(go, "parentPanel");
 		message.blockPanel = Part<IgFullscreenPanel>(go, "blockPanel");
 		message.yesBtn = Part<UIButton>(message.parentPanel.gameObject, "yesBtn");
@@ -520,7 +685,6 @@ public static class GameScenes
 		message.GEMS_tag = "MESS_NO_GEMS";
 		message.COINS_BANK_tag = "MESS_NO_COINS_BANK";
 		message.GEMS_BANK_tag = "MESS_NO_GEMS_BANK";
-		return go;
 	}
 
 	/// <summary>The chest button (on the missions and team screens, with the count of chests) and the chest storage: a

@@ -15,6 +15,15 @@ public class IgFacebookManager : IgSingletonMonoBehaviourAuto<IgFacebookManager>
 	public string pinCode { get; private set; }
 	public IgLocalizationTag errorMessage { get; private set; }
 
+	/// <summary>The manager lives as long as the game (a destroyed one is not made again).</summary>
+	public override bool Awake()
+	{
+		if (!base.Awake())
+			return false;
+		Util.DontDestroyOnLoad(gameObject);
+		return true;
+	}
+
 	public void StartLogin()
 	{
 		errorMessage = IgLocTag.GUI_NOINTERNET_MESSAGE;

@@ -64,5 +64,7 @@ static class DataWorld
         typeof(IgPrefs).GetField("blockedSave", statics).SetValue(null, false);
         // The mission chosen in the menus is kept in a static of the game's, gone with the process.
         IgMissionLoader.Parameters = null;
+        // So is a special reward being shown.
+        typeof(IgSpecialReward).GetProperty("isShow").SetValue(null, false);
     }
 }

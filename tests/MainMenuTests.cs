@@ -87,6 +87,16 @@ public class MainMenuTests : GameDriver
         Assert.Equal(UIButton.CONTROL_STATE.DISABLED, screen.goButton.BState);
         Assert.True(MissionItems(screen)[1].tapped);
 
+        // A pack that waits for the first country: its tab tells the condition and offers to unlock it for its price.
+        Tap(RalreVoManager.GetComponent<RalreVoInputHelper>(PackTab(screen, IgDatabase.MissionPack.Ident.SOMA).obj));
+        RunSeconds(2f);
+        NoExceptions();
+        Assert.Equal(Text(Pack(IgDatabase.MissionPack.Ident.SOMA).GetNameTag()), screen.ititle.Text);
+        Assert.True(screen.priceUnlock.count.enabled);
+        Assert.False(screen.priceBuy.count.enabled);
+        Assert.Equal(IgCurrencyConverter.GetMissionPackUnlockPrice(Pack(IgDatabase.MissionPack.Ident.SOMA)).price.ToString(), screen.priceUnlock.count.Text);
+        Assert.Equal(Text(IgLocTag.GUI_MP_UNLOCK), screen.buyLocalize.GetComponent<SpriteText>().Text);
+
         // Back: the main screen again.
         Tap(screen.backButton);
         RunSeconds(1f);
@@ -139,7 +149,36 @@ public class MainMenuTests : GameDriver
         Assert.Equal(1, Profile.GetUnitInfo(front.statId).upgrades.level);
         Assert.False(UIManager.instance.blockInput);
 
-        // Back out of the info, then back from the team to the missions.
+        // The weapon button: the weapons for the unit, its own chosen. A tap on the next puts it on the unit and shows
+        // its price; the first tap on buy asks to confirm (the background comes behind it), the second pays; the unit keeps it.
+        Tap(Field<RalreVoInputHelper>(team.infoArc, "weaponButton"));
+        RunSeconds(1f);
+        NoExceptions();
+        Assert.Equal(IgInfoArc.GUImenu.WEAPON, team.infoArc.CurrentState);
+        IgAmmunitionListPanel weapons = team.infoArc.ammunitionWeaponList;
+        Assert.Equal(new[] { "weapon_1", "weapon_2", "weapon_3" }, weapons.listState.blist.Select(b => b.id));
+        Assert.Equal("weapon_1", weapons.GetSelectedItem());
+        Tap(RalreVoManager.GetComponent<RalreVoInputHelper>(weapons.listState.blist[1].obj, "btn"));
+        RunSeconds(1f);
+        IgShopInfo shop = team.infoArc.shopInfo;
+        Assert.Equal(Text(IgDatabase.GetAmmunitionNameTag("weapon_2")), shop.shopItemName.Text);
+        IgCurrencyConverter.Price weaponPrice = IgCurrencyConverter.GetAmmunitionBasePrice("weapon_2");
+        Assert.Equal(weaponPrice.price.ToString(), shop.bigPrice.Text);
+        Assert.Equal("weapon_2", front.GetDescAmmunition(IgDatabase.Ammunition.AmmunitionType.WEAPON));
+        Tap(shop.ammoButton);
+        Assert.True(IgBackground.i.isShown);
+        Assert.Equal(Text(IgLocTag.GUI_CONFIRM), shop.ammoText.GetComponent<SpriteText>().Text);
+        Assert.Equal(money - price.price, Profile.money);
+        Tap(shop.ammoButton);
+        RunSeconds(1f);
+        NoExceptions();
+        Assert.False(IgBackground.i.isShown);
+        Assert.Equal(money - price.price - weaponPrice.price, Profile.money);
+        Assert.True(Profile.AmmunitionWasBuyed("weapon_2"));
+        Assert.Contains("weapon_2", Profile.GetUnitInfo(front.statId).desc.ammunitions);
+        money -= weaponPrice.price;
+
+        // Back out of the shop, then back from the team to the missions.
         Tap(team.infoArc.backButton);
         RunSeconds(1f);
         Assert.Equal(IgInfoArc.GUImenu.NONE, team.infoArc.CurrentState);
@@ -152,6 +191,7 @@ public class MainMenuTests : GameDriver
         DataWorld.Restart();
         Assert.Equal(money - price.price, Profile.money);
         Assert.Equal(1, Profile.GetUnitInfo("CHA_Grenade_1").upgrades.level);
+        Assert.Contains("weapon_2", Profile.GetUnitInfo("CHA_Grenade_1").desc.ammunitions);
     }
 
     [Fact]

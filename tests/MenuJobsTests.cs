@@ -256,6 +256,38 @@ public class MenuJobsTests : GameDriver
 		Assert.Equal((10000, 5), (Profile.money, Profile.gems));
 	}
 
+	[Fact]
+	public void TheMainScreenShowsASpecialRewardThatIsDueAndGivesItOnce()
+	{
+		// The player has won mex_p1, which sr_mex_p1 rewards with 5 gems.
+		SkipTutorial(() => Profile.SetMissionCompleted("mex_p1", IgMissionDifficulty.EASY));
+		int gems = Profile.gems;
+		StartGame();
+		RunSeconds(2f);
+		NoExceptions();
+		IgSpecialRewardSummary summary = (IgSpecialRewardSummary)UnityEngine.Object.FindObjectOfType(typeof(IgSpecialRewardSummary));
+		Assert.NotNull(summary);
+		Assert.True(Shown(summary.GetComponent<UIPanel>()));
+		Assert.Equal("You've Earned\n5 GEMS!", summary.Find<SpriteText>("title1").Text);
+		Assert.Equal(gems + 5, Profile.gems);
+		Assert.True(Profile.HasSpecialReward("sr_mex_p1"));
+
+		// Its button takes it away; the main screen shown again has no reward left to give.
+		Tap((IUIObject)summary.Find<UIButton>("closeButton"));
+		RunSeconds(1f);
+		NoExceptions();
+		Assert.False(summary.gameObject.activeSelf);
+		Assert.False(IgSpecialReward.isShow);
+		Tap(Menu.demoLogic.playbtn);
+		RunSeconds(1f);
+		Tap(Menu.missionsLogic.backButton);
+		RunSeconds(2f);
+		NoExceptions();
+		Assert.Equal(IgMainMenu_Logic.SCREEN.MAIN, Menu.state);
+		Assert.Empty(UnityEngine.Object.FindObjectsOfType(typeof(IgSpecialRewardSummary)));
+		Assert.Equal(gems + 5, Profile.gems);
+	}
+
 	/// <summary>Frames at the pace of a running game (about 30 a second of real time, which the comics time their
 	/// pictures by) until done.</summary>
 	static void RunRealUntil(Func<bool> done, float maxSeconds)

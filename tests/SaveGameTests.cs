@@ -17,7 +17,7 @@ public class SaveGameTests : GameDriver
     static IgLoadingUI loading { get { return IgSingletonMonoBehaviour<IgLoadingUI>.i; } }
 
     /// <summary>The start as host/ runs it (the errors that it logs are kept).</summary>
-    static void StartGame()
+    static IgStartGame StartGame()
     {
         errors = new List<string>();
         Application.logMessageReceived += (text, stack, type) =>
@@ -25,7 +25,26 @@ public class SaveGameTests : GameDriver
             if (type == LogType.Exception || type == LogType.Error) errors.Add(text + "\n" + stack);
         };
         GameScenes.Register();
-        GameScenes.BuildStart();
+        return GameScenes.BuildStart();
+    }
+
+    /// <summary>The battle continued has loaded: the player taps to continue (the loading screen's control).</summary>
+    static void TapToContinue()
+    {
+        RunUntil(() => Application.loadedLevelName == GameScenes.BattleScene && loading.tapToContinue.gameObject.activeSelf, 600);
+        Assert.False(LevelSerializer.IsDeserializing);
+        Tap((IUIObject)loading.tapToContinue.GetComponentInChildren<UIButton>());
+        RunUntil(() => !loading.isActive, 100);
+    }
+
+    /// <summary>A start after a continue that the battle has not saved since: IgStartGame's dialog asks, and the
+    /// player taps its button (OnContinue or OnMainMenu).</summary>
+    static void ResumeDialog(string button)
+    {
+        DataWorld.Restart();
+        IgStartGame start = StartGame();
+        RunUntil(() => IgSingletonMonoBehaviour<IgLoadingUI>.isInstantiated && !loading.isActive && start.dialog.gameObject.activeSelf && !start.dialog.IsTransitioning, 600);
+        Tap((IUIObject)RalreVoManager.GetComponent<UIButton>(start.dialog.gameObject, button));
     }
 
     /// <summary>The missions screen's start of the mission, the player's choice of difficulty, and the
@@ -79,11 +98,7 @@ public class SaveGameTests : GameDriver
         // The next start: IgStartGame finds the save and continues the battle.
         DataWorld.Restart();
         StartGame();
-        RunUntil(() => Application.loadedLevelName == GameScenes.BattleScene && loading.tapToContinue.gameObject.activeSelf, 600);
-        Assert.False(LevelSerializer.IsDeserializing);
-        // The player taps to continue (the loading screen's tap calls its OnContinue).
-        loading.SendMessage("OnContinue");
-        RunUntil(() => !loading.isActive, 100);
+        TapToContinue();
 
         IgUnit restoredAlly = Array.Find(IgUnit.units, u => u.name == allyName);
         IgUnit restoredEnemy = Array.Find(IgUnit.units, u => u.name == enemyName);
@@ -105,8 +120,24 @@ public class SaveGameTests : GameDriver
         // The load finished (no failed try is left); the battle runs on, and its next save clears the tries.
         Assert.Equal(1, IgGame.GetContinueGameTries());
         Assert.False(game.isPaused);
+
+        // The game ends before the battle saves again: the next start asks, and Continue loads the save again.
+        ResumeDialog("OnContinue");
+        TapToContinue();
+        Assert.Equal(GameScenes.BattleScene, Application.loadedLevelName);
+        Assert.Equal(63, Array.Find(IgUnit.units, u => u.name == allyName).health);
+        Assert.Equal(2, IgGame.GetContinueGameTries());
         IgGame.NeedSaveMission();
         RunUntil(() => !game.needSaveMission, 100);
+        Assert.Equal(0, IgGame.GetContinueGameTries());
+
+        // Continued once more and left before it saves: at the next start Main menu drops the battle.
+        DataWorld.Restart();
+        StartGame();
+        TapToContinue();
+        ResumeDialog("OnMainMenu");
+        RunUntil(() => GameScenes.MainMenuShown, 600);
+        Assert.False(IgGame.CheckCanContinueGame());
         Assert.Equal(0, IgGame.GetContinueGameTries());
         Assert.Empty(errors);
     }
