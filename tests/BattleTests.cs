@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -192,6 +193,35 @@ public class BattleTests : GameDriver
         Assert.Equal(10, assault.ap);
         RunUntil(() => IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle());
         Assert.True(combat.IsControledByPlayer(combat.side));
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TheChallengesOfferedInTheMenuCountTheBattlesEventsAndOneMetIsCompleteInTheProfile()
+    {
+        // The menu offers the player the data's challenges; mex_mini_4 is played with challenges on, as the
+        // missions of the MEX pack's story are.
+        GameDriver.StartBattle(inMenu: () =>
+        {
+            Assert.Equal(new[] { "attacks", "kills", "no_losses" }, Profile.currentChallenges.Select(c => c.id).OrderBy(id => id));
+            IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator("mex_mini_4").challengesEnabled = true;
+        });
+        IgChallengesManager challenges = IgSingletonClassic<IgChallengesManager>.i;
+        IgChallengeInfo attacks = challenges.GetChallengeInfo("attacks"), kills = challenges.GetChallengeInfo("kills");
+        Assert.True(attacks.currentManaged && kills.currentManaged);
+
+        // Two attacks are asked for: the first counts one, the second (which kills) meets it and counts the kill.
+        IgUnit assault = Unit("team0"), bandit = Unit("enemy0");
+        Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
+        RunUntil(() => game.IsIdle());
+        Assert.Equal((1, false), (attacks.progress, attacks.complete));
+        Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
+        RunUntil(() => game.IsIdle());
+        Assert.True(attacks.complete);
+        Assert.Equal((1, false), (kills.progress, kills.complete));
+        Assert.NotNull(Profile.GetCompleteChallenge("attacks"));
+        Assert.Null(Profile.GetCompleteChallenge("kills"));
+        Assert.Equal(attacks.score, Profile.challengePoints);
         Assert.Empty(exceptions);
     }
 }

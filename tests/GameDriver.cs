@@ -68,8 +68,11 @@ public abstract class GameDriver : IDisposable
         control.OnInput(ptr);
     }
 
+    /// <summary>The tag's text in the language's table; a tag that the table lacks (the screen would show the tag
+    /// itself) fails the test.</summary>
     protected static string Text(IgLocalizationTag tag)
     {
+        Assert.True(IgSingletonClassic<IgLocalization>.i.IsString(tag), tag + " is not in the table");
         return IgSingletonClassic<IgLocalization>.i.GetString(tag);
     }
 

@@ -116,6 +116,7 @@ public class MainMenuTests : GameDriver
         Assert.All(team.unitModels, m => Assert.True(m.isActive && !m.hidden));
         IgUnit front = team.unitModels[0].unit;
         Assert.Equal(new[] { front.statId }, team.iconList.teamIconButtons.Where(b => b.button.Tap).Select(b => b.stringId));
+        Assert.Equal(Text(IgUnit.GetNameTag(front.statId)), Field<IgLocalized>(team.infoArc, "unitName").GetComponent<SpriteText>().Text);
 
         // The arc's upgrade button opens the unit's info, which offers the next level at its price.
         Tap(Field<RalreVoInputHelper>(team.infoArc, "upgradeButton"));
@@ -128,6 +129,9 @@ public class MainMenuTests : GameDriver
         IgCurrencyConverter.Price price = new IgUnitUpgradeHelper(front.parms.raw, front.GetUpgrades()).GetParamUpgradePrice(IgUnitUpgrades.ParamType.Level, 0);
         Assert.Equal(IgCurrency.Money, price.curr);
         Assert.Equal(price.price.ToString(), Field<SpriteText>(info, "priceCount").Text);
+        // It describes the unit, and lists its parameters by name (health first).
+        Assert.Equal(Text(IgUnit.GetDescriptionTag(front.statId)), Field<IgListText>(info, "desc_text").Text);
+        Assert.Contains(Text(IgUnitInfo.GetButtonNameTag("HEALTH")), Field<UIScrollList>(info, "scrollList").GetComponentsInChildren<SpriteText>(true).Select(t => t.Text));
 
         // Upgrade: the coins are paid, the unit and the profile go up a level, and it is saved.
         int money = Profile.money;

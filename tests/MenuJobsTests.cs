@@ -6,8 +6,9 @@ using Xunit;
 
 /// <summary>
 /// The main menu's other jobs as the running game joins them: the item shop and its no-money message, the chest
-/// storage, the currency exchange and the comics, each opened from the menu and worked through the screen's own
-/// controls (the game started as host/ starts it, GameScenes, the taps delivered through the controls' OnInput).
+/// storage, the currency exchange, the gems shop and the comics, each opened from the menu and worked through the
+/// screen's own controls (the game started as host/ starts it, GameScenes, the taps delivered through the controls'
+/// OnInput).
 /// </summary>
 public class MenuJobsTests : GameDriver
 {
@@ -222,6 +223,7 @@ public class MenuJobsTests : GameDriver
 		Func<int, GameObject> row = i => exchange.scroll.GetItem(i).gameObject;
 		Assert.Equal(offers.Select(o => o.value_from.ToString()), offers.Select((o, i) => RalreVoManager.GetComponent<SpriteText>(row(i), "_price").Text));
 		Assert.Equal(offers.Select(o => o.value_to.ToString()), offers.Select((o, i) => RalreVoManager.GetComponent<SpriteText>(row(i), "_count").Text));
+		Assert.Equal(offers.Select(o => Text(IgMarket.LocalizationItemNameByID(o.id))), offers.Select((o, i) => RalreVoManager.GetComponent<SpriteText>(row(i), "_name").Text));
 		Assert.True(exchange.exchangeButton.block);
 
 		// The first offer, 5 gems for 5000 coins: chosen, exchanged; the panel counts the coins once input is free.
@@ -254,6 +256,26 @@ public class MenuJobsTests : GameDriver
 		EngineLoop.Run(1);
 		DataWorld.Restart();
 		Assert.Equal((10000, 5), (Profile.money, Profile.gems));
+	}
+
+	[Fact]
+	public void TheGemsOfTheMoneyPanelOpenTheGemsShopWhichListsTheBanksPacks()
+	{
+		StartToMissions();
+		Tap(IgMainMenu_Logic_MoneyGemsPanel.i.btn_gems);
+		RunSeconds(1f);
+		NoExceptions();
+		Assert.Equal(IgMainMenu_Logic.SCREEN.GEMS_SHOP, Menu.state);
+
+		// The store answers that nothing can be paid, and the shop lists the database's packs: name, price, gems.
+		IgMoneyShop shop = IgMoneyShop.i;
+		Assert.True(shop.isShow);
+		List<IgDatabase.BankItem> packs = IgSingletonClassic<IgDatabase>.i.gemsBMList;
+		Assert.Equal(packs.Count, shop.scroll.Count);
+		Func<int, GameObject> row = i => shop.scroll.GetItem(i).gameObject;
+		Assert.Equal(packs.Select(p => Text(IgMarket.LocalizationItemNameByID(p.id))), packs.Select((p, i) => RalreVoManager.GetComponent<SpriteText>(row(i), "_name").Text));
+		Assert.Equal(packs.Select(p => p.real_cost), packs.Select((p, i) => RalreVoManager.GetComponent<SpriteText>(row(i), "_price").Text));
+		Assert.Equal(packs.Select(p => p.get_gems.ToString()), packs.Select((p, i) => RalreVoManager.GetComponent<SpriteText>(row(i), "_count").Text));
 	}
 
 	/// <summary>Frames at the pace of a running game (about 30 a second of real time, which the comics time their

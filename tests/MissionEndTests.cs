@@ -117,6 +117,12 @@ public class MissionEndTests : GameDriver
         BackUntilLeft(end);
         RunUntil(() => GameScenes.MainMenuShown, 900);
         Assert.Equal("kndr2", IgMissionLoader.Parameters.mission.ident);
+        // The battle earned the achievements of the first kill and of a win with no loss; the menu notifies them in
+        // their order.
+        IgNotificationUI note = IgSingletonMonoBehaviour<IgNotificationUI>.i;
+        RunUntil(() => note.isShows, 300);
+        Assert.Equal("first_kill", note.icon.icontag);
+        Assert.False(note.isEmpty);
         Assert.Empty(exceptions);
 
         // What was saved stays at the next start.

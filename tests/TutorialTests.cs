@@ -171,7 +171,8 @@ public class TutorialTests : GameDriver
         Assert.True(IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
 
         // The steps done, Sunny is asked to fire her skill at the cell: skill A is lifted and goes through, while
-        // her primary weapon stays refused.
+        // her primary weapon stays refused. Its line of fire from her cell takes all four enemies of the first fight,
+        // which ends that step: the next fight comes through the door and the end of the turn is left to the player.
         Walk(rose, GameScenes.TutorialWaypoint1A);
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1B);
         Target(GameScenes.TutorialWaypoint1B);
@@ -183,10 +184,12 @@ public class TutorialTests : GameDriver
         Assert.True(Blocked(sunny.parms.primary, shotgun));
         Assert.False(Blocked(sunny.parms.secondaryA, shotgun));
         ap = sunny.ap;
-        Assert.True(combat.TryUseSkill(sunny.parms.secondaryA, shotgun));
+        Assert.True(combat.TryUseSkill(sunny.parms.secondaryA, combat.targetCell));
         RunUntil(() => game.IsIdle());
         Assert.Equal(ap - sunny.parms.secondaryA.actualUseCost, sunny.ap);
-        Assert.True(shotgun.health < health);
+        Assert.All(GameScenes.TutorialFirstEnemyCells, c => Assert.True(EnemyAt(c).dead));
+        PlayUntil(() => !IgTutorialHacks.blockNextTurn);
+        Assert.Equal(4, IgUnit.FindAliveUnits(IgUnit.Side.Team2).Length);
         Assert.Empty(exceptions);
     }
 }
