@@ -784,6 +784,8 @@ public static class GameScenes
 	public static readonly string[] EnemyStats = { "ENM_BanditFat", "ENM_BanditHood" };
 	/// <summary>A wall of fences between rows 2 and 3 from this column to the east edge.</summary>
 	public const int WallFromCol = 4;
+	/// <summary>MEX_Mission_mini_4's trap zone: the enemies' bear traps lie on these cells, north of the wall.</summary>
+	public static readonly IgCoord[] TrapCells = { new IgCoord(5, 5), new IgCoord(5, 6) };
 
 	/// <summary>The battle scene: a field of BattleRows x BattleCols cells with a wall, the battle's singletons, the
 	/// game with its battle screen, the team's and the enemies' spawns and the mission's script.</summary>
@@ -819,10 +821,16 @@ public static class GameScenes
 		for (int i = 0; i < enemyCells.Length; i++)
 			Spawn("enemy" + i, false, EnemyStats[i], enemyCells[i], grid);
 
-		Root("_mission_").AddComponent(missionScript).gameObject.AddComponent<StoreInformation>();
+		Component script = Root("_mission_").AddComponent(missionScript);
+		script.gameObject.AddComponent<StoreInformation>();
+		if (script is MEX_Mission_mini_4)
+		{
+			IgZone zone = Mark("trapZone", TrapCells[0], grid).gameObject.AddComponent<IgZone>();
+			Set(zone, "cellsOffset", TrapCells.Select(c => new IgCoord(c.row - TrapCells[0].row, c.col - TrapCells[0].col).id).ToArray());
+			((MEX_Mission_mini_4)script).trapZone = zone;
+		}
 
-		IgCombatUI ui = BattleScreen(BattleGame(BattleCols, BattleRows));
-		MissionEndParts(ui);
+		BattleScreen(BattleGame(BattleCols, BattleRows));
 		Activate();
 	}
 
@@ -847,18 +855,132 @@ public static class GameScenes
 		return root;
 	}
 
-	/// <summary>The battle screen on the game's object: its notification, HUD panels, end-turn button and action bar,
-	/// with the further parts named.</summary>
+	/// <summary>The battle screen on the game's object, with the further parts named: its camera, notification, HUD
+	/// panels, end-turn button, action bar, the pause button (its control calls ShowPauseMenu), the balloon over a unit,
+	/// the items panel and the parts of the mission's end; and the screens over it that every battle scene holds (pause
+	/// menu, unit info, dialogs).</summary>
 	static IgCombatUI BattleScreen(GameObject root, params string[] parts)
 	{
 		IgCombatUI ui = Part<IgCombatUI>(root, "CombatUI");
+		ui.gameObject.AddComponent<Camera>().orthographic = true;
 		Parts(ui, new[] { "Notification", "mainPanel", "unitArrowsPanel", "unitStatesPanel", "unitEffectSignsPanel", "UnitActions", "NextTurnButton", "TaskPanel", "CounterPanel" }.Concat(parts).ToArray());
 		Parts(ui.Notification, "panel", "title", "description", "icon");
 		Parts(ui.NextTurnButton, "panel", "button", "confirmationPanel", "confirmationButton", "skipAiPanel");
 		ui.NextTurnButton.button.gameObject.AddComponent<UIButton>();
 		ui.NextTurnButton.confirmationButton.gameObject.AddComponent<UIButton>();
 		ActionBar(ui.UnitActions);
+		UIButton pause = Part<UIButton>(ui.mainPanel.gameObject, "IngameMenuButton");
+		pause.scriptWithMethodToInvoke = ui;
+		pause.methodToInvoke = "ShowPauseMenu";
+		ui.IngameMenuButton = pause.gameObject;
+		ui.unitBalloonPrefab = Balloon(Prefab("UnitBalloon"));
+		ItemsPanel(ui);
+		MissionEndParts(ui);
+		PauseMenu();
+		UnitInfoScene();
 		return ui;
+	}
+
+	/// <summary>A speech balloon (IgSpeechBalloon) on the object: its panel and text.</summary>
+	static GameObject Balloon(GameObject go)
+	{
+		go.AddComponent<UIPanel>();
+		go.AddComponent<IgSpeechBalloon>();
+		Part<SpriteText>(go, "text");
+		return go;
+	}
+
+	/// <summary>The pause menu (IgGamePauseMenu) and the dark background behind it: the frame with the back button, the
+	/// mission's name and difficulty, the pause panel with its buttons (exit and restart with their texts, each tapped
+	/// twice over the confirmation panel; challenges, options, help; the application's exit, which the menu removes),
+	/// the restart's energy count and the energy list made from its prefab.</summary>
+	static void PauseMenu()
+	{
+		Background();
+		IgGamePauseMenu menu = Root("PauseMenu").AddComponent<IgGamePauseMenu>();
+		Parts(menu, "parentPanel", "backbuttonPanel", "backsprite", "pauseStatePanel", "confirmExitPanel", "confirmExitTitle",
+			"confirmExitDesc", "challengesTutorSelectedPanel", "energy_count", "energy_icon", "energy_placement");
+		GameObject frame = menu.gameObject;
+		Set(menu, "elements", new[] { Part<UIPanel>(frame, "elements") });
+		Set(menu, "parentSmallSizePanels", new UIPanel[0]);
+		Set(menu, "backButton", Button(((Component)Get(menu, "backbuttonPanel")).gameObject, "backButton"));
+		Set(menu, "missionName", Localized(frame, "missionName"));
+		Set(menu, "difficulty", Localized(frame, "difficulty"));
+		GameObject pause = ((Component)Get(menu, "pauseStatePanel")).gameObject;
+		foreach (string button in new[] { "exitGameBtn", "challengesBtn", "optionsBtn", "helpBtn", "exitAppBtn", "restartBtn" })
+			Set(menu, button, Button(pause, button));
+		menu.exitBtnText = Part<SpriteText>(((Component)Get(menu, "exitGameBtn")).gameObject, "text");
+		menu.restartBtnText = Part<SpriteText>(((Component)Get(menu, "restartBtn")).gameObject, "text");
+		Set(menu, "energy_prefab", EnergyListPrefab());
+	}
+
+	/// <summary>The unit info screen of the battle (IgUnitInfoScene): its cameras and light, back button, the info arc
+	/// with the unit's info, the shop and the no-money message, the lists of the team and of the enemies with the buttons
+	/// that switch them, the back panel, the blackout and the place of the notification; the dialogs and tooltips that it
+	/// moves or hides (RalreVoDialog, IgShareDialog, IgTooltipManager), the guide (IgGuideDialog, no guides) and the long
+	/// info of a skill or item (IgUnitInfoLong).</summary>
+	static void UnitInfoScene()
+	{
+		IgUnitInfoScene scene = Root("UnitInfoScene").AddComponent<IgUnitInfoScene>();
+		GameObject root = scene.gameObject;
+		Parts(scene, "characterCamera", "guiCamera", "backCamera", "backUnScale", "c_light", "backButtonPanel", "centerDropElement",
+			"changeListPanel", "blackout", "notificationLocator");
+		scene.guiRenderObjects = new GameObject[0];
+		scene.backButton = Button(scene.backButtonPanel.gameObject, "backButton");
+		scene.changeToTeamBtn = Button(scene.changeListPanel.gameObject, "changeToTeamBtn");
+		scene.changeToEnemiesBtn = Button(scene.changeListPanel.gameObject, "changeToEnemiesBtn");
+		IgInfoArc arc = Part<IgInfoArc>(root, "infoArc");
+		InfoArc(arc);
+		scene.parentInfoArc = arc.gameObject;
+		scene.parentUnitInfo = arc.unitInfo.gameObject;
+		scene.parentShop = arc.shopInfo.gameObject;
+		scene.parentMessages = arc.NoMoneyMessage.gameObject;
+		scene.parentArc = Part<UIPanel>(root, "arc").gameObject;
+		Set(scene, "parentBackPanel", Part<UIPanel>(root, "backPanel").gameObject);
+		scene.parentTeamList = TeamIconList(root, "teamList");
+		scene.parentEnemiesList = TeamIconList(root, "enemiesList");
+
+		RalreVoDialog dialog = Root("RalreVoDialog").AddComponent<RalreVoDialog>();
+		dialog.balloon = Balloon(Child(dialog.gameObject, "balloon")).GetComponent<IgSpeechBalloon>();
+		dialog.back = Part<ControlBase>(dialog.gameObject, "back").gameObject;
+		IgShareDialog share = Root("ShareDialog").AddComponent<IgShareDialog>();
+		Parts(share, "loginPanel", "text");
+		share.panels = new[] { Part<UIPanel>(share.gameObject, "panel") };
+		share.shareButton = Button(share.panels[0].gameObject, "shareButton");
+		share.closeButton = Button(share.panels[0].gameObject, "closeButton");
+		GameObject tooltip = Prefab("Tooltip");
+		Parts(tooltip.AddComponent<IgTooltip>(), "panel", "text");
+		Set(Root("TooltipManager").AddComponent<IgTooltipManager>(), "tooltipPrefab", tooltip);
+		Root("GuideDialog").AddComponent<IgGuideDialog>();
+
+		IgUnitInfoLong info = Root("UnitInfoLong").AddComponent<IgUnitInfoLong>();
+		info.parent = info.gameObject;
+		info.ballon = Balloon(Child(info.gameObject, "ballon")).GetComponent<IgSpeechBalloon>();
+		info.panelScroll = Part<UIPanel>(info.gameObject, "panelScroll");
+		info.scroll = Part<UIScrollList>(info.panelScroll.gameObject, "scroll");
+		info.prLogo = InfoLongRow("InfoLongLogo");
+		info.prDesc = InfoLongRow("InfoLongDesc");
+		info.prDescSmall = InfoLongRow("InfoLongDescSmall");
+		info.prButton = InfoLongRow("InfoLongButton");
+	}
+
+	/// <summary>A list of units' icons (IgTeamIconList) under its parent: its panels, scroll list and icon prefab.</summary>
+	static GameObject TeamIconList(GameObject parent, string name)
+	{
+		IgTeamIconList list = Part<IgTeamIconList>(parent, name);
+		Parts(list, "parentPanel", "rotatePanel", "scrollList");
+		list.iconPrefab = TeamIconPrefab();
+		return list.gameObject;
+	}
+
+	/// <summary>A row of the long info of a skill: its text and count.</summary>
+	static GameObject InfoLongRow(string name)
+	{
+		GameObject go = Prefab(name);
+		go.AddComponent<UIListItemContainer>();
+		Part<SpriteText>(go, "text");
+		Part<SpriteText>(go, "count");
+		return go;
 	}
 
 	static void Spawn(string name, bool player, string statId, IgCoord cell, IgGrid grid)
@@ -1030,19 +1152,9 @@ public static class GameScenes
 		Set(script, "zone2", zone2);
 		Set(script, "alarm", script.gameObject.AddComponent<AudioSource>());
 
-		TutorialCombatUI(BattleGame(TutorialCols, TutorialRows));
+		// The battle screen, with the places of the tutorial's pointers.
+		BattleScreen(BattleGame(TutorialCols, TutorialRows), "TutorialLeft", "TutorialRight");
 		Activate();
-	}
-
-	/// <summary>The battle screen of the tutorial: the parts of the battle scene's screen, the places of the tutorial's
-	/// pointers, the dialog window (a tap on its panel takes the phrase away) and the action bar with its unit and
-	/// skill buttons (the script points at them).</summary>
-	static void TutorialCombatUI(GameObject root)
-	{
-		IgCombatUI ui = BattleScreen(root, "Dialog", "TutorialLeft", "TutorialRight");
-		Parts(ui.Dialog, "panel", "nameText", "phraseText", "portrait", "back", "skipAllPanel", "skipAllButton");
-		ui.Dialog.back.AddComponent<ControlBase>();
-		ui.Dialog.skipAllButton.gameObject.AddComponent<UIButton>();
 	}
 
 	/// <summary>The action bar: its panel, the unit buttons and the skill buttons.</summary>
@@ -1106,7 +1218,12 @@ public static class GameScenes
 		Parts(panel, "panel", "car_placement_start", "car_placement_end", "timer", "button", "list_placement");
 		((Component)Get(panel, "button")).gameObject.AddComponent<UIButton>();
 		Set(panel, "car_prefab", EnergyCarPrefab());
+		Set(panel, "list_prefab", EnergyListPrefab());
+	}
 
+	/// <summary>The energy list (refill for gems or a gasoline can): its panels, buttons, counts and cars.</summary>
+	static GameObject EnergyListPrefab()
+	{
 		GameObject list = Prefab("EnergyList");
 		IgEnergyList energyList = list.AddComponent<IgEnergyList>();
 		Parts(energyList, "backButton", "money_panel", "money_off_panel", "coins_panel", "coins_button", "gems_button", "coins_count",
@@ -1118,7 +1235,7 @@ public static class GameScenes
 		Set(energyList, "general_panels", new[] { Part<UIPanel>(list, "frame") });
 		Set(energyList, "back_panels", new UIPanel[0]);
 		Set(energyList, "car_prefab", EnergyCarPrefab());
-		Set(panel, "list_prefab", list);
+		return list;
 	}
 
 	/// <summary>A car of the energy row: the icon one level below the root, which the row places.</summary>
@@ -1203,8 +1320,8 @@ public static class GameScenes
 	/// panels that slide, the scroll list with an item button per item of the profile (the item's prefab: its button,
 	/// icon, green back, count and its back, the effect panel and the place of its rank badge), the arrows and the ears
 	/// that open it, and the item shop it opens for an item the profile has none of (the shop of the main menu's
-	/// ItemShopPrefab, a copy under parentShop). Builds under the battle screen whether it is active or not.</summary>
-	public static IgItemGamePlay ItemsPanel(IgCombatUI ui)
+	/// ItemShopPrefab, a copy under parentShop).</summary>
+	static IgItemGamePlay ItemsPanel(IgCombatUI ui)
 	{
 		IgItemGamePlay items = Part<IgItemGamePlay>(ui.gameObject, "ItemsPanel");
 		Parts(items, "panelElements", "arrowsPanel", "panelScroll", "parentShop");

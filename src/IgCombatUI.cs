@@ -978,6 +978,18 @@ public class IgCombatUI : IgSingletonMonoBehaviour<IgCombatUI>
 	}
 
 	/// <summary>
+	/// The pause button (IngameMenuButton): the battle pauses under the pause menu until it goes
+	/// back to play or exits (the menu itself gives the battle up or restarts it).
+	/// </summary>
+	public void ShowPauseMenu()
+	{
+		PauseGame();
+		IgGamePauseMenu menu = IgSingletonMonoBehaviour<IgGamePauseMenu>.i;
+		menu.onBackToPlay = menu.onExitGame = ResumeGame;
+		menu.ShowPauseMenu();
+	}
+
+	/// <summary>
 	/// Replaces the battle screen by the mission end screen.
 	/// </summary>
 	public void ShowMissionEnd()

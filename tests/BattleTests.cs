@@ -59,6 +59,13 @@ public class BattleTests : GameDriver
             Assert.Equal(IgGrid.i.CalcCellCenterWithHeight(u.coord), u.position);
             Assert.True(game.graph.IsNodeLocked(game.graph.FindNodeIndexAt(u.coord)));
         }
+        // The mission laid the enemies' bear traps on its trap zone's cells.
+        foreach (IgCoord cell in GameScenes.TrapCells)
+        {
+            IgCombat.DropObject trap = combat.FindDropObjectAt(cell);
+            Assert.Equal("beartrap", trap.desc.id);
+            Assert.Equal(IgUnit.Side.Team2, trap.skill.owner.side);
+        }
 
         // The player's turn 0 has begun: the first of the team is active, the screen and the input are the player's.
         Assert.Equal(new[] { IgUnit.Side.Team1 }, turnStarts.ToArray());
@@ -148,6 +155,70 @@ public class BattleTests : GameDriver
         TapCell(bandit.coord);
         Assert.Same(bandit, combat.targetEnemy);
         Assert.Same(sniper, combat.activeAlly);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ThePauseButtonPausesTheBattleUnderThePauseMenuBackReturnsToPlayAndExitConfirmedGivesItUpToTheEndScreen()
+    {
+        StartBattle();
+        IgGamePauseMenu menu = IgSingletonMonoBehaviour<IgGamePauseMenu>.i;
+        RalreVoInputHelper back = Field<RalreVoInputHelper>(menu, "backButton");
+        RalreVoInputHelper exit = Field<RalreVoInputHelper>(menu, "exitGameBtn");
+        Action pause = () =>
+        {
+            Tap((IUIObject)IgCombatUI.i.IngameMenuButton.GetComponent<UIButton>());
+            // The menu's back answers once the menu has come in.
+            RunUntil(() => menu.isShow && !back.block);
+        };
+
+        // The pause button: the menu comes in over the background with the mission's name, and the battle waits.
+        pause();
+        Assert.True(menu.isShow);
+        Assert.True(IgBackground.i.isShown);
+        Assert.True(game.isPaused);
+        Assert.Equal(Text(game.missionParams.mission.GetNameTag()), Field<IgLocalized>(menu, "missionName").GetComponent<SpriteText>().Text);
+        // Back: the menu goes and the battle goes on.
+        Tap(back);
+        RunUntil(() => !game.isPaused);
+        Assert.False(menu.isShow);
+        Assert.False(IgBackground.i.isShown);
+        Assert.True(combat.TryUseSkill(Unit("team0").parms.primary, Unit("enemy0")));
+        RunUntil(() => game.IsIdle());
+
+        // Exit asks to be tapped again; confirmed, the battle is given up and the end screen shows it.
+        pause();
+        Tap(exit);
+        Assert.True(Field<UIPanel>(menu, "confirmExitPanel").gameObject.activeSelf);
+        Assert.Equal(IgGameState.COMBAT, game.gameState);
+        Tap(exit);
+        RunUntil(() => game.gameState == IgGameState.SURRENDER);
+        IgMissionEndMenu end = IgCombatUI.i.missionEndMenu;
+        RunUntil(() => !string.IsNullOrEmpty(end.mission_name.Text), 600);
+        Assert.Equal(Text(new IgLocalizationTag("GUI_ME_SURRENDER")), end.title.Text);
+        Assert.False(menu.isShow);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void ADoubleTapOnTheAllysButtonOpensItsInfoScreenWhoseBackReturnsToTheBattle()
+    {
+        StartBattle();
+        IgUnitInfoScene info = IgSingletonMonoBehaviour<IgUnitInfoScene>.i;
+        IUIObject ally = IgCombatUI.i.UnitActions.allyButton.GetComponent<UIButton>();
+        Tap(ally);
+        Tap(ally);
+        // The screen takes the input from the field and comes in on the active ally, the battle's panel out of sight.
+        Assert.True(IgCombatUI.i.IsUnitInfoOpen());
+        RunUntil(() => !UIManager.instance.blockInput, 600);
+        Assert.False(IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
+        Assert.Equal(Text(IgUnit.GetNameTag("CHA_Assault_1")), Field<IgLocalized>(info.InfoArc, "unitName").GetComponent<SpriteText>().Text);
+        Assert.False(IgCombatUI.i.mainPanel.gameObject.activeSelf);
+
+        Tap(info.backButton);
+        RunUntil(() => !IgCombatUI.i.IsUnitInfoOpen() && !UIManager.instance.blockInput, 600);
+        Assert.True(IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
+        Assert.True(IgCombatUI.i.mainPanel.gameObject.activeSelf);
         Assert.Empty(exceptions);
     }
 

@@ -166,6 +166,20 @@ public abstract class GameDriver : IDisposable
         RunUntil(() => combat.side == IgUnit.Side.Team1 && combat.turn == turn + 1 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(), 3000, eachFrame);
     }
 
+    /// <summary>The player taps the end screen's back button, a second apart when it takes input, until the screen
+    /// has gone and the battle scene is left.</summary>
+    protected static void BackUntilLeft(IgMissionEndMenu end)
+    {
+        for (int i = 0; i < 10 && Application.loadedLevelName != GameScenes.MainMenuScene; i++)
+        {
+            if (end != null && end.backButton.gameObject.activeInHierarchy && !UIManager.instance.blockInput)
+                Tap(end.backButton.Control);
+            for (int f = 0; f < 30 && Application.loadedLevelName != GameScenes.MainMenuScene; f++)
+                EngineLoop.Frame();
+        }
+        Assert.Equal(GameScenes.MainMenuScene, Application.loadedLevelName);
+    }
+
     protected static IgUnit Unit(string spawn) { return Array.Find(IgUnit.units, u => u.name == spawn); }
     protected static Vector3 Center(int row, int col) { return IgGrid.i.CalcCellCenter(new IgCoord(row, col)); }
     protected static IgSpawn Spawn(string name) { return GameObject.Find(name).GetComponent<IgSpawn>(); }

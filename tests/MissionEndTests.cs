@@ -47,20 +47,6 @@ public class MissionEndTests : GameDriver
             && combat.IsControledByPlayer(combat.side));
     }
 
-    /// <summary>The player taps the end screen's back button, a second apart, until the screen has gone and the
-    /// battle scene is left.</summary>
-    void BackUntilLeft(IgMissionEndMenu end)
-    {
-        for (int i = 0; i < 10 && Application.loadedLevelName != GameScenes.MainMenuScene; i++)
-        {
-            if (end != null && end.backButton.gameObject.activeInHierarchy)
-                Tap(end.backButton.Control);
-            for (int f = 0; f < 30 && Application.loadedLevelName != GameScenes.MainMenuScene; f++)
-                EngineLoop.Frame();
-        }
-        Assert.Equal(GameScenes.MainMenuScene, Application.loadedLevelName);
-    }
-
     void Shoot(IgUnit shooter, IgUnit target)
     {
         Assert.True(combat.TryUseSkill(shooter.parms.primary, target));
@@ -130,8 +116,7 @@ public class MissionEndTests : GameDriver
     public void WhenTheLastAllyDiesTheDefeatBoxOffersThePhoenixAndGivingUpEndsTheMissionLostAndUncompleted()
     {
         int moneyBefore = Profile.money;
-        // mex_mini_4's battle, with the items panel on the battle screen (where the phoenix is offered).
-        StartMission("mex_mini_4", () => GameScenes.ItemsPanel(IgCombatUI.i));
+        StartMission("mex_mini_4");
         IgDefeatBox box = IgCombatUI.i.DefeatBox;
 
         // The team dies on the player's turn; while a phoenix can raise one of them the battle goes on, and the

@@ -7,17 +7,17 @@ using Xunit;
 /// Skills and items in battle as the game joins them, in the battle of host/Scenes.cs (mex_mini_4, 8 x 8 cells; the
 /// team at (0,1) (0,2) (0,6), the bandits at (4,1) and (7,6)), started from the menus as tests/BattleTests.cs does: a
 /// skill used as the game's callers use it (IgCombat.TryUseSkill), an item tapped on the items panel of the battle
-/// screen (IgItemGamePlay, GameScenes.ItemsPanel), a dropped object that an enemy walks into. The values come from
+/// screen (IgItemGamePlay), a dropped object that an enemy walks into. The values come from
 /// Resources/Data/Database.json: the team 100 health, 2 armor, 10 AP, level 0 until levelled up; the bandits 60 health,
 /// 0 armor, 8 AP; w_assault 30 damage, 3 AP; a step costs 1 AP.
 /// </summary>
 public class SkillTests : GameDriver
 {
-    /// <summary>The battle with the items panel on its screen (GameScenes.ItemsPanel); in the menus the profile got
-    /// the items given (as the shop sells them) and the units named were levelled up.</summary>
+    /// <summary>The battle (its screen holds the items panel); in the menus the profile got the items given (as the shop
+    /// sells them) and the units named were levelled up.</summary>
     static IgItemGamePlay StartBattleWithItems(string[] levelUps, params KeyValuePair<string, int>[] items)
     {
-        StartBattle(() => GameScenes.ItemsPanel(IgCombatUI.i), () =>
+        StartBattle(inMenu: () =>
         {
             foreach (string statId in levelUps)
                 LevelUp(statId);
@@ -89,6 +89,8 @@ public class SkillTests : GameDriver
         RunUntil(() => game.IsIdle());
         Assert.Equal(1, profile.GetShopItemCount("i_stimulator"));
         Assert.Equal(10 - 3, assault.ap);
+        // A balloon over the unit says why.
+        Assert.Contains(IgCombatUI.i.GetComponentsInChildren<IgSpeechBalloon>(), b => b.text == Text(new IgLocalizationTag("TLP_NOT_ENOUGH_LEVEL")));
         Assert.Empty(exceptions);
     }
 

@@ -7,7 +7,8 @@ using Xunit;
 /// The skirmish as the game plays it: mex_skirmish_1 (scene MEX_Skirmish_1, host/Scenes.cs) runs IgSkirmishScript in
 /// ROUND mode with GameScenes.SkirmishWaves waves; each wave has its skirmish spawn (IgSkirmishSpawn with IgAutoSpawn),
 /// whose units come out on the enemies' turns of that wave as their delay says. A wave ends when its units are all out
-/// and dead; the next begins at the next turn's start, and the end of the last one wins the skirmish.
+/// and dead; the next begins at the next turn's start, and the end of the last one wins the skirmish, which the end
+/// screen shows before its back returns to the main menu.
 /// ENM_BanditFat 60 health, ENM_BanditHood 60 health, no armor; w_assault 30 damage, 3 AP.
 /// </summary>
 public class SkirmishTests : GameDriver
@@ -110,6 +111,14 @@ public class SkirmishTests : GameDriver
         RunUntil(() => game.gameState == IgGameState.VICTORY);
         Assert.Equal(4, outs.Count);
         Assert.Equal(2, script.GetSkirmishRounds());
+
+        // The end screen shows the victory; its back leaves the battle for the main menu.
+        IgMissionEndMenu end = IgCombatUI.i.missionEndMenu;
+        RunUntil(() => !string.IsNullOrEmpty(end.mission_name.Text), 600);
+        Assert.Equal(Text(new IgLocalizationTag("GUI_ME_VICTORY")), end.title.Text);
+        Assert.True(end.victory_elements.gameObject.activeSelf);
+        BackUntilLeft(end);
+        RunUntil(() => GameScenes.MainMenuShown, 900);
         NoExceptions();
     }
 }
