@@ -153,7 +153,10 @@ public static class GameScenes
 		IgMainMenu_Logic logic = root.AddComponent<IgMainMenu_Logic>();
 		logic.noMainPanels = new UIPanel[0];
 		logic.notification_place = Child(root, "notification_place");
-		Parts(Part<IgNotificationUI>(logic.notification_place, "notification"), "panel", "title", "description", "icon");
+		IgNotificationUI notification = Part<IgNotificationUI>(logic.notification_place, "notification");
+		Parts(notification, "panel", "icon");
+		notification.title = Localized(notification.gameObject, "title");
+		notification.description = Localized(notification.gameObject, "description");
 		logic.demoLogic = MainScreen(root);
 		logic.missionsLogic = MissionsScreen(root);
 		logic.teamLogic = TeamScreen(root);

@@ -313,7 +313,11 @@ public class BattleTests : GameDriver
         // missions of the MEX pack's story are.
         GameDriver.StartBattle(inMenu: () =>
         {
-            Assert.Equal(new[] { "attacks", "kills", "no_losses" }, Profile.currentChallenges.Select(c => c.id).OrderBy(id => id));
+            IgChallengePanel panel = IgChallengePanel.i;
+            Tap(panel.button);
+            Assert.Equal(new[] { "attacks", "kills", "no_losses" }.Select(id => Text(IgSingletonClassic<IgChallengesManager>.i.GetChallengeInfo(id).name)).OrderBy(t => t),
+                panel.rows.Select(r => r.GetComponent<SpriteText>().Text).OrderBy(t => t));
+            Tap(panel.button);
             IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator("mex_mini_4").challengesEnabled = true;
         });
         IgChallengesManager challenges = IgSingletonClassic<IgChallengesManager>.i;

@@ -108,6 +108,7 @@ public class MissionEndTests : GameDriver
         IgNotificationUI note = IgSingletonMonoBehaviour<IgNotificationUI>.i;
         RunUntil(() => note.isShows, 300);
         Assert.Equal("first_kill", note.icon.icontag);
+        Assert.Equal(Text(new IgAchievementInfo { id = "first_kill" }.name), note.title.GetComponent<SpriteText>().Text);
         Assert.False(note.isEmpty);
         Assert.Empty(exceptions);
 
