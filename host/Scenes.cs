@@ -1078,6 +1078,9 @@ public static class GameScenes
 	/// <summary>The four enemies of the first fight come through the door (row 8) to these cells, the first
 	/// shotgun onto waypoint_1_b.</summary>
 	public static readonly IgCoord[] TutorialFirstEnemyCells = { new IgCoord(6, 2), new IgCoord(6, 6), new IgCoord(5, 4), new IgCoord(5, 6) };
+	/// <summary>The marks of the last step (waypoint3f, waypoint3g), on the row that the squad reaches to win.</summary>
+	public static readonly IgCoord TutorialWaypoint3F = new IgCoord(6, 3);
+	public static readonly IgCoord TutorialWaypoint3G = new IgCoord(6, 5);
 
 	/// <summary>The tutorial's scene: a field of TutorialRows x TutorialCols cells, the battle's singletons, the game
 	/// with a battle screen that has the dialog window and the action bar, and MEX_Tutorial_2 with the spawns, marks,
@@ -1108,7 +1111,7 @@ public static class GameScenes
 		Set(script, "campoint_2", Mark("campoint_2", new IgCoord(5, 5), grid));
 		// The first fight: two assaults and two shotguns spawn behind the door and walk to their cells.
 		string[] first = { "a_assault_1", "a_assault_2", "a_shotgun_1", "a_shotgun_2" };
-		string[] firstStats = { "ENM_Desperado", "ENM_Desperado", "ENM_BanditFat", "ENM_BanditFat" };
+		string[] firstStats = { "ENM_BanditFat", "ENM_BanditFat", "ENM_Desperado", "ENM_Desperado" };
 		for (int i = 0; i < first.Length; i++)
 		{
 			Set(script, "spawn_" + first[i], TutorialSpawn("spawn_" + first[i], false, firstStats[i], new IgCoord(10, 3 + i), grid));
@@ -1142,8 +1145,8 @@ public static class GameScenes
 		Set(script, "waypoint3a", Mark("waypoint3a", new IgCoord(4, 3), grid));
 		Set(script, "waypoint3b", Mark("waypoint3b", new IgCoord(4, 5), grid));
 		Set(script, "waypoint3c", Mark("waypoint3c", new IgCoord(9, 4), grid));
-		Set(script, "waypoint3f", TutorialWaypoint("waypoint3f", new IgCoord(6, 3), grid));
-		Set(script, "waypoint3g", TutorialWaypoint("waypoint3g", new IgCoord(6, 5), grid));
+		Set(script, "waypoint3f", TutorialWaypoint("waypoint3f", TutorialWaypoint3F, grid));
+		Set(script, "waypoint3g", TutorialWaypoint("waypoint3g", TutorialWaypoint3G, grid));
 		// The zone the squad reaches at the end: the row of 3f and 3g.
 		GameObject zone = Root("zone2");
 		zone.transform.position = grid.CalcCellCenter(new IgCoord(6, 0));

@@ -956,7 +956,7 @@ public class MEX_Tutorial_2 : IgTutorialScript {
 			IgCoord rosePos = rose.coord;
 			sunnyPos.col = sunnyPosFinal.col;
 			rosePos.col = rosePosFinal.col;
-			IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads().AddThread(new IgCameraLookAt(sunny, 2f, true));
+			IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads().AddThread(new IgCameraLookAt(sunny, 2f));
 			if (rose.coord != rosePos)
 				IgMissionScript.UnitWalk (rose, rosePos);
 			if (sunny.coord != sunnyPos)

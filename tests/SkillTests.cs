@@ -69,9 +69,9 @@ public class SkillTests : GameDriver
     [Fact]
     public void AnItemTappedOnTheItemsPanelWorksOnTheActiveUnitAndIsSpentFromTheProfileOneAboveTheUnitsLevelIsNot()
     {
-        // i_dmg_boost_small (item level 0): the unit's own attacks hurt 5 more for 2 turns. i_stimulator (item level 1):
-        // 3 AP more, for a unit of level 1 and up; the team's units are of level 0 until they are levelled up.
-        IgItemGamePlay panel = StartBattleWithItems(new string[0], Items("i_dmg_boost_small", 1), Items("i_stimulator", 1));
+        // i_dmg_boost_small (item level 0): the unit's own attacks hurt 5 more for 2 turns. i_ap_boost_medium (item
+        // level 1): 4 AP more, for a unit of level 1 and up; the team's units are of level 0 until they are levelled up.
+        IgItemGamePlay panel = StartBattleWithItems(new string[0], Items("i_dmg_boost_small", 1), Items("i_ap_boost_medium", 1));
         IgPlayerProfile profile = IgSingletonClassic<IgPlayerProfile>.i;
         IgUnit assault = Unit("team0"), bandit = Unit("enemy0");
         IgCombatUI.i.SelectUnit(assault);
@@ -85,9 +85,9 @@ public class SkillTests : GameDriver
         RunUntil(() => game.IsIdle());
         Assert.Equal(60 - (30 + 5), bandit.health);
 
-        Tap(panel, Item(panel, "i_stimulator"));
+        Tap(panel, Item(panel, "i_ap_boost_medium"));
         RunUntil(() => game.IsIdle());
-        Assert.Equal(1, profile.GetShopItemCount("i_stimulator"));
+        Assert.Equal(1, profile.GetShopItemCount("i_ap_boost_medium"));
         Assert.Equal(10 - 3, assault.ap);
         // A balloon over the unit says why.
         Assert.Contains(IgCombatUI.i.GetComponentsInChildren<IgSpeechBalloon>(), b => b.text == Text(new IgLocalizationTag("TLP_NOT_ENOUGH_LEVEL")));

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -6,10 +7,11 @@ using Xunit;
 /// The tutorial as the running game joins it: a new player presses Play on the main menu (host/Scenes.cs up to the
 /// main menu), the first mission of the tutorial pack, tutor_2, loads its scene (GameScenes.BuildTutorial) and its
 /// script MEX_Tutorial_2 runs its steps: dialog phrases that wait for a tap, and the asked actions, for which the
-/// script lifts IgTutorialHacks' blocks one at a time. The walks that a test tries against the blocks are tapped on
-/// the field (the pointer); elsewhere the player's walk, cell and skill go through the game's calls that the field's
-/// taps make (IgCombatUI.SelectCell, IgCombat.BuildPath/TryFollowPath/TryUseSkill); the comic, the loading screen,
-/// the dialog and the end-turn button are tapped.
+/// script lifts IgTutorialHacks' blocks one at a time, and the free fights, to the victory that the profile records.
+/// The walks that a test tries against the blocks are tapped on the field (the pointer); elsewhere the player's
+/// walk, cell, unit and skill go through the game's calls that the field's taps make (IgCombatUI.SelectCell and
+/// SelectUnit, IgCombat.BuildPath/TryFollowPath/TryUseSkill); the comic, the loading screen, the dialog, the end-turn
+/// button, the ally's button, the unit info's back, the item of the items panel and the end screen are tapped.
 /// </summary>
 public class TutorialTests : GameDriver
 {
@@ -21,7 +23,7 @@ public class TutorialTests : GameDriver
     {
         for (int i = 0; i < maxFrames && !done(); i++)
         {
-            if (dialog.back.activeSelf)
+            if (dialog.back.activeSelf && !UIManager.instance.blockInput)
                 Tap(dialog.back.GetComponent<ControlBase>());
             EngineLoop.Frame();
         }
@@ -87,6 +89,30 @@ public class TutorialTests : GameDriver
         return (combat.CanUseSkill(skill, target, IgCoord.invalid) & IgCombat.CantUseSkill.Blocked) != 0;
     }
 
+    /// <summary>The end-turn button and its confirmation are tapped.</summary>
+    static void EndTurn()
+    {
+        IgNextTurnButton next = IgCombatUI.i.NextTurnButton;
+        Tap(next.button.Control);
+        Tap(next.confirmationButton.Control);
+    }
+
+    /// <summary>The player selects the ally and has it fire its weapon at each enemy in its reach, one shot at a time,
+    /// while its points last.</summary>
+    static void FireAtWill(IgUnit ally)
+    {
+        if (!ally.alive)
+            return;
+        IgCombatUI.i.SelectUnit(ally);
+        IgUnit foe;
+        while ((foe = Array.Find(IgUnit.FindAliveUnits(IgUnit.Side.Team2), e => combat.CanUseSkill(ally.parms.primary, e, IgCoord.invalid) == 0)) != null)
+        {
+            IgCombatUI.i.SelectUnit(foe);
+            Assert.True(combat.TryUseSkill(ally.parms.primary, foe));
+            PlayUntil(() => game.IsIdle() && !dialog.back.activeSelf);
+        }
+    }
+
     static void AssertEverythingBlocked()
     {
         Assert.True(IgTutorialHacks.blockInput && IgTutorialHacks.blockUnitSelect && IgTutorialHacks.blockUnitMove && IgTutorialHacks.blockCellSelect);
@@ -136,19 +162,16 @@ public class TutorialTests : GameDriver
         Assert.True(IgTutorialHacks.blockUnitMove && IgTutorialHacks.blockUnitSkillA);
         Assert.False(IgTutorialHacks.blockCellSelect);
 
-        // The cell picked, the step is done (the shotguns of the data wear no armor for the skill to strip): the
-        // blocks are all back, and the next step turns to Sunny, who is asked to walk to her marked cell.
+        // The cell picked, only her skill is lifted: the step waits for it to strip the shotguns' armor.
         Target(GameScenes.TutorialWaypoint1B);
-        PlayUntil(() => combat.activeAlly == sunny);
-        AssertEverythingBlocked();
-        PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1C);
-        Assert.False(IgTutorialHacks.blockUnitMove);
-        Assert.True(IgTutorialHacks.blockUnitSkillA);
+        PlayUntil(() => !IgTutorialHacks.blockUnitSkillA);
+        Assert.True(IgTutorialHacks.blockInput && IgTutorialHacks.blockUnitMove && IgTutorialHacks.blockUnitAttack && IgTutorialHacks.blockNextTurn);
+        Assert.Same(rose, combat.activeAlly);
         Assert.Empty(exceptions);
     }
 
     [Fact]
-    public void WhatTheTutorialBlocksIsRefusedUntilItLiftsTheBlock()
+    public void WhatTheTutorialBlocksIsRefusedUntilItLiftsTheBlockAndPlayedToItsEndTheTutorialIsComplete()
     {
         PressPlayAsNewPlayer();
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1A);
@@ -179,11 +202,22 @@ public class TutorialTests : GameDriver
         TapCell(GameScenes.TutorialWaypoint1A, 2);
         Assert.False(rose.isIdle);
 
-        // The steps done, Sunny is asked to fire her skill at the cell: skill A is lifted and goes through, while
-        // her primary weapon stays refused. Its line of fire from her cell takes all four enemies of the first fight,
-        // which ends that step: the next fight comes through the door and the end of the turn is left to the player.
+        // Rose's skill at the cell: its line takes the four enemies of the first fight, strips the armor of the
+        // two shotguns (which keeps their health whole) and hurts the two assaults.
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1B);
         Target(GameScenes.TutorialWaypoint1B);
+        PlayUntil(() => !IgTutorialHacks.blockUnitSkillA);
+        IgUnit[] shotguns = { shotgun, EnemyAt(GameScenes.TutorialFirstEnemyCells[3]) };
+        IgUnit[] assaults = { EnemyAt(GameScenes.TutorialFirstEnemyCells[0]), EnemyAt(GameScenes.TutorialFirstEnemyCells[1]) };
+        Assert.All(shotguns, u => Assert.Equal(1, u.actualArmor));
+        Assert.True(combat.TryUseSkill(rose.parms.secondaryA, combat.targetCell));
+        RunUntil(() => game.IsIdle());
+        Assert.All(shotguns, u => Assert.Equal((0, u.maxHealth), (u.actualArmor, u.health)));
+        Assert.All(assaults, u => Assert.Equal(u.maxHealth - rose.parms.secondaryA.actualTargetDamage, u.health));
+
+        // Sunny is asked to fire her skill at the cell: skill A is lifted and goes through, while her primary
+        // weapon stays refused. Its line of fire from her cell kills all four, which ends that step: the next fight
+        // comes through the door and the end of the turn is left to the player.
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1C);
         Walk(sunny, GameScenes.TutorialWaypoint1C);
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1B);
@@ -198,6 +232,83 @@ public class TutorialTests : GameDriver
         Assert.All(GameScenes.TutorialFirstEnemyCells, c => Assert.True(EnemyAt(c).dead));
         PlayUntil(() => !IgTutorialHacks.blockNextTurn);
         Assert.Equal(4, IgUnit.FindAliveUnits(IgUnit.Side.Team2).Length);
+
+        // After the enemies' turn Rose is asked for her second skill B: the smoke on her cell hides it.
+        EndTurn();
+        PlayUntil(() => combat.activeAlly == rose && !IgTutorialHacks.blockUnitSkillB);
+        int node = game.visibility.FindNodeIndexAt(rose.coord);
+        Assert.False(game.visibility.IsNodeLocked(node));
+        Assert.True(combat.TryUseSkill(rose.parms.secondaryB, rose));
+        RunUntil(() => game.IsIdle());
+        Assert.True(game.visibility.IsNodeLocked(node));
+        // Then Sunny for hers, the gunlayer, which spends all her action points.
+        PlayUntil(() => combat.activeAlly == sunny && !IgTutorialHacks.blockUnitSkillB);
+        Assert.True(combat.TryUseSkill(sunny.parms.secondaryB, sunny));
+        RunUntil(() => game.IsIdle());
+        Assert.Equal(0, sunny.ap);
+        Assert.True(sunny.IsGunlayer());
+
+        // The turn ended, the four come closer, the smoke is lifted and the fight is free, the enemies' AI on, until
+        // none of them is left; then the end of the turn is asked for.
+        PlayUntil(() => !IgTutorialHacks.blockNextTurn);
+        EndTurn();
+        PlayUntil(() => combat.side == IgUnit.Side.Team1 && !IgTutorialHacks.blockUnitAttack);
+        Assert.False(game.visibility.IsNodeLocked(node));
+        Assert.True(IgSingletonMonoBehaviour<IgAi>.i.enableAi);
+        for (int turn = 0; IgUnit.FindAliveUnits(IgUnit.Side.Team2).Length > 0; turn++)
+        {
+            Assert.True(turn < 6, "the fight goes on");
+            if (turn > 0)
+                EndTurn();
+            PlayUntil(() => combat.side == IgUnit.Side.Team1 && game.IsIdle() && !dialog.back.activeSelf);
+            FireAtWill(rose);
+            FireAtWill(sunny);
+        }
+        PlayUntil(() => !IgSingletonMonoBehaviour<IgAi>.i.enableAi && !IgTutorialHacks.blockNextTurn);
+        // The kills were commented in the tooltip over the ally that made them.
+        Assert.Equal(Text(new IgLocalizationTag("TLP_ALLY_KILL")), IgSingletonMonoBehaviour<IgTooltipManager>.i.GetComponentInChildren<IgTooltip>(true).text.Text);
+        EndTurn();
+
+        // The third fight comes from the far side, the squad takes its places, and Sunny is asked to open her
+        // info (a double tap on the ally's button), where the money comes in and the shop is shown.
+        PlayUntil(() => !IgTutorialHacks.blockAllyUnitDoubleTapButton && IgTutorialHacks.blockUnitMove);
+        Assert.Same(sunny, combat.activeAlly);
+        int money = Profile.money;
+        IUIObject ally = IgCombatUI.i.UnitActions.allyButton.GetComponent<UIButton>();
+        Tap(ally);
+        Tap(ally);
+        Assert.True(IgCombatUI.i.IsUnitInfoOpen());
+        PlayUntil(() => IgTutorialHacks.blockShop && !dialog.back.activeSelf && !UIManager.instance.blockInput, 6000);
+        Assert.Equal(money + 52000, Profile.money);
+        Tap(IgSingletonMonoBehaviour<IgUnitInfoScene>.i.backButton);
+
+        // Back on the field, the stimulator (the script's item for Sunny) is asked for and used from the items panel.
+        PlayUntil(() => !IgCombatUI.i.IsUnitInfoOpen() && !IgTutorialHacks.blockUnitItem);
+        RunUntil(() => !IgSingletonMonoBehaviour<RalreVoManager>.i.IsScrollingList());
+        IgItemGamePlay panel = IgCombatUI.i.ItemsPanel;
+        IUIObject item = panel.elements.Find(e => e.Id == "i_stimulator").button.Control;
+        item.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, pressObject = item, targetObj = item });
+        Thread.Sleep((int)(panel.timeToHoldButtonBeforeAction * 1000) + 50);
+        item.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.RELEASE, pressObject = item, targetObj = item });
+        RunUntil(() => game.IsIdle());
+        Assert.True(combat.CheckSkillEffect(sunny, "i_stimulator"));
+        Assert.Equal(0, Profile.GetShopItemCount("i_stimulator"));
+
+        // Last, the squad is asked to reach the row of the two marks; there the mission is won.
+        PlayUntil(() => !IgTutorialHacks.blockUnitMove);
+        Walk(rose, GameScenes.TutorialWaypoint3F);
+        RunUntil(() => game.IsIdle());
+        Walk(sunny, GameScenes.TutorialWaypoint3G);
+        PlayUntil(() => game.gameState == IgGameState.VICTORY);
+
+        // The end screen shows the victory; its back returns to the main menu, and the profile has the first
+        // tutorial (tutor_2) complete.
+        IgMissionEndMenu end = IgCombatUI.i.missionEndMenu;
+        RunUntil(() => !string.IsNullOrEmpty(end.mission_name.Text), 900);
+        Assert.Equal(Text(new IgLocalizationTag("GUI_ME_VICTORY")), end.title.Text);
+        BackUntilLeft(end);
+        Assert.True(Profile.IsMissionComplete("tutor_2"));
+        Assert.True(Profile.IsFirstTutorialComplete());
         Assert.Empty(exceptions);
     }
 }
