@@ -2466,7 +2466,11 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
         missionParams = p;
     }
 
-    public bool IsIdle(bool canSaveMission = false, bool ignoreCamera = false)
+    /// <summary>
+    /// IsIdle() of the mission scripts waits for the battle, not for the camera: a script that has
+    /// the camera follow a unit goes on when the walk ends.
+    /// </summary>
+    public bool IsIdle(bool canSaveMission = false, bool ignoreCamera = true)
     {
         bool b = _IsIdle(canSaveMission, ignoreCamera);
         traceIsIdle = false;

@@ -956,7 +956,7 @@ public class MEX_Tutorial_2 : IgTutorialScript {
 			IgCoord rosePos = rose.coord;
 			sunnyPos.col = sunnyPosFinal.col;
 			rosePos.col = rosePosFinal.col;
-			IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads().AddThread(new IgCameraLookAt(sunny, 2f));
+			IgSingletonMonoBehaviour<IgCamera>.instance.StopThreads().AddThread(new IgCameraLookAt(sunny, 2f, true));
 			if (rose.coord != rosePos)
 				IgMissionScript.UnitWalk (rose, rosePos);
 			if (sunny.coord != sunnyPos)

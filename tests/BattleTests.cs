@@ -93,7 +93,7 @@ public class BattleTests : GameDriver
         Assert.Same(assault.parms.primary, IgCombatUI.i.UnitActions.GetRightButtonSkill(0));
         UIButton fire = IgCombatUI.i.UnitActions.rightSkillButtons[0].GetComponent<UIButton>();
         Tap((IUIObject)fire);
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
 
         Assert.Equal(10 - 3, assault.ap);
         Assert.Equal(60 - 30, bandit.health);
@@ -104,7 +104,7 @@ public class BattleTests : GameDriver
 
         // The second shot kills: a dead unit fires nothing back, and its cell opens to movement.
         Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(10 - 6, assault.ap);
         Assert.True(bandit.dead);
         Assert.Equal(0, bandit.health);
@@ -140,7 +140,7 @@ public class BattleTests : GameDriver
         IgCoord goal = new IgCoord(3, 2);
         TapCell(goal, 2);
         Assert.False(sniper.isIdle);
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(goal, sniper.coord);
         Assert.Equal(10 - 3, sniper.ap);
 
@@ -185,7 +185,7 @@ public class BattleTests : GameDriver
         Assert.False(menu.isShow);
         Assert.False(IgBackground.i.isShown);
         Assert.True(combat.TryUseSkill(Unit("team0").parms.primary, Unit("enemy0")));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
 
         // Exit asks to be tapped again; confirmed, the battle is given up and the end screen shows it.
         pause();
@@ -249,7 +249,7 @@ public class BattleTests : GameDriver
         Assert.Equal(10, details.stepsAvailable);
 
         Assert.True(combat.TryFollowPath(grenade, details));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(goal, grenade.coord);
         Assert.Equal(IgGrid.i.CalcCellCenterWithHeight(goal), grenade.position);
         Assert.Equal(0, grenade.ap);
@@ -265,12 +265,12 @@ public class BattleTests : GameDriver
         // The sniper shoots first (5 of its 10 AP), then walks as far as the rest pays: 5 of 7 cells.
         IgUnit sniper = Unit("team1");
         Assert.True(combat.TryUseSkill(sniper.parms.primary, Unit("enemy0")));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(5, sniper.ap);
         details = Path(sniper, new IgCoord(7, 2));
         Assert.Equal(5, details.stepsAvailable);
         Assert.True(combat.TryFollowPath(sniper, details));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(new IgCoord(5, 2), sniper.coord);
         Assert.Equal(0, sniper.ap);
         Assert.Empty(exceptions);
@@ -301,7 +301,7 @@ public class BattleTests : GameDriver
         Assert.Equal(IgUnit.Side.Team1, combat.side);
         Assert.Equal(1, combat.turn);
         Assert.Equal(10, assault.ap);
-        RunUntil(() => IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle());
+        RunUntil(() => IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(false, false));
         Assert.True(combat.IsControledByPlayer(combat.side));
         Assert.Empty(exceptions);
     }
@@ -323,10 +323,10 @@ public class BattleTests : GameDriver
         // Two attacks are asked for: the first counts one, the second (which kills) meets it and counts the kill.
         IgUnit assault = Unit("team0"), bandit = Unit("enemy0");
         Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal((1, false), (attacks.progress, attacks.complete));
         Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.True(attacks.complete);
         Assert.Equal((1, false), (kills.progress, kills.complete));
         Assert.NotNull(Profile.GetCompleteChallenge("attacks"));

@@ -166,7 +166,7 @@ public abstract class GameDriver : IDisposable
     {
         int turn = combat.turn;
         game.OnNextTurn();
-        RunUntil(() => combat.side == IgUnit.Side.Team1 && combat.turn == turn + 1 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(), 3000, eachFrame);
+        RunUntil(() => combat.side == IgUnit.Side.Team1 && combat.turn == turn + 1 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(false, false), 3000, eachFrame);
     }
 
     /// <summary>The player taps the end screen's back button, a second apart when it takes input, until the screen
@@ -198,6 +198,6 @@ public abstract class GameDriver : IDisposable
     protected static void Walk(IgUnit unit, IgCoord goal)
     {
         Assert.True(combat.TryFollowPath(unit, Path(unit, goal)));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
     }
 }

@@ -50,7 +50,7 @@ public class MissionEndTests : GameDriver
     void Shoot(IgUnit shooter, IgUnit target)
     {
         Assert.True(combat.TryUseSkill(shooter.parms.primary, target));
-        RunUntil(() => game.IsIdle() || game.gameState != IgGameState.COMBAT);
+        RunUntil(() => game.IsIdle(false, false) || game.gameState != IgGameState.COMBAT);
     }
 
     [Fact]

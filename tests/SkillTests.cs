@@ -77,16 +77,16 @@ public class SkillTests : GameDriver
         IgCombatUI.i.SelectUnit(assault);
 
         Tap(panel, Item(panel, "i_dmg_boost_small"));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(0, profile.GetShopItemCount("i_dmg_boost_small"));
         Assert.Equal("0", ShownCount(Item(panel, "i_dmg_boost_small")));
         Assert.Equal(10, assault.ap);
         Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(60 - (30 + 5), bandit.health);
 
         Tap(panel, Item(panel, "i_ap_boost_medium"));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(1, profile.GetShopItemCount("i_ap_boost_medium"));
         Assert.Equal(10 - 3, assault.ap);
         // A balloon over the unit says why.
@@ -106,7 +106,7 @@ public class SkillTests : GameDriver
         IgCombatUI.i.SelectUnit(assault);
         Walk(assault, new IgCoord(2, 1));
         Tap(panel, Item(panel, "i_beartrap_all"));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(10 - 2 - 2, assault.ap);
         Assert.Equal(0, IgSingletonClassic<IgPlayerProfile>.i.GetShopItemCount("i_beartrap_all"));
         IgCombat.DropObject trap = combat.FindDropObjectAt(new IgCoord(2, 1));
@@ -154,7 +154,7 @@ public class SkillTests : GameDriver
         Assert.Equal(new[] { 60, 60 }, new[] { bandit0.health, bandit1.health });
         RunUntil(() => bandit0.health != 60);
         Assert.Equal(target, thrown.transform.position);
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.True(thrown == null);
 
         Assert.Equal(10 - 5, grenadier.ap);

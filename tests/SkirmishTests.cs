@@ -24,7 +24,7 @@ public class SkirmishTests : GameDriver
         Tap(button.button.Control);
         Tap(button.confirmationButton.Control);
         RunUntil(() => game.gameState != IgGameState.COMBAT
-            || turnStarts.Count >= starts + 2 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(), 3000);
+            || turnStarts.Count >= starts + 2 && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(false, false), 3000);
         NoExceptions();
     }
 
@@ -39,7 +39,7 @@ public class SkirmishTests : GameDriver
                 foreach (IgUnit enemy in Enemies.Where(u => u.alive))
                     if (combat.CanUseSkill(ally.parms.primary, enemy, IgCoord.invalid) == 0 && combat.TryUseSkill(ally.parms.primary, enemy))
                     {
-                        RunUntil(() => game.IsIdle());
+                        RunUntil(() => game.IsIdle(false, false));
                         fired = true;
                         break;
                     }
@@ -70,7 +70,7 @@ public class SkirmishTests : GameDriver
         });
 
         // A skirmish skips the choice of difficulty (HARD) and begins wave 1 with the player's turn: no enemy is out yet.
-        RunUntil(() => game.gameState == IgGameState.COMBAT && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle());
+        RunUntil(() => game.gameState == IgGameState.COMBAT && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(false, false));
         NoExceptions();
         IgSkirmishWaveManagerImpl waves = script.GetWaveManager();
         Assert.Equal(IgMissionDifficulty.HARD, game.missionParams.difficulty);

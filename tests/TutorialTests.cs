@@ -109,7 +109,7 @@ public class TutorialTests : GameDriver
         {
             IgCombatUI.i.SelectUnit(foe);
             Assert.True(combat.TryUseSkill(ally.parms.primary, foe));
-            PlayUntil(() => game.IsIdle() && !dialog.back.activeSelf);
+            PlayUntil(() => game.IsIdle(false, false) && !dialog.back.activeSelf);
         }
     }
 
@@ -211,7 +211,7 @@ public class TutorialTests : GameDriver
         IgUnit[] assaults = { EnemyAt(GameScenes.TutorialFirstEnemyCells[0]), EnemyAt(GameScenes.TutorialFirstEnemyCells[1]) };
         Assert.All(shotguns, u => Assert.Equal(1, u.actualArmor));
         Assert.True(combat.TryUseSkill(rose.parms.secondaryA, combat.targetCell));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.All(shotguns, u => Assert.Equal((0, u.maxHealth), (u.actualArmor, u.health)));
         Assert.All(assaults, u => Assert.Equal(u.maxHealth - rose.parms.secondaryA.actualTargetDamage, u.health));
 
@@ -227,7 +227,7 @@ public class TutorialTests : GameDriver
         Assert.False(Blocked(sunny.parms.secondaryA, shotgun));
         ap = sunny.ap;
         Assert.True(combat.TryUseSkill(sunny.parms.secondaryA, combat.targetCell));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(ap - sunny.parms.secondaryA.actualUseCost, sunny.ap);
         Assert.All(GameScenes.TutorialFirstEnemyCells, c => Assert.True(EnemyAt(c).dead));
         PlayUntil(() => !IgTutorialHacks.blockNextTurn);
@@ -239,12 +239,12 @@ public class TutorialTests : GameDriver
         int node = game.visibility.FindNodeIndexAt(rose.coord);
         Assert.False(game.visibility.IsNodeLocked(node));
         Assert.True(combat.TryUseSkill(rose.parms.secondaryB, rose));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.True(game.visibility.IsNodeLocked(node));
         // Then Sunny for hers, the gunlayer, which spends all her action points.
         PlayUntil(() => combat.activeAlly == sunny && !IgTutorialHacks.blockUnitSkillB);
         Assert.True(combat.TryUseSkill(sunny.parms.secondaryB, sunny));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(0, sunny.ap);
         Assert.True(sunny.IsGunlayer());
 
@@ -260,7 +260,7 @@ public class TutorialTests : GameDriver
             Assert.True(turn < 6, "the fight goes on");
             if (turn > 0)
                 EndTurn();
-            PlayUntil(() => combat.side == IgUnit.Side.Team1 && game.IsIdle() && !dialog.back.activeSelf);
+            PlayUntil(() => combat.side == IgUnit.Side.Team1 && game.IsIdle(false, false) && !dialog.back.activeSelf);
             FireAtWill(rose);
             FireAtWill(sunny);
         }
@@ -290,14 +290,14 @@ public class TutorialTests : GameDriver
         item.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.PRESS, pressObject = item, targetObj = item });
         Thread.Sleep((int)(panel.timeToHoldButtonBeforeAction * 1000) + 50);
         item.OnInput(new POINTER_INFO { evt = POINTER_INFO.INPUT_EVENT.RELEASE, pressObject = item, targetObj = item });
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.True(combat.CheckSkillEffect(sunny, "i_stimulator"));
         Assert.Equal(0, Profile.GetShopItemCount("i_stimulator"));
 
         // Last, the squad is asked to reach the row of the two marks; there the mission is won.
         PlayUntil(() => !IgTutorialHacks.blockUnitMove);
         Walk(rose, GameScenes.TutorialWaypoint3F);
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Walk(sunny, GameScenes.TutorialWaypoint3G);
         PlayUntil(() => game.gameState == IgGameState.VICTORY);
 
