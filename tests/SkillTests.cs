@@ -69,25 +69,25 @@ public class SkillTests : GameDriver
     [Fact]
     public void AnItemTappedOnTheItemsPanelWorksOnTheActiveUnitAndIsSpentFromTheProfileOneAboveTheUnitsLevelIsNot()
     {
-        // i_dmg_boost_small (item level 0): the unit's own attacks hurt 5 more for 2 turns. i_stimulator (item level 1):
-        // 3 AP more, for a unit of level 1 and up; the team's units are of level 0 until they are levelled up.
-        IgItemGamePlay panel = StartBattleWithItems(new string[0], Items("i_dmg_boost_small", 1), Items("i_stimulator", 1));
+        // i_dmg_boost_small (item level 0): the unit's own attacks hurt 5 more for 2 turns. i_ap_boost_medium (item
+        // level 1): 4 AP more, for a unit of level 1 and up; the team's units are of level 0 until they are levelled up.
+        IgItemGamePlay panel = StartBattleWithItems(new string[0], Items("i_dmg_boost_small", 1), Items("i_ap_boost_medium", 1));
         IgPlayerProfile profile = IgSingletonClassic<IgPlayerProfile>.i;
         IgUnit assault = Unit("team0"), bandit = Unit("enemy0");
         IgCombatUI.i.SelectUnit(assault);
 
         Tap(panel, Item(panel, "i_dmg_boost_small"));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(0, profile.GetShopItemCount("i_dmg_boost_small"));
         Assert.Equal("0", ShownCount(Item(panel, "i_dmg_boost_small")));
         Assert.Equal(10, assault.ap);
         Assert.True(combat.TryUseSkill(assault.parms.primary, bandit));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(60 - (30 + 5), bandit.health);
 
-        Tap(panel, Item(panel, "i_stimulator"));
-        RunUntil(() => game.IsIdle());
-        Assert.Equal(1, profile.GetShopItemCount("i_stimulator"));
+        Tap(panel, Item(panel, "i_ap_boost_medium"));
+        RunUntil(() => game.IsIdle(false, false));
+        Assert.Equal(1, profile.GetShopItemCount("i_ap_boost_medium"));
         Assert.Equal(10 - 3, assault.ap);
         // A balloon over the unit says why.
         Assert.Contains(IgCombatUI.i.GetComponentsInChildren<IgSpeechBalloon>(), b => b.text == Text(new IgLocalizationTag("TLP_NOT_ENOUGH_LEVEL")));
@@ -106,7 +106,7 @@ public class SkillTests : GameDriver
         IgCombatUI.i.SelectUnit(assault);
         Walk(assault, new IgCoord(2, 1));
         Tap(panel, Item(panel, "i_beartrap_all"));
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(10 - 2 - 2, assault.ap);
         Assert.Equal(0, IgSingletonClassic<IgPlayerProfile>.i.GetShopItemCount("i_beartrap_all"));
         IgCombat.DropObject trap = combat.FindDropObjectAt(new IgCoord(2, 1));
@@ -154,7 +154,7 @@ public class SkillTests : GameDriver
         Assert.Equal(new[] { 60, 60 }, new[] { bandit0.health, bandit1.health });
         RunUntil(() => bandit0.health != 60);
         Assert.Equal(target, thrown.transform.position);
-        RunUntil(() => game.IsIdle());
+        RunUntil(() => game.IsIdle(false, false));
         Assert.True(thrown == null);
 
         Assert.Equal(10 - 5, grenadier.ap);
