@@ -800,24 +800,11 @@ public static class GameScenes
 	/// <summary>The battle scene of another mission on the same field: its script, and its enemies on these cells.</summary>
 	public static void BuildBattle(Type missionScript, IgCoord[] enemyCells)
 	{
-		Root("RalreVoManager").AddComponent<RalreVoManager>();
-
-		// The objects whose state a saved battle keeps carry StoreInformation (the game saves those objects).
-		IgGrid grid = Root("Grid").AddComponent<IgGrid>();
-		grid.gameObject.AddComponent<StoreInformation>();
-		var cells = new List<IgGrid.Cell>();
-		for (int row = 0; row < BattleRows; row++)
-			for (int col = 0; col < BattleCols; col++)
-				cells.Add(new IgGrid.Cell { coord = new IgCoord(row, col) });
-		grid.cells = cells.ToArray();
+		IgGrid grid = BattleField(BattleRows, BattleCols);
 		var fences = new List<IgGrid.Fence>();
 		for (int col = WallFromCol; col < BattleCols; col++)
 			fences.Add(new IgGrid.Fence { cellCoord1 = new IgCoord(2, col).id, cellCoord2 = new IgCoord(3, col).id });
 		grid.fences = fences.ToArray();
-
-		Root("Combat").AddComponent<IgCombat>().gameObject.AddComponent<StoreInformation>();
-		Root("Ai").AddComponent<IgAi>();
-		Root("SceneUI").AddComponent<IgSceneUI>();
 
 		for (int i = 0; i < TeamCells.Length; i++)
 			Spawn("team" + i, true, null, TeamCells[i], grid);
@@ -835,6 +822,26 @@ public static class GameScenes
 
 		BattleScreen(BattleGame(BattleCols, BattleRows));
 		Activate();
+	}
+
+	/// <summary>The field and singletons of a battle scene: the GUI manager, a grid of rows x cols open cells (no fences),
+	/// IgCombat, IgAi and IgSceneUI. The objects whose state a saved battle keeps carry StoreInformation (the game saves
+	/// those objects).</summary>
+	static IgGrid BattleField(int rows, int cols)
+	{
+		Root("RalreVoManager").AddComponent<RalreVoManager>();
+		IgGrid grid = Root("Grid").AddComponent<IgGrid>();
+		grid.gameObject.AddComponent<StoreInformation>();
+		var cells = new List<IgGrid.Cell>();
+		for (int row = 0; row < rows; row++)
+			for (int col = 0; col < cols; col++)
+				cells.Add(new IgGrid.Cell { coord = new IgCoord(row, col) });
+		grid.cells = cells.ToArray();
+		grid.fences = new IgGrid.Fence[0];
+		Root("Combat").AddComponent<IgCombat>().gameObject.AddComponent<StoreInformation>();
+		Root("Ai").AddComponent<IgAi>();
+		Root("SceneUI").AddComponent<IgSceneUI>();
+		return grid;
 	}
 
 	/// <summary>The game's object of a battle scene: the input, the game and its camera, which go with it (the camera
@@ -1090,18 +1097,7 @@ public static class GameScenes
 	/// door and zone its inspector names. Rose and Sunny and the enemies are the script's to spawn (no spawn is auto).</summary>
 	public static void BuildTutorial()
 	{
-		Root("RalreVoManager").AddComponent<RalreVoManager>();
-		IgGrid grid = Root("Grid").AddComponent<IgGrid>();
-		grid.gameObject.AddComponent<StoreInformation>();
-		var cells = new List<IgGrid.Cell>();
-		for (int row = 0; row < TutorialRows; row++)
-			for (int col = 0; col < TutorialCols; col++)
-				cells.Add(new IgGrid.Cell { coord = new IgCoord(row, col) });
-		grid.cells = cells.ToArray();
-		grid.fences = new IgGrid.Fence[0];
-		Root("Combat").AddComponent<IgCombat>().gameObject.AddComponent<StoreInformation>();
-		Root("Ai").AddComponent<IgAi>();
-		Root("SceneUI").AddComponent<IgSceneUI>();
+		IgGrid grid = BattleField(TutorialRows, TutorialCols);
 
 		MEX_Tutorial_2 script = Root("_mission_").AddComponent<MEX_Tutorial_2>();
 		script.gameObject.AddComponent<StoreInformation>();
@@ -1270,18 +1266,7 @@ public static class GameScenes
 	/// wave (IgSkirmishSpawn with its IgAutoSpawn), and the game with its battle screen and the wave counter.</summary>
 	public static void BuildSkirmish()
 	{
-		Root("RalreVoManager").AddComponent<RalreVoManager>();
-		IgGrid grid = Root("Grid").AddComponent<IgGrid>();
-		grid.gameObject.AddComponent<StoreInformation>();
-		var cells = new List<IgGrid.Cell>();
-		for (int row = 0; row < BattleRows; row++)
-			for (int col = 0; col < BattleCols; col++)
-				cells.Add(new IgGrid.Cell { coord = new IgCoord(row, col) });
-		grid.cells = cells.ToArray();
-		grid.fences = new IgGrid.Fence[0];
-		Root("Combat").AddComponent<IgCombat>().gameObject.AddComponent<StoreInformation>();
-		Root("Ai").AddComponent<IgAi>();
-		Root("SceneUI").AddComponent<IgSceneUI>();
+		IgGrid grid = BattleField(BattleRows, BattleCols);
 		for (int i = 0; i < TeamCells.Length; i++)
 			Spawn("team" + i, true, null, TeamCells[i], grid);
 

@@ -7,9 +7,9 @@ using System.Net.Http;
 using System.Threading.Tasks;
 
 /// <summary>
-/// The web request to the game's servers (data updates, store lists), made with the .NET HTTP client: a GET,
-/// or a POST of postData. It runs as a task from the constructor on; Wait() is the coroutine that yields frames
-/// until it has ended, so the frame loop goes on meanwhile. A failed request or an answer other than 2xx
+/// The web request to the game's servers (data updates, store lists), made with the .NET HTTP client: a GET
+/// (its callers send no data or headers). It runs as a task from the constructor on; Wait() is the
+/// coroutine that yields frames until it has ended, so the frame loop goes on meanwhile. A failed request or an answer other than 2xx
 /// (304: not newer than ifModifiedSince) sets error.
 /// </summary>
 public class IgWeb
@@ -36,19 +36,14 @@ public class IgWeb
 	public IgWeb(string url, byte[] postData, Dictionary<string, string> headers, string ifModifiedSince)
 	{
 		this.url = url;
-		task = Send(postData, headers, ifModifiedSince);
+		task = Send(ifModifiedSince);
 	}
 
-	async Task Send(byte[] postData, Dictionary<string, string> headers, string ifModifiedSince)
+	async Task Send(string ifModifiedSince)
 	{
 		try
 		{
-			var request = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, url);
-			if (postData != null)
-				request.Content = new ByteArrayContent(postData);
-			if (headers != null)
-				foreach (var header in headers)
-					request.Headers.TryAddWithoutValidation(header.Key, header.Value);
+			var request = new HttpRequestMessage(HttpMethod.Get, url);
 			if (!string.IsNullOrEmpty(ifModifiedSince))
 				request.Headers.TryAddWithoutValidation("If-Modified-Since", ifModifiedSince);
 			using (HttpResponseMessage response = await client.SendAsync(request).ConfigureAwait(false))
