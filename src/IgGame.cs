@@ -1687,7 +1687,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
     /// cell; a double tap on the selected cell walks the active ally there if it can reach and pay
     /// for the whole path. What the tutorial blocks is refused; where it names the cell or the unit
     /// to pick (selectableCell, selectableUnit), only that one is taken, the named unit even while
-    /// the select blocks hold (the script lifts only blockInput for it).
+    /// the select blocks hold.
     /// </summary>
     void OnFieldTap(Vector2 point, bool doubleTap)
     {

@@ -5,8 +5,8 @@ using UnityEngine;
 /// Pointer input over the battle scene: one finger (or the left mouse button) pans, the mouse
 /// wheel zooms, and a press let go without a pan is a tap. The camera listens to the pan and zoom,
 /// the game to the taps. Input is off while any disabler holds it (cutscenes, the unit info
-/// screen, the end of a turn ...); a pan running when it is switched off is ended at once. The
-/// tutorial's blockInput holds back the taps.
+/// screen, the end of a turn ...); a pan running when it is switched off is ended at once. What
+/// the tutorial blocks, the game refuses where it takes the tap.
 /// </summary>
 public class IgInput : IgSingletonMonoBehaviour<IgInput>
 {
@@ -117,7 +117,7 @@ public class IgInput : IgSingletonMonoBehaviour<IgInput>
 	{
 		bool doubleTap = Time.unscaledTime - lastTapTime < doubleTapPeriod;
 		lastTapTime = Time.unscaledTime;
-		if (onTap != null && !IgTutorialHacks.blockInput)
+		if (onTap != null)
 			onTap(point, doubleTap);
 	}
 

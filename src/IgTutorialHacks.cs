@@ -76,12 +76,13 @@ public class IgTutorialHacks
 	public static Action OnTryBlocked;
 
 	/// <summary>
-	/// Blocks all player input and actions. Information display, hints, tooltips, the shop, saving,
-	/// loot and action point costs keep their current settings.
+	/// Blocks all player input and actions, the pick of selectableCell too. Information display,
+	/// hints, tooltips, the shop, saving, loot and action point costs keep their current settings.
 	/// </summary>
 	public static void SetAll()
 	{
 		SetInput(true);
+		selectableCell = null;
 	}
 
 	/// <summary>
@@ -160,8 +161,6 @@ public class IgTutorialHacks
 	{
 		blockInput = block;
 		blockUnitSelect = block;
-		blockAllySelect = block;
-		blockEnemySelect = block;
 		blockAutoSelectAlly = block;
 		blockEnemySelector = block;
 		blockCameraMove = block;

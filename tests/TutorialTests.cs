@@ -8,10 +8,9 @@ using Xunit;
 /// main menu), the first mission of the tutorial pack, tutor_2, loads its scene (GameScenes.BuildTutorial) and its
 /// script MEX_Tutorial_2 runs its steps: dialog phrases that wait for a tap, and the asked actions, for which the
 /// script lifts IgTutorialHacks' blocks one at a time, and the free fights, to the victory that the profile records.
-/// The walks that a test tries against the blocks are tapped on the field (the pointer); elsewhere the player's
-/// walk, cell, unit and skill go through the game's calls that the field's taps make (IgCombatUI.SelectCell and
-/// SelectUnit, IgCombat.BuildPath/TryFollowPath/TryUseSkill); the comic, the loading screen, the dialog, the end-turn
-/// button, the ally's button, the unit info's back, the item of the items panel and the end screen are tapped.
+/// Every action of the player is a tap: the units, cells and walks on the field (the pointer), the skills on the action
+/// bar, and the comic, the loading screen, the dialog, the end-turn button, the ally's button, the unit info's back, the item of the items
+/// panel and the end screen.
 /// </summary>
 public class TutorialTests : GameDriver
 {
@@ -68,20 +67,32 @@ public class TutorialTests : GameDriver
             EngineLoop.Frame();
         }
         Assert.True(loaded(), "the tutorial's scene did not load");
-        loading.SendMessage("OnContinue");
+        Tap((IUIObject)loading.tapToContinue.GetComponentInChildren<UIButton>());
         return comics;
     }
 
-    /// <summary>The player walks the unit to the cell, as the field's taps on the cell would order it.</summary>
+    /// <summary>The player taps the unit, then double taps the cell: the unit walks there.</summary>
     new static void Walk(IgUnit unit, IgCoord cell)
     {
-        Assert.True(combat.TryFollowPath(unit, Path(unit, cell)));
+        TapCell(unit.coord);
+        TapCell(cell, 2);
+        Assert.False(unit.isIdle);
     }
 
-    /// <summary>The player picks the cell as the target, as a tap on it would.</summary>
-    static void Target(IgCoord cell)
+    /// <summary>The player taps the action bar's button that holds the skill, once the battle takes actions.</summary>
+    static void UseSkill(IgSkill skill)
     {
-        IgCombatUI.i.SelectCell(IgGrid.i.FindCellIndexById(cell.id));
+        RunUntil(() => !IgUnitActionsUI.IsActionsBlocked());
+        IgUnitActionsUI bar = IgCombatUI.i.UnitActions;
+        IgUnitActionButton button = null;
+        for (int i = 0; i < bar.rightSkillButtons.Length; i++)
+        {
+            if (bar.GetRightButtonSkill(i) == skill)
+                button = bar.rightSkillButtons[i];
+            if (i < bar.leftSkillButtons.Length && bar.GetLeftButtonSkill(i) == skill)
+                button = bar.leftSkillButtons[i];
+        }
+        Tap((IUIObject)button.GetComponent<UIButton>());
     }
 
     static bool Blocked(IgSkill skill, IgUnit target)
@@ -103,12 +114,15 @@ public class TutorialTests : GameDriver
     {
         if (!ally.alive)
             return;
-        IgCombatUI.i.SelectUnit(ally);
+        TapCell(ally.coord);
         IgUnit foe;
         while ((foe = Array.Find(IgUnit.FindAliveUnits(IgUnit.Side.Team2), e => combat.CanUseSkill(ally.parms.primary, e, IgCoord.invalid) == 0)) != null)
         {
-            IgCombatUI.i.SelectUnit(foe);
-            Assert.True(combat.TryUseSkill(ally.parms.primary, foe));
+            TapCell(foe.coord);
+            Assert.Same(foe, combat.targetEnemy);
+            int ap = ally.ap;
+            UseSkill(ally.parms.primary);
+            Assert.True(ally.ap < ap);
             PlayUntil(() => game.IsIdle(false, false) && !dialog.back.activeSelf);
         }
     }
@@ -154,16 +168,18 @@ public class TutorialTests : GameDriver
         Assert.False(IgTutorialHacks.blockInput || IgTutorialHacks.blockUnitMove || IgTutorialHacks.blockCellSelect);
         Assert.True(IgTutorialHacks.blockUnitAttack && IgTutorialHacks.blockUnitSkillA && IgTutorialHacks.blockNextTurn);
 
-        // Rose walks there: the walk is blocked again, and the next ask is to pick the cell of the shotgun
+        // A tap on Sunny doesn't select her; Rose walks there by a double tap: the walk is blocked again, and the next ask is to pick the cell of the shotgun
         // (waypoint_1_b) as the target of her skill.
-        Walk(rose, GameScenes.TutorialWaypoint1A);
+        TapCell(sunny.coord);
+        Assert.Same(rose, combat.activeAlly);
+        TapCell(GameScenes.TutorialWaypoint1A, 2);
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1B);
         Assert.Equal(GameScenes.TutorialWaypoint1A, rose.coord);
         Assert.True(IgTutorialHacks.blockUnitMove && IgTutorialHacks.blockUnitSkillA);
         Assert.False(IgTutorialHacks.blockCellSelect);
 
         // The cell picked, only her skill is lifted: the step waits for it to strip the shotguns' armor.
-        Target(GameScenes.TutorialWaypoint1B);
+        TapCell(GameScenes.TutorialWaypoint1B);
         PlayUntil(() => !IgTutorialHacks.blockUnitSkillA);
         Assert.True(IgTutorialHacks.blockInput && IgTutorialHacks.blockUnitMove && IgTutorialHacks.blockUnitAttack && IgTutorialHacks.blockNextTurn);
         Assert.Same(rose, combat.activeAlly);
@@ -181,7 +197,7 @@ public class TutorialTests : GameDriver
 
         // While the tutorial asks for the walk, Rose's skills are refused as blocked and cost nothing.
         Assert.True(Blocked(rose.parms.primary, shotgun));
-        Assert.False(combat.TryUseSkill(rose.parms.secondaryA, shotgun));
+        UseSkill(rose.parms.secondaryA);
         Assert.Equal(ap, rose.ap);
         Assert.Equal(health, shotgun.health);
         // Nor does the end-turn button end the turn that the tutorial holds.
@@ -205,12 +221,12 @@ public class TutorialTests : GameDriver
         // Rose's skill at the cell: its line takes the four enemies of the first fight, strips the armor of the
         // two shotguns (which keeps their health whole) and hurts the two assaults.
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1B);
-        Target(GameScenes.TutorialWaypoint1B);
+        TapCell(GameScenes.TutorialWaypoint1B);
         PlayUntil(() => !IgTutorialHacks.blockUnitSkillA);
         IgUnit[] shotguns = { shotgun, EnemyAt(GameScenes.TutorialFirstEnemyCells[3]) };
         IgUnit[] assaults = { EnemyAt(GameScenes.TutorialFirstEnemyCells[0]), EnemyAt(GameScenes.TutorialFirstEnemyCells[1]) };
         Assert.All(shotguns, u => Assert.Equal(1, u.actualArmor));
-        Assert.True(combat.TryUseSkill(rose.parms.secondaryA, combat.targetCell));
+        UseSkill(rose.parms.secondaryA);
         RunUntil(() => game.IsIdle(false, false));
         Assert.All(shotguns, u => Assert.Equal((0, u.maxHealth), (u.actualArmor, u.health)));
         Assert.All(assaults, u => Assert.Equal(u.maxHealth - rose.parms.secondaryA.actualTargetDamage, u.health));
@@ -219,14 +235,14 @@ public class TutorialTests : GameDriver
         // weapon stays refused. Its line of fire from her cell kills all four, which ends that step: the next fight
         // comes through the door and the end of the turn is left to the player.
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1C);
-        Walk(sunny, GameScenes.TutorialWaypoint1C);
+        TapCell(GameScenes.TutorialWaypoint1C, 2);
         PlayUntil(() => IgTutorialHacks.selectableCell == GameScenes.TutorialWaypoint1B);
-        Target(GameScenes.TutorialWaypoint1B);
+        TapCell(GameScenes.TutorialWaypoint1B);
         PlayUntil(() => !IgTutorialHacks.blockUnitSkillA);
         Assert.True(Blocked(sunny.parms.primary, shotgun));
         Assert.False(Blocked(sunny.parms.secondaryA, shotgun));
         ap = sunny.ap;
-        Assert.True(combat.TryUseSkill(sunny.parms.secondaryA, combat.targetCell));
+        UseSkill(sunny.parms.secondaryA);
         RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(ap - sunny.parms.secondaryA.actualUseCost, sunny.ap);
         Assert.All(GameScenes.TutorialFirstEnemyCells, c => Assert.True(EnemyAt(c).dead));
@@ -238,12 +254,12 @@ public class TutorialTests : GameDriver
         PlayUntil(() => combat.activeAlly == rose && !IgTutorialHacks.blockUnitSkillB);
         int node = game.visibility.FindNodeIndexAt(rose.coord);
         Assert.False(game.visibility.IsNodeLocked(node));
-        Assert.True(combat.TryUseSkill(rose.parms.secondaryB, rose));
+        UseSkill(rose.parms.secondaryB);
         RunUntil(() => game.IsIdle(false, false));
         Assert.True(game.visibility.IsNodeLocked(node));
         // Then Sunny for hers, the gunlayer, which spends all her action points.
         PlayUntil(() => combat.activeAlly == sunny && !IgTutorialHacks.blockUnitSkillB);
-        Assert.True(combat.TryUseSkill(sunny.parms.secondaryB, sunny));
+        UseSkill(sunny.parms.secondaryB);
         RunUntil(() => game.IsIdle(false, false));
         Assert.Equal(0, sunny.ap);
         Assert.True(sunny.IsGunlayer());
