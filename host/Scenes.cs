@@ -212,13 +212,21 @@ public static class GameScenes
 		return go;
 	}
 
-	/// <summary>The achievements screen that the main screen's button opens: its panel, back button and list.</summary>
+	/// <summary>The achievements screen that the main screen's button opens: its panel, back button and list, and the
+	/// list's row (an achievement's name, description and the mark that it is won).</summary>
 	static void AchievementCenter()
 	{
 		IgAchievementCenter center = Root("AchievementCenter").AddComponent<IgAchievementCenter>();
 		center.panels = new[] { Part<UIPanel>(center.gameObject, "panel") };
 		center.backButton = Button(center.panels[0].gameObject, "backButton");
 		center.list = Part<UIScrollList>(center.panels[0].gameObject, "list");
+
+		GameObject row = Prefab("AchievementRow");
+		row.AddComponent<UIListItemContainer>();
+		Localized(row, "name");
+		Localized(row, "description");
+		Part<SimpleSprite>(row, "won");
+		center.rowPrefab = row;
 	}
 
 	/// <summary>The help that the guide button opens: its title screen (a page button, back), the page of the battle

@@ -2,14 +2,16 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// The achievements screen of the main menu. The back button closes it; onHide is called once
-/// after each close, then forgotten.
+/// The achievements screen of the main menu. Each show fills the list with a row (rowPrefab) per
+/// achievement: its name, description and the mark "won", shown when it is won. The back button
+/// closes it; onHide is called once after each close, then forgotten.
 /// </summary>
 public class IgAchievementCenter : IgSingletonMonoBehaviour<IgAchievementCenter>
 {
 	public UIPanel[] panels;
 	public RalreVoInputHelper backButton;
 	public UIScrollList list;
+	public GameObject rowPrefab;
 
 	public Action onHide;
 
@@ -35,9 +37,27 @@ public class IgAchievementCenter : IgSingletonMonoBehaviour<IgAchievementCenter>
 			return;
 
 		isShow = true;
-		if (list != null)
-			list.ScrollListTo(0f);
 		RalreVoManager.SetStatePanels(panels, true, false);
+		// The rows are made once the panels are coming in: bringing a panel in activates every
+		// object under it, the marks of the achievements not won too.
+		if (list != null)
+		{
+			FillList();
+			list.ScrollListTo(0f);
+		}
+	}
+
+	void FillList()
+	{
+		list.ClearList(true);
+		IgSingletonClassic<IgAchievementsManager>.i.ForeachAchievement((info, won) =>
+		{
+			GameObject row = Instantiate(rowPrefab) as GameObject;
+			RalreVoManager.GetComponent<IgLocalized>(row, "name").Localize(info.name);
+			RalreVoManager.GetComponent<IgLocalized>(row, "description").Localize(info.description);
+			RalreVoManager.GetComponent<Transform>(row, "won").gameObject.SetActive(won);
+			list.AddItem(row);
+		});
 	}
 
 	public void HideAchievementCenter()

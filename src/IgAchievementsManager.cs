@@ -146,6 +146,18 @@ public class IgAchievementsManager : IgSingletonClassic<IgAchievementsManager>
 		}
 	}
 
+	/// <summary>
+	/// Calls action for each achievement, in the order of the definitions, with whether it is won.
+	/// </summary>
+	public void ForeachAchievement(Action<IgAchievementInfo, bool> action)
+	{
+		foreach (IgAchievementInfo info in achievements)
+		{
+			Entry entry = data.entries.Find(x => x.id == info.id);
+			action(info, entry != null && entry.complete);
+		}
+	}
+
 	public void SetShown(int idx)
 	{
 		if (idx < 0 || idx >= achievements.Count)

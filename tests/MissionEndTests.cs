@@ -6,7 +6,7 @@ using Xunit;
 /// The end of a mission as the game joins it: a player who has done the tutorial and the MEX pack's story starts a
 /// mission from the main menu (GameScenes), the battle ends in victory (the mission's script decides it when the last
 /// enemy dies) or in defeat (the last ally dies), the end screen tallies the reward, the profile keeps the result,
-/// and the end screen's back button returns to the main menu.
+/// and the end screen's back button returns to the main menu, whose achievements screen lists the achievements won.
 /// </summary>
 public class MissionEndTests : GameDriver
 {
@@ -111,6 +111,30 @@ public class MissionEndTests : GameDriver
         Assert.Equal(Text(new IgAchievementInfo { id = "first_kill" }.name), note.title.GetComponent<SpriteText>().Text);
         Assert.False(note.isEmpty);
         Assert.Empty(exceptions);
+
+        // Back on the main screen, its achievements button lists every achievement, the two won marked; back closes
+        // the screen and the main screen comes back.
+        Tap(Menu.missionsLogic.backButton);
+        RunSeconds(1f);
+        IgAchievementCenter center = IgSingletonMonoBehaviour<IgAchievementCenter>.i;
+        Tap(Menu.demoLogic.achcenter);
+        RunSeconds(1f);
+        Assert.True(center.panels[0].gameObject.activeSelf);
+        string[] ids = { "first_kill", "kills_100", "no_losses" };
+        Assert.Equal(ids.Length, center.list.Count);
+        for (int i = 0; i < ids.Length; i++)
+        {
+            GameObject row = center.list.GetItem(i).gameObject;
+            var info = new IgAchievementInfo { id = ids[i] };
+            Assert.Equal(Text(info.name), RalreVoManager.GetComponent<SpriteText>(row, "name").Text);
+            Assert.Equal(Text(info.description), RalreVoManager.GetComponent<SpriteText>(row, "description").Text);
+            Assert.Equal(ids[i] != "kills_100", RalreVoManager.GetComponent<Transform>(row, "won").gameObject.activeSelf);
+        }
+        Tap(center.backButton);
+        RunSeconds(1f);
+        Assert.False(center.panels[0].gameObject.activeSelf);
+        Assert.True(Field<UIPanel>(Menu.demoLogic, "title").gameObject.activeSelf);
+        NoExceptions();
 
         // What was saved stays at the next start.
         DataWorld.Restart();
