@@ -229,10 +229,17 @@ public static class GameScenes
 		center.rowPrefab = row;
 	}
 
-	/// <summary>The help that the guide button opens: its title screen (a page button, back), the page of the battle
-	/// screen's parts (IgGuideHud: a part of the HUD, the description's "bg" button that tells about it, and back,
-	/// which calls the page's StandartHide), and the guides' dialog (IgGuideDialog, no guides).</summary>
+	/// <summary>The help that the guide button opens (GuideTitle), and the guides' dialog (IgGuideDialog, no guides).</summary>
 	static void Guide()
+	{
+		GuideTitle();
+		Root("GuideDialog").AddComponent<IgGuideDialog>();
+	}
+
+	/// <summary>The help's title screen (a page button, back) and the page of the battle screen's parts (IgGuideHud: a
+	/// part of the HUD, the description's "bg" button that tells about it, and back, which calls the page's
+	/// StandartHide).</summary>
+	static void GuideTitle()
 	{
 		IgGuideTitle title = Root("GuideTitle").AddComponent<IgGuideTitle>();
 		title.panels = new[] { Part<UIPanel>(title.gameObject, "panel") };
@@ -255,8 +262,6 @@ public static class GameScenes
 		RalreVoInputHelper help = Button(part, "bg");
 		Localized(help.gameObject, "name").tag = "HELP_HUD_END_TURN";
 		hud.helpClick = new[] { new IgGuideHud.IgGuideHelpDescription { buttonHelp = help, buttonHud = Button(hud.panelRigth.gameObject, "endTurn") } };
-
-		Root("GuideDialog").AddComponent<IgGuideDialog>();
 	}
 
 	static IgMissions_Logic MissionsScreen(GameObject root)
@@ -454,14 +459,16 @@ public static class GameScenes
 		return go;
 	}
 
-	/// <summary>The options menu that the main screen opens: its back button, version labels, frame, and the general
-	/// tab whose list holds the language button (a toggle with a state per language; the button sets it itself).</summary>
+	/// <summary>The options menu that the main screen or the pause menu opens: its back button, version labels, frame
+	/// (CheckActive off: over the pause menu, which keeps the frame out, closing waits for the frame's dismissal), and the
+	/// general tab whose list holds the language button (a toggle with a state per language; the button sets it itself).</summary>
 	static void OptionsMenu()
 	{
 		IgOptionsMenu options = Root("OptionsMenu").AddComponent<IgOptionsMenu>();
 		Parts(options, "backBtn", "versionNumber", "buildVersionInfo");
 		options.backBtn.gameObject.AddComponent<UIButton>();
 		options.parentPanels = new[] { Part<UIPanel>(options.gameObject, "frame") };
+		options.parentPanels[0].CheckActive = false;
 		options.generalPanels = new UIPanel[0];
 
 		GameObject language = Prefab("OptionLanguage");
@@ -911,10 +918,12 @@ public static class GameScenes
 	/// <summary>The pause menu (IgGamePauseMenu) and the dark background behind it: the frame with the back button, the
 	/// mission's name and difficulty, the pause panel with its buttons (exit and restart with their texts, each tapped
 	/// twice over the confirmation panel; challenges, options, help; the application's exit, which the menu removes),
-	/// the restart's energy count and the energy list made from its prefab.</summary>
+	/// the restart's energy count and the energy list made from its prefab; the options menu and the help that it opens.</summary>
 	static void PauseMenu()
 	{
 		Background();
+		OptionsMenu();
+		GuideTitle();
 		IgGamePauseMenu menu = Root("PauseMenu").AddComponent<IgGamePauseMenu>();
 		Parts(menu, "parentPanel", "backbuttonPanel", "backsprite", "pauseStatePanel", "confirmExitPanel", "confirmExitTitle",
 			"confirmExitDesc", "challengesTutorSelectedPanel", "energy_count", "energy_icon", "energy_placement");
@@ -1338,8 +1347,8 @@ public static class GameScenes
 		item.AddComponent<UIListItemContainer>();
 		Button(item, "button");
 		Part<UIPanel>(item, "effect");
-		Part<IgAutoSetupIcon>(item, "icon");
-		Part<IgAutoSetupIcon>(item, "green");
+		Part<SimpleSprite>(item, "icon").gameObject.AddComponent<IgAutoSetupIcon>();
+		Part<SimpleSprite>(item, "green").gameObject.AddComponent<IgAutoSetupIcon>();
 		Part<PackedSprite>(item, "count_bg");
 		Part<SpriteText>(item, "count");
 		Child(item, "rank_placement");

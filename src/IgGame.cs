@@ -1685,15 +1685,15 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
     /// A tap on the field, on the cell where the camera's ray meets the grid: a bonus object there
     /// answers it; the unit there is selected (an ally made active, an enemy targeted), else the
     /// cell; a double tap on the selected cell walks the active ally there if it can reach and pay
-    /// for the whole path. What the tutorial blocks is refused; where it names the cell or the unit
-    /// to pick (selectableCell, selectableUnit), only that one is taken, the named unit even while
-    /// the select blocks hold.
+    /// for the whole path. A paused battle takes no tap. What the tutorial blocks is refused; where
+    /// it names the cell or the unit to pick (selectableCell, selectableUnit), only that one is
+    /// taken, the named unit even while the select blocks hold.
     /// </summary>
     void OnFieldTap(Vector2 point, bool doubleTap)
     {
         Ray ray = IgCamera.getCamera.ScreenPointToRay(point);
         int index = grid.FindCellIndexAt(IgCameraUtils.ProjectScreenPointOnPlane(IgCamera.getCamera, point));
-        if (gameState != IgGameState.COMBAT || index == -1)
+        if (isPaused || index == -1)
             return;
 
         IgCoord cell = grid[index].coord;

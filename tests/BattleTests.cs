@@ -162,6 +162,7 @@ public class BattleTests : GameDriver
     [Fact]
     public void ThePauseButtonPausesTheBattleUnderThePauseMenuBackReturnsToPlayAndExitConfirmedGivesItUpToTheEndScreen()
     {
+        SkipTutorial();   // the pause menu's help is open to a player who has done the first tutorial
         StartBattle();
         IgGamePauseMenu menu = IgSingletonMonoBehaviour<IgGamePauseMenu>.i;
         RalreVoInputHelper back = Field<RalreVoInputHelper>(menu, "backButton");
@@ -179,13 +180,36 @@ public class BattleTests : GameDriver
         Assert.True(IgBackground.i.isShown);
         Assert.True(game.isPaused);
         Assert.Equal(Text(game.missionParams.mission.GetNameTag()), Field<IgLocalized>(menu, "missionName").GetComponent<SpriteText>().Text);
-        // Back: the menu goes and the battle goes on.
+        // The field under the menu takes no tap: the sniper is not selected, a double tap on a cell walks no one.
+        IgUnit assault = Unit("team0");
+        TapCell(Unit("team1").coord);
+        TapCell(new IgCoord(3, 0), 2);
+        RunSeconds(1f);
+        Assert.Same(assault, combat.activeAlly);
+        Assert.Equal((GameScenes.TeamCells[0], 10), (assault.coord, assault.ap));
+
+        // Options opens over the menu, switches the language there, and its back returns to the menu; so does help's.
+        IgOptionsMenu options = IgSingletonMonoBehaviour<IgOptionsMenu>.i;
+        Tap(Field<RalreVoInputHelper>(menu, "optionsBtn"));
+        RunUntil(() => options.IsShow && !UIManager.instance.blockInput);
+        Tap(options.tabs[0].stateList.GetItem(0).gameObject.GetComponentInChildren<RalreVoInputHelper>());
+        Assert.Equal("RUSSIAN", IgSingletonClassic<IgLocalization>.i.currentLanguage);
+        Tap(options.backBtn);
+        RunUntil(() => !options.IsShow && Field<IgGamePauseMenu.StateEnum>(menu, "state") == IgGamePauseMenu.StateEnum.PAUSE && !back.block);
+        IgGuideTitle help = IgSingletonMonoBehaviour<IgGuideTitle>.i;
+        Tap(Field<RalreVoInputHelper>(menu, "helpBtn"));
+        RunUntil(() => help.panels[0].gameObject.activeSelf && !UIManager.instance.blockInput);
+        Tap(help.backButton);
+        RunUntil(() => Field<IgGamePauseMenu.StateEnum>(menu, "state") == IgGamePauseMenu.StateEnum.PAUSE && !help.panels[0].gameObject.activeSelf && !back.block);
+        Assert.True(menu.isShow && game.isPaused);
+
+        // Back: the menu goes, the battle goes on, and a tap on the sniper selects it.
         Tap(back);
         RunUntil(() => !game.isPaused);
         Assert.False(menu.isShow);
         Assert.False(IgBackground.i.isShown);
-        Assert.True(combat.TryUseSkill(Unit("team0").parms.primary, Unit("enemy0")));
-        RunUntil(() => game.IsIdle(false, false));
+        TapCell(Unit("team1").coord);
+        Assert.Same(Unit("team1"), combat.activeAlly);
 
         // Exit asks to be tapped again; confirmed, the battle is given up and the end screen shows it.
         pause();

@@ -161,6 +161,9 @@ public class MissionEndTests : GameDriver
         Assert.True(box.GetComponentInChildren<UIPanel>(true).gameObject.activeSelf);
         Assert.Equal(IgItemGamePlay.PanelState.OPENED, IgCombatUI.i.ItemsPanel.GetCurrentShowState());
         Assert.Contains(IgCombatUI.i.ItemsPanel.elements, e => e.Id == IgDatabase.ShopItem.i_phoenix);
+        // The box's advice shows the phoenix's effect on its icon.
+        RunSeconds(1.5f);
+        NoExceptions();
 
         // The player gives up: the box goes, the mission is lost, and the end screen shows the defeat.
         RalreVoInputHelper giveUp = box.GetComponentInChildren<RalreVoInputHelper>(true);
