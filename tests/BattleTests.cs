@@ -189,18 +189,19 @@ public class BattleTests : GameDriver
         Assert.Equal((GameScenes.TeamCells[0], 10), (assault.coord, assault.ap));
 
         // Options opens over the menu, switches the language there, and its back returns to the menu; so does help's.
+        Func<bool> inPause = () => Field<IgGamePauseMenu.StateEnum>(menu, "state") == IgGamePauseMenu.StateEnum.PAUSE && !back.block;
         IgOptionsMenu options = IgSingletonMonoBehaviour<IgOptionsMenu>.i;
         Tap(Field<RalreVoInputHelper>(menu, "optionsBtn"));
         RunUntil(() => options.IsShow && !UIManager.instance.blockInput);
         Tap(options.tabs[0].stateList.GetItem(0).gameObject.GetComponentInChildren<RalreVoInputHelper>());
         Assert.Equal("RUSSIAN", IgSingletonClassic<IgLocalization>.i.currentLanguage);
         Tap(options.backBtn);
-        RunUntil(() => !options.IsShow && Field<IgGamePauseMenu.StateEnum>(menu, "state") == IgGamePauseMenu.StateEnum.PAUSE && !back.block);
+        RunUntil(() => !options.IsShow && inPause());
         IgGuideTitle help = IgSingletonMonoBehaviour<IgGuideTitle>.i;
         Tap(Field<RalreVoInputHelper>(menu, "helpBtn"));
         RunUntil(() => help.panels[0].gameObject.activeSelf && !UIManager.instance.blockInput);
         Tap(help.backButton);
-        RunUntil(() => Field<IgGamePauseMenu.StateEnum>(menu, "state") == IgGamePauseMenu.StateEnum.PAUSE && !help.panels[0].gameObject.activeSelf && !back.block);
+        RunUntil(() => !help.panels[0].gameObject.activeSelf && inPause());
         Assert.True(menu.isShow && game.isPaused);
 
         // Back: the menu goes, the battle goes on, and a tap on the sniper selects it.

@@ -9,8 +9,8 @@ using Xunit;
 /// script MEX_Tutorial_2 runs its steps: dialog phrases that wait for a tap, and the asked actions, for which the
 /// script lifts IgTutorialHacks' blocks one at a time, and the free fights, to the victory that the profile records.
 /// Every action of the player is a tap: the units, cells and walks on the field (the pointer), the skills on the action
-/// bar, and the comic, the loading screen, the dialog, the end-turn button, the ally's button, the unit info's back, the item of the items
-/// panel and the end screen.
+/// bar, and the comic, the loading screen, the dialog, the end-turn button, the ally's button, the unit info's back,
+/// the item of the items panel and the end screen.
 /// </summary>
 public class TutorialTests : GameDriver
 {
@@ -168,8 +168,8 @@ public class TutorialTests : GameDriver
         Assert.False(IgTutorialHacks.blockInput || IgTutorialHacks.blockUnitMove || IgTutorialHacks.blockCellSelect);
         Assert.True(IgTutorialHacks.blockUnitAttack && IgTutorialHacks.blockUnitSkillA && IgTutorialHacks.blockNextTurn);
 
-        // A tap on Sunny doesn't select her; Rose walks there by a double tap: the walk is blocked again, and the next ask is to pick the cell of the shotgun
-        // (waypoint_1_b) as the target of her skill.
+        // A tap on Sunny doesn't select her; Rose walks there by a double tap: the walk is blocked again, and the next
+        // ask is to pick the cell of the shotgun (waypoint_1_b) as the target of her skill.
         TapCell(sunny.coord);
         Assert.Same(rose, combat.activeAlly);
         TapCell(GameScenes.TutorialWaypoint1A, 2);
