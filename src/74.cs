@@ -38,6 +38,7 @@ public class IgAiTaskSpecialMove : IgAiTask
         {
             unit.SetupPosition(destinationPoint);
 
+            unit.CheckPosition = null;
             ChangeState(State.Finished);
         }
         else
@@ -132,6 +133,8 @@ public class IgAiTaskSpecialMove : IgAiTask
     public override void OnCancel()
     {
         unit.animator.SwitchToIdle();
+        StopRunFX();
+        unit.CheckPosition = null;
     }
 
     public override void OnDrawGizmos()
