@@ -436,6 +436,7 @@ public class IgAmmunitionListPanel : MonoBehaviour
 		}
 		
 		ListState sl = listState;
+		string selectedId = GetAnySelectedItem();
 		// After the resize, blist.Count equals additionalList.Count, so the indexing in the loop
 		// below is in range.
 		ResizeAmmunition(sl.slist, ref sl.blist, additionalList.Count, filter == IgDatabase.Ammunition.AmmunitionTypeMask.BODY ? prefabBodyItem : prefabWeaponItem);
@@ -443,6 +444,7 @@ public class IgAmmunitionListPanel : MonoBehaviour
 		for (int i = 0; i < sl.blist.Count; i++) {
 			sl.blist[i].SetInfo(additionalList[i].id, i, unit);
 		}
+		SetListItemTapState(sl, selectedId);
 		if (sl.noItemsObject != null)
 		IgUtilsExtensions.SetRenderableRecursively(sl.noItemsObject, additionalList.Count == 0);
 	}
