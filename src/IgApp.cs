@@ -472,9 +472,9 @@ public partial class IgApp
 		for (int i = 0; i < progressLength; ++i) {
 			bool newLevel = i == 0 && fullLoadMode;
 			bool lastID = i == progressLength - 1;
-			// In full mode the first step is also the last one, because geometry index 0 is never
-			// read when the scene name takes that slot.
-			string sceneName = (lastID && fullLoadMode) ? name : geometry[i];
+			// In full mode the first step loads the named scene and the geometry scenes follow it,
+			// shifted by one slot.
+			string sceneName = newLevel ? name : geometry[fullLoadMode ? i - 1 : i];
 
 			progresses[index++] = () => {
 				// After one failed load the remaining steps do nothing, and onFinish(false) is
@@ -504,7 +504,7 @@ public partial class IgApp
 				}
 
 				if (fullLoadMode)
-					lastLoadedLevel = sceneName;
+					lastLoadedLevel = name;
 
 				return new IgAsyncOperationProgress(load);
 			};
