@@ -457,9 +457,9 @@ public class IgAutoSpawn : MonoBehaviour {
             // come first; FARTONEAR negates this.
             case SortParameters.NEARTOFAR: return IgCoord.ManhattanDistance( s, x.endPoint ) - IgCoord.ManhattanDistance( s, y.endPoint );
             case SortParameters.FARTONEAR: return -(IgCoord.ManhattanDistance( s, x.endPoint ) - IgCoord.ManhattanDistance( s, y.endPoint ));
-            // RANDOM returns -1, 0 or 1 independent of the arguments, so the comparison is not
-            // consistent between calls; the resulting order is arbitrary.
-            default: return UnityEngine.Random.Range( -1, 2 );
+            // RANDOM keeps the numbering given before sorting; the randomness comes from the
+            // shuffled points and random point choice.
+            default: return x.sortIndex - y.sortIndex;
         }
     }
 
@@ -549,17 +549,14 @@ public class IgAutoSpawn : MonoBehaviour {
             }
 
             var coord = psps[i].endPoint;
-            // A valid end point is kept when excludes is given and it is not in excludes, or when
-            // excludes is null and the cell is free. Only invalid, excluded or occupied cells are
+            // A valid end point is kept when it is not in excludes (or excludes is null) and the
+            // cell is free. Only invalid, excluded or occupied cells are
             // reassigned below.
             if( coord.isValid == true ) {
-                if( excludes != null ) {
-                    if( Array.FindIndex( excludes, delegate ( IgCoord obj ) { return obj == coord; } ) == -1 ) {
+                if( excludes == null || Array.FindIndex( excludes, delegate ( IgCoord obj ) { return obj == coord; } ) == -1 ) {
+                    if( IgGame.instance.FindUnitInCell( psps[i].endPoint ) == null ) {
                         continue;
                     }
-                }
-                if( IgGame.instance.FindUnitInCell( psps[i].endPoint ) == null ) {
-                    continue;
                 }
             }
 
