@@ -110,6 +110,9 @@ public class IgCameraAnimator : MonoBehaviour
 
     Remember();
 
+    if (thread != null)
+      thread.Stop();
+
     if (allTimeMode)
       thread = IgCamera.instance.AddAllTimeThread(new Agent(this));
     else
@@ -118,7 +121,7 @@ public class IgCameraAnimator : MonoBehaviour
 
   public void Deactivate()
   {
-    if (!activated)
+    if (!activated || needDeactivate)
       return;
 
     // Only schedules the fade-out; LateUpdate tears things down once t reaches 0.
@@ -183,14 +186,14 @@ public class IgCameraAnimator : MonoBehaviour
       return;
     }
 
+    if (needDeactivate)
+      t -= IgUtils.RealTimeStep();
+
+    if (t < 0)
+      t = 0;
+
     if (animation.isPlaying)
     {
-      if (needDeactivate)
-        t -= IgUtils.RealTimeStep();
-      
-      if (t < 0) 
-        t = 0;
-
       // The animated fields are scaled in place each frame, so during a fade they shrink
       // multiplicatively as well as through t.
       target *= t;
