@@ -83,6 +83,7 @@ public class IgCameraOutline : IgSingletonMonoBehaviour<IgCameraOutline>
 			// Objects destroyed since they were collected are dropped here, so the layer swap
 			// never touches a null GameObject.
 			IgUtils.ArrayRemoveIf(ref group.objects, i => i.obj == null);
+			outlineGroups[groupIndex].objects	= group.objects;
 
 			for (int index = 0; index < group.objects.Length; index++) {
 				// The current layer is saved even for interface objects that are skipped.
@@ -124,10 +125,10 @@ public class IgCameraOutline : IgSingletonMonoBehaviour<IgCameraOutline>
 	
 	private void DrawContours(bool fullContour)
 	{
-		// First pass: both team layers are drawn together. Full contours clear to the skybox
+		// First pass: both team layers are drawn together. Full contours clear only the depth
 		// first, while plain contours draw over the existing image.
 		sceneCamera.cullingMask	= (1 << outlineLayer1) | (1 << outlineLayer2);
-		sceneCamera.clearFlags	= fullContour ? CameraClearFlags.Skybox : CameraClearFlags.Nothing;
+		sceneCamera.clearFlags	= fullContour ? CameraClearFlags.Depth : CameraClearFlags.Nothing;
 		sceneCamera.RenderWithShader(fullContour ? outlineShaderPass1b : outlineShaderPass1a, null);
 
         // Second and third passes draw each team layer on its own, so each one gets its own team
