@@ -808,8 +808,8 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
 
     /// <summary>
     /// There are two passes. The first puts each team slot on the spawn point whose slot number
-    /// matches it. The second puts the remaining members on the first free point, but does not mark
-    /// that point used, so several of them can share the first unclaimed spawn.
+    /// matches it. The second puts each remaining member on the next free point and marks that
+    /// point used.
     /// </summary>
     private void SpawnAllies(List<IgSpawn.SpawnParameters> _spawns)
     {
@@ -859,6 +859,7 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
                             IgUtils.ArrayAppend<IgUnit>(ref _playerTeam, unit);
                         }
 
+                        _spawns[j] = null;
                         break;
                     }
                 }
