@@ -229,7 +229,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
 		ShowButton(guide, achBlock);
         ShowButton(comics, achBlock);
 		
-		StartCoroutine(PlaySpecialIdle());
+		StartCoroutine("PlaySpecialIdle");
 	}
 	
 	/// <summary>
