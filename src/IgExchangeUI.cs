@@ -180,10 +180,12 @@ public class IgExchangeUI : IgSingletonMonoBehaviour<IgExchangeUI>
 
 	public void Hide(bool call_on_close)
 	{
-		// onClose is added to onDismissed on each call with true, so it runs after the dismiss
-		// animation, once per attachment.
-		if (call_on_close && onClose != null)
+		// onClose is attached to onDismissed once when called with true, so it runs after the
+		// dismiss animation.
+		if (call_on_close && onClose != null) {
+			parentPanel.onDismissed -= onClose;
 			parentPanel.onDismissed += onClose;
+		}
 		
 		// Closing counts as having seen the slider hint and hides the arrows.
 		TutorialHelperSliderMoved(null);
