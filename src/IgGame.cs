@@ -1378,9 +1378,9 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
     public IgUnit TraceUnit(Ray ray, bool alive = true)
     {
         IgUnit picked = null;
-        // This picks the hit unit farthest from the ray origin. Units outside the game are checked
+        // This picks the hit unit nearest to the ray origin. Units outside the game are checked
         // only when no game unit was hit.
-        float bestDist = float.NegativeInfinity;
+        float bestDist = float.PositiveInfinity;
         RaycastHit hit;
 
         foreach (IgUnit u in IgUnit.units)
@@ -1393,7 +1393,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
             {
                 float dist = Vector3.Distance(ray.origin, u.position);
 
-                if (u.alive == alive && dist > bestDist)
+                if (u.alive == alive && dist < bestDist)
                 {
                     picked = u;
                     bestDist = dist;
@@ -1413,7 +1413,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
             {
                 float dist = Vector3.Distance(ray.origin, u.position);
 
-                if (u.alive == alive && dist > bestDist)
+                if (u.alive == alive && dist < bestDist)
                 {
                     picked = u;
                     bestDist = dist;
