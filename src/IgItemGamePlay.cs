@@ -784,7 +784,13 @@ public class IgItemGamePlay : MonoBehaviour
 		{
 			return true;
 		}
-		ScrollToDelta(index - scroll.SnappedItem.Index);
+		int current = string.IsNullOrEmpty(storedItem) ? -1 : elements.FindIndex((obj) => { return obj.Id == storedItem; });
+
+		if (current == -1)
+		{
+			current = scroll.SnappedItem.Index;
+		}
+		ScrollToDelta(index - current);
 		return true;
 	}
 
