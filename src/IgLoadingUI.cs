@@ -733,11 +733,6 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 		if(transitionOutCounter == 0)
 		{
 			isActive = false;
-			if(onDismissed != null)
-			{
-				onDismissed();
-				onDismissed = null;
-			}
 			DisableUICamera();
 			ClockMode(false);
 			Util.SetActiveSafe(selfCamera.gameObject, false);
@@ -746,6 +741,12 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 			UnloadArtTexture();
 			IgStatistics.EventEnd("GUI Loading");
 			IgSingletonClassic<IgGameOptions>.i.lockControlFPS.Unlock(this);
+			if(onDismissed != null)
+			{
+				Action handler = onDismissed;
+				onDismissed = null;
+				handler();
+			}
 		}
 	}
 
