@@ -4,14 +4,15 @@ using UnityEngine;
 
 /// <summary>
 /// Single modal message box. Calling Show while it is already open only replaces texts, buttons and
-/// callbacks. Pause, background and camera are registered once per open and released in
-/// OnDismissedImpl.
+/// callbacks; while it is closing, Show also brings it back in. Pause, background and camera are
+/// registered once per open and released in OnDismissedImpl.
 /// </summary>
 public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog> {
 	public UIPanel panel;
 	public Camera cameraUI;
 	public bool IsShow { get { return activated; } }
 	bool activated;
+	bool dismissing;
 	public IgLocalized text;
 	Action onYes;
 	Action onNo;
@@ -54,6 +55,12 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog> {
 				IgBackground.instance.Show(this);
 			}
 			
+		}
+		if (wasActivated && dismissing) {
+			panel.onDismissed -= IntOnDismissed;
+			CancelInvoke("OnDismissedImpl");
+			panel.BringIn();
+			dismissing = false;
 		}
 		SetDialogButtons(index, yesTag, noTag, backIsYes);
 		SetTitle(title);
@@ -108,6 +115,7 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog> {
 		ClearBackButton();
 		panel.onDismissed += IntOnDismissed;
 		panel.Dismiss();
+		dismissing = true;
 		if (onYes != null) {
 			// The callback may open a new dialog and set a new onYes. It is cleared only if it is
 			// still the same delegate, so the new one survives.
@@ -133,6 +141,7 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog> {
 		if (!DoNotDismissOnNo) {
 			panel.onDismissed += IntOnDismissed;
 			panel.Dismiss();
+			dismissing = true;
 		} else {
 			DoNotDismissOnNo = false;
 		}
@@ -155,7 +164,7 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog> {
 
 	void IntOnDismissed() {
 		// Cleanup waits 0.5 s after the dismiss animation. activated stays true until then, so a
-		// Show in that window skips re-registration.
+		// Show in that window skips re-registration and cancels the cleanup.
 		Invoke("OnDismissedImpl", 0.5f);
 	}
 
@@ -169,6 +178,7 @@ public class IgMessageBoxDialog : IgSingletonMonoBehaviour<IgMessageBoxDialog> {
 		UIManager.instance.RemoveExplicitCamera(cameraUI);
 		UIManager.instance.RemoveCamera(cameraUI);
 		activated = false;
+		dismissing = false;
 	}
 
 	void SetDialogButtons(int ind, IgLocalizationTag yt, IgLocalizationTag nt, bool backIsYes) {
