@@ -409,6 +409,7 @@ public class IgMinigame : IgSingletonMonoBehaviour<IgMinigame>
             // new weighted-random element.
             replaceToSlot.element = CreateNewElement();
             replaceToSlot.icon.SetupIcon(replaceToSlot.element.id);
+            replaceToSlot.enabledMove = replaceToSlot.element.moving;
 
             if(effects != null && effects.Length > 0 && effects[0] != null)
             {
@@ -425,8 +426,8 @@ public class IgMinigame : IgSingletonMonoBehaviour<IgMinigame>
             IgUtils.Swap(ref slot.icon, ref moveToSlot.icon);
         }
 
-        slot.enabledMove = true;
-        moveToSlot.enabledMove = true;
+        slot.enabledMove = slot.element.moving;
+        moveToSlot.enabledMove = moveToSlot.element.moving;
 
         slot.ResetIconPosition();
         moveToSlot.ResetIconPosition();
