@@ -375,6 +375,8 @@ public class IgMissionEndMenu : MonoBehaviour {
                                              RalreVoManager.SetStatePanels(parentPanels, true, false);
                                              RalreVoManager.SetStatePanels(smallSizePanels, true, false);
 
+                                             RalreVoManager.SetEnableEZGUI(shareButton.gameObject, true);
+                                             shareButton.block = false;
                                              shareButtonPanel.BringIn();
                               } else {
                                              // A restart skips the money and chest stages and goes
