@@ -369,9 +369,10 @@ public class IgMoneyShop : IgSingletonMonoBehaviour<IgMoneyShop>
 	}
 	
 	public void Hide(bool call_on_close) {
-		// onClose is added to onDismissed on every Hide(true) and is never removed here, so it can
-		// fire again on later dismissals.
+		// onClose is removed before it is added to onDismissed on every Hide(true), so it stays
+		// subscribed at most once.
 		if(call_on_close==true && onClose!=null) {
+			parentPanel.onDismissed -= onClose;
 			parentPanel.onDismissed += onClose;
 		}
 		
