@@ -2125,14 +2125,14 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged 
 			return 0;
 
 		// A "?n" entry means n completed progress missions are needed. The result is n minus
-		// completed minus 1, with a floor of 1, e.g. ?5 with 2 done gives 2. An unparsable number
+		// completed minus 1, with a floor of 0, e.g. ?5 with 2 done gives 2. An unparsable number
 		// gives -1.
 		if(stat.unblock_mission.StartsWith("?")) {
 			var n = -1;
 			if(!int.TryParse(stat.unblock_mission.Substring(1), out n))
 				return -1;
 			n = n - GetNumberCompletedMissions() - 1;
-			return Mathf.Max(1, n);
+			return Mathf.Max(0, n);
 		}
 		else {
 			if(IsMissionAvailable(stat.unblock_mission))
