@@ -55,10 +55,14 @@ public static class IgPortListener {
 			p.result = result;
 			thread.Start(p);
 
-			// The worker thread is polled once per frame. By the time Join runs, the thread has
-			// already ended.
-			while (thread.IsAlive) {
+			// The worker thread is polled once per frame. If processing is cancelled first, the
+			// client is closed so the worker ends before Join runs.
+			while (thread.IsAlive && stillProcessing()) {
 				yield return null;
+			}
+
+			if (thread.IsAlive) {
+				p.client.Close();
 			}
 
 			thread.Join();
@@ -71,7 +75,12 @@ public static class IgPortListener {
 	}
 
 	private static void ClientThread(object stateInfo) {
-		new Client(stateInfo as Parameters);
+		try {
+			new Client(stateInfo as Parameters);
+		} catch (System.IO.IOException) {
+		} catch (System.ObjectDisposedException) {
+		} catch (System.InvalidOperationException) {
+		}
 	}
 
 	private class Client {
