@@ -23,7 +23,7 @@ public class IgPrefabId : MonoBehaviour {
 	}
 
 	void OnDestroy() {
-		if (!instances.ContainsKey(prefabId)) {
+		if (!instances.ContainsKey(prefabId) || !ReferenceEquals(instances[prefabId], this)) {
 			return;
 		}
 
