@@ -68,7 +68,7 @@ public class IgPrefabRef: MonoBehaviour {
 				// The instance takes the placeholder's name, so lookups by name still find it.
 				instance.name = gameObject.name;
 
-				if (usePrefabPosition) {
+				if (usePrefabPosition && prefab != null) {
 					instance.transform.localPosition = prefab.transform.localPosition;
 				}
 
