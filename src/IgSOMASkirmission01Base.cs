@@ -93,7 +93,8 @@ public class IgSOMASkirMission01Base : IgMissionScript
 				// Hiding the switch and deactivating its trigger makes it single-use.
 				swtch.Hide(false);
 				swtch.trigger.Deactivate();
-				Exec(ActivateObjectsScene(mineFieldsObjects[i], mineFields[i].transform.position, activate));
+				if (mineFields[i] != null)
+					Exec(ActivateObjectsScene(mineFieldsObjects[i], mineFields[i].transform.position, activate));
 			}
 		}
 	}
