@@ -55,6 +55,8 @@ public class IgShopItemButton : IgSingletonMonoBehaviour<IgShopItemButton>
 	
 	public void StandartShow()
 	{
+		Start();
+		
 		panel.BringIn();
 	}
 	
