@@ -757,7 +757,9 @@ public class IgShopListItem : IgDragableScrollList<IgShopListItem.ItemScroll>
 				panelNoRecipe.Dismiss();
 			}
 		} else {
-			panelCentrePlashka.BringIn();
+			if ((centrePlashka.transform.position - centrePlashkaPosYesRecipe.transform.position).sqrMagnitude <= 1f) {
+				panelCentrePlashka.BringIn();
+			}
 			panelNoRecipe.Dismiss();
 		}
 	}
