@@ -150,11 +150,11 @@ public class IgSkill {
     }
     public bool finishByRanger => duration == -3;
     /// <summary>
-    /// Upgrades never change once-only or sentinel durations: they add only to a positive duration
-    /// or to a ranger one. For example, 2 plus an upgrade of +1 gives 3, while -1 stays -1.
+    /// Upgrades never change once-only or sentinel durations: they add only to a positive duration.
+    /// For example, 2 plus an upgrade of +1 gives 3, while -1 stays -1.
     /// </summary>
     void AddDuration(int val) {
-        if (limitedDuration == 0) {
+        if (limitedDuration == 0 || finishByRanger) {
             return;
         }
         duration += val;
