@@ -173,6 +173,7 @@ public class IgSpawn : MonoBehaviour
         SpawnParameters result = new SpawnParameters();
         result._player = player;
         result._auto = auto;
+        result._toTeam = toTeam;
         result._slot = slot;
         result._statId = statId;
         // The variants array is passed by reference, so the snapshot and this component share one
