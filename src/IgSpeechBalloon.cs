@@ -579,6 +579,10 @@ public class IgSpeechBalloon : MonoBehaviour, IUseCamera
 
     private void UpdateColors(Color c)
     {
+        if(!mesh)
+        {
+            return;
+        }
         Color[] colors = mesh.colors;
         IgUtils.ArrayFill(ref colors, c);
         mesh.colors = colors;
@@ -627,12 +631,12 @@ public class IgSpeechBalloon : MonoBehaviour, IUseCamera
         case SpriteText.Anchor_Pos.Lower_Left:
         case SpriteText.Anchor_Pos.Lower_Center:
         case SpriteText.Anchor_Pos.Lower_Right:
-            position.y = meshCenter.y + actualSize.y/2.0f - marginBottom;
+            position.y = meshCenter.y - actualSize.y/2.0f + marginBottom;
             break;
         case SpriteText.Anchor_Pos.Upper_Left:
         case SpriteText.Anchor_Pos.Upper_Center:
         case SpriteText.Anchor_Pos.Upper_Right:
-            position.y = meshCenter.y - actualSize.y/2.0f + marginTop;
+            position.y = meshCenter.y + actualSize.y/2.0f - marginTop;
             break;
         }
         
