@@ -60,7 +60,7 @@ public class IgStartGame : MonoBehaviour {
 	}
 
 	private void CreateMessageBox() {
-		IgSingletonMonoBehaviour<IgLoadingUI>.Create(messageBoxPrefab);
+		IgSingletonMonoBehaviour<IgMessageBoxDialog>.Create(messageBoxPrefab);
 	}
 
 	private System.Collections.IEnumerator GameStart() {
@@ -147,6 +147,7 @@ public class IgStartGame : MonoBehaviour {
 		// Reset before the branch below; ShowUpdateInfo sets it to true when it has hidden the
 		// loading UI, which must then be brought back.
 		need_restore_loading_ui = false;
+		yield return StartCoroutine(ShowUpdateInfo());
 
 		// A result of -1 means no battle to resume, 0 means resume directly without asking, and a
 		// positive count shows the resume dialog.
