@@ -41,6 +41,7 @@ public class IgSwitch : MonoBehaviour
 
 	public void Show()
 	{
+		CancelInvoke("HideImpl");
 		visibleState = true;
 	}
 
