@@ -532,6 +532,7 @@ public abstract class IgTutorialScript : IgMissionScript
 						CheckUIRayDialog(p)
 				);
 
+				DestroyTutorialPrefab(pref);
 				pref = CreateEnterUnitInfoFinger(_ally, button);
 				yield return otherClickDialog();
 				DestroyTutorialPrefab(pref);
