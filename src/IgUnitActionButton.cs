@@ -135,7 +135,11 @@ public class IgUnitActionButton : MonoBehaviour
 		// A single-icon setup hides the back so one left from an earlier three-icon setup does not
 		// remain.
 		if (iconBack != null)
+		{
 			iconBack.SetRenderableRecursively( false );
+			if (iconBackGray != null)
+				iconBackGray.SetRenderableRecursively( false );
+		}
 	}
 
 	public void SetupIconColor( Color color )
@@ -156,6 +160,7 @@ public class IgUnitActionButton : MonoBehaviour
 		IgIconsTools.SetupGrayscaleIcon( iconGray, _icon );
 
 		iconBack.SetRenderableRecursively( true );
+		iconBackGray.SetRenderableRecursively( true );
 
 		IgIconsTools.SetupIcon( iconBack, _back );
 		IgIconsTools.SetupGrayscaleIcon( iconBackGray, _backGray );
