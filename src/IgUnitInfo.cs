@@ -1463,6 +1463,10 @@ public class IgUnitInfo : MonoBehaviour {
 				}
 				break;
 			case InfoButtonType.RANGE:
+				if(unit.parms.primary == null) {
+					HideGreenAndCount();
+					return;
+				}
 				up = unit.parms.primary.range;
 				if(inGame || !ally || !wasBuy) {
 					mainCount = up;
