@@ -401,12 +401,13 @@ public class IgUnitInfoLong : IgSingletonMonoBehaviour<IgUnitInfoLong>
 		
 		panelScroll.Dismiss();
 		
-		// The filter is removed only when filteredInput is set. The flag is never cleared here, so
-		// a later blocked show still removes a filter on hide.
+		// The filter is removed only when filteredInput is set. The flag is cleared here, so
+		// a later blocked show does not remove a filter on hide.
 		if ( UIManager.IsInstantiated && filteredInput )
 		{
 			UIManager.instance.RemoveInputFilter();
 		}
+		filteredInput = false;
 	}
 	
 	void Start()
