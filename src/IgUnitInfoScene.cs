@@ -603,6 +603,8 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 			currentUnit.Aim(currentUnitaimTarget.Value, currentUnit.parms.primary);	
 		}
 		
+		currentUnit.animator.disableSpecialIdle -= this;
+		
 		FlyParams bgn;
 		FlyParams end;
 		
@@ -835,7 +837,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
                  * Quaternion.Euler(0, -180 * angle / Mathf.PI, 0);
             
             targetPos = rotAnchor * infoAnchor.localPosition + posAnchor;
-            targetRot = infoAnchor.localRotation * rotAnchor;
+            targetRot = rotAnchor * infoAnchor.localRotation;
         }
         else
         {
@@ -1250,6 +1252,11 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 			SetView(false);
 		}
 		
+		public void SetUnit(IgUnit un)
+		{
+			unit = un;
+		}
+		
 		public void SetPosition()
 		{
 			dead_model.transform.position = unit.gameObject.transform.position;
@@ -1288,6 +1295,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 			cmodels.Add(cm);
 		}
 		
+		cm.SetUnit(unit);
 		cm.SetPosition();
 		cm.SetView(state);
 	}
