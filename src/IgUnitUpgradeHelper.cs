@@ -452,15 +452,15 @@ public class IgUnitUpgradeHelper
 				List<IgDatabase.SecondaryUpgrade.Content> list_secondary = null;
 				switch (type) {
 					case IgUnitUpgrades.ParamType.SecondaryA:
-						// Unlike the other accessors, this reads the secondary tables without a
-						// null check.
-						list_secondary = this.secondary_a.skillupgrades;
+						// Like the other accessors, a missing secondary table is treated as
+						// having no rows.
+						list_secondary = this.secondary_a == null ? new List<IgDatabase.SecondaryUpgrade.Content>() : this.secondary_a.skillupgrades;
 						break;
 					case IgUnitUpgrades.ParamType.SecondaryB:
-						list_secondary = this.secondary_b.skillupgrades;
+						list_secondary = this.secondary_b == null ? new List<IgDatabase.SecondaryUpgrade.Content>() : this.secondary_b.skillupgrades;
 						break;
 					case IgUnitUpgrades.ParamType.Damage:
-						list_secondary = this.damage_skill.skillupgrades;
+						list_secondary = this.damage_skill == null ? new List<IgDatabase.SecondaryUpgrade.Content>() : this.damage_skill.skillupgrades;
 						break;
 				}
 
