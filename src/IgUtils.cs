@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -387,7 +388,9 @@ public static class IgUtils {
                     ++start;
                 }
             }
-            ++start;
+            if(start == i) {
+                ++start;
+            }
         }
     }
 
@@ -494,16 +497,16 @@ public static class IgUtils {
 
     public static void ArrayShuffle<T>(this T[] array) {
         var n = array.Length;
-        for(var i = n - 1; i > 1; i--) {
-            var index = UnityEngine.Random.Range(0, i);
+        for(var i = n - 1; i > 0; i--) {
+            var index = UnityEngine.Random.Range(0, i + 1);
             Swap(ref array[index], ref array[i]);
         }
     }
 
     public static void ArrayShuffle<T>(T[] array, int a, int b) {
         var n = b - a;
-        for(var i = n - 1; i > 1; i--) {
-            var index = UnityEngine.Random.Range(0, i);
+        for(var i = n - 1; i > 0; i--) {
+            var index = UnityEngine.Random.Range(0, i + 1);
             Swap(ref array[a + index], ref array[a + i]);
         }
     }
@@ -1104,7 +1107,7 @@ public static class IgUtils {
         float val = 0;
         // A comma is accepted as the decimal separator, so "1,5" reads as 1.5. Unparseable text
         // gives 0.
-        float.TryParse(s.Replace(",", "."), out val);
+        float.TryParse(s.Replace(",", "."), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val);
         return val;
     }
 
