@@ -104,6 +104,9 @@ public class KNDR_Mission_2 : IgMissionScript
 	[Serialize]
 	public bool rocketVictims;
 
+	[DoNotSerialize]
+	private bool elevatorShown;
+
 	public override IEnumerator OnMissionStart()
 	{
 		IgSingletonMonoBehaviour<IgCombatUI>.instance.HideCounterPanel(this);
@@ -272,10 +275,12 @@ public class KNDR_Mission_2 : IgMissionScript
 		{
 			OnRocketEnd(movingTank.tank, movingTank.swtch.trigger.Coord);
 		}
-		// Runs on every death after the final hack. A boss whose spawn was skipped has a null unit
-		// and counts as dead, so only the spawned bosses must die before the elevator opens.
-		if (terminalHacked && Enumerable.All(bosses, (Boss x) => x.unit == null || x.unit.dead))
+		// Runs once, on the first death after the final hack that leaves all bosses dead. A boss
+		// whose spawn was skipped has a null unit and counts as dead, so only the spawned bosses
+		// must die before the elevator opens.
+		if (!elevatorShown && terminalHacked && Enumerable.All(bosses, (Boss x) => x.unit == null || x.unit.dead))
 		{
+			elevatorShown = true;
 			Exec(ShowWaypointElevator());
 		}
 	}
@@ -676,6 +681,7 @@ public class KNDR_Mission_2 : IgMissionScript
 		}
 		if (terminalHacked)
 		{
+			elevatorShown = Enumerable.All(bosses, (Boss x) => x.unit == null || x.unit.dead);
 			TerminalDeactivate(terminal, false);
 			Util.SetActiveRecursivelySafe(warheadsDownFX.gameObject, true);
 			warheadsDownFX.Play();
