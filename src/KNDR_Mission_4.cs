@@ -136,6 +136,8 @@ public class KNDR_Mission_4 : IgMissionScript
             yield return Wait(1f);
             yield return Wait(unit.animator.PlayUse());
 
+            trg.Deactivate();
+
             // Counters are read after the use animation, so this point already counts once the
             // unit has finished using it.
             if (waypoints.All(x => x.counter > 0))
