@@ -27,6 +27,9 @@ public class KNDR_Mission_W8 : IgMissionScript
 	[DoNotSerialize]
 	public IgDoor spawnDoor;
 
+	[DoNotSerialize]
+	private bool bossDieStarted;
+
 	public override IEnumerator OnMissionInit()
 	{
 		IgMissionScript.SpawnTeamUnit(spawnTeddy);
@@ -76,8 +79,9 @@ public class KNDR_Mission_W8 : IgMissionScript
 		CheckFinal();
 		// Only the first boss death while the door is closed spawns reinforcements; once the door
 		// is open, later boss deaths add nothing.
-		if (!this.spawnDoor.isOpen && IgUtils.ArrayContains(this.bosses, e.victim))
+		if (!this.spawnDoor.isOpen && !this.bossDieStarted && IgUtils.ArrayContains(this.bosses, e.victim))
 		{
+			this.bossDieStarted = true;
 			Exec(OnBossDie());
 		}
 	}
