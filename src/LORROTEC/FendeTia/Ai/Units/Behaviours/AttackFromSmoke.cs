@@ -47,12 +47,12 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
                     // Requires AP for moving there, moving back and one shot.
                     if (u.Ap < u.MoveCost*2 + prim.actualUseCost) return null;
                     // Half of the AP left after the shot goes to each leg. For example, with 10
-                    // AP, a shot cost of 4 and a move cost of 2, the result is ceil(6/4) = 2
-                    // cells.
-                    var maxDistance = (int)System.Math.Ceiling((u.Ap - prim.actualUseCost) / (2f*u.MoveCost));
+                    // AP, a shot cost of 4 and a move cost of 2, the result is floor(6/4) = 1
+                    // cell.
+                    var maxDistance = (int)System.Math.Floor((u.Ap - prim.actualUseCost) / (2f*u.MoveCost));
                     var graph = IgSingletonMonoBehaviour<IgGame>.instance.graph;
-                    // Only nodes other than the current cell are reachable. Locked nodes, or those
-                    // in smoke, pass the filter.
+                    // The search starts at the current cell and enters no locked node and no
+                    // node in smoke.
                     var nodes = graph.FindReachableNodes(u.Coord, maxDistance, nodeIndex => graph[nodeIndex].coord != u.Coord && (graph.IsNodeLocked(nodeIndex) || AiUtils.IsInSmoke(graph[nodeIndex].coord)));
                     if (nodes == null || nodes.Count == 0) return null;
                     foreach (var target in FindTargets())
