@@ -160,6 +160,7 @@ public class MEX_Mini_Tutorial_11 : IgTutorialScript
             // The skip path jumps straight to the state the scene would reach: enemy1 dead and
             // both allies on point2 and point3.
             enemy1.Kill(IgUnit.DieReason.Skip, false);
+            waypoint.Activate();
             rose.SetupPositionCoord(grid[grid.FindCellIndexAt(point2.position)].coord);
             teddy.SetupPositionCoord(grid[grid.FindCellIndexAt(point3.position)].coord);
         }

@@ -141,6 +141,9 @@ public class MEX_Mini_Tutorial_8 : IgTutorialScript
         else
         {
             enemy1.Kill(IgUnit.DieReason.Skip);
+
+            waypoint.Activate();
+            ShowTask(IgLocTag.TASK_MEX_MISSION_1_02, "ShowWaypoint");
         }
     }
 
