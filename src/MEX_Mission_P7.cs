@@ -39,7 +39,7 @@ public class MEX_Mission_P7 : IgSpecialMissioncript
 		}
 		// Units keep spawning at the gates every player turn until the gate switch is used,
 		// because using it deactivates the trigger.
-		if (side == IgUnit.Side.Team1 && !gatesSwitch.trigger.isActive) {
+		if (side == IgUnit.Side.Team1 && gatesSwitch.trigger.isActive) {
 			IgAutoSpawn.PreparedSpawn[] psp = IgAutoSpawn.PrepareSpawnParameters(100, null, new IgAutoSpawn[] { spawnsGates.spawn });
 			if (psp != null && psp.Length > 0) {
 				using (new Cutscene())
