@@ -81,6 +81,7 @@ public class MEX_Mission_P5 : IgSpecialMissioncript
                 // The unit's path is interrupted so it stops on the lab waypoint before the
                 // sabotage scene.
                 e.unit.InterruptFollowPath();
+                waypointLab1.Deactivate();
                 Exec(DestroyLab(e.unit, waypointLab1, kirdikLab1));
             }else if (e.trigger == switchElectro.trigger) {
                 camera.AddThread(new IgCameraLookAt(switchElectro));

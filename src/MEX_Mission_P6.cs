@@ -125,6 +125,7 @@ public class MEX_Mission_P6 : IgSpecialMissioncript
 	public void OnGameEvent(IgGameEvent.Trigger e)
 	{
 		if (e.trigger != waypointLab2 || !e.enter) return;
+		waypointLab2.Deactivate();
 		e.unit.InterruptFollowPath();
 		Exec(DestroyLab(e.unit, waypointLab2, kirdikLab2));
 	}

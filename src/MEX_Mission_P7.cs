@@ -104,6 +104,7 @@ public class MEX_Mission_P7 : IgSpecialMissioncript
 	public void OnGameEvent(IgGameEvent.Trigger e)
 	{
 		if (e.trigger != wayPoint) return;
+		wayPoint.Deactivate();
 		e.unit.InterruptFollowPath();
 		Exec(DestroyLab(e.unit, wayPoint, kirdikLab));
 	}

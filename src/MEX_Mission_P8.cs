@@ -82,6 +82,7 @@ public class MEX_Mission_P8 : IgSpecialMissioncript {
 		// The same trigger event goes on to the waypoint check, because the teddy branch does not
 		// return.
 		if (e.trigger != wayPoint) return;
+		wayPoint.Deactivate();
 		e.unit.InterruptFollowPath();
 		Exec(DestroyLab(e.unit, wayPoint, kirdikLab));
 	}
