@@ -242,7 +242,7 @@ public class MEX_Tutorial_3: IgTutorialScript {
         IgSingletonMonoBehaviour<IgCombatUI>.i.WorldToUISpace(_victim.position, 11f)
         );
 
-      IgTutorialHacks.SetAll();
+      IgTutorialHacks.ResetAll();
       // Input is enabled for the cutscene so that the player can tap the chest; the loop below
       // ends only once the loot is taken, which clears it.
       IgSingletonMonoBehaviour<IgInput>.instance.Enable(cs);
