@@ -121,7 +121,14 @@ public class RalreVoDialog : IgSingletonMonoBehaviour<RalreVoDialog>
 	public void Clear()
 	{
 		phrasesQueue.Clear();
-		// Clearing while a phrase is shown does not release its BlockLock count.
+		// Clearing while a phrase is shown releases its BlockLock count and turns the balloon off.
+		if (state != State.HIDE)
+		{
+			BlockLock--;
+			if (IgNotificationUI.isInstantiated)
+				IgNotificationUI.i.Enable(this);
+			Util.SetActiveRecursivelySafe(balloon.gameObject, false);
+		}
 		state = State.HIDE;
 	}
 
@@ -258,8 +265,12 @@ public class RalreVoDialog : IgSingletonMonoBehaviour<RalreVoDialog>
 		if (state != State.TONEXT)
 			return;
 
+		int headId = phrasesQueue.Count > 0 ? phrasesQueue.First.Value.id : -1;
 		balloon.Dismiss(() =>
 		{
+			if (phrasesQueue.Count == 0 || phrasesQueue.First.Value.id != headId)
+				return;
+
 			state = State.NEXT;
 
 			phrasesQueue.RemoveFirst();
