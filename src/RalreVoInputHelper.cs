@@ -301,6 +301,7 @@ public class RalreVoInputHelper : MonoBehaviour
 			{
 				// Subscribing only when the flag is set keeps SetBackButton and OnDestroy
 				// symmetric with this handler.
+				RalreVoManager.i.OnPressBack -= OnPressBack;
 				RalreVoManager.i.OnPressBack += OnPressBack;
 			}
 		}
