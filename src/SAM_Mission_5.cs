@@ -235,7 +235,7 @@ public class SAM_Mission_5 : IgMissionScript
 	{
 		// Cell reports count only after the door has opened, so the boss's walk-in is handled by
 		// this cutscene alone.
-		if (e.unit == boss && containerDoor.isOpen)
+		if (e.unit == boss && containerDoorIsOpened && !containerDoor.isOpen)
 		{
 			SamBossAssaultAi.BossInCell(e.newCell, boss, !testMode);
 		}
