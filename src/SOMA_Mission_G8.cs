@@ -279,6 +279,11 @@ public class SOMA_Mission_G8 : IgMissionScript
 					yield break;
 				}
 			}
+			else
+			{
+				door.Unlock();
+				door.SetFencesState(false);
+			}
 		}
 		else
 		{
