@@ -116,7 +116,7 @@ public class SOMA_Mission_G9 : IgMissionScript
 	{
 		// Skill use can move units onto the waypoint, so the finish is checked on every use.
 		CheckFinal();
-		if(wasMineDialog)
+		if(wasMineDialog || mineSkills == null)
 			return;
 		if(e.targets == null)
 			return;
