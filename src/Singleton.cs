@@ -171,7 +171,7 @@ public class IgSingletonMonoBehaviour<T> : IgSingletonBase where T : class
 		}
 		else
 		{
-			_instance = FindInstance();
+			_instance = this as T;
 			IgSingletonBase.AppendSingleton(typeof(T).TypeHandle, _instance as IgSingletonMonoBehaviour<T>);
 		}
 
@@ -183,9 +183,9 @@ public class IgSingletonMonoBehaviour<T> : IgSingletonBase where T : class
 		// Find object instances
 		var objs = FindObjectsOfType(typeof(T));
 
-		// More than one object in the scene counts as ambiguous and leaves no instance.
+		// More than one object in the scene resolves to the first one found.
 		if (objs.Length > 1)
-			return null;
+			return objs[0] as T;
 		if (objs.Length == 0)
 			return null;
 
