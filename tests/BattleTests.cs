@@ -240,11 +240,34 @@ public class BattleTests : GameDriver
         Assert.False(IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
         Assert.Equal(Text(IgUnit.GetNameTag("CHA_Assault_1")), Field<IgLocalized>(info.InfoArc, "unitName").GetComponent<SpriteText>().Text);
         Assert.False(IgCombatUI.i.mainPanel.gameObject.activeSelf);
+        // The screen holds the ally's special idles back while it shows it.
+        Assert.True(Unit("team0").animator.disableSpecialIdle);
 
         Tap(info.backButton);
         RunUntil(() => !IgCombatUI.i.IsUnitInfoOpen() && !UIManager.instance.blockInput, 600);
         Assert.True(IgSingletonMonoBehaviour<IgInput>.i.IsEnabled);
         Assert.True(IgCombatUI.i.mainPanel.gameObject.activeSelf);
+        // Back lets it go: the ally plays its special idles on the field again.
+        Assert.False(Unit("team0").animator.disableSpecialIdle);
+        Assert.Empty(exceptions);
+    }
+
+    [Fact]
+    public void TheTeamsMembersBeyondTheSpawnsWhoseSlotsMatchEachStandOnAFreeTeamSpawnOfTheirOwn()
+    {
+        // Only the first team spawn takes a slot (the others are not the team's, as their inspector would say), so
+        // the second and the third of the team are left to the free spawns.
+        GameDriver.StartBattle(setUpScene: () =>
+        {
+            foreach (string name in new[] { "team1", "team2" })
+            {
+                Spawn(name).toTeam = false;
+                Spawn(name).UpdatePlayerSlots();
+            }
+        });
+
+        // Each of the three stands on a team spawn's cell of its own, none on another's.
+        Assert.Equal(GameScenes.TeamCells.Select(c => c.id).OrderBy(id => id), combat.playerTeam.Select(u => u.coord.id).OrderBy(id => id));
         Assert.Empty(exceptions);
     }
 
