@@ -192,4 +192,45 @@ public class AiTests : GameDriver
         Assert.NotEqual(route[1], patrol.coord);
         Assert.Empty(Events<IgGameEvent.FinishBehavior>());
     }
+
+    [Fact]
+    public void AnEnemyInSmokeGoesOutToFireOnlyWhereItsPointsBringItBackIntoTheSmokeAfterTheShot()
+    {
+        StartBattle(() =>
+        {
+            // enemy0 fires from smoke; in smoke it sees no one, and learns of the team from enemy1 of its squad, which
+            // sees the assault and the sniper from its cell and, in dummy mode, does nothing.
+            IgSpawn smoker = Spawn("enemy0");
+            smoker.transform.position = Center(7, 1);
+            smoker.behaviourType = BehaviourType.AttackFromSmoke;
+            smoker.squad = "bandits";
+            IgSpawn spotter = Spawn("enemy1");
+            spotter.squad = "bandits";
+            spotter.dummyMode = true;
+        });
+        IgUnit enemy0 = Unit("enemy0");
+        // The smoke that a mission lays (of no side, for good) on enemy0's cell.
+        IgSkill smoke = IgSkill.CreateSkill(IgDatabase.i.FindSkill("permanent_smoke"), IgSkill.Type.Other, null, null);
+        smoke.CalculateParametersFull();
+        combat.AddDropObject(smoke, enemy0.coord);
+
+        PlayAiTurn();
+
+        // From (7,1) its weapon reaches the assault at (0,1) 3 cells out: 3 there, the shot and 3 back are 9 of its 8
+        // AP. It stayed in the smoke and did not fire.
+        Assert.Equal(new IgCoord(7, 1), enemy0.coord);
+        Assert.Empty(Shots(enemy0));
+
+        // enemy0 is put in smoke at (6,1): from there the trip is 2 there, the shot and 2 back, and it fired from (4,1)
+        // and came back.
+        Walk(enemy0, new IgCoord(6, 1));
+        combat.AddDropObject(smoke, enemy0.coord);
+
+        PlayAiTurn();
+
+        Assert.NotEmpty(Shots(enemy0));
+        Assert.All(Shots(enemy0), s => Assert.Equal(new IgCoord(4, 1), s.Value));
+        Assert.Equal(new IgCoord(6, 1), enemy0.coord);
+        Assert.Equal(8 - 2 - 3 - 2, enemy0.ap);
+    }
 }
