@@ -177,8 +177,8 @@ public class IgAmmunitionListPanel : MonoBehaviour
 				// Fits the icon inside the original slot while keeping its aspect ratio. Example:
 				// a 100x100 slot with a 2:1 icon gives 100x50, and a 1:2 icon gives 50x100. A zero
 				// uv height is treated as square.
-				float d = iconDesc.uv.width, e = iconDesc.uv.height,
-					iconRatio = e > 0 ? d / e : 1f,
+				float uvWidth = iconDesc.uv.width, uvHeight = iconDesc.uv.height,
+					iconRatio = uvHeight > 0 ? uvWidth / uvHeight : 1f,
 						itemIconRatio = iconSize.x / iconSize.y;
 				if (iconRatio >= itemIconRatio)
 					this.icon.SetSize(iconSize.x, iconSize.y * itemIconRatio / iconRatio);
@@ -643,21 +643,21 @@ public class IgAmmunitionListPanel : MonoBehaviour
 	{
 		if (objectsToShopRay == null)
 			return false;
-		string objab = string.Empty;
+		string hitName = string.Empty;
 		for (int i = 0; i < objectsToShopRay.Count; i++) {
 			Ray ray = objectsToShopRay[i].renderCamera.ScreenPointToRay(ptr.devicePos);
 			RaycastHit hit;
 			float dist = float.PositiveInfinity;
 			if (objectsToShopRay[i].collider != null && objectsToShopRay[i].collider.Raycast(ray, out hit, dist)) {
-				objab = objectsToShopRay[i].gameObject.name;
+				hitName = objectsToShopRay[i].gameObject.name;
 				break;
 			}
 		}
 		
-		if (string.IsNullOrEmpty(objab))
+		if (string.IsNullOrEmpty(hitName))
 			return false;
 		
-		if (objab == slideHere && DropToUnit != null) {
+		if (hitName == slideHere && DropToUnit != null) {
 			bool play_effect = IgSingletonClassic<IgDatabase>.instance.FindAmmunitionById(id) != null;
 			if (play_effect) {
 				// An empty list aborts the drop before DropToUnit, even for a valid id.
@@ -827,15 +827,15 @@ public class IgAmmunitionListPanel : MonoBehaviour
 	[LocalizationTag]
 	System.Collections.IEnumerator LocalizationTags()
 	{
-		IgLocalized locName1 = RalreVoManager.GetComponent<IgLocalized>(prefabBodyItem, "_name");
-		IgLocalized locName2 = RalreVoManager.GetComponent<IgLocalized>(prefabWeaponItem, "_name");
+		IgLocalized bodyLocName = RalreVoManager.GetComponent<IgLocalized>(prefabBodyItem, "_name");
+		IgLocalized weaponLocName = RalreVoManager.GetComponent<IgLocalized>(prefabWeaponItem, "_name");
 		foreach (IgDatabase.Ammunition amm in IgSingletonClassic<IgDatabase>.i.ammunitions) {
 			if (!IgSingletonClassic<IgDatabase>.i.IsAmmunitionAvailable(amm)) continue;
 			if (amm.internal_use) continue;
 			if (amm.type == IgDatabase.Ammunition.AmmunitionType.BODY) {
-				yield return new IgLocalizationTagInfo(IgDatabase.GetAmmunitionNameTag(amm.id), locName1);
+				yield return new IgLocalizationTagInfo(IgDatabase.GetAmmunitionNameTag(amm.id), bodyLocName);
 			} else {
-				yield return new IgLocalizationTagInfo(IgDatabase.GetAmmunitionNameTag(amm.id), locName2);
+				yield return new IgLocalizationTagInfo(IgDatabase.GetAmmunitionNameTag(amm.id), weaponLocName);
 			}
 		}
 	}
