@@ -711,7 +711,7 @@ public class IgChestStorage : MonoBehaviour
                         else
                         {
                             string descTag = IgSingletonClassic<IgLocalization>.i.GetString(IgLocTag.GUI_REMOVECHEST_ITEM);
-                            descTag = string.Format(descTag, (string) IgSingletonClassic<IgLocalization>.i.GetString(IgDatabase.GetItemNameTag(item)));
+                            descTag = string.Format(descTag, IgSingletonClassic<IgLocalization>.i.GetString(IgDatabase.GetItemNameTag(item)));
                             description.SetText(descTag);
                         }
 
@@ -738,7 +738,7 @@ public class IgChestStorage : MonoBehaviour
                         else
                         {
                             string descTag = IgSingletonClassic<IgLocalization>.i.GetString(IgLocTag.GUI_REMOVECHEST_C_ITEM);
-                            descTag = string.Format(descTag, (string) IgSingletonClassic<IgLocalization>.i.GetString(IgDatabase.GetItemNameTag(item)));
+                            descTag = string.Format(descTag, IgSingletonClassic<IgLocalization>.i.GetString(IgDatabase.GetItemNameTag(item)));
                             description.SetText(descTag);
                         }
 
