@@ -113,18 +113,17 @@ public class IgCameraUtils
     var cnt = Mathf.CeilToInt(bgn.magnitude / heightMap.cellSize);
     bgn /= cnt;
 
-    // Despite the name, this accumulates the maximum height along the segment.
-    var min = float.NegativeInfinity;
+    var maxHeight = float.NegativeInfinity;
     for (var i = 0; i <= cnt; ++i)
     {
       var pt = position + bgn * i;
       var h = heightMap.GetHeight(pt);
-      IgMath.UpdateMax(ref min, h);
+      IgMath.UpdateMax(ref maxHeight, h);
     }
 
     state.zoomLimit = swap;
 
-    return min + prms.minHeight;
+    return maxHeight + prms.minHeight;
   }
 
   /// <summary>
@@ -278,10 +277,10 @@ public class IgCameraUtils
   /// </summary>
   public static Vector3 ScrnWorldMatch(Camera cam, Vector2 scrnPt, Vector3 worldPt)
   {
-    var result = ProjectScreenPointOnPlane(cam, scrnPt);
-    var diff = ProjectWorldPointOnPlane(cam, worldPt);
+    var scrnPlanePt = ProjectScreenPointOnPlane(cam, scrnPt);
+    var worldPlanePt = ProjectWorldPointOnPlane(cam, worldPt);
 
-    var result2 = diff - result;
+    var result2 = worldPlanePt - scrnPlanePt;
       
     return result2;
   }
