@@ -244,8 +244,7 @@ public class IgCameraUtils
     foreach (Vector3 pt in boundsPoints)
       b2.Encapsulate(cam.WorldToScreenPoint(pt));
 
-    Rect r = Rect.MinMaxRect(b2.min.x, b2.min.y, b2.max.x, b2.max.y);
-    return r;
+    return Rect.MinMaxRect(b2.min.x, b2.min.y, b2.max.x, b2.max.y);
   }
 
   /// <summary>
@@ -280,9 +279,7 @@ public class IgCameraUtils
     var scrnPlanePt = ProjectScreenPointOnPlane(cam, scrnPt);
     var worldPlanePt = ProjectWorldPointOnPlane(cam, worldPt);
 
-    var result2 = worldPlanePt - scrnPlanePt;
-      
-    return result2;
+    return worldPlanePt - scrnPlanePt;
   }
 
   public static IgLine RectProjectionLng(Camera cam, Rect area, float planeHgh)
@@ -453,12 +450,10 @@ public class IgCameraUtils
       thread.Add(new IgCameraLookAt(mid, 2f) & new IgCameraWait(waitTime));        
     }
 
-    var result = IgCamera.i.AddThread(
+    return IgCamera.i.AddThread(
       new IgCameraZoom(zoom, 2) & thread | new IgCameraWaitTapScreen(),
       new IgCameraChangeState(state)
       );
-
-    return result;
   }
 
   #endregion
