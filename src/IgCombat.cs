@@ -1063,15 +1063,15 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
         if (units.Length < 1)
             return null;
 
-        float sqrDist = Vector3.Distance(unit.position, units[0].position);
+        float minDist = Vector3.Distance(unit.position, units[0].position);
         IgUnit ret = units[0];
 
         for (int i = 0; i < units.Length; ++i)
         {
-            float curSqrDist = Vector3.Distance(unit.position, units[i].position);
-            if (curSqrDist < sqrDist)
+            float curDist = Vector3.Distance(unit.position, units[i].position);
+            if (curDist < minDist)
             {
-                sqrDist = curSqrDist;
+                minDist = curDist;
                 ret = units[i];
             }
         }
