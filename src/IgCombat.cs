@@ -2586,12 +2586,11 @@ public class IgCombat : IgSingletonMonoBehaviour<IgCombat>
         int val = cooldown.validUntilTurn - turn;
         if (val <= 0)
             return 0;
-        int changed = Mathf.RoundToInt(skill.raw.cooldown_change.Evaluate(variableName =>
+        return Mathf.RoundToInt(skill.raw.cooldown_change.Evaluate(variableName =>
         {
             if (variableName.ToLower() == "cooldown") return val;
             return 0;
         }));
-        return changed;
     }
 
     bool CheckChangeCooldownsBySkill(IgSkill skill, IgUnit target)
