@@ -276,8 +276,7 @@ public class IgComics : IgSingletonMonoBehaviour<IgComics>
 	
 	static AnimationClip LoadAnimationResource(string path)
 	{
-		AnimationClip clip = IgSingletonClassic<IgResources>.i.Load(path) as AnimationClip;
-		return clip;
+		return IgSingletonClassic<IgResources>.i.Load(path) as AnimationClip;
 	}
 	
 	void LoadResources()
