@@ -793,7 +793,7 @@ public class IgLoadingUI : IgSingletonMonoBehaviour<IgLoadingUI>
 	void EnableUICamera()
 	{
 		// Inserts the camera last in the UI manager's camera list, with no ray distance limit.
-		UIManager.instance.AddCamera(selfCamera, selfCamera.cullingMask, Mathf.Infinity, (int) UIManager.instance.uiCameras.Length);
+		UIManager.instance.AddCamera(selfCamera, selfCamera.cullingMask, Mathf.Infinity, UIManager.instance.uiCameras.Length);
 	}
 	void DisableUICamera()
 	{
