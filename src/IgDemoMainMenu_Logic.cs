@@ -444,8 +444,7 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
 	
 	void RescipAction() {
         wasSpecialSkipAction = true;
-        int c = 3;
-		IgSingletonMonoBehaviour<IgMessageBoxDialog>.instance.Show(IgLocTag.GUI_MSB_SCIPTUT_TEXT_1, new IgLocString(IgLocalizationTag.space), IgLocTag.GUI_MSB_START, IgLocTag.GUI_MSB_SKIP, TuTutorialAction, SkipTutorialAction, true, c);
+		IgSingletonMonoBehaviour<IgMessageBoxDialog>.instance.Show(IgLocTag.GUI_MSB_SCIPTUT_TEXT_1, new IgLocString(IgLocalizationTag.space), IgLocTag.GUI_MSB_START, IgLocTag.GUI_MSB_SKIP, TuTutorialAction, SkipTutorialAction, true, 3);
 	}
 	
 	void TuTutorialAction()
