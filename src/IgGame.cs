@@ -2339,8 +2339,7 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
         // attempts so far.
         if (PlayerPrefs.GetInt(failLoadGameProperty, 0) == 1)
             return -1;
-        int tryCount = PlayerPrefs.GetInt(tryLoadGameProperty, 0);
-        return tryCount;
+        return PlayerPrefs.GetInt(tryLoadGameProperty, 0);
     }
 
     public static void SuccessTryContinueGame()
