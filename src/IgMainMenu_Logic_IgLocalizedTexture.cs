@@ -118,8 +118,7 @@ public class IgMainMenu_Logic_IgLocalizedTexture : MonoBehaviour
 	
 	private void OnInput(ref POINTER_INFO ptr) 
 	{
-		POINTER_INFO.INPUT_EVENT evt = ptr.evt;
-		switch(evt)
+		switch(ptr.evt)
 		{
 		case POINTER_INFO.INPUT_EVENT.PRESS:
 			if(scriptWithMethodToInvoke != null)
