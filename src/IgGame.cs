@@ -2089,22 +2089,22 @@ public class IgGame : IgSingletonMonoBehaviour<IgGame>
             }
         }
 
-        int money2 = 0;
+        int lootMoney = 0;
 
         if (!ConstantReward())
         {
             if (dieReason == IgUnit.DieReason.Tank || dieReason == IgUnit.DieReason.Container)
             {
-                money2 = IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().loot_tank_victims;
+                lootMoney = IgSingletonClassic<IgDatabase>.instance.GetGeneralVariables().loot_tank_victims;
             }
             else
             {
-                money2 = LootRandomValue(victim.parms.lootBase);
+                lootMoney = LootRandomValue(victim.parms.lootBase);
             }
         }
 
-        victim.loot = new IgLootMoney(money2);
-        reward.lootMoney += money2;
+        victim.loot = new IgLootMoney(lootMoney);
+        reward.lootMoney += lootMoney;
     }
 
     private int GetAllChests()
