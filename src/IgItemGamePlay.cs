@@ -1334,11 +1334,11 @@ public class IgItemGamePlay : MonoBehaviour
 			yield break;
 		}
 
-		IgSkill item2 = FindAdviceItem(skills);
+		IgSkill adviceItem = FindAdviceItem(skills);
 
-		if (item2 != null)
+		if (adviceItem != null)
 		{
-			yield return StartCoroutine(ShowAdviceItem(item2.id, true, false));
+			yield return StartCoroutine(ShowAdviceItem(adviceItem.id, true, false));
 		}
 
 		advicing = false;
@@ -1540,13 +1540,13 @@ public class IgItemGamePlay : MonoBehaviour
 			
 			count.Text = "0";
 
-			GameObject newParent = Radical.AddChild(rank_placement, rankPrefab.transform);
-			if (newParent == null)
+			GameObject rankObject = Radical.AddChild(rank_placement, rankPrefab.transform);
+			if (rankObject == null)
 			{
 				return null;
 			}
-			newParent.transform.localPosition = new Vector3(0, 0, -0.1f);
-			rank = newParent.GetComponent<IgUnitRankPrefab>();
+			rankObject.transform.localPosition = new Vector3(0, 0, -0.1f);
+			rank = rankObject.GetComponent<IgUnitRankPrefab>();
 			if (rank == null)
 			{
 				return null;
@@ -1584,10 +1584,10 @@ public class IgItemGamePlay : MonoBehaviour
 			}
 			_id = id;
 			icon.SetupIcon(id);
-			IgDatabase.ShopItem shops = IgSingletonClassic<IgDatabase>.i.FindShopItemById(_id);
-			_level = shops.item_level;
-			_grind = shops.IsGrind();
-			useOnDead = shops.useOnDead;
+			IgDatabase.ShopItem shopItem = IgSingletonClassic<IgDatabase>.i.FindShopItemById(_id);
+			_level = shopItem.item_level;
+			_grind = shopItem.IsGrind();
+			useOnDead = shopItem.useOnDead;
 			UpdateCount();
 		}
 		
