@@ -209,10 +209,10 @@ public class IgInfoArc : MonoBehaviour
       {
         // Special abilities are greyed only in fixed-team mode and only when blocked. Anywhere
         // else they always show in full colour.
-        bool flag = !this.fixedTeamMode || !this.unit.parms.secondaryA.isBlocked;
-        this.iconSA.grayRegim = !flag;
+        bool fullColour = !this.fixedTeamMode || !this.unit.parms.secondaryA.isBlocked;
+        this.iconSA.grayRegim = !fullColour;
         this.iconSA.SetupIcon(this.unit.parms.secondaryA.id);
-        this.iconBackSA.grayRegim = !flag;
+        this.iconBackSA.grayRegim = !fullColour;
         this.iconBackSA.SetupIcon("BACK_ON_ENEMY");
       }
       if (this.unit.parms.secondaryB == null)
@@ -222,10 +222,10 @@ public class IgInfoArc : MonoBehaviour
       }
       else
       {
-        bool flag = !this.fixedTeamMode || !this.unit.parms.secondaryB.isBlocked;
-        this.iconSB.grayRegim = !flag;
+        bool fullColour = !this.fixedTeamMode || !this.unit.parms.secondaryB.isBlocked;
+        this.iconSB.grayRegim = !fullColour;
         this.iconSB.SetupIcon(this.unit.parms.secondaryB.id);
-        this.iconBackSB.grayRegim = !flag;
+        this.iconBackSB.grayRegim = !fullColour;
         this.iconBackSB.SetupIcon("BACK_ON_SELF");
       }
       RalreVoManager.SetStatePanels(panels, true, false);
@@ -514,7 +514,7 @@ public class IgInfoArc : MonoBehaviour
     this.unit.resources.SwitchWeapon(IgSkill.Type.Primary);
     // This is sampled before any gear swap, so the idle cross-fade at the end runs only when the
     // unit was not already idling.
-    bool flag = !this.unit.animator.animation.IsPlaying(IgUnitAnimator.a_idle);
+    bool notIdling = !this.unit.animator.animation.IsPlaying(IgUnitAnimator.a_idle);
     // When CheckAmmunition is true, the profile gear is put back using the same store, rebuild and
     // replay sequence as a drop, and the special-idle hold is released. Otherwise, if the unit's
     // description differs from the profile entry, the unit's gear is written to the profile
@@ -539,7 +539,7 @@ public class IgInfoArc : MonoBehaviour
         return;
       _unit.SaveAmmunitionToProfile();
     }
-    if (!flag)
+    if (!notIdling)
       return;
     this.unit.animator.animation.CrossFade(IgUnitAnimator.a_idle, 0.2f, PlayMode.StopAll);
   }
@@ -554,12 +554,12 @@ public class IgInfoArc : MonoBehaviour
       {
         // For each known unit with a stat entry, its name tag is reported against the name text
         // component, and ids with no stat entry are skipped.
-        foreach (string i in LocalizationTag.usedUnits)
+        foreach (string statId in LocalizationTag.usedUnits)
         {
-          IgDatabase.Stat statById = IgSingletonClassic<IgDatabase>.i.GetStatById(i);
+          IgDatabase.Stat statById = IgSingletonClassic<IgDatabase>.i.GetStatById(statId);
           if (statById != null)
           {
-            yield return (object) new IgLocalizationTagInfo(IgUnit.GetNameTag(i), new Component[1]
+            yield return (object) new IgLocalizationTagInfo(IgUnit.GetNameTag(statId), new Component[1]
             {
               (Component) st
             });
