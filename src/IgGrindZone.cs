@@ -424,10 +424,10 @@ public class IgGrindZone : MonoBehaviour
             Start();
         }
 
-        var itemEvent = (e as IgGameEvent.UnitInCell);
-        if (itemEvent != null && IgDatabase.IsUnitAlly(itemEvent.unit.statId) && itemEvent.unit.originalSide == IgUnit.Side.Team1)
+        var cellEvent = (e as IgGameEvent.UnitInCell);
+        if (cellEvent != null && IgDatabase.IsUnitAlly(cellEvent.unit.statId) && cellEvent.unit.originalSide == IgUnit.Side.Team1)
         {
-            if (zone.Check(itemEvent.newCell) || zone.Check(itemEvent.prevCell))
+            if (zone.Check(cellEvent.newCell) || zone.Check(cellEvent.prevCell))
             {
                 needUpdateIndication = true;
                 return;
