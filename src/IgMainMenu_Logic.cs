@@ -257,7 +257,7 @@ public class IgMainMenu_Logic : IgSingletonMonoBehaviour<IgMainMenu_Logic> {
 	}
 	void ShowShop(IgCurrency curr) {
 		if (isFading != 0) return;
-		SCREEN prev = state;
+		SCREEN newState = state;
 		MonoBehaviour objShop = null;
 		switch (curr) {
 		case IgCurrency.Gems:
@@ -265,7 +265,7 @@ public class IgMainMenu_Logic : IgSingletonMonoBehaviour<IgMainMenu_Logic> {
 				// Switching directly between the coin and gem shops keeps the screen from before
 				// the first shop. Closing then returns there rather than to the other shop.
 				backToState = state != SCREEN.COINS_SHOP ? state : backToState;
-				prev = SCREEN.GEMS_SHOP;
+				newState = SCREEN.GEMS_SHOP;
 				objShop = IgMoneyShop.instance;
 				IgMoneyShop.instance.onClose = BackFromMoneyShop;
 			}
@@ -273,7 +273,7 @@ public class IgMainMenu_Logic : IgSingletonMonoBehaviour<IgMainMenu_Logic> {
 		case IgCurrency.Money:
 			if (IgExchangeUI.isInstantiated && state != SCREEN.COINS_SHOP) {
 				backToState = state != SCREEN.GEMS_SHOP ? state : backToState;
-				prev = SCREEN.COINS_SHOP;
+				newState = SCREEN.COINS_SHOP;
 				objShop = IgExchangeUI.instance;
 				IgExchangeUI.instance.onClose = BackFromMoneyShop;
 			}
@@ -287,7 +287,7 @@ public class IgMainMenu_Logic : IgSingletonMonoBehaviour<IgMainMenu_Logic> {
 		IgNotificationUI.instance.Disable(this);
 		UIManager.instance.LockInput();
 		isFading++;
-		// Hides whatever is showing now. At this point state still holds the old screen and prev
+		// Hides whatever is showing now. At this point state still holds the old screen and newState
 		// holds the target.
 		switch(state) {
 		case SCREEN.TEAM:
@@ -307,7 +307,7 @@ public class IgMainMenu_Logic : IgSingletonMonoBehaviour<IgMainMenu_Logic> {
 			break;	
 		}
 		objShop.Invoke("Show", time_fading_const);
-		state = prev;
+		state = newState;
 		UIManager.instance.Invoke("UnlockInput", 0.8f);
 		Invoke("OutFade", 0.8f);
 		HideNoMainGeneralElements(false, true);
