@@ -258,9 +258,9 @@ public class IgExchangeUI : IgSingletonMonoBehaviour<IgExchangeUI>
 
 	void SetScrollArrows()
 	{
-		bool showHint = IgPlayerProfile.instance.GetHint(IgPlayerProfile.TutorialHint.MONEYSHOP_SLIDER);
-		scrollArrowsParent_1.SetRenderableRecursively(!showHint);
-		if (!showHint)
+		bool hintShown = IgPlayerProfile.instance.GetHint(IgPlayerProfile.TutorialHint.MONEYSHOP_SLIDER);
+		scrollArrowsParent_1.SetRenderableRecursively(!hintShown);
+		if (!hintShown)
 			scrollArrows_1.animation.Play();
 		else
 			scrollArrows_1.animation.Stop();
