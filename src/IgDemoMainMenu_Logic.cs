@@ -222,12 +222,12 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
 		
 		CharMainCam.enabled = true;
 		
-		// achBlock is true once the first tutorial is complete. The achievements, guide and comics
+		// achEnabled is true once the first tutorial is complete. The achievements, guide and comics
 		// buttons are shown and clickable only in that case.
-		bool achBlock = !AchBtnBlock;
-		ShowButton(achcenter, achBlock);
-		ShowButton(guide, achBlock);
-        ShowButton(comics, achBlock);
+		bool achEnabled = !AchBtnBlock;
+		ShowButton(achcenter, achEnabled);
+		ShowButton(guide, achEnabled);
+        ShowButton(comics, achEnabled);
 		
 		StartCoroutine("PlaySpecialIdle");
 	}
