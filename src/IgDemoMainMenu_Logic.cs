@@ -233,13 +233,13 @@ public class IgDemoMainMenu_Logic : MonoBehaviour
 	}
 	
 	/// <summary>
-	/// b controls rendering, clicking and the lock flag together. When b is false, the button is
+	/// show controls rendering, clicking and the lock flag together. When show is false, the button is
 	/// hidden, ignores clicks and is locked.
 	/// </summary>
-	void ShowButton(RalreVoInputHelper button, bool b) {
-		IgUtilsExtensions.SetRenderableRecursively(button.gameObject, b);
-		button.enableClick = b;
-        button.Lock = !b;
+	void ShowButton(RalreVoInputHelper button, bool show) {
+		IgUtilsExtensions.SetRenderableRecursively(button.gameObject, show);
+		button.enableClick = show;
+        button.Lock = !show;
 	}
 
 	public void Hide()
