@@ -389,11 +389,11 @@ public class IgLocalization : IgSingletonClassic<IgLocalization>
 		foreach (DictionaryEntry pair in data)
         {
 
-            var tag = (string)pair.Value;
+            var text = (string)pair.Value;
 			var vars = new Variants();
 			// Variants are separated by '|', so "A|B" gives two variants; a text without '|' gives
 			// one.
-			vars.variants = tag.Split("|"[0]);					
+			vars.variants = text.Split("|"[0]);					
 			if (vars.variants == null || vars.variants.Length == 0)
                 continue;
 			vars.lastVariant = -1;
