@@ -137,8 +137,8 @@ public class IgSkill {
     /// <summary>
     /// The sentinels -1, -2 and -3 count as continuous, the same as any positive turn count.
     /// </summary>
-    public bool isContinuous => duration > 0 || duration == -1 || duration == -2 || duration == -3;
-    public bool finishAfterPrimary => duration == -2;
+    public bool isContinuous => duration > 0 || duration == DurationInfinite || duration == DurationPrimary || duration == DurationRanger;
+    public bool finishAfterPrimary => duration == DurationPrimary;
     public int limitedDuration {
         get {
             // A ranger-finished skill reports one turn so that callers treat it as limited.
@@ -148,7 +148,7 @@ public class IgSkill {
             return duration > 0 ? duration : 0;
         }
     }
-    public bool finishByRanger => duration == -3;
+    public bool finishByRanger => duration == DurationRanger;
     /// <summary>
     /// Upgrades never change once-only or sentinel durations: they add only to a positive duration.
     /// For example, 2 plus an upgrade of +1 gives 3, while -1 stays -1.
