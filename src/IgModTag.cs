@@ -18,7 +18,7 @@ public struct IgModTag {
 	public ushort counter { get { return pCounter; } }
 
 	public IgModTag(System.Object obj) {
-		pId = obj != null ? (ushort)(++nextId) : (ushort)0;
+		pId = obj != null ? ++nextId : (ushort)0;
 		pCounter = 0;
 	}
 
