@@ -57,8 +57,7 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
             nam = RalreVoManager.GetComponent<SpriteText>(obj, "_name");
             mod = obj.GetComponentsInChildren<IgAutoSetupIcon>(true)[0];
             hideeffect = obj.GetComponentsInChildren<UIPanel>(true)[0];
-            var con = obj.GetComponent<UIListItemContainer>();
-            return con;
+            return obj.GetComponent<UIListItemContainer>();
         }
 
         /// <summary>
