@@ -2198,8 +2198,7 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged 
 	public byte[] SaveBinary() {
  		try {
 			data.SetBundleVersion(IgApp.bundleVersionNumber);
-			byte[] ret = Serialization.UnitySerializer.SerializeForDeserializeInto(data);
-			return ret;
+			return Serialization.UnitySerializer.SerializeForDeserializeInto(data);
 		} catch (Exception ) {
 			return null;
 		}
