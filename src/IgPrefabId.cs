@@ -40,7 +40,6 @@ public class IgPrefabId : MonoBehaviour {
 		if (!instances.TryGetValue(prefabId, out instance)) {
 			return default(T);
 		}
-		T res = instance.GetComponent<T>();
-		return res;
+		return instance.GetComponent<T>();
 	}
 }
