@@ -92,9 +92,7 @@ public class IgPrefabRef: MonoBehaviour {
 	}
 
 	protected virtual GameObject CreateInstance() {
-		GameObject instance = Instantiate(prefab, transform.position, transform.rotation) as GameObject;
-
-		return instance;
+		return Instantiate(prefab, transform.position, transform.rotation) as GameObject;
 	}
 
 	public virtual bool NeedDestroyPrefab() {
