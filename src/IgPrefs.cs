@@ -170,8 +170,7 @@ public partial class IgPrefs : IgSingletonMonoBehaviourAuto<IgPrefs> {
     static string MakeCloudDataHeader(DateTime _timestamp) {
         // Version 5 gives "05". A UTC time from ToBinary gives 16 hex digits, which
         // ParseCloudDataHeader reads back in the same order.
-        var result = magic+version.ToString("X2")+_timestamp.ToBinary().ToString("X16");
-        return result;
+        return magic+version.ToString("X2")+_timestamp.ToBinary().ToString("X16");
     }
 
     static bool ParseCloudDataHeader(string _data, out int _version, out DateTime _timestamp) {
