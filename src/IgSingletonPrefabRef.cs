@@ -15,9 +15,7 @@ public class IgSingletonPrefabRef : IgPrefabRef
 		if (!typeof(IgSingletonBase).IsAssignableFrom(type))
 			return null;
 
-		var handle = type.TypeHandle;
-
-		var obj = IgSingletonBase.FindSingleton(handle);
+		var obj = IgSingletonBase.FindSingleton(type.TypeHandle);
 		// Reuses the live singleton's object instead of creating a second copy.
 		if (obj != null)
 			return obj.gameObject;
