@@ -563,8 +563,7 @@ public partial class IgShopInfo : MonoBehaviour {
 		if (!IgSingletonMonoBehaviour<IgBackground>.i.isShown) return;
 		IgDatabase.Ammunition amd = item as IgDatabase.Ammunition;
 		if (amd == null) return;
-		IgLocalizationTag t = amd.type == IgDatabase.Ammunition.AmmunitionType.BODY ? IgLocTag.GUI_BUY_BODY : IgLocTag.GUI_BUY_WEAPON;
-		ammoText.Localize(t);
+		ammoText.Localize(amd.type == IgDatabase.Ammunition.AmmunitionType.BODY ? IgLocTag.GUI_BUY_BODY : IgLocTag.GUI_BUY_WEAPON);
 		IgBackground.i.Hide(ammoButton.gameObject);
 	}
 
