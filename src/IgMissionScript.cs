@@ -1151,10 +1151,10 @@ public abstract class IgMissionScript:MonoBehaviour
 		}
 		else
 		{
-			int sumsomedays = pathSeriously.stepsAvailable = pathSeriously.path.Length - 1;
-			int sumdayslater = pathSometime.stepsAvailable = pathSometime.path.Length - 1;
+			int seriouslySteps = pathSeriously.stepsAvailable = pathSeriously.path.Length - 1;
+			int sometimeSteps = pathSometime.stepsAvailable = pathSometime.path.Length - 1;
 			
-			if (sumsomedays + checkLen > sumdayslater)
+			if (seriouslySteps + checkLen > sometimeSteps)
 			{
 				path = pathSometime;
 			}
@@ -1404,25 +1404,25 @@ public abstract class IgMissionScript:MonoBehaviour
 		{
 			return best;
 		}
-		List<int> l0 = new List<int>();
+		List<int> ring = new List<int>();
 		for (int i = 0; i < graph.nodeCount; ++i)
 		{
 			IgGraph.Node n = graph[i];
 			if (n.north == -1 || n.south == -1 || n.west == -1 || n.east == -1)
 			{
-				l0.Add(i);
+				ring.Add(i);
 			}
 		}
-		HashSet<int> r = new HashSet<int>();
+		HashSet<int> visited = new HashSet<int>();
 		for (;;)
 		{
 			var res = IgCoord.invalid;
 			var resMd = int.MaxValue;
-			foreach (int i in l0)
+			foreach (int i in ring)
 			{
-				// Nodes go into r even when rejected, so the next ring holds only unvisited
-				// neighbours of what has been looked at, and the loop ends once l0 is empty.
-				r.Add(i);
+				// Nodes go into visited even when rejected, so the next ring holds only unvisited
+				// neighbours of what has been looked at, and the loop ends once ring is empty.
+				visited.Add(i);
 				var c = graph[i].coord;
 				if (graph.IsNodeLocked(i))
 				{
@@ -1433,7 +1433,7 @@ public abstract class IgMissionScript:MonoBehaviour
 					continue;
 				}
 				var md = best.ManhattanDistance(c);
-				// md > resMd lets ties through, so of equally near cells the last one in l0 wins.
+				// md > resMd lets ties through, so of equally near cells the last one in ring wins.
 				if (md > resMd)
 				{
 					continue;
@@ -1445,23 +1445,23 @@ public abstract class IgMissionScript:MonoBehaviour
 			{
 				return res;
 			}
-			l0.Clear();
+			ring.Clear();
 			for (int i = 0; i < graph.nodeCount; ++i)
 			{
-				if (r.Contains(i))
+				if (visited.Contains(i))
 				{
 					continue;
 				}
 				var n = graph[i];
-				if (n.north != -1 && r.Contains(n.north) ||
-				    n.south != -1 && r.Contains(n.south) ||
-				    n.west != -1 && r.Contains(n.west) ||
-				    n.east != -1 && r.Contains(n.east))
+				if (n.north != -1 && visited.Contains(n.north) ||
+				    n.south != -1 && visited.Contains(n.south) ||
+				    n.west != -1 && visited.Contains(n.west) ||
+				    n.east != -1 && visited.Contains(n.east))
 				{
-					l0.Add(i);
+					ring.Add(i);
 				}
 			}
-			if (l0.Count == 0)
+			if (ring.Count == 0)
 			{
 				break;
 			}
@@ -2221,21 +2221,21 @@ public abstract class IgMissionScript:MonoBehaviour
 		}
 
 		var skill = IgSingletonClassic<IgDatabase>.i.FindSkill(skillName);
-		var n = new IgCombat.DropObject[cells.Length];
+		var drops = new IgCombat.DropObject[cells.Length];
 
 		for (int i = 0; i < cells.Length; ++i)
 		{
 			var s = IgSkill.CreateSkill(skill, IgSkill.Type.World);
 			s.CalculateParametersFull();
-			n[i] = IgSingletonMonoBehaviour<IgCombat>.i.AddDropObject(s, cells[i]);
+			drops[i] = IgSingletonMonoBehaviour<IgCombat>.i.AddDropObject(s, cells[i]);
 
 			if (activate)
 			{
-				n[i].Activate(true);
+				drops[i].Activate(true);
 			}
 		}
 
-		return n;
+		return drops;
 	}
 
 	/// <summary>
