@@ -197,10 +197,10 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
         public void SetState() {
             en = false;
             var tap = tap_back.gameObject.renderer.enabled;
-            var a = IgSingletonClassic<IgPlayerProfile>.i.IsMissionPackInstalled(id);
-            IgUtilsExtensions.SetRenderableRecursively(this.obj, a);
-            btn.block = !a;
-            if (!a) {
+            var installed = IgSingletonClassic<IgPlayerProfile>.i.IsMissionPackInstalled(id);
+            IgUtilsExtensions.SetRenderableRecursively(this.obj, installed);
+            btn.block = !installed;
+            if (!installed) {
                 btn.Lock = en;
                 return;
             }
@@ -795,10 +795,10 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
     }
 
     private void SetupVariantButtons(IgDatabase.Mission miss) {
-        bool mhv = MissionHasVariants(miss);
-        int cnt = mhv ? miss.posvar.Length : -1;
+        bool hasVariants = MissionHasVariants(miss);
+        int cnt = hasVariants ? miss.posvar.Length : -1;
         for (int i = 0; i < variantButtons.Length; i++) {
-            bool enable = mhv && (i < cnt);
+            bool enable = hasVariants && (i < cnt);
             RalreVoManager.SetEnableEZGUI(variantButtons[i].obj, enable);
             if (!enable) {
                 continue;
@@ -1084,24 +1084,24 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
             return;
         }
 
-        var a = new IgMissionParameters();
-        a.mission = IgSingletonClassic<IgDatabase>.instance.GetMissionByIdentificator(selectedMissionId);
+        var parameters = new IgMissionParameters();
+        parameters.mission = IgSingletonClassic<IgDatabase>.instance.GetMissionByIdentificator(selectedMissionId);
 
-        if (a.mission.pack.ident == IgDatabase.MissionPack.Ident.TUTOR) {
-            a.SetupTeam();
+        if (parameters.mission.pack.ident == IgDatabase.MissionPack.Ident.TUTOR) {
+            parameters.SetupTeam();
         }
 
-        if (a.mission.auto_load) {
-            if (a.mission.energy &&
+        if (parameters.mission.auto_load) {
+            if (parameters.mission.energy &&
                 IgSingletonMonoBehaviour<IgEnergyPanel>.isInstantiated &&
-                !IgSingletonMonoBehaviour<IgEnergyPanel>.i.OnStartMission(a.mission)) {
+                !IgSingletonMonoBehaviour<IgEnergyPanel>.i.OnStartMission(parameters.mission)) {
                 return;
             }
             // Disabling the button and setting loadMissionMode stop a second tap from starting the
             // load twice.
             goButton.Control.controlIsEnabled = false;
             loadMissionMode = true;
-            IgMissionLoader.LoadMission(a);
+            IgMissionLoader.LoadMission(parameters);
         }
         else {
             // An empty profile team is seeded with three default characters before the team is
@@ -1112,20 +1112,20 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
                     "CHA_Assault_1",
                     "CHA_Sniper_1"
                 };
-                a.SetupTeam();
+                parameters.SetupTeam();
             }
-            if (a.IsTeamEmpty()) {
-                a.SetupDefaultTeam();
+            if (parameters.IsTeamEmpty()) {
+                parameters.SetupDefaultTeam();
             }
-            if (MissionHasVariants(a.mission)) {
+            if (MissionHasVariants(parameters.mission)) {
                 int ind = System.Array.FindIndex(variantButtons, obj => obj.btn.Tap);
                 // An out-of-range or missing tapped variant falls back to index 0.
-                if (ind < 0 || ind >= a.mission.posvar.Length) {
+                if (ind < 0 || ind >= parameters.mission.posvar.Length) {
                     ind = 0;
                 }
-                a.specialVariant = a.mission.posvar[ind];
+                parameters.specialVariant = parameters.mission.posvar[ind];
             }
-            IgMissionLoader.Parameters = a;
+            IgMissionLoader.Parameters = parameters;
             if (MissionsNextClick != null) {
                 MissionsNextClick();
             }
@@ -1240,14 +1240,14 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
         }
         int indLow = 0;
         int indHigh = 0;
-        IgMissionDifficulty id = IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty(mp.missions[0].ident);
+        IgMissionDifficulty minDifficulty = IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty(mp.missions[0].ident);
         // The scan stops early once the lowest difficulty reaches EASY, so indHigh only covers
         // missions seen up to that point. Example: with five missions and the third at EASY,
         // indHigh is at most 2.
-        for (int i = 1; i < mp.missions.Length && id > IgMissionDifficulty.EASY; i++) {
-            if (IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty(mp.missions[i].ident) < id &&
+        for (int i = 1; i < mp.missions.Length && minDifficulty > IgMissionDifficulty.EASY; i++) {
+            if (IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty(mp.missions[i].ident) < minDifficulty &&
                 mp.missions[i].pack_progress > 0) {
-                id = IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty(mp.missions[i].ident);
+                minDifficulty = IgSingletonClassic<IgPlayerProfile>.instance.GetMissionDifficulty(mp.missions[i].ident);
                 indLow = i;
             }
             if (mp.missions[i].pack_progress > 0) {
@@ -1256,7 +1256,7 @@ public class IgMissions_Logic : UnityEngine.MonoBehaviour {
         }
         // If every progressed mission was played at NORMAL or higher, the last progressed mission
         // is shown; otherwise the one with the lowest difficulty is shown.
-        if (id >= IgMissionDifficulty.NORMAL) {
+        if (minDifficulty >= IgMissionDifficulty.NORMAL) {
             return mp.missions[indHigh].ident;
         }
         return mp.missions[indLow].ident;
