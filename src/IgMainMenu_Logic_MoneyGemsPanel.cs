@@ -128,12 +128,12 @@ public class IgMainMenu_Logic_MoneyGemsPanel : IgSingletonMonoBehaviour<IgMainMe
 	/// reaching the low threshold sets it; after that, every spend adds its amount to the check
 	/// counter.
 	/// </summary>
-	private void CheckTutorial(int m, IgCurrency val)
+	private void CheckTutorial(int m, IgCurrency curr)
 	{
 		if (!IgGuideDialog.IsMoneyShopOpen())
 			return;
 		
-		if (val == IgCurrency.Money)
+		if (curr == IgCurrency.Money)
 		{
 			if (IgPlayerProfile.instance.GetHint(IgPlayerProfile.TutorialHint.MONEY_LOWCOINS_SHOW))
 			{
