@@ -34,10 +34,10 @@ public struct IgRange
 	}
 
 	/// <summary>
-	/// Despite the name t, this takes a value in the range and returns its 0..1 position, clamped.
+	/// Takes a value in the range and returns its 0..1 position, clamped.
 	/// </summary>
-	public float InverseLerp(float t)
+	public float InverseLerp(float value)
 	{
-		return Mathf.InverseLerp(min, max, t);
+		return Mathf.InverseLerp(min, max, value);
 	}
 }
