@@ -610,7 +610,7 @@ public partial class IgShopInfo : MonoBehaviour {
 		}
 		
 		IgDatabase.Recipe.CurrencyRecipe curr = null;
-		IgDatabase.Recipe.ItemRecipe itemto = null;
+		IgDatabase.Recipe.ItemRecipe itemFrom = null;
 		// RecipeTo must have at least one entry; the first one supplies the caption icon.
 		IgDatabase.Recipe.AbstractRecipe captionRecipeSource = r.RecipeTo[0];
 		
@@ -619,7 +619,7 @@ public partial class IgShopInfo : MonoBehaviour {
 			if (r.RecipeFrom[i] == null) continue;
 			// If there are several entries of the same kind, the last one in RecipeFrom wins.
 			if (r.RecipeFrom[i] is IgDatabase.Recipe.CurrencyRecipe) curr = r.RecipeFrom[i] as IgDatabase.Recipe.CurrencyRecipe;
-			if (r.RecipeFrom[i] is IgDatabase.Recipe.ItemRecipe) itemto = r.RecipeFrom[i] as IgDatabase.Recipe.ItemRecipe;
+			if (r.RecipeFrom[i] is IgDatabase.Recipe.ItemRecipe) itemFrom = r.RecipeFrom[i] as IgDatabase.Recipe.ItemRecipe;
 		}
 
 		moneyIcon.SetupEmptyIcon();
@@ -639,11 +639,11 @@ public partial class IgShopInfo : MonoBehaviour {
 			storedRecipePrice = curr.price;
 		}
 		
-		// The recipe needs an ItemRecipe in RecipeFrom; without one, itemto is null here.
-		int count = IgSingletonClassic<IgPlayerProfile>.i.GetShopItemCount(itemto.item.id);
-		convertCount.Text = itemto.count.ToString();
+		// The recipe needs an ItemRecipe in RecipeFrom; without one, itemFrom is null here.
+		int count = IgSingletonClassic<IgPlayerProfile>.i.GetShopItemCount(itemFrom.item.id);
+		convertCount.Text = itemFrom.count.ToString();
 		
-		if (count >= itemto.count)
+		if (count >= itemFrom.count)
 		{
 			if (curr == null || IgCurrencyConverter.CheckCurrency(curr.price))
 			{			
@@ -782,9 +782,9 @@ public partial class IgShopInfo : MonoBehaviour {
 		}
 		
 		// This relies on the ShopListState values being 0..count-1.
-		int i = System.Enum.GetNames(typeof(IgAmmunitionListPanel.ShopListState)).Length;
+		int count = System.Enum.GetNames(typeof(IgAmmunitionListPanel.ShopListState)).Length;
 		
-		for(int j = 0; j < i; ++j)
+		for(int j = 0; j < count; ++j)
 		{
 			yield return GetEmptyItemName((IgAmmunitionListPanel.ShopListState)j, true);
 			yield return GetEmptyItemName((IgAmmunitionListPanel.ShopListState)j, false);
