@@ -1679,9 +1679,9 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged 
 			return -1;
 		var progress = 0;
 		for (var j=0; j<idp.missions.Length; j++) {
-			var mpname = idp.missions[j];
-			if(IsMissionComplete(mpname.ident))
-				progress += mpname.pack_progress;
+			var mission = idp.missions[j];
+			if(IsMissionComplete(mission.ident))
+				progress += mission.pack_progress;
 		}
 		return progress;
 	}
@@ -2058,8 +2058,8 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged 
 
 		// The lock time doubles with each upgrade cap step, with the step clamped to 0..3. For
 		// example, min_time_resurrect 60 and cap 3 give a step of 2 and 240 seconds.
-		var kub = Mathf.Clamp(info.upgrades.UnitUpgradeCap - 1, 0, 3);
-		var delta = IgSingletonClassic<IgDatabase>.i.GetGeneralVariables().min_time_resurrect * (1 << kub);
+		var step = Mathf.Clamp(info.upgrades.UnitUpgradeCap - 1, 0, 3);
+		var delta = IgSingletonClassic<IgDatabase>.i.GetGeneralVariables().min_time_resurrect * (1 << step);
 		info.deadTill = DateTimeOffset.Now + new TimeSpan(0, 0, delta);
 		Modified();
 	}
@@ -2096,17 +2096,17 @@ public class IgPlayerProfile : IgSingletonClassic<IgPlayerProfile>, IgModTagged 
 	public IgCurrency GetResurrectionPrice(string id, out int amount) {
 		var info = Array.Find(sdata.unitInfos, x => x.id == id);
 		if(info != null) {
-			var kub = Mathf.Clamp(info.upgrades.UnitUpgradeCap - 1, 0, 3);
+			var step = Mathf.Clamp(info.upgrades.UnitUpgradeCap - 1, 0, 3);
 			var howMissed = 0;
 			IgDatabase.GeneralVariables db = IgSingletonClassic<IgDatabase>.i.GetGeneralVariables();
-			if(kub >= 3) {
+			if(step >= 3) {
 				amount = (howMissed + 1) * db.mod_resurrect_aa;
 				return IgCurrency.Gems;
 			}
 			// With a step of 3 or more the price is in gems, mod_resurrect_aa. Otherwise it is in
 			// coins: 30 for step 0, or 60 times the step, times mod_resurrect_bb. For example,
 			// step 2 with bb 5 gives 600.
-			amount = (kub == 0 ? 30 : 60 * kub)* db.mod_resurrect_bb * (howMissed + 1);
+			amount = (step == 0 ? 30 : 60 * step)* db.mod_resurrect_bb * (howMissed + 1);
 			return IgCurrency.Money;
 		}
 		amount = 0;
