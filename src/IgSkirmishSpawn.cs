@@ -29,13 +29,13 @@ public class IgSkirmishSpawn : MonoBehaviour {
     void ParseWaves() {
         try {
             if (waves != null) {
-                var ir = waves.IndexOf('-');
-                if (ir > 0) {
-                    var a = waves.Substring(0, ir).Trim(' ');
-                    var b = waves.Substring(ir+1, waves.Length - ir - 1).Trim(' ');
-                    if (a.Length > 0 && b.Length > 0) {
-                        waveStart = Int32.Parse(a);
-                        waveEnd = Int32.Parse(b);
+                var dashIndex = waves.IndexOf('-');
+                if (dashIndex > 0) {
+                    var startText = waves.Substring(0, dashIndex).Trim(' ');
+                    var endText = waves.Substring(dashIndex+1, waves.Length - dashIndex - 1).Trim(' ');
+                    if (startText.Length > 0 && endText.Length > 0) {
+                        waveStart = Int32.Parse(startText);
+                        waveEnd = Int32.Parse(endText);
                         return;
                     }
                 }
