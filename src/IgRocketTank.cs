@@ -132,22 +132,22 @@ public class IgRocketTank : MonoBehaviour
 
 		Vector2 unitCenterW2D = unit.body.transform.TransformPoint(c.center).To2D();
 
-		BoxCollider cm = (BoxCollider)collider;
+		BoxCollider box = (BoxCollider)collider;
 
-		float halfBoxSizeX = cm.size.x / 2;
-		float halfBoxSizeZ = cm.size.z / 2;
+		float halfBoxSizeX = box.size.x / 2;
+		float halfBoxSizeZ = box.size.z / 2;
 
 		Vector2[] corners = new Vector2[4]
 		{
-			transform.TransformPoint(new Vector3(cm.center.x - halfBoxSizeX, cm.center.y, cm.center.z - halfBoxSizeZ)).To2D(),
-			transform.TransformPoint(new Vector3(cm.center.x + halfBoxSizeX, cm.center.y, cm.center.z - halfBoxSizeZ)).To2D(),
-			transform.TransformPoint(new Vector3(cm.center.x + halfBoxSizeX, cm.center.y, cm.center.z + halfBoxSizeZ)).To2D(),
-			transform.TransformPoint(new Vector3(cm.center.x - halfBoxSizeX, cm.center.y, cm.center.z + halfBoxSizeZ)).To2D()
+			transform.TransformPoint(new Vector3(box.center.x - halfBoxSizeX, box.center.y, box.center.z - halfBoxSizeZ)).To2D(),
+			transform.TransformPoint(new Vector3(box.center.x + halfBoxSizeX, box.center.y, box.center.z - halfBoxSizeZ)).To2D(),
+			transform.TransformPoint(new Vector3(box.center.x + halfBoxSizeX, box.center.y, box.center.z + halfBoxSizeZ)).To2D(),
+			transform.TransformPoint(new Vector3(box.center.x - halfBoxSizeX, box.center.y, box.center.z + halfBoxSizeZ)).To2D()
 		};
 
-		Rect prosheika = Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
+		Rect footprint = Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
 
-		if (prosheika.Contains(unitCenterW2D))
+		if (footprint.Contains(unitCenterW2D))
 		{
 			return true;
 		}
