@@ -25,10 +25,10 @@ public class IgShopItemButton : IgSingletonMonoBehaviour<IgShopItemButton>
 		if (IgSingletonMonoBehaviour<IgCombatUI>.isInstantiated == false)
 		{
 			GameObject goShop = Radical.AddChild(parentShop, prefabShop.transform);
-			IgShopListItem[] sups = goShop.GetComponentsInChildren<IgShopListItem>(true);
-			if (sups != null && sups.Length == 1)
+			IgShopListItem[] shops = goShop.GetComponentsInChildren<IgShopListItem>(true);
+			if (shops != null && shops.Length == 1)
 			{
-				shop = sups[0];
+				shop = shops[0];
 			}
 			// Throws if the prefab did not give exactly one IgShopListItem.
 			shop.Start();
