@@ -378,9 +378,9 @@ public class IgSkill {
         if (ammunitions == null || ammunitions.Length == 0) {
             return;
         }
-        int ia = Array.FindIndex(ammunitions, obj => obj.skill != null && Array.FindIndex(obj.skill, arg => arg.id == id) != -1);
-        if (ia != -1) {
-            ammoSkill = ammunitions[ia].type;
+        int ammoIndex = Array.FindIndex(ammunitions, obj => obj.skill != null && Array.FindIndex(obj.skill, arg => arg.id == id) != -1);
+        if (ammoIndex != -1) {
+            ammoSkill = ammunitions[ammoIndex].type;
         }
     }
     public static int EvaluateSkillExpression(IgSkill skill, IgExpression expr, string resultName) {
