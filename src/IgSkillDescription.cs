@@ -304,8 +304,8 @@ public class IgSkillDescription
         if ((skill == null) || string.IsNullOrEmpty(skill.id))
             return string.Empty;
 
-        string tag = IgSingletonClassic<IgLocalization>.i.GetString(GetSkillDescTag(skill));
-        return ParseSkill(skill, tag);
+        string desc = IgSingletonClassic<IgLocalization>.i.GetString(GetSkillDescTag(skill));
+        return ParseSkill(skill, desc);
     }
 
     private static IgLocalizationTag GetSkillDescTag(IgSkill skill)
@@ -328,8 +328,8 @@ public class IgSkillDescription
         if ((skill == null) || string.IsNullOrEmpty(skill.id))
             return string.Empty;
 
-        string tag = IgSingletonClassic<IgLocalization>.i.GetString(new IgLocalizationTag("DESC_EFFECT_" + skill.id.ToUpper()));
-        return ParseSkill(skill, tag);
+        string desc = IgSingletonClassic<IgLocalization>.i.GetString(new IgLocalizationTag("DESC_EFFECT_" + skill.id.ToUpper()));
+        return ParseSkill(skill, desc);
     }
 
     public static string ParseSkill(IgSkill skill, string desc)
