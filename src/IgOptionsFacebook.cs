@@ -262,9 +262,9 @@ public class IgOptionsFacebook : MonoBehaviour
 				timer = 0.0f;
 				yield return null;
 			}
-			const float tt = 0.1f;
-			yield return new WaitForSeconds(tt);
-			timer += tt;
+			const float pollInterval = 0.1f;
+			yield return new WaitForSeconds(pollInterval);
+			timer += pollInterval;
 			if (timer > 5.0f)
 			{
 				break;
