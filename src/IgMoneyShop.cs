@@ -463,13 +463,13 @@ public class IgMoneyShop : IgSingletonMonoBehaviour<IgMoneyShop>
 	private void SetScrollArrows()
 	{
 		// The arrows are shown and animated only while the slider hint has not yet been recorded.
-		bool flag = IgSingletonClassic<IgPlayerProfile>.instance.GetHint(IgPlayerProfile.TutorialHint.MONEYSHOP_SLIDER);
+		bool hintSeen = IgSingletonClassic<IgPlayerProfile>.instance.GetHint(IgPlayerProfile.TutorialHint.MONEYSHOP_SLIDER);
 		
-		if(scrollArrowsParent_1!=null) scrollArrowsParent_1.SetRenderableRecursively(!flag);
-		if(scrollArrowsParent_2!=null) scrollArrowsParent_2.SetRenderableRecursively(!flag);
+		if(scrollArrowsParent_1!=null) scrollArrowsParent_1.SetRenderableRecursively(!hintSeen);
+		if(scrollArrowsParent_2!=null) scrollArrowsParent_2.SetRenderableRecursively(!hintSeen);
 		
 		if(scrollArrows_1 != null) {
-			if(!flag) {
+			if(!hintSeen) {
 				scrollArrows_1.animation.Play();
 			} else {
 				scrollArrows_1.animation.Stop();
@@ -477,7 +477,7 @@ public class IgMoneyShop : IgSingletonMonoBehaviour<IgMoneyShop>
 		}
 		
 		if(scrollArrows_2 != null) {
-			if(!flag) {
+			if(!hintSeen) {
 				scrollArrows_2.animation.Play();
 			} else {
 				scrollArrows_2.animation.Stop();
