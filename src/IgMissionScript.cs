@@ -723,23 +723,23 @@ public abstract class IgMissionScript:MonoBehaviour
 			return false;
 		}
 
-		var a = IgSingletonMonoBehaviour<IgGame>.instance.missionParams.mission.novellLangs;
+		var langs = IgSingletonMonoBehaviour<IgGame>.instance.missionParams.mission.novellLangs;
 
-		if (a == null || a.Length == 0)
+		if (langs == null || langs.Length == 0)
 		{
 			return false;
 		}
 
-		var l = IgSingletonClassic<IgLocalization>.instance.currentLanguage;
+		var lang = IgSingletonClassic<IgLocalization>.instance.currentLanguage;
 
-		if (string.IsNullOrEmpty(l))
+		if (string.IsNullOrEmpty(lang))
 		{
 			return false;
 		}
 
-		l = l.ToLower();
+		lang = lang.ToLower();
 
-		return Array.FindIndex(a, obj => obj == l) != -1;
+		return Array.FindIndex(langs, obj => obj == lang) != -1;
 	}
 
 	/// <summary>
@@ -857,15 +857,15 @@ public abstract class IgMissionScript:MonoBehaviour
 
 	protected static WaitForSeconds PlayAnimation(GameObject go, string name)
 	{
-		var a = go.animation[name];
+		var state = go.animation[name];
 		
-		if (a == null)
+		if (state == null)
 		{
 			throw new ArgumentException("animation '" + name + "' not found in '" + go.name + "'");
 		}
 		
 		go.animation.CrossFade(name, 0.3f);
-		return Wait(a.length);
+		return Wait(state.length);
 	}
 	
 	public static WaitForSeconds Wait(float seconds)
