@@ -678,15 +678,15 @@ public partial class IgShopInfo : MonoBehaviour {
 		}
 		else
 		{
-			IgDatabase.Recipe.ItemRecipe i = captionRecipeSource as IgDatabase.Recipe.ItemRecipe;
+			IgDatabase.Recipe.ItemRecipe itemRecipe = captionRecipeSource as IgDatabase.Recipe.ItemRecipe;
 			// Items the player has never seen are drawn as a contour and shown with the unknown
 			// marker.
-			convertIcon.contourRegim = !IgSingletonClassic<IgPlayerProfile>.i.IsViewShopItem(i.id);
+			convertIcon.contourRegim = !IgSingletonClassic<IgPlayerProfile>.i.IsViewShopItem(itemRecipe.id);
 			RalreVoManager.SetEnableEZGUI(convertUnknown, convertIcon.contourRegim);
-			convertIcon.SetupIcon(i.id);
+			convertIcon.SetupIcon(itemRecipe.id);
 			// A count of 1 shows no number.
-			if (i.count == 1) convertIconText.Text = string.Empty;
-			else convertIconText.Text = i.count.ToString();
+			if (itemRecipe.count == 1) convertIconText.Text = string.Empty;
+			else convertIconText.Text = itemRecipe.count.ToString();
 		}
 	}
 	
