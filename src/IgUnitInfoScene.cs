@@ -1109,13 +1109,13 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 		// 1.0 rad. rotationCount is reset to 0 whenever the unit changes.
 		delta = rotationCount * rotateDeltaAngle;
 
-        Vector3 rot;
-        Quaternion tpos;
+        Vector3 targetPos;
+        Quaternion targetRot;
         
-        CalculateUnitCameraLocator(currentUnit, delta, out rot, out tpos);
+        CalculateUnitCameraLocator(currentUnit, delta, out targetPos, out targetRot);
 		
-        characterCamera.transform.position = rot;
-        characterCamera.transform.rotation = tpos;
+        characterCamera.transform.position = targetPos;
+        characterCamera.transform.rotation = targetRot;
 	}
 	
 	void MoneyShopBack()
