@@ -164,7 +164,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
         
 		shopInfo.Start();
 		
-		centerDropElement.AddInputDelegate(cem);
+		centerDropElement.AddInputDelegate(CenterClickDelegate);
 		
 		centerDropElement.AddInputDelegate(CenterInputDelegate);
 		
@@ -1325,7 +1325,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
 		IgGame.i.shadowmap.shadowFactor = factor;
 	}
 	
-	void cem(ref POINTER_INFO ptr)
+	void CenterClickDelegate(ref POINTER_INFO ptr)
 	{
 		if(!RalreVoManager.isInstantiated)
 			return;
