@@ -796,8 +796,8 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
         characterCamera.transform.position = center + currentOffset;
         characterCamera.fieldOfView = fov;
 
-        var fce = -currentOffset;
-        fce.Normalize();
+        var toCenter = -currentOffset;
+        toCenter.Normalize();
         
         // Slerp alone can tilt the camera, so the roll (z angle) is then lerped separately with
         // LerpAngle to avoid wrapping through 360 degrees.
@@ -811,7 +811,7 @@ public class IgUnitInfoScene : IgSingletonMonoBehaviour<IgUnitInfoScene>
         
         // This rotates the camera so the ray through the blended screen point aligns with the
         // direction to the unit center.
-        var rot = Quaternion.FromToRotation(ray.direction, fce);
+        var rot = Quaternion.FromToRotation(ray.direction, toCenter);
         
         characterCamera.transform.rotation = rot * characterCamera.transform.rotation;
 		
