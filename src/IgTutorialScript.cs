@@ -722,10 +722,10 @@ public abstract class IgTutorialScript : IgMissionScript
 	/// </summary>
 	protected static IgUnit SafeSpawn (IgSpawn spawn)
 	{
-		int edgeId = IgGame.i.graph.FindNodeIndexAt (spawn.position);
-		if (edgeId < 0)
+		int nodeId = IgGame.i.graph.FindNodeIndexAt (spawn.position);
+		if (nodeId < 0)
 			return null;
-		if (IgGame.i.graph.IsNodeLocked (edgeId))
+		if (IgGame.i.graph.IsNodeLocked (nodeId))
 			return null;
 		return IgCombat.i.SpawnUnit (spawn);
 	}
