@@ -148,13 +148,13 @@ public abstract class IgTutorialScript : IgMissionScript
 				// "-" means stop the animation, not a clip name, so it must never be looked up as
 				// a state.
 				if (!string.IsNullOrEmpty (animationName) && animationName != "-") {
-					var anim2 = go.animation [animationName];
-					if (anim2 != null) {
-						anim2.time = 0;
-						anim2.enabled = true;
+					var animState = go.animation [animationName];
+					if (animState != null) {
+						animState.time = 0;
+						animState.enabled = true;
 						go.animation.Play (animationName);
 						go.animation.Sample ();
-						anim2.enabled = false;
+						animState.enabled = false;
 						go.animation.Stop ();
 					}
 				}
