@@ -952,11 +952,11 @@ public class IgUnitInfo : MonoBehaviour {
 
 	public void Show(IgUnit unit, InfoButtonType selection, bool inGame) {
 		bool wasShow = IsShow;
-		// newUnit is true when the same unit is shown again. A repeated Show with the same unit,
+		// sameUnit is true when the same unit is shown again. A repeated Show with the same unit,
 		// mode and selection returns without changes.
-		bool newUnit = unit != null && storedUnitId == unit.statId;
+		bool sameUnit = unit != null && storedUnitId == unit.statId;
 		
-		if(wasShow && newUnit && inGame == storedInGame) {
+		if(wasShow && sameUnit && inGame == storedInGame) {
 			if(storedButton == null && selection == InfoButtonType.UNIT) {
 				return;
 			} else {
@@ -1005,7 +1005,7 @@ public class IgUnitInfo : MonoBehaviour {
 		};
 		
 		UpdateInfoButtons(storedUnit, storedUpgradeHelper, storedInGame, 
-			onShow, onShown, !wasShow || newUnit);
+			onShow, onShown, !wasShow || sameUnit);
 		
 		UpdatePrice(storedUnit, storedInGame);
 		UpdateUpgradeButton(storedUnit, storedInGame);
