@@ -1128,9 +1128,9 @@ public class IgUnitInfo : MonoBehaviour {
 	}
 	
 	private static IEnumerator GetSkillLocalizationTags(IgUnit u, IgSkill skill, InfoSkillButton smallButton) {
-		InfoSkillMirror iea = new InfoSkillMirror();
-		iea.Create(smallButton.container.gameObject, null, u, null, skill, false);
-		foreach(InfoSkillMirror.MirrorElement element in iea.GetElements()) {
+		InfoSkillMirror mirror = new InfoSkillMirror();
+		mirror.Create(smallButton.container.gameObject, null, u, null, skill, false);
+		foreach(InfoSkillMirror.MirrorElement element in mirror.GetElements()) {
 			yield return new IgLocalizationTagInfo(element.tag, smallButton.text);
 			yield return new IgLocalizationTagInfo(element.tag, smallButton.text);
 		}
