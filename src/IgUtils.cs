@@ -614,9 +614,9 @@ public static class IgUtils {
     public static int[] ArrayMinIndexes<T>(T[] array, Comparison<T> comp) {
         // Returns all indexes equal to the minimum, in ascending order: [3, 1, 2, 1] gives [1, 3].
         // Null or empty input gives an empty array.
-        var empty = new int[0];
+        var result = new int[0];
         if(array == null || array.Length == 0) {
-            return empty;
+            return result;
         }
 
         var index = 0;
@@ -628,17 +628,17 @@ public static class IgUtils {
 
         for(var i = 0; i < array.Length; ++i) {
             if(comp(array[i], array[index]) == 0) {
-                ArrayAppend(ref empty, i);
+                ArrayAppend(ref result, i);
             }
         }
 
-        return empty;
+        return result;
     }
 
     public static int[] ArrayMinIndexes<T>(T[] array, Comparison<T>[] comps) {
-        var empty = new int[0];
+        var result = new int[0];
         if(array == null || array.Length == 0) {
-            return empty;
+            return result;
         }
 
         // With an empty comps array no comparison runs, so every index is returned.
@@ -653,32 +653,32 @@ public static class IgUtils {
                 }
             }
             if(bres) {
-                ArrayAppend(ref empty, i);
+                ArrayAppend(ref result, i);
             }
         }
 
-        return empty;
+        return result;
     }
 
     public static int[] ArrayFindAllIndexes<T>(this T[] array, Func<T, bool> comp) {
-        int[] array2 = null;
+        int[] indexes = null;
         // Null or empty input returns null, not an empty array.
         if (array == null || array.Length == 0 || comp == null) {
-            return array2;
+            return indexes;
         }
-        array2 = new int[array.Length];
+        indexes = new int[array.Length];
         int j = 0;
         for (int i = 0; i < array.Length; i++) {
             if (!comp(array[i])) {
                 continue;
             }
-            array2[j] = i;
+            indexes[j] = i;
             j++;
         }
-        if (j != array2.Length) {
-            Array.Resize(ref array2, j);
+        if (j != indexes.Length) {
+            Array.Resize(ref indexes, j);
         }
-        return array2;
+        return indexes;
     }
 
     public static int ArrayGetIndexOf<T>(T[] array, T elem) where T : IComparable { // IndexOf can't be used
