@@ -153,12 +153,12 @@ public class IgZone : MonoBehaviour {
 	{
 		get
 		{
-			float angleX = IgMath.AngleNormalize_360(transform.rotation.eulerAngles.y);
-			if (angleX < 45.0f || angleX > 315.0f)
+			float angleY = IgMath.AngleNormalize_360(transform.rotation.eulerAngles.y);
+			if (angleY < 45.0f || angleY > 315.0f)
 				return Rotation.R0;
-			else if (angleX < 135.0f)
+			else if (angleY < 135.0f)
 				return Rotation.R90;
-			else if (angleX < 225.0f)
+			else if (angleY < 225.0f)
 				return Rotation.R180;
 			else
 				return Rotation.R270;
