@@ -220,9 +220,9 @@ public class IgZone : MonoBehaviour {
 		float minDist = (nearest.AsVector2 () - center).sqrMagnitude;
 		for (int i = 1; i < cc.Length; i++) {
 			IgCoord t = cc [i];
-			float a = (t.AsVector2 () - center).sqrMagnitude;
-			if (a < minDist) {
-				minDist = a;
+			float dist = (t.AsVector2 () - center).sqrMagnitude;
+			if (dist < minDist) {
+				minDist = dist;
 				nearest = t;
 			}
 		}
