@@ -56,16 +56,16 @@ public class IgZone : MonoBehaviour {
 		IgCoord[] cc = cells;
 
 		int[] ret = new int[cc.Length];
-		int token = 0;
+		int count = 0;
 
 		for (int i = 0; i < cc.Length; i++) {
 			int nid = gr.FindNodeIndexAt (cc [i]);
 			if (nid != -1) {
-				ret [token++] = nid;
+				ret [count++] = nid;
 			}
 		}
 
-		Array.Resize (ref ret, token);
+		Array.Resize (ref ret, count);
 		return ret;
 	}
 	
