@@ -196,12 +196,12 @@ public class IgWildTangentMarket : IDisposable, IgIMarket
 
   public void   RequestProducts (string[] names, Action <IgMarket.Product[], string> onFinish)
   {
-		var k = new string[names.Length];
+		var internalNames = new string[names.Length];
     for (int i = 0; names.Length > i; ++i)
     { 
-      k [i] = ProductIdToInternal (names [i]);
+      internalNames [i] = ProductIdToInternal (names [i]);
     }
-    process.StartCoroutine (RequestProductsImpl (k, onFinish));
+    process.StartCoroutine (RequestProductsImpl (internalNames, onFinish));
 	}
 
   //-------------------------------------------------------
