@@ -114,21 +114,21 @@ public class IgTurret : MonoBehaviour
 
 		// Sized for every cell, then cut down to the cells that have a graph node; e.g. 6 cells
 		// with 4 nodes gives a 4-entry array.
-		int[] z = new int[cells.Length];
+		int[] nodes = new int[cells.Length];
 
 		int j = 0;
 		foreach (var c in cells) {
 			var i = IgSingletonMonoBehaviour<IgGame>.i.graph.FindNodeIndexAt(c);
 			if (i >= 0) {
-				z[j++] = i;
+				nodes[j++] = i;
 			}
 		}
 
-		if (j < z.Length) {
-			System.Array.Resize(ref z, j);
+		if (j < nodes.Length) {
+			System.Array.Resize(ref nodes, j);
 		}
 
-		IgSingletonMonoBehaviour<IgSceneUI>.instance.ShowAffectedBySkill(z, IgSingletonMonoBehaviour<IgGame>.instance.graph, false);
+		IgSingletonMonoBehaviour<IgSceneUI>.instance.ShowAffectedBySkill(nodes, IgSingletonMonoBehaviour<IgGame>.instance.graph, false);
 	}
 
 	private void	DoDamage(IgUnit target)
