@@ -49,19 +49,19 @@ public class IgTurretEventHandler : MonoBehaviour
 		if (!string.IsNullOrEmpty(_obj_name)) {
 			Transform t = IgUtils.FindTransform(_obj_name, transform);
 			if (t != null) {
-				T[] z = null;
+				T[] found = null;
 				
 				if (_recursive) {
-					z = t.GetComponentsInChildren<T>(true);
+					found = t.GetComponentsInChildren<T>(true);
 				} else {
 					T component = t.GetComponent<T>();
 					if (component) {
-						z =  new T[]{ component };
+						found =  new T[]{ component };
 					}
 				}
 
-				if (z != null  &&  z.Length > 0) {
-					return z;
+				if (found != null  &&  found.Length > 0) {
+					return found;
 				}
 			}
 		}
