@@ -21,7 +21,7 @@ public class IgUnitDesc
 				return 0;
 			}
 
-			int z = 0;
+			int count = 0;
 			var allAmmos = IgSingletonClassic<IgDatabase>.instance.ammunitions;
 			if (allAmmos.IsNullOrEmpty()) 
 			{
@@ -38,10 +38,10 @@ public class IgUnitDesc
 					continue;
 				}
 
-				z += allAmmos[i].slot_change;
+				count += allAmmos[i].slot_change;
 			}
 
-			return z;
+			return count;
 		}
 	}
 
@@ -58,18 +58,18 @@ public class IgUnitDesc
 
 	public IgUnitDesc	Clone()
 	{
-		var z = new IgUnitDesc ();
+		var clone = new IgUnitDesc ();
 
-		z.statId = this.statId;
+		clone.statId = this.statId;
 		if (this.ammunitions != null) {
-			z.ammunitions = this.ammunitions.Clone () as string[];
+			clone.ammunitions = this.ammunitions.Clone () as string[];
 		}
 
 		if (this.items != null) {
-			z.items = this.items.Clone () as string[];
+			clone.items = this.items.Clone () as string[];
 		}
 
-		return z;
+		return clone;
 	}
 
 	public bool	Equals(IgUnitDesc od)
