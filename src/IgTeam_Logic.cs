@@ -427,20 +427,20 @@ public class IgTeam_Logic : MonoBehaviour
 		}
 	}
 
-	private void ReturnUnitToList(int idd)
+	private void ReturnUnitToList(int modelIndex)
 	{
-		if (!unitModels[idd].isActive)
+		if (!unitModels[modelIndex].isActive)
 			return;
 		
-		unitModels[idd].HideUnit(false);
+		unitModels[modelIndex].HideUnit(false);
 		
 		if (IsTeam())
 			UpdateMessagePanel();
 		
-		if (idd == currentCharModel)
+		if (modelIndex == currentCharModel)
 			HideInfoArc();
 		
-		iconList.ShowBackIconAnimation(unitModels[idd].unit.statId);
+		iconList.ShowBackIconAnimation(unitModels[modelIndex].unit.statId);
 
 		SetSlideHere(currentCharModel);
 		iconList.SetTapIcon(unitModels[currentCharModel].isActive ? unitModels[currentCharModel].unit.statId : string.Empty);
@@ -457,7 +457,7 @@ public class IgTeam_Logic : MonoBehaviour
 			return;
 		}
 		
-		int idd = (index + currentCharModel) % 3;
+		int modelIndex = (index + currentCharModel) % 3;
 
 		switch (line)
 		{
@@ -466,7 +466,7 @@ public class IgTeam_Logic : MonoBehaviour
 			if (IsFixedTeamMode())
 				return;
 			
-			ReturnUnitToList(idd);
+			ReturnUnitToList(modelIndex);
 			break;
 		}
 		case IgSlideHereElement.Line.LEFT:
