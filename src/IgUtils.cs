@@ -1247,14 +1247,14 @@ public static class IgUtils {
         // end of the frame, while the reference is cleared at once so the caller cannot reuse it.
         if(obj == null)
             return;
-        GameObject.Destroy(((T)obj));
+        GameObject.Destroy(obj);
         obj = null;
     }
 
     public static void SafeDestroyImmediate<T>(ref T obj) where T : UnityEngine.Object {
         if(obj == null)
             return;
-        GameObject.DestroyImmediate(((T)obj));
+        GameObject.DestroyImmediate(obj);
         obj = null;
     }
 
