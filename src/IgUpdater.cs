@@ -92,8 +92,7 @@ public class IgUpdater : IgSingletonClassic<IgUpdater>
         }
         try
         {
-            string str = System.Text.Encoding.UTF8.GetString(data);
-            return str;
+            return System.Text.Encoding.UTF8.GetString(data);
         }
         catch (Exception)
         {
@@ -353,8 +352,7 @@ public class IgUpdater : IgSingletonClassic<IgUpdater>
     {
         string buildNumber = IgApp.ReadBuildNumber();
         buildNumber = buildNumber.Trim(new char[] {'\n', '\r', ' '});
-        int appRevision = IgResources.MakeVersionNumber(buildNumber);
-        return appRevision;
+        return IgResources.MakeVersionNumber(buildNumber);
 	}
 	
     IgCoroutine processingRequest;
