@@ -31,8 +31,7 @@ internal static class IgStatistics
 	public static string ToBase64 (string text)
 	{
 		var bytes = System.Text.Encoding.UTF8.GetBytes (text);
-		var result = Convert.ToBase64String (bytes);
-		return result;
+		return Convert.ToBase64String (bytes);
 	}
 
 	public static void StartSession ()
