@@ -1127,8 +1127,7 @@ public static class IgUtils {
     #region Logic Helper
     public static IgUnit FindUnit(string name) {
         // Returns the first unit whose object name matches exactly, or null.
-        var ret = Array.Find(IgUnit.units, e => e.gameObject.name == name);
-        return ret;
+        return Array.Find(IgUnit.units, e => e.gameObject.name == name);
     }
 
     public static IgUnit[] FindUnits(string[] names) {
@@ -1144,8 +1143,7 @@ public static class IgUtils {
 
     public static GameObject FindGameObject(string name, bool complain) {
         // GameObject.Find only returns active objects.
-        var go = GameObject.Find(name);
-        return go;
+        return GameObject.Find(name);
     }
 
     public static GameObject FindGameObject(string name) {
