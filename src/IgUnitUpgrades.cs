@@ -160,9 +160,7 @@ public class IgUnitUpgrades
 
 	public static IgUnitUpgrades Create() {
 
-		IgUnitUpgrades result = new IgUnitUpgrades();
-
-		return result;
+		return new IgUnitUpgrades();
 	}
 
 	/// <summary>
