@@ -282,8 +282,7 @@ public class IgUnitUpgradeHelper
 	/// not throw.
 	/// </summary>
 	public int GetSecondaryUpgradeLevel ( string id ) {
-		IgUnitUpgrades.Skill skill = this.upgrades.FindSkill(id);
-		return skill.level;
+		return this.upgrades.FindSkill(id).level;
 	}
 
 	public int GetSecondaryUpgradeMaxLevel ( string id ) {
