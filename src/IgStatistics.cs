@@ -268,7 +268,7 @@ internal static class IgStatistics
 	{
 		// Curr value 0 is the soft currency. Only it and Gems give ids; any other currency makes
 		// the caller drop the event.
-		if ((int)price.curr == 0) {
+		if (price.curr == IgCurrency.Money) {
 			currency = "Money";
 			suffix = " Money spent";
 		} else if (price.curr == IgCurrency.Gems) {
