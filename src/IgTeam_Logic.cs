@@ -1233,7 +1233,7 @@ public class IgTeam_Logic : MonoBehaviour
 			return;
 		
 		// Events with bit 256 set are ignored before the switch, so they never rotate the unit.
-		if (((int)ptr.evt & 256) != 0)
+		if ((ptr.evt & POINTER_INFO.INPUT_EVENT.SHADOWED_BY_ANOTHER) != 0)
 			return;
 		
 		switch (ptr.evt)
