@@ -494,8 +494,8 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		// Scales the sprite so that its world width fills the camera's visible width. The
 		// orthographic view is 2*size tall and 2*size*W/H wide, and that width is divided by the
 		// sprite width; delta is added afterwards.
-		float num = 2f * orthographicSize * Screen.width / (width * Screen.height) + delta;
-		sr.gameObject.transform.localScale = new Vector3(num, num, 1f);
+		float scale = 2f * orthographicSize * Screen.width / (width * Screen.height) + delta;
+		sr.gameObject.transform.localScale = new Vector3(scale, scale, 1f);
 	}
 
 	public float TimeScale
@@ -525,8 +525,8 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		{
 			return true;
 		}
-		float num = (float)((double)delta.y / (double)delta.x);
-		if ((double)num > (double)tan || (double)num < (double)(0f - tan))
+		float slope = (float)((double)delta.y / (double)delta.x);
+		if ((double)slope > (double)tan || (double)slope < (double)(0f - tan))
 		{
 			return true;
 		}
@@ -547,8 +547,8 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		{
 			return true;
 		}
-		float num = (float)((double)delta.x / (double)delta.y);
-		if ((double)num > (double)tan || (double)num < (double)(0f - tan))
+		float ratio = (float)((double)delta.x / (double)delta.y);
+		if ((double)ratio > (double)tan || (double)ratio < (double)(0f - tan))
 		{
 			return true;
 		}
@@ -565,8 +565,8 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		{
 			return true;
 		}
-		float num = (float)((double)delta.y / (double)delta.x);
-		if ((double)num > (double)tan || (double)num < (double)(0f - tan))
+		float slope = (float)((double)delta.y / (double)delta.x);
+		if ((double)slope > (double)tan || (double)slope < (double)(0f - tan))
 		{
 			return true;
 		}
@@ -738,33 +738,33 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		}
 		else
 		{
-			float num = 0f;
+			float longest = 0f;
 			for (int i = 0; i < panels.Length; i++)
 			{
 				if (!(panels[i] == null))
 				{
-					UIPanel uIPanel = panels[i];
-					if (bringin && (!uIPanel.IsTransitioning || (uIPanel.prevMode != UIPanelManager.SHOW_MODE.BringInBack && uIPanel.prevMode != UIPanelManager.SHOW_MODE.BringInForward)))
+					UIPanel panel = panels[i];
+					if (bringin && (!panel.IsTransitioning || (panel.prevMode != UIPanelManager.SHOW_MODE.BringInBack && panel.prevMode != UIPanelManager.SHOW_MODE.BringInForward)))
 					{
-						float num2 = RalreVoManager.GetTransitionTime(uIPanel.GetTransition(UIPanelManager.SHOW_MODE.BringInForward));
-						if (num2 > num)
+						float bringInTime = RalreVoManager.GetTransitionTime(panel.GetTransition(UIPanelManager.SHOW_MODE.BringInForward));
+						if (bringInTime > longest)
 						{
-							num = num2;
+							longest = bringInTime;
 						}
-						uIPanel.BringIn();
+						panel.BringIn();
 					}
-					if (!bringin && (!uIPanel.IsTransitioning || (uIPanel.prevMode != UIPanelManager.SHOW_MODE.DismissBack && uIPanel.prevMode != UIPanelManager.SHOW_MODE.DismissForward)))
+					if (!bringin && (!panel.IsTransitioning || (panel.prevMode != UIPanelManager.SHOW_MODE.DismissBack && panel.prevMode != UIPanelManager.SHOW_MODE.DismissForward)))
 					{
-						float num3 = RalreVoManager.GetTransitionTime(uIPanel.GetTransition(UIPanelManager.SHOW_MODE.DismissForward));
-						if (num3 > num)
+						float dismissTime = RalreVoManager.GetTransitionTime(panel.GetTransition(UIPanelManager.SHOW_MODE.DismissForward));
+						if (dismissTime > longest)
 						{
-							num = num3;
+							longest = dismissTime;
 						}
-						uIPanel.Dismiss();
+						panel.Dismiss();
 					}
 				}
 			}
-			RadicalRoutine radicalRoutine = RadicalRoutine.Create(RalreVoManager.WaitAction(num, action));
+			RadicalRoutine radicalRoutine = RadicalRoutine.Create(RalreVoManager.WaitAction(longest, action));
 			radicalRoutine.dontSerialize = true;
 			radicalRoutine.Run();
 		}
@@ -802,10 +802,10 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 					{
 						if (timing)
 						{
-							float _t = RalreVoManager.GetTransitionTime(panel.GetTransition(UIPanelManager.SHOW_MODE.BringInForward));
-							if (_t > t)
+							float bringInTime = RalreVoManager.GetTransitionTime(panel.GetTransition(UIPanelManager.SHOW_MODE.BringInForward));
+							if (bringInTime > t)
 							{
-								t = _t;
+								t = bringInTime;
 							}
 						}
 						panel.BringIn();
@@ -814,10 +814,10 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 					{
 						if (timing)
 						{
-							float _t2 = RalreVoManager.GetTransitionTime(panel.GetTransition(UIPanelManager.SHOW_MODE.DismissForward));
-							if (_t2 > t)
+							float dismissTime = RalreVoManager.GetTransitionTime(panel.GetTransition(UIPanelManager.SHOW_MODE.DismissForward));
+							if (dismissTime > t)
 							{
-								t = _t2;
+								t = dismissTime;
 							}
 						}
 						panel.Dismiss();
@@ -865,10 +865,10 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 			{
 				// A transition's length is its slowest element. For example, animations with delay
 				// 0.2 and duration 0.3, and with delay 0 and duration 0.4, give 0.5.
-				float num = animParams[i].delay + animParams[i].duration;
-				if (num > result)
+				float length = animParams[i].delay + animParams[i].duration;
+				if (length > result)
 				{
-					result = num;
+					result = length;
 				}
 			}
 		}
@@ -935,18 +935,18 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 	{
 		if (invokes != null && obj != null)
 		{
-			bool flag = false;
+			bool listed = false;
 			for (int i = 0; i < invokes.Length; i++)
 			{
 				if (invokes[i] == ptr.evt)
 				{
-					flag = true;
+					listed = true;
 					break;
 				}
 			}
 			// A tap counts only when the event type is listed, no tracked scroll list is scrolling
 			// (when notscroll is set), and the release lands on the same object that was pressed.
-			if (!flag || (notscroll && this.IsScrollingList()) || ptr.pressObject == null || ptr.targetObj != ptr.pressObject)
+			if (!listed || (notscroll && this.IsScrollingList()) || ptr.pressObject == null || ptr.targetObj != ptr.pressObject)
 			{
 				return false;
 			}
@@ -983,13 +983,13 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		{
 			// Maps the stored setting into the AudioSource volume range: the minimum plus val
 			// divided by the span between minimum and maximum.
-			float num = IgSingletonClassic<IgGameOptions>.instance.guiSoundVolumeMin + (float)val / (float)(IgSingletonClassic<IgGameOptions>.instance.guiSoundVolumeMax - IgSingletonClassic<IgGameOptions>.instance.guiSoundVolumeMin);
+			float volume = IgSingletonClassic<IgGameOptions>.instance.guiSoundVolumeMin + (float)val / (float)(IgSingletonClassic<IgGameOptions>.instance.guiSoundVolumeMax - IgSingletonClassic<IgGameOptions>.instance.guiSoundVolumeMin);
 			for (int i = 0; i < this.clicks.Length; i++)
 			{
 				if (!(this.clicks[i].source == null))
 				{
 					this.clicks[i].source.ignoreListenerVolume = true;
-					this.clicks[i].source.volume = num;
+					this.clicks[i].source.volume = volume;
 				}
 			}
 		}
@@ -1005,10 +1005,10 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		if (!(source == null) && !(source.clip == null))
 		{
 			source.ignoreListenerVolume = true;
-			float num = IgSingletonClassic<IgGameOptions>.i.guiSoundVolumeMin + (float)IgSingletonClassic<IgGameOptions>.i.guiSoundVolume / (float)(IgSingletonClassic<IgGameOptions>.i.guiSoundVolumeMax - IgSingletonClassic<IgGameOptions>.i.guiSoundVolumeMin);
-			source.volume = num;
+			float volume = IgSingletonClassic<IgGameOptions>.i.guiSoundVolumeMin + (float)IgSingletonClassic<IgGameOptions>.i.guiSoundVolume / (float)(IgSingletonClassic<IgGameOptions>.i.guiSoundVolumeMax - IgSingletonClassic<IgGameOptions>.i.guiSoundVolumeMin);
+			source.volume = volume;
 			source.Stop();
-			if (!(float.Epsilon > num))
+			if (!(float.Epsilon > volume))
 			{
 				source.Play();
 			}
@@ -1019,22 +1019,22 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 	{
 		if (!(btn == null))
 		{
-			float num = 1f;
-			float num2 = 1f;
+			float texWidth = 1f;
+			float texHeight = 1f;
 			if (btn.renderer != null && btn.renderer.sharedMaterial != null && btn.renderer.sharedMaterial.mainTexture != null)
 			{
-				num = (float)btn.renderer.sharedMaterial.mainTexture.width;
-				num2 = (float)btn.renderer.sharedMaterial.mainTexture.height;
+				texWidth = (float)btn.renderer.sharedMaterial.mainTexture.width;
+				texHeight = (float)btn.renderer.sharedMaterial.mainTexture.height;
 			}
 			// Height-to-width ratio of the current frame in texture pixels: texture height times
 			// UV height, divided by texture width times UV width. Without a texture, 1x1 is
 			// assumed, so the raw UV ratio is used.
-			float num3 = num2 * btn.states[btn.StateNum].spriteFrames[0].uvs.height / (num * btn.states[btn.StateNum].spriteFrames[0].uvs.width);
-			if (!Mathf.Approximately(0f, num3))
+			float ratio = texHeight * btn.states[btn.StateNum].spriteFrames[0].uvs.height / (texWidth * btn.states[btn.StateNum].spriteFrames[0].uvs.width);
+			if (!Mathf.Approximately(0f, ratio))
 			{
 				// Keeps the current height and derives the width from the frame ratio, truncating
 				// both values to whole numbers.
-				btn.SetSize((float)(int)((float)btn.height / num3), (float)(int)btn.height);
+				btn.SetSize((float)(int)((float)btn.height / ratio), (float)(int)btn.height);
 			}
 		}
 	}
@@ -1043,17 +1043,17 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 	{
 		if (!(pd == null))
 		{
-			float num = 1f;
-			float num2 = 1f;
+			float texWidth = 1f;
+			float texHeight = 1f;
 			if (pd.renderer != null && pd.renderer.sharedMaterial != null && pd.renderer.sharedMaterial.mainTexture != null)
 			{
-				num = (float)pd.renderer.sharedMaterial.mainTexture.width;
-				num2 = (float)pd.renderer.sharedMaterial.mainTexture.height;
+				texWidth = (float)pd.renderer.sharedMaterial.mainTexture.width;
+				texHeight = (float)pd.renderer.sharedMaterial.mainTexture.height;
 			}
-			float num3 = num2 * pd.States[pd.CurAnimIndex].spriteFrames[0].uvs.height / (num * pd.States[pd.CurAnimIndex].spriteFrames[0].uvs.width);
-			if (!Mathf.Approximately(0f, num3))
+			float ratio = texHeight * pd.States[pd.CurAnimIndex].spriteFrames[0].uvs.height / (texWidth * pd.States[pd.CurAnimIndex].spriteFrames[0].uvs.width);
+			if (!Mathf.Approximately(0f, ratio))
 			{
-				pd.SetSize((float)(int)((float)pd.height / num3), (float)(int)pd.height);
+				pd.SetSize((float)(int)((float)pd.height / ratio), (float)(int)pd.height);
 			}
 		}
 	}
@@ -1108,36 +1108,36 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 			{
 				Util.SetActiveRecursivelySafe(parent, true);
 			}
-			BoxCollider[] componentsInChildren = parent.GetComponentsInChildren<BoxCollider>(true);
-			SpriteRoot[] componentsInChildren2 = parent.GetComponentsInChildren<SpriteRoot>(true);
-			SpriteText[] componentsInChildren3 = parent.GetComponentsInChildren<SpriteText>(true);
-			if (componentsInChildren2 != null && componentsInChildren2.Length > 0)
+			BoxCollider[] colliders = parent.GetComponentsInChildren<BoxCollider>(true);
+			SpriteRoot[] sprites = parent.GetComponentsInChildren<SpriteRoot>(true);
+			SpriteText[] texts = parent.GetComponentsInChildren<SpriteText>(true);
+			if (sprites != null && sprites.Length > 0)
 			{
-				for (int i = 0; i < componentsInChildren2.Length; i++)
+				for (int i = 0; i < sprites.Length; i++)
 				{
-					componentsInChildren2[i].enabled = _enabled;
+					sprites[i].enabled = _enabled;
 				}
 			}
-			if (componentsInChildren3 != null && componentsInChildren3.Length > 0)
+			if (texts != null && texts.Length > 0)
 			{
-				for (int i = 0; i < componentsInChildren3.Length; i++)
+				for (int i = 0; i < texts.Length; i++)
 				{
-					componentsInChildren3[i].enabled = _enabled;
+					texts[i].enabled = _enabled;
 				}
 			}
-			MeshRenderer[] componentsInChildren4 = parent.GetComponentsInChildren<MeshRenderer>(true);
-			if (componentsInChildren4 != null && componentsInChildren4.Length > 0)
+			MeshRenderer[] renderers = parent.GetComponentsInChildren<MeshRenderer>(true);
+			if (renderers != null && renderers.Length > 0)
 			{
-				for (int i = 0; i < componentsInChildren4.Length; i++)
+				for (int i = 0; i < renderers.Length; i++)
 				{
-					componentsInChildren4[i].enabled = _enabled;
+					renderers[i].enabled = _enabled;
 				}
 			}
-			if (componentsInChildren != null && componentsInChildren.Length > 0)
+			if (colliders != null && colliders.Length > 0)
 			{
-				for (int i = 0; i < componentsInChildren.Length; i++)
+				for (int i = 0; i < colliders.Length; i++)
 				{
-					componentsInChildren[i].enabled = _enabled;
+					colliders[i].enabled = _enabled;
 				}
 			}
 			if (setActive && !_enabled)
@@ -1166,22 +1166,22 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 	public static void SetRenderCamera(GameObject obj, Camera cam)
 	{
 		UIScrollList[] componentsInChildren = obj.GetComponentsInChildren<UIScrollList>(true);
-		foreach (UIScrollList uIScrollList in componentsInChildren)
+		foreach (UIScrollList scrollList in componentsInChildren)
 		{
-			uIScrollList.renderCamera = cam;
-			uIScrollList.UseAutoRenderCamera = false;
-			uIScrollList.UpdateCamera();
+			scrollList.renderCamera = cam;
+			scrollList.UseAutoRenderCamera = false;
+			scrollList.UpdateCamera();
 		}
 		List<IUseCamera> l = new List<IUseCamera>();
-		Component[] componentsInChildren2 = obj.GetComponentsInChildren<Component>(true);
-		if (componentsInChildren2 != null)
+		Component[] components = obj.GetComponentsInChildren<Component>(true);
+		if (components != null)
 		{
-			foreach (Component c in componentsInChildren2)
+			foreach (Component c in components)
 			{
-				IUseCamera iUseCamera = c as IUseCamera;
-				if (iUseCamera != null)
+				IUseCamera useCamera = c as IUseCamera;
+				if (useCamera != null)
 				{
-					l.Add(iUseCamera);
+					l.Add(useCamera);
 				}
 			}
 		}
@@ -1254,19 +1254,19 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 		{
 			return null;
 		}
-		T[] array = new T[cnames.Length];
+		T[] result = new T[cnames.Length];
 		T[] componentsInChildren = parent.GetComponentsInChildren<T>(true);
 		for (int i = 0; i < componentsInChildren.Length; i++)
 		{
 			// Results follow the order of cnames. Names that are not found stay null, and when
 			// names repeat the last match in the hierarchy wins.
-			int num = Array.FindIndex(cnames, (string obj) => obj == componentsInChildren[i].gameObject.name);
-			if (num != -1)
+			int index = Array.FindIndex(cnames, (string obj) => obj == componentsInChildren[i].gameObject.name);
+			if (index != -1)
 			{
-				array[num] = componentsInChildren[i];
+				result[index] = componentsInChildren[i];
 			}
 		}
-		return array;
+		return result;
 	}
 
 	public void DestroyGameObject(GameObject goToDest)
@@ -1324,24 +1324,24 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 	{
 		if (this.objects_to_destroy != null && this.objects_to_destroy.Count > 0)
 		{
-			int num = -1;
+			int expired = -1;
 			for (int i = 0; i < this.objects_to_destroy.Count; i++)
 			{
 				// Counts down in real time rather than scaled time, so removal still happens while
 				// TimeScale is zero or slowed.
 				this.objects_to_destroy[i].timeToLive -= IgUtils.RealTimeStep();
-				if (num == -1 && this.objects_to_destroy[i].timeToLive <= 0f)
+				if (expired == -1 && this.objects_to_destroy[i].timeToLive <= 0f)
 				{
-					num = i;
+					expired = i;
 				}
 			}
-			if (num != -1)
+			if (expired != -1)
 			{
-				if (this.objects_to_destroy[num].go != null)
+				if (this.objects_to_destroy[expired].go != null)
 				{
-					UnityEngine.Object.DestroyImmediate(this.objects_to_destroy[num].go);
+					UnityEngine.Object.DestroyImmediate(this.objects_to_destroy[expired].go);
 				}
-				this.objects_to_destroy.RemoveAt(num);
+				this.objects_to_destroy.RemoveAt(expired);
 			}
 		}
 	}
@@ -1460,32 +1460,32 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 	{
 		if (!(par == null) && !(par.tag == RalreVoManager.destroyTag))
 		{
-			SpriteRoot[] componentsInChildren = par.GetComponentsInChildren<SpriteRoot>(true);
-			if (componentsInChildren != null && componentsInChildren.Length > 0)
+			SpriteRoot[] sprites = par.GetComponentsInChildren<SpriteRoot>(true);
+			if (sprites != null && sprites.Length > 0)
 			{
-				for (int i = 0; i < componentsInChildren.Length; i++)
+				for (int i = 0; i < sprites.Length; i++)
 				{
 					// When unclipping, clipping is briefly re-enabled so that Unclip can restore
 					// the geometry, and ignoreClipping is then set so later clipping is skipped.
 					if (unclip)
 					{
-						componentsInChildren[i].ignoreClipping = false;
-						componentsInChildren[i].Unclip();
+						sprites[i].ignoreClipping = false;
+						sprites[i].Unclip();
 					}
-					componentsInChildren[i].ignoreClipping = unclip;
+					sprites[i].ignoreClipping = unclip;
 				}
 			}
-			SpriteText[] componentsInChildren2 = par.GetComponentsInChildren<SpriteText>(true);
-			if (componentsInChildren2 != null && componentsInChildren2.Length > 0)
+			SpriteText[] texts = par.GetComponentsInChildren<SpriteText>(true);
+			if (texts != null && texts.Length > 0)
 			{
-				for (int i = 0; i < componentsInChildren2.Length; i++)
+				for (int i = 0; i < texts.Length; i++)
 				{
 					if (unclip)
 					{
-						componentsInChildren2[i].ignoreClipping = false;
-						componentsInChildren2[i].Unclip();
+						texts[i].ignoreClipping = false;
+						texts[i].Unclip();
 					}
-					componentsInChildren2[i].ignoreClipping = unclip;
+					texts[i].ignoreClipping = unclip;
 				}
 			}
 		}
