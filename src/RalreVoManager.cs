@@ -1034,7 +1034,7 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 			{
 				// Keeps the current height and derives the width from the frame ratio, truncating
 				// both values to whole numbers.
-				btn.SetSize((float)(int)((float)btn.height / ratio), (float)(int)btn.height);
+				btn.SetSize((float)(int)(btn.height / ratio), (float)(int)btn.height);
 			}
 		}
 	}
@@ -1053,7 +1053,7 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 			float ratio = texHeight * pd.States[pd.CurAnimIndex].spriteFrames[0].uvs.height / (texWidth * pd.States[pd.CurAnimIndex].spriteFrames[0].uvs.width);
 			if (!Mathf.Approximately(0f, ratio))
 			{
-				pd.SetSize((float)(int)((float)pd.height / ratio), (float)(int)pd.height);
+				pd.SetSize((float)(int)(pd.height / ratio), (float)(int)pd.height);
 			}
 		}
 	}
