@@ -1165,8 +1165,7 @@ public class RalreVoManager : IgSingletonMonoBehaviour<RalreVoManager>
 
 	public static void SetRenderCamera(GameObject obj, Camera cam)
 	{
-		UIScrollList[] componentsInChildren = obj.GetComponentsInChildren<UIScrollList>(true);
-		foreach (UIScrollList scrollList in componentsInChildren)
+		foreach (UIScrollList scrollList in obj.GetComponentsInChildren<UIScrollList>(true))
 		{
 			scrollList.renderCamera = cam;
 			scrollList.UseAutoRenderCamera = false;
