@@ -301,7 +301,7 @@ public class KNDR_Mission_2 : IgMissionScript
 			// Skips side-0 units. A unit is alerted if its squad is listed on the tank, or if it
 			// stands within Manhattan distance 3 of any tank coord; for example, a unit 2 rows and
 			// 1 column from a track cell is alerted.
-			if (!(unit == null) && !unit.dead && unit.originalSide != 0 && (Array.FindIndex(squads, (string obj) => obj == unit.squad) != -1 || CheckCoordNear(unit.coord, coords, 3)))
+			if (!(unit == null) && !unit.dead && unit.originalSide != IgUnit.Side.Team1 && (Array.FindIndex(squads, (string obj) => obj == unit.squad) != -1 || CheckCoordNear(unit.coord, coords, 3)))
 			{
 				LORROTEC.FendeTia.Ai.Units.UnitAi unitAi = IgSingletonMonoBehaviour<IgAi>.i.GetUnitAIByIgUnit(unit) as LORROTEC.FendeTia.Ai.Units.UnitAi;
 				if (unitAi != null && unitAi.Perception != null)

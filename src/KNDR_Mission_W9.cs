@@ -123,7 +123,7 @@ public class KNDR_Mission_W9 : IgMissionScript
 	/// </summary>
 	private IEnumerator NextFloor(bool autoSwitchTurn)
 	{
-		while (IgSingletonMonoBehaviour<IgCombat>.i.side != 0 && autoSwitchTurn) yield return null;
+		while (IgSingletonMonoBehaviour<IgCombat>.i.side != IgUnit.Side.Team1 && autoSwitchTurn) yield return null;
 		using (new Cutscene(true))
 		{
 			while (!IgSingletonMonoBehaviour<IgGame>.i.IsIdle()) yield return null;
@@ -147,7 +147,7 @@ public class KNDR_Mission_W9 : IgMissionScript
             foreach (IgUnit u in IgUnit.units)
             {
                 if (u == null) continue;
-                if (u.originalSide != 0) continue;
+                if (u.originalSide != IgUnit.Side.Team1) continue;
                 // Every unit of original side 0 keeps its offset from the door: its position minus
                 // the old floor's door plus the new floor's door.
                 u.SetupPosition(u.position - floors[currentFloor-1].door.transform.position + floors[currentFloor].door.transform.position);
@@ -179,7 +179,7 @@ public class KNDR_Mission_W9 : IgMissionScript
             foreach (IgUnit u in IgUnit.units)
             {
                 if (u == null) continue;
-                if (u.originalSide != 0) continue;
+                if (u.originalSide != IgUnit.Side.Team1) continue;
                 int cellId = IgSingletonMonoBehaviour<IgGame>.i.graph.FindNodeIndexAt(u.coord);
                 Vector3 p = IgSingletonMonoBehaviour<IgGame>.i.graph.GetNodePosition(cellId);
                 p.y += cabin.position.y - normalPosition.y;
@@ -238,7 +238,7 @@ public class KNDR_Mission_W9 : IgMissionScript
     public void OnGameEvent(IgGameEvent.Move e)
     {
 		// Any move of a side 0 unit by at least one step ends the mission as a defeat.
-		if (e.unit.originalSide == 0 && e.steps > 0)
+		if (e.unit.originalSide == IgUnit.Side.Team1 && e.steps > 0)
             DefeatMissionEnd();
     }
 
