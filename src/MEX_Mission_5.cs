@@ -133,7 +133,7 @@ public class MEX_Mission_5 : IgMissionScript
     public override IEnumerator OnTurnStart(int turn, IgUnit.Side side)
     {
         // Waves only start after the boss activates, and never on Team2's own turn start.
-        if (IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty >= 0 &&
+        if (IgSingletonMonoBehaviour<IgGame>.i.missionParams.difficulty >= IgMissionDifficulty.EASY &&
             side != IgUnit.Side.Team2 && bossActivated)
         {
             if (spawnDelay == 0)
