@@ -47,7 +47,7 @@ namespace LORROTEC.FendeTia.Ai.Actions
 				if (skill == null)
 					return false;
 				IgCoord cell = skill.zone == IgSkill.Zone.Custom_Single ? target.Coord : IgCoord.invalid;
-				return IgSingletonMonoBehaviour<IgCombat>.i.CanUseSkill(skill, target.IgUnit, cell) == 0;
+				return IgSingletonMonoBehaviour<IgCombat>.i.CanUseSkill(skill, target.IgUnit, cell) == IgCombat.CantUseSkill.None;
 			}
 		}
 

@@ -251,7 +251,7 @@ namespace LORROTEC.FendeTia.AI.Units
 		{
 			if (primary == null || target == null || target.IsDead || IsDead)
 				return false;
-			return CheckPrimary(target) == 0;
+			return CheckPrimary(target) == IgCombat.CantUseSkill.None;
 		}
 
 		/// <summary>
