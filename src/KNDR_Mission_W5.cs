@@ -150,18 +150,18 @@ public class KNDR_Mission_W5 : IgSpecialMissioncript
 	private void Egg1()
 	{
 		// FindCellIndexAt returns -1 when the locator lies outside the grid.
-		int num = IgSingletonMonoBehaviour<IgGrid>.i.FindCellIndexAt(this.locator.transform.position);
-		if (num == -1)
+		int cellIndex = IgSingletonMonoBehaviour<IgGrid>.i.FindCellIndexAt(this.locator.transform.position);
+		if (cellIndex == -1)
 		{
 			return;
 		}
-		IgCoord coord = IgSingletonMonoBehaviour<IgGrid>.i[num].coord;
-		IgUnit[] array = IgUnit.FindUnits(IgUnit.Side.Team2);
-		if (array == null || array.Length == 0)
+		IgCoord coord = IgSingletonMonoBehaviour<IgGrid>.i[cellIndex].coord;
+		IgUnit[] enemies = IgUnit.FindUnits(IgUnit.Side.Team2);
+		if (enemies == null || enemies.Length == 0)
 		{
 			return;
 		}
-		IgSkill igSkill = IgSkill.CreateSkill(IgSingletonClassic<IgDatabase>.i.FindSkill("egg_1"), IgSkill.Type.Other, null, array[0]);
+		IgSkill igSkill = IgSkill.CreateSkill(IgSingletonClassic<IgDatabase>.i.FindSkill("egg_1"), IgSkill.Type.Other, null, enemies[0]);
 		igSkill.CalculateParametersFull();
 		if (igSkill.onAttack != null)
 		{
