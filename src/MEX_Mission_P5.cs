@@ -414,8 +414,7 @@ public class MEX_Mission_P5 : IgSpecialMissioncript
     void PlayKirdik(GameObject kirdik, bool finish)
     {
         // The true argument includes inactive children, so disabled effects are activated too.
-        var sss = kirdik.GetComponentsInChildren<IgAutoDestructParticles>(true);
-        foreach(var c in sss) {
+        foreach(var c in kirdik.GetComponentsInChildren<IgAutoDestructParticles>(true)) {
             c.Activate();
         }
 
