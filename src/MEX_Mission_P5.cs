@@ -296,35 +296,35 @@ public class MEX_Mission_P5 : IgSpecialMissioncript
         // ii moves through the alarm zone cells across all spawns, so a fallback cell used by one
         // spawn is never offered to the next.
         var ii  = 0;
-        int v   = 0;
+        int count = 0;
 
         var units = new IgUnit[spawns.Length];
         foreach (var p in spawns) {
             var i = grd.FindCellIndexAt(p.position);
-            var j = grd[i].coord;
+            var cell = grd[i].coord;
 
             // Uses the spawn's own cell if its graph node is free. Otherwise it tries zone cells
             // in order. When the zone runs out, that spawn is dropped.
             while (true) {
-                if (!gph.IsNodeLocked(gph.FindNodeIndexAt(j))) {
-                    p.transform.position = grd.CalcCellCenter(j);
+                if (!gph.IsNodeLocked(gph.FindNodeIndexAt(cell))) {
+                    p.transform.position = grd.CalcCellCenter(cell);
 
                     if (IgCombat.CheckSpawnUnit(p)) {
-                        var u1 = combat.SpawnUnit(p);
-                        if (u1 != null) { units[v++] = u1; }
+                        var unit = combat.SpawnUnit(p);
+                        if (unit != null) { units[count++] = unit; }
                     }
 
                     break;
                 }
 
                 if (ii >= c.Length) { break; }
-                j = c[ii++];
+                cell = c[ii++];
             }
         }
 
         // The array is trimmed to the units that actually spawned. For example, 3 spawns with 1
         // failure give an array of 2.
-        Array.Resize(ref units, v);
+        Array.Resize(ref units, count);
         return units;
     }
 
