@@ -76,13 +76,13 @@ public class SOMA_Mission_G8 : IgMissionScript
 		// Spawn state and console count are refreshed before the victory check, so a console death
 		// that causes defeat is handled even before spawning ends.
 		UpdateSpawnFinished();
-		CheckWorkConsoles(e.victim as IgUnit);
+		CheckWorkConsoles(e.victim);
 
         if(!spawnFinished)
             return;
 
 		// Victory needs both all autospawns finished and the last enemy dead.
-		if(IsLastEnemyDied(e.victim as IgUnit))
+		if(IsLastEnemyDied(e.victim))
 			Exec(SimpleVictoryFinal("soma_g8_dialog4"));
 	}
 
