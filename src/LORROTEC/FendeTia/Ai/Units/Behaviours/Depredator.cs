@@ -99,9 +99,9 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
                 if (hbehaviour == null) return null;
                 UnitAi.ChangeBehaviour(hbehaviour);
                 action = UnitAi.Behaviour.SelectAction();
-                var u1 = UnitAi;
+                var owner = UnitAi;
                 ClearUnitAi();
-                u1.ChangeBehaviour(this);
+                owner.ChangeBehaviour(this);
 
                 if (action == null || !action.IsAvaliableAction)
                 {
