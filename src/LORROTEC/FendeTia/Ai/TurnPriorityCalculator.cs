@@ -25,13 +25,11 @@ namespace LORROTEC.FendeTia.Ai
             if (difficulty >= IgMissionDifficulty.HARD)
             {
                 var priorityByClass = GetPriorityByClass(unit);
-                var priority = priorityByClass + unit.Hp;
-                return priority;
+                return priorityByClass + unit.Hp;
             }
             if (difficulty >= IgMissionDifficulty.NORMAL)
             {
-                var priority = GetPriorityByClass(unit);
-                return priority;
+                return GetPriorityByClass(unit);
             }
             return unit.Id;
         }
