@@ -61,8 +61,7 @@ namespace LORROTEC.FendeTia.Ai.Units.Behaviours
                         foreach (int node in nodes)
                         {
                             if (node == -1) continue;
-                            var graphNode = graph[node];
-                            var coord = graphNode.coord;
+                            var coord = graph[node].coord;
                             if (IgSingletonMonoBehaviour<IgCombat>.i.CanUseSkillFrom(prim, target.IgUnit, coord, IgCoord.invalid) != IgUnit.FightResult.Success) continue;
                             var action = ActionFactory.CreateMoveAction(u, IgSingletonMonoBehaviour<IgGrid>.i.CalcCellCenter(coord));
                             if (action == null || !action.IsAvaliableAction) continue;
