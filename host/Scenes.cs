@@ -340,9 +340,9 @@ public static class GameScenes
 		team.arcs = new UIPanel[0];
 		team.statelabels = new UIPanel[0];
 		// The stand of three units (blank), each with its place in front of it.
-		team.unitModels = new IgTeam_Logic.UnitModel[3];
-		team.slideHereElements = new IgSlideHereElement[3];
-		for (int i = 0; i < 3; i++)
+		team.unitModels = new IgTeam_Logic.UnitModel[IgPlayerProfile.MAX_TEAM_SIZE];
+		team.slideHereElements = new IgSlideHereElement[IgPlayerProfile.MAX_TEAM_SIZE];
+		for (int i = 0; i < IgPlayerProfile.MAX_TEAM_SIZE; i++)
 		{
 			team.unitModels[i] = new IgTeam_Logic.UnitModel { unit = Part<IgUnit>(team.carousel.gameObject, "unit" + i) };
 			IgSlideHereElement place = Part<IgSlideHereElement>(team.gameObject, "place" + i);
