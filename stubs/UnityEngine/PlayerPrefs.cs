@@ -82,8 +82,7 @@ namespace UnityEngine
 
         public static void Save()
         {
-            string path = FilePath;
-            File.WriteAllText(path, JsonSerializer.Serialize(Values));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
         }
     }
 }
