@@ -29,8 +29,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
                 return null;
             }
-            object result = m.Invoke(this, m.GetParameters().Length == 1 ? new object[] { value } : null);
-            IEnumerator routine = result as IEnumerator;
+            IEnumerator routine = m.Invoke(this, m.GetParameters().Length == 1 ? new object[] { value } : null) as IEnumerator;
             if (routine == null) return null;
             return EngineLoop.StartCoroutine(this, routine, methodName);
         }
