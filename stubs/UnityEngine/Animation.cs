@@ -86,7 +86,7 @@ namespace UnityEngine
             }
         }
 
-        internal bool Ends { get { WrapMode w = EffectiveWrap; return w == WrapMode.Once; } }
+        internal bool Ends { get { return EffectiveWrap == WrapMode.Once; } }
 
         // The frame time at which a playing state reaches its end.
         internal double EndsAt
