@@ -80,9 +80,9 @@ public class ProfileTests
         int gems = rolled.id == "gems" ? db.GetGeneralVariables().chest_green_gems : 0;
         Assert.Equal(4000 + db.GetChestCoins(rolled, green), Profile.money);
         Assert.Equal(10 + gems, Profile.gems);
-        string item2 = db.GetChestItem(rolled, green);
-        if (item2 != "")
-            Assert.Equal(item2 == "i_stimulator" ? 2 : 1, Profile.GetShopItemCount(item2));
+        string itemId = db.GetChestItem(rolled, green);
+        if (itemId != "")
+            Assert.Equal(itemId == "i_stimulator" ? 2 : 1, Profile.GetShopItemCount(itemId));
         Assert.Equal(0, Profile.GetLootCount());
         Assert.Equal(2, IgSingletonClassic<IgStats>.i.GetOpenChestCount("chest_green"));
     }
