@@ -671,18 +671,15 @@ public class IgEnergyList : MonoBehaviour
 
 		{
 
-			// This uses ">= 0", while UpdateDescriptionAndButtons stores "> 0". With zero energy
-			// the two disagree, so the animated path below can be taken again on later passes.
-			bool has_energy = IgSingletonClassic<IgEnergyManager>.i.GetCurrentEnergy() >= 0;
-
-			bool max_energy = IgSingletonClassic<IgEnergyManager>.i.GetCurrentEnergy() >= IgSingletonClassic<IgEnergyManager>.i.GetMaxEnergy();
+			// The same "> 0" test that UpdateDescriptionAndButtons stores in stored_has_energy.
+			bool has_energy = IgSingletonClassic<IgEnergyManager>.i.GetCurrentEnergy() > 0;
 
 			
 
-			// At full energy the text is refreshed in place. When has_energy flips, the update
-			// panel is animated instead. The test waits for any running transition, but
-			// needUpdateInfo is cleared further down in the same frame either way.
-			if (max_energy && has_energy == stored_has_energy)
+			// The text is refreshed in place. When has_energy flips, the update panel is animated
+			// instead. The test waits for any running transition, but needUpdateInfo is cleared
+			// further down in the same frame either way.
+			if (has_energy == stored_has_energy)
 
 				UpdateDescriptionAndButtons();
 
@@ -1180,7 +1177,7 @@ public class IgEnergyList : MonoBehaviour
 		{
 
 			// Surplus icons are removed from the end backwards, so the kept icons stay at indices
-			// 0..count-1. Null slots are skipped, but the array itself is not shrunk here.
+			// 0..count-1. Null slots are skipped, and the array is then shrunk to count.
 			for (int i=_cars.Length-1; i>=count; i--)
 
 			{
@@ -1208,6 +1205,8 @@ public class IgEnergyList : MonoBehaviour
 					UnityEngine.Object.DestroyImmediate(_cars[i].gameObject);
 
 			}
+
+			Array.Resize(ref _cars, count);
 
 		}
 
@@ -1394,7 +1393,7 @@ public class IgEnergyList : MonoBehaviour
 
 
 
-		bool has_energy = IgSingletonClassic<IgEnergyManager>.i.GetCurrentEnergy() >= 0;
+		bool has_energy = IgSingletonClassic<IgEnergyManager>.i.GetCurrentEnergy() > 0;
 
 		if (has_energy != stored_has_energy)
 

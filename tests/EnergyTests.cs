@@ -63,6 +63,17 @@ public class EnergyTests : GameDriver
         Assert.Equal(IgSingletonClassic<IgLocalization>.i.GetString(IgLocTag.BUY_ENERGY_BUTTON), Field<SpriteText>(list, "energy_buy_button_text").Text);
         Assert.True(Field<RalreVoInputHelper>(list, "energy_buy_button").renderer.enabled);
 
+        // The gems spent while the list is open: its text and button turn to buying gems in place, with no new
+        // animation of its panel; the gems back, the refill is offered again.
+        int startGems = Profile.gems;
+        Profile.SpentGems(startGems, IgReasonForSpending.None);
+        EngineLoop.Frame();
+        Assert.False(Field<UIPanel>(list, "updatePanel").IsTransitioning);
+        Assert.Equal(Text(IgLocTag.BUY_GEMS), Field<SpriteText>(list, "energy_buy_button_text").Text);
+        Profile.AddGems(startGems);
+        EngineLoop.Frame();
+        Assert.Equal(Text(IgLocTag.BUY_ENERGY_BUTTON), Field<SpriteText>(list, "energy_buy_button_text").Text);
+
         // Energy comes back one at a time: the first when the countdown is out, each next one a recovery
         // time (15 s) of play later; the countdown is checked on a pulse (every 0.25 s), so each comes at most a
         // pulse and a frame late.
@@ -90,5 +101,21 @@ public class EnergyTests : GameDriver
         Assert.Equal(9, Energy.GetCurrentEnergy());
         Assert.True(Energy.IsRecovering);
         RunUntil(() => Application.loadedLevelName == "MEX_Mission_P1", 300);
+    }
+
+    [Fact]
+    public void AfterTheMaxEnergyIsLoweredThePanelsNextShowKeepsOnlyThatManyCars()
+    {
+        SkipTutorial();
+        StartGame();
+        IgEnergyPanel panel = IgEnergyPanel.i;
+        Assert.Equal(10, Field<IgAutoSetupIcon[]>(panel, "cars").Length);
+
+        // The data's max lowered (as a data update would), then the panel shows with the team screen.
+        IgSingletonClassic<IgDatabase>.i.GetGeneralVariables().energy_max_count = 4;
+        GoToTeamScreen();
+        IgAutoSetupIcon[] cars = Field<IgAutoSetupIcon[]>(panel, "cars");
+        Assert.Equal(4, cars.Length);
+        Assert.All(cars, car => Assert.True(car != null));
     }
 }
