@@ -254,8 +254,11 @@ public class IgSkirmishScript : IgMissionScript
 	private IgSkirmishWaveManagerImpl CreateSkirmishWaveManager ()
 	{
 		IgSkirmishWaveManagerImpl result = null;
-		// Always builds a round manager from the current waveCount, whatever mode is selected.
-		result = new IgSkirmishWaveManagerRound ( waveCount );
+		// The endless mode's manager takes the quality score and curve; the round manager the wave count.
+		if (SkirmishMode.INFINITY == SelectedSkirmishMode)
+			result = new IgSkirmishWaveManagerInfinity ( passQualityScore, scoreFunc );
+		else
+			result = new IgSkirmishWaveManagerRound ( waveCount );
 		return result;
 	}
 

@@ -135,10 +135,10 @@ public abstract class GameDriver : IDisposable
     }
 
     /// <summary>The mission started with the team as the team screen's GO starts it (IgMissionLoader).</summary>
-    protected static void LoadMission(string mission)
+    protected static void LoadMission(string mission, string variant = null)
     {
         Profile.team = new[] { "CHA_Assault_1", "CHA_Sniper_1", "CHA_Grenade_1" };
-        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator(mission) };
+        IgMissionLoader.Parameters = new IgMissionParameters { mission = IgSingletonClassic<IgDatabase>.i.GetMissionByIdentificator(mission), specialVariant = variant };
         IgMissionLoader.Parameters.SetupTeam();
         IgMissionLoader.LoadMissionWithDefaultParameters();
     }

@@ -121,4 +121,22 @@ public class SkirmishTests : GameDriver
         RunUntil(() => GameScenes.MainMenuShown, 900);
         NoExceptions();
     }
+
+    [Fact]
+    public void TheEndlessVariantRunsTheEndlessWavesWithEverySpawnFromTheFirstWave()
+    {
+        StartGame();
+        LoadMission("mex_skirmish_1", "INFINITY");
+        RunUntil(() => Application.loadedLevelName == GameScenes.SkirmishScene && IgSingletonMonoBehaviour<IgGame>.isInstantiated);
+        var turnStarts = new List<IgUnit.Side>();
+        game.TurnStartEvent += turnStarts.Add;
+        RunUntil(() => game.gameState == IgGameState.COMBAT && IgSingletonMonoBehaviour<IgInput>.i.IsEnabled && game.IsIdle(false, false));
+        IgSkirmishScript script = (IgSkirmishScript)UnityEngine.Object.FindObjectOfType(typeof(IgSkirmishScript));
+        Assert.Equal(IgStats.MissionMode.SkirmishEndless, script.GetMode());
+
+        // Wave 1 takes both spawns: on the enemies' first turn the first wave's unit and the second's come out.
+        EndTurn(turnStarts);
+        Assert.Equal(1, script.GetWaveManager().GetWave().GetNumber());
+        Assert.Equal(new[] { "ENM_BanditFat", "ENM_BanditHood", "ENM_BanditHood" }, Enemies.Select(u => u.statId).OrderBy(id => id));
+    }
 }
