@@ -9,8 +9,11 @@ public class IgPlatformGameObjectDestroyer : MonoBehaviour {
 
 	// Use this for initialization
 	public void Start() {
-		// Only the Android flag is read here; DestroyImmediate removes the object at once.
-		if (destroyOnANDROID)
+		// Each flag is read for its own platform's player; DestroyImmediate removes the object at once.
+		RuntimePlatform platform = Application.platform;
+		if ((destroyOnWIN && platform == RuntimePlatform.WindowsPlayer) || (destroyOnMAC && platform == RuntimePlatform.OSXPlayer)
+			|| (destroyOnIOS && platform == RuntimePlatform.IPhonePlayer) || (destroyOnANDROID && platform == RuntimePlatform.Android)
+			|| (destroyOnLINUX && platform == RuntimePlatform.LinuxPlayer))
 			DestroyImmediate(gameObject);
 	}
 }
