@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// Drives the camera from animated fields on this component. While t fades from 1 to 0 on
-/// deactivation, the animated values are scaled down to nothing before the camera thread is
+/// deactivation, the animated values' hold on the camera fades out before the camera thread is
 /// stopped.
 /// </summary>
 public class IgCameraAnimator : MonoBehaviour 
@@ -56,20 +56,21 @@ public class IgCameraAnimator : MonoBehaviour
 
     public override void OnExecute(float dt)
     {
-      // On deactivation t falls toward 0, scaling the animated overrides down to nothing.
+      // On deactivation t falls toward 0: the absolute overrides blend from the camera's own state by
+      // t, and the shifts are scaled down to nothing.
       var multiplier = host.t;
 
       if ((host.changes & Changes.TARGET) != 0)
-        camera.state.target = host.target * multiplier;
+        camera.state.target = Vector3.Lerp(camera.state.target, host.target, multiplier);
 
       if ((host.changes & Changes.ZOOM) != 0)
-        camera.state.zoom = host.zoom * multiplier;
+        camera.state.zoom = Mathf.Lerp(camera.state.zoom, host.zoom, multiplier);
 
       if ((host.changes & Changes.YAW) != 0)
-        camera.state.yaw = host.yaw * multiplier;
+        camera.state.yaw = Mathf.Lerp(camera.state.yaw, host.yaw, multiplier);
 
       if ((host.changes & Changes.PITCH) != 0)
-        camera.state.pitch = host.pitch * multiplier;
+        camera.state.pitch = Mathf.Lerp(camera.state.pitch, host.pitch, multiplier);
 
       if ((host.changes & Changes.SCREEN_SHIFT) != 0)
       {
@@ -194,13 +195,6 @@ public class IgCameraAnimator : MonoBehaviour
 
     if (animation.isPlaying)
     {
-      // The animated fields are scaled in place each frame, so during a fade they shrink
-      // multiplicatively as well as through t.
-      target *= t;
-      zoom *= t;
-      pitch *= t;
-      yaw *= t;
-
       // Only values that differ from the snapshot taken at activation are written to the camera,
       // so untouched channels stay free for other tasks.
       changes = 0;
