@@ -102,7 +102,7 @@ public class SOMA_Mission_G9 : IgMissionScript
 			// Cleared first so victory is started only once.
 			canFinish = false;
 			waypoint.Deactivate();
-			Exec(SimpleVictoryFinal("soma_g9_dialog2"));
+			Exec(SimpleVictoryFinal("soma_g9_dialog3"));
 		}
 	}
 
